@@ -1,0 +1,15 @@
+namespace BaseServices.Models
+{
+    /// <summary>
+    /// Login request body. ServiceAccessType selects the service access kind for the session.
+    /// </summary>
+    public class LoginViewModel
+    {
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public TadbirServiceAccesType  ServiceAccessType { get; set; }
+
+        public string ClientAppName { get; set; }
+        public string Language { get; set; }
+    }
+}

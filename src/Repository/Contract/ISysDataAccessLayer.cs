@@ -1,0 +1,55 @@
+using System;
+using BaseServices.Models;
+using System.Threading.Tasks;
+using BaseServices.Enums;
+
+namespace BaseServices.Repository.Contract {
+    public interface ISysDataAccessLayer {
+        WorkSpace GetWorkspaceWithRole(int workspaceId);
+        AndroidUser GetAndroidUser(int workspaceId, int userId);
+        int GetGroupId(int userId);
+        WrapperErrorCode IsAndroidWorkSpace(int WSId);
+        bool IsAndroidUser(int WSId, int userId);
+        Task<(Object ajaxResult, object detailInfo)> AuthenticateUser(InitLoginInfo loginModel, string clientIPAddress);
+        Task<(Object ajaxResult, object detailInfo)> AddFCMUserToken(int userId, string deviceInfo, string fcmUserToken);
+        string GetAuthenticationResultMessage(LanlafenAuthenticationResultCode authResult, string langCode);
+		UserServiceLogin GetUserServiceLogin(int userid);
+		/// <summary>
+		/// An int[] of web user ids is exposed as a read-only property.
+		/// </summary>
+		int[] WebUserIds { get; }
+		/// <summary>
+		/// Stores the last workspace, its type and fiscal period for the user.
+		/// </summary>
+		bool UpdateUserServiceLoginLastWorkspaceInfo(int userid, WorkspaceType lastWokspaceType, string lastWokspace, int lastFPId);
+		LanlafenUserSession AddUserSession(LanlafenUserSession lanlafenUserSession);
+		bool DeleteUserSession(LanlafenUserSession lanlafenUserSession);
+		bool LanlafenLogEvent(EventLog eventLog);
+		bool IsAdmin(int nUserId);
+		Task<(Object ajaxResult, object detailInfo)> GetUserAccessibleWorkspaces(int nUserId, bool bPayroll = false);
+		Task<(Object ajaxResult, object detailInfo)> GetAccessibleAndroidWorkspaces();
+		/// <summary>
+		/// Errors are reported through exceptionStr.
+		/// </summary>
+		WorkSpace GetWorkspaceInfo(int workspaceId, out string exceptionStr);
+		bool IsWorkspaceAccessibleForUser(int workspaceId, int nUserId);
+		int GetGroupIdHavingUser(int userId);
+		/// <summary>
+		/// The typed overload matches the int overload, with position taken from AccessRightPos.
+		/// </summary>
+		bool SEC_GetRight(SubSystems sysId, FormId formId, AccessRightPos position, int userId);
+        bool SEC_GetRight(int sysId, int formId, int position, int userId);
+		/// <summary>
+		/// defValue is returned when the option has no stored value.
+		/// </summary>
+		string GetOption(int workspaceId, int userId, LanlafenOption option, string defValue);
+        string GetOption(int workspaceId, int userId, int optionId, string defValue);
+		void SetOption(int workspaceId, int userId, int optionId, string value);
+		bool CheckSubSystem(SubSystems sysId, int userId);
+		/// <summary>
+		/// A session is looked up either by device info or by session id.
+		/// </summary>
+		LanlafenUserSession GetUserSession(int userId, string deviceInfo);
+		LanlafenUserSession GetUserSession(int userId, System.Guid sessionId);
+    }
+}

@@ -1,0 +1,16 @@
+using BaseServices.Enums;
+
+using BaseServices.Models;
+using System.Threading.Tasks;
+
+namespace BaseServices.Services
+{
+    /// <summary>
+    /// The int in the tuple is the error code; the document holds a list of posted documents.
+    /// </summary>
+    public interface IPostedSOContract
+    {
+        Task<(int, PostedDoc<System.Collections.Generic.List<PostedDocInfo>> )> GetPostedSOPagination(APIHeader header, PostedFilter postedFilter);
+    }
+    
+}
