@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
-using Microsoft.OpenApi.Models;
+using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.SwaggerGen;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,14 +18,7 @@ namespace BaseServices
 
             if (requiredScopes.Any())
             {
-                var oAuthScheme = new OpenApiSecurityScheme
-                {
-                    Reference = new OpenApiReference
-                    {
-                        Type = ReferenceType.SecurityScheme,
-                        Id = "oauth2"
-                    }
-                };
+                var oAuthScheme = new OpenApiSecuritySchemeReference("oauth2", context.Document);
 
                 operation.Security = new List<OpenApiSecurityRequirement>
                 {

@@ -7,7 +7,7 @@ namespace BaseServices.Models
     {
         public string Username { get; set; }
         public string Password { get; set; }
-        public TadbirServiceAccesType  ServiceAccessType { get; set; }
+        public LanlafenServiceAccesType  ServiceAccessType { get; set; }
 
         public string ClientAppName { get; set; }
         public string Language { get; set; }

@@ -1,0 +1,19 @@
+namespace BaseServices
+{
+    /// <summary>
+    /// Either an error (Left, an error index) or a result (Right); Match hands the one held to
+    /// its function.
+    /// </summary>
+    public class Either<TLeft, TRight>
+    {
+        private readonly TLeft _left;
+        private readonly TRight _right;
+        private readonly bool _isRight;
+
+        public Either(TLeft left) { _left = left; }
+
+        public Either(TRight right) { _right = right; _isRight = true; }
+
+        public T Match<T>(Func<TLeft, T> left, Func<TRight, T> right) => _isRight ? right(_right) : left(_left);
+    }
+}

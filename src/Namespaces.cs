@@ -1,0 +1,3 @@
+// Namespaces that using lines of the project name and that hold no type of their own.
+namespace BaseServices.BaseModels { }
+namespace BaseServices.Validations { }
