@@ -6,6 +6,10 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.OpenApi;
+using BaseServices.Repository.Contract;
+using BaseServices.Services;
+using BaseServices.Services.Implementation;
+using LanlafenCodePageServices;
 
 namespace BaseServices
 {
@@ -24,6 +28,11 @@ namespace BaseServices
 
             services.AddControllers().AddNewtonsoftJson();
             services.AddHttpContextAccessor();
+            services.AddSingleton<ICodepageConvertor, CodepageConvertor>();
+            services.AddSingleton<ISPPCTokenService, SPPCTokenService>();
+            services.AddScoped<ISysDataAccessLayer, SysDataAccessLayer>();
+            services.AddScoped<WSDataAccessLayer>();
+            services.AddScoped<IWSDataAccessLayer>(sp => sp.GetRequiredService<WSDataAccessLayer>());
 
             var jwt = Configuration.GetSection("Jwt");
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)

@@ -8,6 +8,10 @@ using Microsoft.AspNetCore.Authorization;
 using Swashbuckle.AspNetCore.Annotations;
 using TadbirCodePageServices;
 using Microsoft.Extensions.Configuration;
+using BaseServices.Enums;
+using BaseServices.Models;
+using BaseServices.Repository.Contract;
+using TadbirAuthenticationResultCode = BaseServices.Enums.LanlafenAuthenticationResultCode;
 
 namespace BaseServices.Controllers
 {
@@ -61,7 +65,7 @@ namespace BaseServices.Controllers
 						additionalInformation = "کاربر به هیچ شرکتی دسترسی ندارد."
 					});
 
-				var newSession = new TadbirUserSession
+				var newSession = new LanlafenUserSession
 				{
 					UserId = ugid.ugId,
 					AppName = loginModel.ClientAppName,
@@ -154,7 +158,7 @@ namespace BaseServices.Controllers
 					});
 
 				var payImprestWorkspace = await this._sysDataAccessLayer.GetPayImprestWorkspaceAsync(userInfo.ugId);
-				var newSession = new TadbirUserSession
+				var newSession = new LanlafenUserSession
 				{
 					UserId = userInfo.ugId,
 					AppName = loginModel.ClientAppName,
@@ -314,7 +318,7 @@ namespace BaseServices.Controllers
 						FormId = -1,
 						ObjId = 0,
 						ObjNo = "---",
-						EventId = TadbirEventLogType.SE_LOGOUT,
+						EventId = LanlafenEventLogType.ET_Logout,
 						EDesc = "خروج از سیستم",
 						EventDate = DateTime.Now,
 						EventTime = DateTime.Now,

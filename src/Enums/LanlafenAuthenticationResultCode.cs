@@ -11,6 +11,11 @@ namespace BaseServices.Enums
 		InvalidInputParams = 3,
 		DbConnectionError = 4,
 		UnknownServerError = 5,
-		ClientConnectivityError = 10
+		ClientConnectivityError = 10,
+		// The names that the authentication controller uses.
+		Succeeded = AuthenticationSuccess,
+		FailedInternal = UnknownServerError,
+		UserDoesNotHaveAnyWorkspaceAccessGranted = 11,
+		UserDoesNotHaveWorkspaceAccessGranted = 12
 	}
 }

@@ -30,6 +30,18 @@ namespace BaseServices.Enums
 		OPT_ACTIVE_ANDROID_CUST_AUTOMATIC = 994,
 		OPT_AUX_IN_CARDEX = 296,
 		OPT_CARDEX_INCLUDE_START_DATE = 512,
-		OPT_CARDEX_AMOUNT_DECIMAL_COUNT = 496
+		OPT_CARDEX_AMOUNT_DECIMAL_COUNT = 496,
+		// The options of the web services.
+		OPT_BIN_MAX_SIZE = 1001,
+		BinMaxSize = OPT_BIN_MAX_SIZE,
+		ImportTableColumnNames = 1002,
+		ImportTableOwnerId = 1003,
+		ImportTableTopRowId = 1004,
+		ReportCommandExcelStartRecord = 1005,
+		ReportCommandExcelEndRecord = 1006,
+		ReportCommandExcelColumnMappings = 1007,
+		IsEnableCheckAmountOfInfosAgainstOrdersAmount = 1008,
+		UsePOMProductionOrderBOMLevelInPOMPWeek = 1009,
+		POMProductInfoDisableInputMaterial2 = 1010
 	}
 }

@@ -34,6 +34,19 @@ namespace BaseServices.Enums
 		WORKFLOW_SYS = 155,
 		SALESOFFER_SYS = 156,
 		TIMESHEET_SYS = 104,
-		DASHBOARD_SYS = 1000
+		DASHBOARD_SYS = 1000,
+		PAYIMPREST_SYS = 157,
+		// The names that the data layer and the controllers use.
+		WINDOWS_SYSTEM = 0,
+		GnrlSystem = WINDOWS_SYSTEM,
+		Tadbir = WINDOWS_SYSTEM,
+		Accounting = FISCAL_SYS,
+		ACC = FISCAL_SYS,
+		POM = POM_SYS,
+		Cartable = WORKFLOW_SYS,
+		Workflow = WORKFLOW_SYS,
+		SalesAndDistribution = BROKER_SYS,
+		strWebShell = DASHBOARD_SYS,
+		PayImprest = PAYIMPREST_SYS
 	}
 }

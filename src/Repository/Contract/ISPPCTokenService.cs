@@ -8,6 +8,7 @@ namespace BaseServices.Repository.Contract {
     public interface ISPPCTokenService {
         string GenerateToken(LoginInfo loginInfo, Guid sessionId);
 		string GenerateToken(UserServiceLogin loginInfo, Guid sessionId);
+		string GenerateToken(UserServiceLogin loginInfo, Guid sessionId, int serviceAccessType);
         /// <summary>
         /// On failure the reason is returned through exceptionStr.
         /// </summary>

@@ -2,6 +2,7 @@ using System;
 using BaseServices.Models;
 using System.Threading.Tasks;
 using BaseServices.Enums;
+using MinoTo;
 
 namespace BaseServices.Repository.Contract {
     public interface ISysDataAccessLayer {
@@ -10,7 +11,7 @@ namespace BaseServices.Repository.Contract {
         int GetGroupId(int userId);
         WrapperErrorCode IsAndroidWorkSpace(int WSId);
         bool IsAndroidUser(int WSId, int userId);
-        Task<(Object ajaxResult, object detailInfo)> AuthenticateUser(InitLoginInfo loginModel, string clientIPAddress);
+        (LanlafenAuthenticationResult, UserServiceLogin) AuthenticateUser(LoginViewModel loginModel, string clientIPAddress);
         Task<(Object ajaxResult, object detailInfo)> AddFCMUserToken(int userId, string deviceInfo, string fcmUserToken);
         string GetAuthenticationResultMessage(LanlafenAuthenticationResultCode authResult, string langCode);
 		UserServiceLogin GetUserServiceLogin(int userid);
@@ -22,7 +23,7 @@ namespace BaseServices.Repository.Contract {
 		/// Stores the last workspace, its type and fiscal period for the user.
 		/// </summary>
 		bool UpdateUserServiceLoginLastWorkspaceInfo(int userid, WorkspaceType lastWokspaceType, string lastWokspace, int lastFPId);
-		LanlafenUserSession AddUserSession(LanlafenUserSession lanlafenUserSession);
+		LanlafenUserSession AddUserSession(LanlafenUserSession lanlafenUserSession, out string exceptionStr);
 		bool DeleteUserSession(LanlafenUserSession lanlafenUserSession);
 		bool LanlafenLogEvent(EventLog eventLog);
 		bool IsAdmin(int nUserId);
@@ -50,6 +51,17 @@ namespace BaseServices.Repository.Contract {
 		/// A session is looked up either by device info or by session id.
 		/// </summary>
 		LanlafenUserSession GetUserSession(int userId, string deviceInfo);
-		LanlafenUserSession GetUserSession(int userId, System.Guid sessionId);
+		LanlafenUserSession GetUserSession(int userId, System.Guid sessionId, out string exceptionStr);
+		bool SEC_GetRight(SubSystems sysId, ACC_FORM formId, AccessRightPos position, int userId);
+		bool IsAnyWorkspaceAccessibleForUser(int userId);
+		bool UpdateSessionToken(Guid sessionId, string token, out string exceptionStr);
+		bool RemoveUserSession(LanlafenUserSession session, out string exceptionStr);
+		LanlafenUserSession[] GetUserSessions(int userId, out string exceptionStr);
+		LanlafenUserSession[] GetAllUsersSessions(out string exceptionStr);
+		bool LogUserSessionRenewal(UserServiceLogin user, string ipAddress, out string exceptionStr);
+		bool TadbirLogEvent(EventLog eventLog);
+		Task<string> CheckPayImprestLoginForUserAsync(int userId);
+		Task<WorkSpace> GetPayImprestWorkspaceAsync(int userId);
+		Task<int> PayImprestGetMaxBinFileSizeForUserAsync(int userId);
     }
 }

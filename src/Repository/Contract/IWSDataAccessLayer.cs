@@ -1,6 +1,7 @@
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using BaseServices.Models;
+using MinoTo;
 
 namespace BaseServices.Repository.Contract {
     /// <summary>
@@ -12,7 +13,7 @@ namespace BaseServices.Repository.Contract {
         int GetCurrentAccessibleFPIdForUser(int workspaceId, int userId);
         FiscalPeriod GetCurrentAccessibleFPIdForAndroidUser(int workspaceId, int userId);
         FiscalPeriod GetFiscalPeriod(int workspaceId, int fpId);
-        Task<(object ajaxResult, object detailInfo)> GetUserAccessibleFiscalPeriods(int workspaceId, int userId);
+        System.Collections.Generic.IEnumerable<FiscalPeriod> GetUserAccessibleFiscalPeriods(int workspaceId, int userId);
 		/// <summary>
 		/// The connection is built from the given workspace.
 		/// </summary>

@@ -1,0 +1,1 @@
+-- The image database __ImgData__: pictures and attached files (their tables come with the attachments).

@@ -1,0 +1,16 @@
+using BaseServices.Repository.Contract;
+using BaseServices.Services;
+using Microsoft.AspNetCore.Identity.UI.Services;
+using Microsoft.Extensions.Configuration;
+
+namespace BaseServices
+{
+    public partial class WSDataAccessLayer : SysDataAccessLayer, IWSDataAccessLayer
+    {
+        public WSDataAccessLayer(IConfiguration configService, ICodepageConvertor codepageService,
+            IImgDataAccessLayer imgDataAccessService = null, IEmailSender emailSender = null)
+            : base(configService, codepageService, imgDataAccessService, emailSender)
+        {
+        }
+    }
+}
