@@ -1,3 +1,4 @@
+using BaseServices.Repository.Contract;
 using BaseServices.Models;
 using BaseServices.Models.Generic;
 using BaseServices.LanlafenImport.Models;
@@ -347,10 +348,10 @@ namespace BaseServices
                   // i + 2.
                   string address = columns[columnIndex] + (i + 2).ToString();
                   worksheet.Cell(address).Style.Alignment.WrapText = true;
-                  // The leading apostrophe, together with the Text data type, keeps values that
+                  // Text values with the quote prefix (Excel's leading apostrophe) keep values that
                   // look like numbers or dates as written.
-                  worksheet.Cell(address).Value = "'" + results[i].ScriptDesc;
-                  worksheet.Cell(address).DataType = XLDataType.Text;
+                  worksheet.Cell(address).Value = "" + results[i].ScriptDesc;
+                  worksheet.Cell(address).Style.IncludeQuotePrefix = true;
                   columnIndex++;
                   // Values are placed by the order of each row's own keys, not matched to header
                   // names, so a row whose keys differ in order or name fills the columns by
@@ -365,14 +366,14 @@ namespace BaseServices
                      }
                      address = columns[columnIndex] + (i + 2).ToString();
                      worksheet.Cell(address).Style.Alignment.WrapText = true;
-                     worksheet.Cell(address).Value = "'" + ds[key]?.ToString();
-                     worksheet.Cell(address).DataType = XLDataType.Text;
+                     worksheet.Cell(address).Value = "" + ds[key]?.ToString();
+                     worksheet.Cell(address).Style.IncludeQuotePrefix = true;
                      columnIndex++;
                   }
                }
 
                // Adjust the column width to fit the contents.
-               worksheet.Columns().AdjustToContents(10, 60);
+               worksheet.Columns().AdjustToContents(10.0, 60.0);
                string temFilesPath = Path.GetTempPath();
                // Save the Excel file
                string newFileName = Path.Combine(temFilesPath, $@"verification-results-{id}.xlsx");

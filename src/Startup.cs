@@ -33,6 +33,9 @@ namespace BaseServices
             services.AddScoped<ISysDataAccessLayer, SysDataAccessLayer>();
             services.AddScoped<WSDataAccessLayer>();
             services.AddScoped<IWSDataAccessLayer>(sp => sp.GetRequiredService<WSDataAccessLayer>());
+            services.AddSingleton<IBackgroundTaskQueue, BackgroundTaskQueue>();
+            services.AddHostedService<QueuedHostedService>();
+            services.AddScoped<IExcelProcessor, ExcelProcessor>();
 
             var jwt = Configuration.GetSection("Jwt");
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)

@@ -1,3 +1,4 @@
+using BaseServices.Repository.Contract;
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -10,7 +11,7 @@ using HtmlDocumentNameSpace;
 using System.IO;
 using Newtonsoft.Json;
 using System.IO.Compression;
-using BaseServices.TadbirImport.Models;
+using BaseServices.LanlafenImport.Models;
 using System.Xml.Serialization;
 
 namespace BaseServices

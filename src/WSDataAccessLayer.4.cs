@@ -316,7 +316,7 @@ namespace BaseServices
                                 string[][] textInputColumns = new string[][] { };
                                 if (project.SourceType == TWISourceType.TextFile)
                                 {
-                                    var rTextFile = ProcessTextFile(fileName, project.TextType, project.TextType == TWITextType.CSV ? project.Separator : project.FixedPattern, project.CodePage, skipRows, rowLimit);
+                                    var rTextFile = ProcessTextFile(fileName, project.TextType, project.TextType == TWITextSourceType.Separated ? project.Separator : project.FixedPattern, project.CodePage, skipRows, rowLimit);
                                     if (!string.IsNullOrEmpty(rTextFile.ExceptionString))
                                     {
                                         await UpdateTWSession(session.Id, 100, "", TWISessionStage.None, TWISessionStatus.Failed, $"خطای پردازش فایل متنی: {rTextFile.ExceptionString}");
@@ -386,7 +386,7 @@ namespace BaseServices
                                                 sqlPart2 += $"{rowIdx + 1}";
                                                 break;
                                             case TWISourceValueType.ExcelColumn:
-                                                var excelCell = project.SourceType == TWISourceType.ExcelFile ? rows[rowIdx].Cell(field.ExcelColumn).Value : textInputColumns[rowIdx][GetExcelColumnIndex(field.ExcelColumn)];
+                                                var excelCell = project.SourceType == TWISourceType.ExcelFile ? CellObject(rows[rowIdx].Cell(field.ExcelColumn).Value) : textInputColumns[rowIdx][GetExcelColumnIndex(field.ExcelColumn)];
                                                 if (!excelRowValues.ContainsKey(field.ExcelColumn)) excelRowValues.Add(field.ExcelColumn, excelCell == null ? "NULL" : excelCell.ToString());
                                                 if (excelCell == null)
                                                 {

@@ -8,9 +8,10 @@ namespace BaseServices
     public partial class WSDataAccessLayer : SysDataAccessLayer, IWSDataAccessLayer
     {
         public WSDataAccessLayer(IConfiguration configService, ICodepageConvertor codepageService,
-            IImgDataAccessLayer imgDataAccessService = null, IEmailSender emailSender = null)
+            IImgDataAccessLayer imgDataAccessService = null, IEmailSender emailSender = null, IBackgroundTaskQueue backgroundTaskQueue = null)
             : base(configService, codepageService, imgDataAccessService, emailSender)
         {
+            _backgroundTaskQueue = backgroundTaskQueue;
         }
     }
 }

@@ -1,3 +1,4 @@
+using BaseServices.Repository.Contract;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -287,7 +288,7 @@ namespace BaseServices
                     string line = lines[i];
 
                     List<string> items = new List<string>();
-                    if (textType == TWITextSourceType.Delimited)
+                    if (textType == TWITextSourceType.Separated)
                     {
                         // Empty entries are dropped, so two delimiters in a row give no column and
                         // a row with an empty cell counts fewer columns than its neighbours.
@@ -382,7 +383,7 @@ namespace BaseServices
                     }
 
                     // get table fields
-                    var resFields = await base.ExtractTableFields(workspaceId, project.Payroll, project.TempTableName);
+                    var resFields = await ExtractTableFields(workspaceId, project.Payroll, project.TempTableName);
                     if(!string.IsNullOrEmpty(resFields.ExceptionString))
                     {
                         return new LanlafenServiceResult<TWIField[]>(null, resFields.ExceptionString);
@@ -432,7 +433,7 @@ namespace BaseServices
                                 // when that column can't be found within the first 101 headers.
                                 var tmp = columnIndex;
                                 columnIndex = 0;
-                                while (Utils.ColumnIndexToColumnHeader(columnIndex) != oldField.ExcelColumn)
+                                while (GetExcelColumnName(columnIndex + 1) != oldField.ExcelColumn)
                                 {
                                     columnIndex++;
                                     if (columnIndex > 100)
@@ -474,7 +475,7 @@ namespace BaseServices
                                     // A new field takes the next sequential column, so unmatched
                                     // fields fill columns in table order from where the last
                                     // placed field ended.
-                                    field.ExcelColumn = Utils.ColumnIndexToColumnHeader(columnIndex);
+                                    field.ExcelColumn = GetExcelColumnName(columnIndex + 1);
                                     columnIndex++;
                                     break;
                             }
@@ -543,7 +544,7 @@ namespace BaseServices
                         // existing create-table script, or 1 if there is none, so it is never 0
                         // here. The subquery errors if more than one such script exists.
                         scriptId = await sqlCon.QuerySingleAsync<int>(string.Format(@"SELECT 1 + COALESCE((SELECT Id FROM {0} WHERE ProjectId = {1} AND SpecialType = {2}), 0)",
-                            "__TWISQLScript__", project.Id, (int)TWSpecialScriptType.CreateTempTable), transaction: null);
+                            "__TWISQLScript__", project.Id, (int)TWISpecialType.CreateTable), transaction: null);
                     }
 
                     if (scriptId != 0)
@@ -575,7 +576,7 @@ namespace BaseServices
                         sbSql.AppendLine("END");
 
                         // create script command
-                        TWISQLScript script = await sqlCon.QueryFirstOrDefaultAsync<TWISQLScript>(string.Format(@"SELECT * FROM {0} WHERE ProjectId = {1} AND SpecialType = {2}", "__TWISQLScript__", project.Id, (int)TWSpecialScriptType.CreateTempTable), transaction: null);
+                        TWISQLScript script = await sqlCon.QueryFirstOrDefaultAsync<TWISQLScript>(string.Format(@"SELECT * FROM {0} WHERE ProjectId = {1} AND SpecialType = {2}", "__TWISQLScript__", project.Id, (int)TWISpecialType.CreateTable), transaction: null);
                         // An existing create-table script keeps its own type, order, description
                         // and Ignorable flag, and only its SQL is replaced.
                         if (script == null)
@@ -592,8 +593,8 @@ namespace BaseServices
 	) VALUES (
 		" + project.Id + @",  -- ProjectId
 		" + scriptId + @",  -- Id
-		" + ((int)TWScriptType.BeforeImport) + @",  -- ScriptType
-		" + ((int)TWSpecialScriptType.CreateTempTable) + @",  -- SpecialType
+		" + ((int)TWIScriptType.PreTransfer) + @",  -- ScriptType
+		" + ((int)TWISpecialType.CreateTable) + @",  -- SpecialType
 		1,  -- ScriptOrder
 		@Sql,  -- SQL
 		N'ساخت جدول میانی', -- Description

@@ -223,40 +223,6 @@ namespace BaseServices
             return true;
         }
 
-        /// <summary>
-        /// Builds bijective base-26 spreadsheet column names: 1 → A, 26 → Z, 27 → AA, 28 → AB. Zero
-        /// or a negative number gives "".
-        /// </summary>
-        private string GetExcelColumnName(int columnNumber)
-        {
-            int dividend = columnNumber;
-            string columnName = String.Empty;
-            int modulo;
-
-            while (dividend > 0)
-            {
-                // Subtracting 1 before the modulo maps 1..26 to A..Z with no zero digit.
-                modulo = (dividend - 1) % 26;
-                columnName = Convert.ToChar(65 + modulo).ToString() + columnName;
-                dividend = (dividend - modulo) / 26;
-            }
-            return columnName;
-        }
-
-        /// <summary>
-        /// Returns a zero-based index, so "A" gives 0 and "IU" (column 255) gives 254. Only columns
-        /// 1..255 are searched.
-        /// </summary>
-        private int GetExcelColumnIndex(string columnName)
-        {
-            for (int i = 1; i < 256; i++)
-            {
-                if (GetExcelColumnName(i) == columnName)
-                    return (i - 1);
-            }
-            return 0;
-        }
-
         public bool ImportData(int workspaceId, int userId, int reportId, int commandId, string[][] data, bool rebuildTempTable, out string exceptionStr)
         {
             exceptionStr = String.Empty;

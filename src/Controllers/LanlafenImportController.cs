@@ -1,6 +1,8 @@
 using BaseServices.Models.Generic;
 using BaseServices.LanlafenImport.Models;
 using BaseServices.Utilities;
+using BaseServices.Repository.Contract;
+using BaseServices.Enums;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -24,13 +26,13 @@ namespace BaseServices.Controllers
 
         private readonly IExcelProcessor _excelProcessor;
 
-        protected readonly IWSDataAccessLayer _wSDataAccessLayer;
+        protected readonly WSDataAccessLayer _wSDataAccessLayer;
         protected readonly ISysDataAccessLayer _sysDataAccessLayer;
 
         /// <summary>
         /// Import Controller Constructor.
         /// </summary>
-        public LanlafenImportController(IWSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer,
+        public LanlafenImportController(WSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer,
             IExcelProcessor excelProcessor)
         {
             _wSDataAccessLayer = wSDataAccessLayer;
