@@ -6,6 +6,10 @@ using System.Data.SqlClient;
 using System.Linq;
 using TadbirCodePageServices;
 using MinoTo;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
+using TadbirColumnMetaInfo = MinoTo.LanlafenColumnMetaInfo;
+using TadbirColumnFormatType = MinoTo.LanlafenColumnFormatType;
 
 namespace BaseServices
 {

@@ -2,6 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MinoTo;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
+using TadbirColumnMetaInfo = MinoTo.LanlafenColumnMetaInfo;
+using ActionQueryRunPoint = MinoTo.URRunPoint;
+using TadbirOption = BaseServices.Enums.LanlafenOption;
 using System.Data.SqlClient;
 using System.Data;
 using Dapper;
@@ -611,44 +616,6 @@ namespace BaseServices
                 binMaxFileSize = 3145728;
             }
             return binMaxFileSize;
-        }
-        public int NewBinAppendices(int workspaceId, int sysId, int formId, int subFormId, int entityId, int entityFPId, int userId, string name, IFormFileCollection files, out string exceptionStr)
-        {
-            var ws = GetWorkspaceInfo(workspaceId, out exceptionStr);
-            if (ws != null)
-            {
-                using (SqlConnection cn = GetConnection(ws, false))
-                {
-                    try
-                    {
-                        cn.Open();
-                        var binMaxFileSize = _GetBinMaxFileSize(cn);
-                        foreach (var formFile in files)
-                        {
-                            if (formFile.Length > binMaxFileSize)
-                            {
-                                double fileLen = (double)formFile.Length / (1024 * 1024);
-                                double allowedLen = (double)binMaxFileSize / (1024 * 1024);
-                                exceptionStr = $" اندازهٔ فایل {formFile.Name} برابر با {fileLen:0.00} مگابایت و بیشتر از حداکثر اندازهٔ تنظیم شده توسط مدیر سیستم برابر با {allowedLen:0.00} مگابایت است.";
-                                return 0;
-                            }
-                            if (Array.IndexOf(ValidExtensions, Path.GetExtension(formFile.FileName).ToLower()) == -1)
-                            {
-                                exceptionStr = $@"پسوند فایل {formFile.Name} جز پسوندهای مجاز نیست. پسوندهای مجاز توسط مدیر سیستم قابل تغییرند. ";
-                                return 0;
-                            }
-                        }
-                        return NewBinAppendices(cn, workspaceId, sysId, formId, subFormId, entityId, entityFPId, userId, name, files, out exceptionStr);
-                    }
-                    catch (Exception ex)
-                    {
-                        exceptionStr = ex.ToString();
-                        return 0;
-                    }
-                }
-            }
-            exceptionStr = $"NewBinAppendices: ws == null : workspaceId : {workspaceId} {exceptionStr}";
-            return 0;
         }
         private ImageCodecInfo GetEncoder(ImageFormat format)
         {

@@ -8,10 +8,14 @@ namespace BaseServices
     public partial class WSDataAccessLayer : SysDataAccessLayer, IWSDataAccessLayer
     {
         public WSDataAccessLayer(IConfiguration configService, ICodepageConvertor codepageService,
-            IImgDataAccessLayer imgDataAccessService = null, IEmailSender emailSender = null, IBackgroundTaskQueue backgroundTaskQueue = null)
+            IImgDataAccessLayer imgDataAccessService = null, IEmailSender emailSender = null, IBackgroundTaskQueue backgroundTaskQueue = null,
+            ILanlafenPrint printService = null)
             : base(configService, codepageService, imgDataAccessService, emailSender)
         {
             _backgroundTaskQueue = backgroundTaskQueue;
+            _printService = printService;
         }
+
+        protected readonly ILanlafenPrint _printService;
     }
 }

@@ -5,6 +5,8 @@ using System.Data.SqlClient;
 using System.Linq;
 using Dapper;
 using MinoTo;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
 
 
 namespace BaseServices
@@ -139,7 +141,7 @@ namespace BaseServices
         /// <summary>
         /// Returns null on any error, with the message in exceptionStr.
         /// </summary>
-        public string GetOption(int workspaceId, int userId, MinoTo.LanlafenOption option, string defValue, out string exceptionStr)
+        public string GetOption(int workspaceId, int userId, Enums.LanlafenOption option, string defValue, out string exceptionStr)
         {
             WorkSpace ws = GetWorkspaceInfo(workspaceId, out exceptionStr);
             if (ws != null)
@@ -169,7 +171,7 @@ namespace BaseServices
         /// A missing row returns defValue. A stored empty string is returned as is, not replaced by
         /// defValue.
         /// </summary>
-        private string GetOption(SqlConnection openConnection, int userId, MinoTo.LanlafenOption option, string defValue = "")
+        private string GetOption(SqlConnection openConnection, int userId, Enums.LanlafenOption option, string defValue = "")
         {
             IDbConnection cn = openConnection;
 
@@ -181,7 +183,7 @@ namespace BaseServices
             return optionVal;
         }
 
-        public bool SetOption(int workspaceId, int userId, MinoTo.LanlafenOption option, string value, out string exceptionStr)
+        public bool SetOption(int workspaceId, int userId, Enums.LanlafenOption option, string value, out string exceptionStr)
         {
             WorkSpace ws = GetWorkspaceInfo(workspaceId, out exceptionStr);
             if (ws != null)
@@ -211,7 +213,7 @@ namespace BaseServices
         /// Only an existing option row is updated; none is inserted. A null value is stored as an
         /// empty string.
         /// </summary>
-        private bool SetOption(SqlConnection openConnection, int userId, MinoTo.LanlafenOption option, string value)
+        private bool SetOption(SqlConnection openConnection, int userId, Enums.LanlafenOption option, string value)
         {
             using (SqlCommand cmd = new SqlCommand(
                 String.Format("UPDATE __Options__ SET OptionVal = @OptionVal WHERE UserId = {0} AND Id = {1}", userId, (int)option), 
@@ -465,7 +467,7 @@ namespace BaseServices
                         // to A, B, C and so on. For example, 5 fields with option "C$$F$A" give C,
                         // F, A, while "C$F" gives A, B, C.
                         string[] imprortTblColNames = null;
-                        string importTblColNames = GetOption(openConnection, userId, MinoTo.LanlafenOption.ImportTableColumnNames);
+                        string importTblColNames = GetOption(openConnection, userId, Enums.LanlafenOption.ImportTableColumnNames);
                         if (importTblColNames != "")
                             imprortTblColNames = importTblColNames.Split(new char[] { '$' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -485,13 +487,13 @@ namespace BaseServices
 
                         int ownerId;
                         // Owner id defaults to 1 when the option is missing or not an integer.
-                        if (!Int32.TryParse(GetOption(openConnection, userId, MinoTo.LanlafenOption.ImportTableOwnerId, "1"), out ownerId))
+                        if (!Int32.TryParse(GetOption(openConnection, userId, Enums.LanlafenOption.ImportTableOwnerId, "1"), out ownerId))
                             ownerId = 1;
                         ltsCommands[nCommandIndex].ImportTbl.OwnerId = ownerId;
 
                         int topRowId;
                         // Top row id defaults to 0 the same way and is stored in ImportTbl.UserId.
-                        if (!Int32.TryParse(GetOption(openConnection, userId, MinoTo.LanlafenOption.ImportTableTopRowId, "0"), out topRowId))
+                        if (!Int32.TryParse(GetOption(openConnection, userId, Enums.LanlafenOption.ImportTableTopRowId, "0"), out topRowId))
                             topRowId = 0;
                         ltsCommands[nCommandIndex].ImportTbl.UserId = topRowId;
                     }

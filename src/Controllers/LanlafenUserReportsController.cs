@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using System.Security.Claims;
 using Swashbuckle.AspNetCore.Annotations;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices.Controllers
 {
@@ -19,7 +21,7 @@ namespace BaseServices.Controllers
     {
         // --------------------------------------------------------------
         private readonly ISysDataAccessLayer _sysDataAccessLayer;
-        private readonly IWSDataAccessLayer _wSDataAccessLayer;
+        private readonly WSDataAccessLayer _wSDataAccessLayer;
         private readonly IExcelProcessor _excelProcessor;
         // --------------------------------------------------------------
         [HttpGet]
@@ -677,7 +679,7 @@ namespace BaseServices.Controllers
             return new ObjectResult(result);
         }
         // --------------------------------------------------------------
-        public LanlafenUserReportsController(ISysDataAccessLayer sysDataAccessLayer, IWSDataAccessLayer wSDataAccessLayer, IExcelProcessor excelProcessor)
+        public LanlafenUserReportsController(ISysDataAccessLayer sysDataAccessLayer, WSDataAccessLayer wSDataAccessLayer, IExcelProcessor excelProcessor)
         {
             _sysDataAccessLayer = sysDataAccessLayer;
             _wSDataAccessLayer = wSDataAccessLayer;

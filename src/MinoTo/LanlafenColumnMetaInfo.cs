@@ -14,6 +14,9 @@ namespace MinoTo
         public LanlafenColumnFormatType Format { get; set; } //فرمت خاص ستون برای گزارش گیری
         public DbFarType LanlafenDataType { get; set; } //نوع ستون مطابق نوع توجه در توجه داده ها
         public int LanlafenFieldLen { get; set; } //طول ستون
+        // The older names, which the report columns' SQL aliases carry.
+        [Newtonsoft.Json.JsonIgnore] public DbFarType TadbirDataType { get => LanlafenDataType; set => LanlafenDataType = value; }
+        [Newtonsoft.Json.JsonIgnore] public int TadbirFieldLen { get => LanlafenFieldLen; set => LanlafenFieldLen = value; }
         public int DecimalCount { get; set; } //برای تعیین تعداد عدد اعشار برای ستونهای مبلغ و تعداد و ارز و نرخ
         public int FieldNo { get; set; }
     }

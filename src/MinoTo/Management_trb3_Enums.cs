@@ -54,7 +54,10 @@ namespace MinoTo
 		dbFarLongToText = 11,
 		// Summary:
 		//     The field is of type Short.
-		dbFarShort = 12
+		dbFarShort = 12,
+		// The names the user-report code uses.
+		ftBool = dbFarBoolean, ftInteger = dbFarLong, INTEGER = dbFarLong, ftFloat = dbFarDouble,
+		ftString = dbFarText, STRING = dbFarText, ftId = dbFarLongToText, ftDate = dbFarDate, ftTime = dbFarTime, Time = dbFarTime
 	}
 
 	/// <summary>
@@ -62,6 +65,7 @@ namespace MinoTo
 	/// </summary>
 	public enum LanlafenColumnFormatType : int
 	{
+		NormalText = 0,
 		// Summary:
 		//     Readonly Cell
 		RO_CELL = 1,

@@ -1,3 +1,5 @@
+namespace SiteDataModel { }
+
 namespace MinoTo
 {
     // The report-definition records of the company database (the __UR*__ tables), read with

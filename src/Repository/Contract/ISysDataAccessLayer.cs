@@ -63,5 +63,7 @@ namespace BaseServices.Repository.Contract {
 		Task<string> CheckPayImprestLoginForUserAsync(int userId);
 		Task<WorkSpace> GetPayImprestWorkspaceAsync(int userId);
 		Task<int> PayImprestGetMaxBinFileSizeForUserAsync(int userId);
+		int[] GetSavedColumnWidths(int userId, int sysId, int formId, int subFormId, out string exceptionStr);
+		bool SavedColumnWidths(int userId, int sysId, int formId, int subFormId, int[] widths, out string exceptionStr);
     }
 }
