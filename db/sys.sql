@@ -83,3 +83,139 @@ CREATE TABLE __FCMUserToken__ (
     Token nvarchar(400) NOT NULL
 )
 GO
+-- import
+CREATE TABLE __TWIProject__ (
+    Id int NOT NULL PRIMARY KEY,
+    Name nvarchar(50) NOT NULL,
+    ProjectOrder smallint NOT NULL DEFAULT 0,
+    Description nvarchar(150) NULL,
+    SourceType tinyint NOT NULL DEFAULT 0,
+    CodePage varchar(10) NULL,
+    TextType tinyint NOT NULL DEFAULT 0,
+    Separator varchar(10) NULL,
+    FixedPattern nvarchar(150) NULL,
+    Payroll bit NOT NULL DEFAULT 0,
+    EnableLogs bit NOT NULL DEFAULT 0,
+    ShowPreview bit NOT NULL DEFAULT 0,
+    SheetOrder smallint NOT NULL DEFAULT 0,
+    IgnoreTopRows smallint NOT NULL DEFAULT 0,
+    DataRowsCount smallint NOT NULL DEFAULT 0,
+    TempTableName varchar(50) NULL
+)
+GO
+CREATE TABLE __TWIField__ (
+    ProjectId int NOT NULL,
+    Id smallint NOT NULL,
+    Name varchar(30) NOT NULL,
+    DataType varchar(50) NULL,
+    DataSize smallint NOT NULL DEFAULT 0,
+    ConvertPersianNumbers bit NOT NULL DEFAULT 0,
+    SourceValue tinyint NOT NULL DEFAULT 0,
+    DefValue nvarchar(20) NULL,
+    ExcelColumn varchar(2) NULL,
+    IncStart smallint NOT NULL DEFAULT 1,
+    IsMiladi bit NOT NULL DEFAULT 0,
+    DateFormat varchar(10) NULL,
+    ConvertCodePage bit NOT NULL DEFAULT 0,
+    Description nvarchar(150) NULL,
+    PRIMARY KEY (ProjectId, Id)
+)
+GO
+CREATE TABLE __TWISQLScript__ (
+    ProjectId int NOT NULL,
+    Id int NOT NULL,
+    ScriptType int NOT NULL DEFAULT 0,
+    SpecialType tinyint NOT NULL DEFAULT 0,
+    ScriptOrder smallint NOT NULL DEFAULT 0,
+    SQL nvarchar(max) NULL,
+    Description nvarchar(150) NULL,
+    Ignorable bit NOT NULL DEFAULT 0,
+    PRIMARY KEY (ProjectId, Id)
+)
+GO
+CREATE TABLE __TWIParameter__ (
+    ProjectId int NOT NULL,
+    Id int NOT NULL,
+    Name nvarchar(50) NOT NULL,
+    FriendlyName nvarchar(150) NULL,
+    ParameterType int NOT NULL DEFAULT 0,
+    UserChangable bit NOT NULL DEFAULT 0,
+    Value nvarchar(255) NULL,
+    PRIMARY KEY (ProjectId, Id)
+)
+GO
+CREATE TABLE __TWISession__ (
+    ProjectId int NOT NULL,
+    Id int NOT NULL PRIMARY KEY,
+    FileName nvarchar(255) NULL,
+    UserId int NOT NULL,
+    UserName nvarchar(50) NULL,
+    WorkspaceId int NOT NULL,
+    WorkspaceName nvarchar(100) NULL,
+    WorkspaceDbName nvarchar(100) NULL,
+    Payroll bit NOT NULL DEFAULT 0,
+    EnableLogs bit NOT NULL DEFAULT 0,
+    SheetOrder int NOT NULL DEFAULT 0,
+    IgnoreTopRows int NOT NULL DEFAULT 0,
+    DataRowsCount int NOT NULL DEFAULT 0,
+    FPId int NOT NULL,
+    FPName nvarchar(50) NULL,
+    StartTime datetime NOT NULL,
+    LastUpdate datetime NOT NULL,
+    EndTime datetime NULL,
+    Milliseconds int NOT NULL DEFAULT 0,
+    Stage int NOT NULL DEFAULT 0,
+    CurrentStep nvarchar(255) NULL,
+    Progress float NOT NULL DEFAULT 0,
+    Status int NOT NULL DEFAULT 0,
+    ExceptionString nvarchar(max) NULL
+)
+GO
+CREATE TABLE __TWISessionParameterValue__ (
+    ProjectId int NOT NULL,
+    SessionId int NOT NULL,
+    Id int NOT NULL,
+    ParameterName nvarchar(100) NOT NULL,
+    ParameterValue nvarchar(max) NULL
+)
+GO
+CREATE TABLE __TWIScriptLog__ (
+    ProjectId int NOT NULL,
+    SessionId int NOT NULL,
+    Id int NOT NULL,
+    ScriptId int NOT NULL,
+    ScriptDesc nvarchar(255) NULL,
+    UnprocessedSQL nvarchar(max) NULL,
+    ParamValues nvarchar(max) NULL,
+    SQL nvarchar(max) NULL,
+    StartTime datetime NULL,
+    EndTime datetime NULL,
+    Milliseconds int NOT NULL DEFAULT 0,
+    Result int NOT NULL DEFAULT 0,
+    Exception nvarchar(max) NULL
+)
+GO
+CREATE TABLE __TWIImportLog__ (
+    ProjectId int NOT NULL,
+    SessionId int NOT NULL,
+    Id int NOT NULL,
+    RowValues nvarchar(max) NULL,
+    OtherValues nvarchar(max) NULL,
+    InsertScript nvarchar(max) NULL,
+    StartTime datetime NULL,
+    EndTime datetime NULL,
+    Milliseconds int NOT NULL DEFAULT 0,
+    Result int NOT NULL DEFAULT 0,
+    Exception nvarchar(max) NULL
+)
+GO
+CREATE TABLE __TWIVerificationResult__ (
+    ProjectId int NOT NULL,
+    SessionId int NOT NULL,
+    Id int NOT NULL,
+    ScriptId int NOT NULL,
+    ScriptDesc nvarchar(255) NULL,
+    Result nvarchar(max) NULL,
+    Ignored bit NOT NULL DEFAULT 0
+)
+GO
