@@ -412,9 +412,7 @@ namespace BaseServices
                             field.SourceValue = oldField.SourceValue;
                             if (field.SourceValue == TWISourceValueType.ExcelColumn)
                             {
-                                // The check is on the new field's ExcelColumn, while the letters
-                                // tested are the old field's.
-                                var valid = !string.IsNullOrEmpty(field.ExcelColumn);
+                                var valid = !string.IsNullOrEmpty(oldField.ExcelColumn);
                                 if (valid)
                                 {
                                     foreach (char ch in oldField.ExcelColumn.ToArray())
