@@ -100,13 +100,6 @@ namespace BaseServices
         public ChartSeries[] Series { get; set; }
     }
 
-    /// <summary>One series of a chart sent back for a spreadsheet: its name and its values.</summary>
-    public class ChartSeries
-    {
-        public string Name { get; set; }
-        public double[] Values { get; set; }
-    }
-
     public class GetEditorInputDataParams
     {
         public int WorkspaceId { get; set; }
