@@ -219,3 +219,25 @@ CREATE TABLE __TWIVerificationResult__ (
     Ignored bit NOT NULL DEFAULT 0
 )
 GO
+-- reports
+-- The user's column widths of a form and print defaults of the report screens.
+CREATE TABLE __ColumnWidths__ (
+    UserId int NOT NULL,
+    SysId int NOT NULL,
+    FormId int NOT NULL,
+    SubFormId int NOT NULL,
+    Widths varchar(max) NULL
+)
+GO
+CREATE TABLE __PrintVariantDefault__ (
+    UserId int NOT NULL,
+    ReportId int NOT NULL,
+    PrintId int NOT NULL
+)
+GO
+CREATE TABLE __PrintReportUserDefault__ (
+    UserId int NOT NULL,
+    KeyReportName varchar(100) NOT NULL,
+    DefaultReportName varchar(100) NULL
+)
+GO
