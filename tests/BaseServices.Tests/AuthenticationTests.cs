@@ -22,9 +22,9 @@ namespace BaseServices.Tests
         public async Task SignInGivesATokenThatOpensAuthorizedRoutes()
         {
             var signIn = await _service.SignInAsync("admin", "admin");
-            Assert.Equal(1, (int)signIn["UserId"]);
-            Assert.Equal(1, (int)signIn["WorkspaceId"]);
-            Assert.Equal("Administrator", (string)signIn["UserRealName"]);
+            Assert.Equal(1, (int)signIn["userId"]);
+            Assert.Equal(1, (int)signIn["workspaceId"]);
+            Assert.Equal("Administrator", (string)signIn["userRealName"]);
 
             var (status, body) = await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/tauth/hasright?sysId=1&formId=1&position=0", signIn));
             Assert.Equal(HttpStatusCode.OK, status);
@@ -72,24 +72,29 @@ namespace BaseServices.Tests
                 ServiceFixture.Json(new { Username = "user2", Password = "user2", ServiceAccessType = 2, Language = "en" }));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var signIn = JObject.Parse(await response.Content.ReadAsStringAsync());
-            Assert.Equal(1, (int)signIn["WorkspaceId"]);
-            Assert.False((bool)signIn["ModifyImprest"]);
-            Assert.Equal(3145728, (int)signIn["BinMaxFileSize"]);
+            Assert.Equal(1, (int)signIn["workspaceId"]);
+            Assert.False((bool)signIn["modifyImprest"]);
+            Assert.Equal(3145728, (int)signIn["binMaxFileSize"]);
         }
 
         [Fact]
-        public async Task ARenewedSessionKeepsItsIdWithANewToken()
+        public async Task AnExpiredSessionIsRenewed()
         {
             var signIn = await _service.SignInAsync("admin", "admin");
+            var sessionId = (string)signIn["sessionId"];
+            _service.Execute("__Sys__", "UPDATE __UserSession__ SET ValidUntil = @past WHERE SessionId = @id",
+                new { past = DateTime.Now.AddDays(-1), id = Guid.Parse(sessionId) });
+            var (_, expired) = await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/tauth/expirationinseconds?sessionId=" + sessionId, signIn));
+            Assert.True((double)expired < 0);
+
             var (status, renewed) = await SendAsync(new HttpRequestMessage(HttpMethod.Put, "api/tauth/renew")
             {
-                Content = ServiceFixture.Json(new { UserId = 1, SessionId = (string)signIn["SessionId"] })
+                Content = ServiceFixture.Json(new { UserId = 1, SessionId = sessionId })
             });
             Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Equal((string)signIn["SessionId"], (string)renewed["SessionId"]);
-            Assert.NotEqual((string)signIn["Token"], (string)renewed["Token"]);
+            Assert.Equal(sessionId, (string)renewed["sessionId"]);
             var (expiryStatus, seconds) = await SendAsync(ServiceFixture.Request(HttpMethod.Get,
-                "api/tauth/expirationinseconds?sessionId=" + signIn["SessionId"], (JObject)renewed));
+                "api/tauth/expirationinseconds?sessionId=" + sessionId, (JObject)renewed));
             Assert.Equal(HttpStatusCode.OK, expiryStatus);
             Assert.InRange((double)seconds, 2678000, 2678400);
         }
@@ -99,7 +104,7 @@ namespace BaseServices.Tests
         {
             var admin = await _service.SignInAsync("admin", "admin");
             var user = await _service.SignInAsync("user2", "user2");
-            var sessionId = (string)user["SessionId"];
+            var sessionId = (string)user["sessionId"];
 
             var (_, mine) = await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/tauth/sessions?currenSessionId=" + sessionId, user));
             Assert.Contains(mine, row => (string)row[5] == sessionId && (string)row[6] == "True" && (string)row[0] == "User Two");

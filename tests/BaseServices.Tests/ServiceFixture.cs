@@ -71,7 +71,7 @@ namespace BaseServices.Tests
         public static HttpRequestMessage Request(HttpMethod method, string uri, JObject signIn, object body = null)
         {
             var request = new HttpRequestMessage(method, uri) { Content = body == null ? null : Json(body) };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", (string)signIn["Token"]);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", (string)signIn["token"]);
             return request;
         }
 
