@@ -131,6 +131,12 @@ namespace BaseServices
                     }
                 }
 
+                // Names are converted from the Tadbir encoding only after the check at status 2,
+                // because that check compares the raw stored name, and before the leading column,
+                // whose name is not stored, is added.
+                for (int i = 0; i < allCols.Count; i++)
+                    allCols[i].Name = _codepageService.fromTadbir(allCols[i].Name);
+
                 // A leading column is always inserted at index 0, with FieldNo -1 so it sorts
                 // before every real field. It is an int row-number column for status 2, otherwise
                 // a varchar column named "*".
@@ -144,11 +150,6 @@ namespace BaseServices
                     DecimalCount = 0,
                     FieldNo = -1,
                 });
-
-                // Names are converted from the Tadbir encoding only after the check at status 2,
-                // because that check compares the raw stored name.
-                for (int i = 0; i < allCols.Count; i++)
-                    allCols[i].Name = _codepageService.fromTadbir(allCols[i].Name);
 
                 return allCols.ToArray();
             }

@@ -103,20 +103,20 @@ namespace BaseServices.Tests
         [Fact]
         public async Task DefinitionsAreRead()
         {
-            Assert.Equal("Items", (string)(await Ok(HttpMethod.Get, "reportinfo?workspaceId=1&reportId=7001"))["Name"]);
-            Assert.Equal(7002, (int)(await Ok(HttpMethod.Get, "sysreportinfo?workspaceId=1&sysId=7&formId=71&subFormId=0"))["Id"]);
-            Assert.Contains(await Ok(HttpMethod.Get, "userreports?workspaceId=1"), r => (int)r["Id"] == 7001);
+            Assert.Equal("Items", (string)(await Ok(HttpMethod.Get, "reportinfo?workspaceId=1&reportId=7001"))["name"]);
+            Assert.Equal(7002, (int)(await Ok(HttpMethod.Get, "sysreportinfo?workspaceId=1&sysId=7&formId=71&subFormId=0"))["id"]);
+            Assert.Contains(await Ok(HttpMethod.Get, "userreports?workspaceId=1"), r => (int)r["id"] == 7001);
 
             var info = await Ok(HttpMethod.Post, "information", new { WorkspaceId = 1, ReportId = 7001, FPId = 1, ParameterValues = new Dictionary<string, string> { ["@pMinAmount:float"] = "15" } });
-            Assert.Equal(new[] { "ردیف", "Id", "Name", "Amount", "Grp" }, info["Columns"].Select(c => (string)c["Name"]));
-            Assert.Equal("15", (string)info["Parameters"][0]["CurrentValue"]);
-            Assert.Equal(new[] { "Is big", "Double", "Add", "Delete", "Edit", "Import" }, info["Commands"].Select(c => (string)c["Name"]));
-            Assert.Equal("A", (string)info["Commands"][5]["ImportTbl"]["Fields"][0]["DefVal"]);
-            Assert.Equal("Total", (string)info["ColumnStats"][0]["Name"]);
+            Assert.Equal(new[] { "ردیف", "Id", "Name", "Amount", "Grp" }, info["columns"].Select(c => (string)c["name"]));
+            Assert.Equal("15", (string)info["parameters"][0]["currentValue"]);
+            Assert.Equal(new[] { "Is big", "Double", "Add", "Delete", "Edit", "Import" }, info["commands"].Select(c => (string)c["name"]));
+            Assert.Equal("A", (string)info["commands"][5]["importTbl"]["fields"][0]["defVal"]);
+            Assert.Equal("Total", (string)info["columnStats"][0]["name"]);
 
             var command = await Ok(HttpMethod.Get, "formcmd?workspaceId=1&sysId=7&formId=71&fpId=1&entityId=3&entityId2=x");
-            Assert.Equal(7002, (int)command["ReportId"]);
-            Assert.Equal(new[] { "1", "3", "x" }, command["Args"].Select(a => (string)a["Value"]));
+            Assert.Equal(7002, (int)command["reportId"]);
+            Assert.Equal(new[] { "1", "3", "x" }, command["args"].Select(a => (string)a["value"]));
             Assert.Equal(HttpStatusCode.BadRequest, (await Send(HttpMethod.Get, "reportinfo?workspaceId=1&reportId=7999")).Status);
         }
 
@@ -131,7 +131,7 @@ namespace BaseServices.Tests
 
             var denied = await Send(HttpMethod.Post, "actionquerycommand",
                 new { WorkspaceId = 1, ReportId = 7001, CommandId = 3, ParamValues = new[] { "1", "1" } }, user: "user2");
-            Assert.Equal((HttpStatusCode.Forbidden, "کاربر جاری فاقد دسترسی Change است."), denied);
+            Assert.Equal((HttpStatusCode.Forbidden, "\"کاربر جاری فاقد دسترسی Change است.\""), denied);
             _service.Execute("Company", "UPDATE __URReportAccess__ SET Rights = '0' WHERE GroupId = 100 AND ReportId = 7001");
             try
             {
@@ -147,9 +147,9 @@ namespace BaseServices.Tests
         public async Task BooksListTheirReportsAndSelectors()
         {
             var book = await Ok(HttpMethod.Get, "bookinfo?workspaceId=1&bookId=7001");
-            Assert.Equal(new[] { "Group A", "Group B" }, book["Selector1Lookup"]["Items"].Select(i => (string)i["ItemText"]));
-            Assert.Equal(7001, (int)book["Reports"][0]["Id"]);
-            Assert.Equal(7001, (int)(await Ok(HttpMethod.Get, "sysbookinfo?workspaceId=1&sysId=7&formId=70&tagId=1"))["Id"]);
+            Assert.Equal(new[] { "Group A", "Group B" }, book["selector1Lookup"]["items"].Select(i => (string)i["itemText"]));
+            Assert.Equal(7001, (int)book["reports"][0]["id"]);
+            Assert.Equal(7001, (int)(await Ok(HttpMethod.Get, "sysbookinfo?workspaceId=1&sysId=7&formId=70&tagId=1"))["id"]);
         }
 
         // ---- 4. Look-ups and parameter validation
@@ -157,7 +157,7 @@ namespace BaseServices.Tests
         public async Task LookupsFindTextsAndValidatorsCheckParameters()
         {
             var found = await Ok(HttpMethod.Get, "lookup?WorkspaceId=1&SearchTypeId=5&SearchTerm=an&FpId=1");
-            Assert.Equal(new[] { "Banana", "2" }, found["Data"].Single().Select(v => (string)v));
+            Assert.Equal(new[] { "Banana", "2" }, found["data"].Single().Select(v => (string)v));
             Assert.Equal("Cherry", (string)await Ok(HttpMethod.Get, "lookupval?workspaceId=1&searchTypeId=5&value=3&fpId=1"));
 
             Assert.Empty(await Ok(HttpMethod.Post, "validateparams", new { WorkspaceId = 1, ReportId = 7001, CallPoint = 0, ParamValues = new[] { "5" } }));
@@ -170,12 +170,12 @@ namespace BaseServices.Tests
         {
             var data = await Ok(HttpMethod.Post, "data", Data("15"));
             Assert.Equal(new[] { new[] { "1", "2", "Banana", "20.00", "A" }, new[] { "2", "3", "Cherry", "30.00", "B" } },
-                data["Data"].Select(r => r.Select(v => (string)v).ToArray()));
-            Assert.Equal("50.00", (string)data["ReportColumnStatsValues"][0]);
+                data["data"].Select(r => r.Select(v => (string)v).ToArray()));
+            Assert.Equal("50.00", (string)data["reportColumnStatsValues"][0]);
 
             var filtered = await Ok(HttpMethod.Post, "data", new { WorkspaceId = 1, ReportId = 7001, FpId = 1, ParamValues = new[] { "0" }, PageSize = 10,
                 FilterExpressions = new[] { "Name$LIKE$an" }, SortExpressions = new[] { "Amount$DESC" } });
-            Assert.Equal(new[] { "Banana" }, filtered["Data"].Select(r => (string)r[2]));
+            Assert.Equal(new[] { "Banana" }, filtered["data"].Select(r => (string)r[2]));
 
             var (status, body) = await Send(HttpMethod.Post, "data", Data());
             Assert.Equal(HttpStatusCode.BadRequest, status);
@@ -193,8 +193,8 @@ namespace BaseServices.Tests
         {
             var chart = await Ok(HttpMethod.Post, "chartdata", new { WorkspaceId = 1, FpId = 1, ReportId = 7001, ParamValues = new[] { "10" },
                 HorizColumnFieldNo = 4, HorizColumnFieldNo2 = -1, VerticalColumnFieldNos = new[] { "3" } });
-            Assert.Equal(new[] { "A", "B" }, chart["HorizontalLabels"].Select(l => (string)l));
-            Assert.Equal(new[] { 30.0, 30.0 }, chart["Values"].Select(v => (double)v[0]));
+            Assert.Equal(new[] { "A", "B" }, chart["horizontalLabels"].Select(l => (string)l));
+            Assert.Equal(new[] { 30.0, 30.0 }, chart["values"].Select(v => (double)v[0]));
 
             var response = await _service.Client.SendAsync(ServiceFixture.Request(HttpMethod.Post, "api/urreports/chart2excel", await SignIn(),
                 new { HorizontalLabels = new[] { "A", "B" }, Series = new[] { new { Name = "Amount", Values = new[] { 30.0, 30.0 } } } }));
@@ -244,7 +244,7 @@ namespace BaseServices.Tests
             Assert.Equal((HttpStatusCode.UnprocessableEntity, "[\"too much\"]"), (status, body));
             await Ok(HttpMethod.Post, "actionquerycommand", Add("2.5"));
             var data = await Ok(HttpMethod.Post, "data", Data("0"));
-            Assert.Equal("12.50", (string)data["Data"].First(r => (string)r[1] == "1")[3]);
+            Assert.Equal("12.50", (string)data["data"].First(r => (string)r[1] == "1")[3]);
             await Ok(HttpMethod.Post, "actionquerycommand", Add("-2.5"));
         }
 
@@ -274,11 +274,11 @@ namespace BaseServices.Tests
         public async Task CalendarEventsAndTodaysAlertsComeFromTheSources()
         {
             var events = await Ok(HttpMethod.Get, "events?workspaceId=1&fpId=1&start=2025-04-01&end=2025-04-03&calendarId=0");
-            Assert.Equal(new[] { "Apple", "Banana" }, events.Select(e => (string)e["EventText"]));
-            Assert.Equal(7002, (int)events[0]["Command"]["ReportId"]);
+            Assert.Equal(new[] { "Apple", "Banana" }, events.Select(e => (string)e["eventText"]));
+            Assert.Equal(7002, (int)events[0]["command"]["reportId"]);
 
             var alerts = await Ok(HttpMethod.Get, "alerts?workspaceId=1&fpId=1");
-            Assert.Equal(new[] { "Today" }, alerts.Select(e => (string)e["EventText"]));
+            Assert.Equal(new[] { "Today" }, alerts.Select(e => (string)e["eventText"]));
         }
     }
 }
