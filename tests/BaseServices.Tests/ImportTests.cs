@@ -19,7 +19,8 @@ namespace BaseServices.Tests
             var request = ServiceFixture.Request(method, uri, await _service.SignInAsync("admin", "admin"), body);
             if (content != null) request.Content = content;
             var response = await _service.Client.SendAsync(request);
-            return (response.StatusCode, await response.Content.ReadAsStringAsync());
+            var text = await response.Content.ReadAsStringAsync();
+            return (response.StatusCode, text.StartsWith("\"") ? (string)JToken.Parse(text) : text);
         }
 
         private async Task<JToken> Ok(HttpMethod method, string uri, object body = null, HttpContent content = null)
@@ -146,10 +147,10 @@ namespace BaseServices.Tests
         [Fact]
         public async Task TextAndExcelFilesArePreviewed()
         {
-            var ansi = Encoding.GetEncoding(1256).GetBytes("code;name\n1;علی\n2;رضا\n3;مریم\n");
+            var ansi = Encoding.GetEncoding(1256).GetBytes("code;name\n1;حسن\n2;رضا\n3;سارا\n");
             var rows = await Ok(HttpMethod.Post, "api/import/previewtext/1/3",
                 content: Form("a.txt", ansi, ("delimiterOrPattern", ";"), ("encodingName", "ANSI")));
-            Assert.Equal("[[\"1\",\"علی\"],[\"2\",\"رضا\"]]", rows.ToString(Newtonsoft.Json.Formatting.None));
+            Assert.Equal("[[\"1\",\"حسن\"],[\"2\",\"رضا\"]]", rows.ToString(Newtonsoft.Json.Formatting.None));
             var (status, error) = await Send(HttpMethod.Post, "api/import/previewtext/0/0",
                 content: Form("b.txt", Encoding.UTF8.GetBytes("1,2\n3\n"), ("encodingName", "UTF-8")));
             Assert.Equal((HttpStatusCode.BadRequest, "خط 2 به جای 2 حاوی 1 ستون است."), (status, error));
