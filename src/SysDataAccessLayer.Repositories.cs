@@ -51,3 +51,16 @@ namespace BaseServices
         }
     }
 }
+
+namespace BaseServices
+{
+    /// <summary>Reports an exception that a repository caught, with the SQL it was running.</summary>
+    public static class ExceptionHandlerService
+    {
+        public static void PublishError(System.Exception exception, string query)
+        {
+            System.Console.Error.WriteLine($"{System.DateTime.Now:yyyy-MM-dd HH:mm:ss} {exception.GetType().Name}: {exception.Message}" +
+                (string.IsNullOrEmpty(query) ? "" : System.Environment.NewLine + "sql= " + query));
+        }
+    }
+}
