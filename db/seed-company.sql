@@ -4,3 +4,32 @@ INSERT INTO __FiscalPeriod__ (Id, Name, SDate, EDate) VALUES (1, '1404', '2025-0
 GO
 INSERT INTO __FiscalPeriod__ (Id, Name, SDate, EDate) VALUES (2, '1405', '2026-03-21', '2027-03-20')
 GO
+-- acccust: a small accounts tree (codes of 1, 2 and 3 digits per level) in period 1.
+INSERT INTO __CodeLength__ (LevelId, Length) VALUES (1, 1)
+GO
+INSERT INTO __CodeLength__ (LevelId, Length) VALUES (2, 2)
+GO
+INSERT INTO __CodeLength__ (LevelId, Length) VALUES (3, 3)
+GO
+INSERT INTO __Account__ (FullId, FPId, Name, AccLevel) VALUES ('1', 1, 'Assets', 1)
+GO
+INSERT INTO __Account__ (FullId, FPId, Name, AccLevel) VALUES ('101', 1, 'Cash', 2)
+GO
+INSERT INTO __Account__ (FullId, FPId, Name, AccLevel) VALUES ('102', 1, 'Receivables', 2)
+GO
+INSERT INTO __Account__ (FullId, FPId, Name, AccLevel, FAccMode, CCMode, PrjMode) VALUES ('102001', 1, 'Customers', 3, 2, 1, 0)
+GO
+INSERT INTO __Account__ (FullId, FPId, Name, AccLevel) VALUES ('2', 1, 'Liabilities', 1)
+GO
+INSERT INTO __Account__ (FullId, FPId, Name, AccLevel, FAccMode) VALUES ('201', 1, 'Payables', 2, 1)
+GO
+INSERT INTO __DetailAcc__ (Id, FPId, Name, AccLevel) VALUES (1, 1, 'First customer', 4)
+GO
+INSERT INTO __CostCenter__ (Id, FPId, Name) VALUES (1, 1, 'Head office')
+GO
+INSERT INTO __Project__ (Id, FPId, Name) VALUES (1, 1, 'General')
+GO
+INSERT INTO __AccVsDetail__ (FullId, FAccId, FPId) VALUES ('102001', 1, 1)
+GO
+INSERT INTO __AccVsCC__ (FullId, CCId, FPId) VALUES ('102001', 1, 1)
+GO

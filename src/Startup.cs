@@ -33,6 +33,7 @@ namespace BaseServices
             services.AddScoped<ISysDataAccessLayer, SysDataAccessLayer>();
             services.AddScoped<WSDataAccessLayer>();
             services.AddScoped<IWSDataAccessLayer>(sp => sp.GetRequiredService<WSDataAccessLayer>());
+            services.AddScoped<Services.Implementation.IAccountingContract, Services.Implementation.AccountingRepository>();
 
             var jwt = Configuration.GetSection("Jwt");
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)

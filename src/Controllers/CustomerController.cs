@@ -278,7 +278,7 @@ namespace BaseServices.Controllers
             if (responseCode == 0)
                 return new ObjectResult(new WrapperResponse<object>(WrapperSuccessfulCode.SuccessfulOperation, data));
             string errorCode = serviceCode + "-" + responseCode;
-            return BadRequest(new WrapperResponse<object>(ServiceCode.COST_CENTER_PAGINATION, errorCode, apiHeader.IsPersian));
+            return BadRequest(new WrapperResponse<object>(ServiceCode.CUSTOMER_FILTER_PAGINATION, errorCode, apiHeader.IsPersian));
         }
 
         /// <summary>
@@ -455,7 +455,7 @@ namespace BaseServices.Controllers
             if (responseCode == 0)
                 return new ObjectResult(new WrapperResponse<object>(WrapperSuccessfulCode.SuccessfulOperation, data));
             string errorCode = serviceCode + "-" + responseCode;
-            return BadRequest(new WrapperResponse<object>(ServiceCode.CHECK_GEOLOCATION, errorCode, apiHeader.IsPersian));
+            return BadRequest(new WrapperResponse<object>(ServiceCode.COUNT_OF_COST_FACC, errorCode, apiHeader.IsPersian));
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ namespace BaseServices.Controllers
             if (responseCode == 0)
                 return new ObjectResult(new WrapperResponse<object>(WrapperSuccessfulCode.SuccessfulOperation, data));
             string errorCode = serviceCode + "-" + responseCode;
-            return BadRequest(new WrapperResponse<object>(ServiceCode.CHECK_GEOLOCATION, errorCode, apiHeader.IsPersian));
+            return BadRequest(new WrapperResponse<object>(ServiceCode.GET_COST_FACC_LIST, errorCode, apiHeader.IsPersian));
         }
 
         /// <summary>
@@ -497,7 +497,7 @@ namespace BaseServices.Controllers
             if (responseCode == 0)
                 return new ObjectResult(new WrapperResponse<object>(WrapperSuccessfulCode.SuccessfulOperation, data));
             string errorCode = serviceCode + "-" + responseCode;
-            return BadRequest(new WrapperResponse<object>(ServiceCode.CHECK_GEOLOCATION, errorCode, apiHeader.IsPersian));
+            return BadRequest(new WrapperResponse<object>(ServiceCode.IS_EXIST_CUSTOMER_GROUP, errorCode, apiHeader.IsPersian));
         }
 
         /// <summary>
@@ -518,7 +518,7 @@ namespace BaseServices.Controllers
             if (responseCode == 0)
                 return new ObjectResult(new WrapperResponse<object>(WrapperSuccessfulCode.SuccessfulOperation, data));
             string errorCode = serviceCode + "-" + responseCode;
-            return BadRequest(new WrapperResponse<object>(ServiceCode.CHECK_GEOLOCATION, errorCode, apiHeader.IsPersian));
+            return BadRequest(new WrapperResponse<object>(ServiceCode.GET_CUSTOMER_GROUP_LIST, errorCode, apiHeader.IsPersian));
         }
 
         /// <summary>
@@ -540,7 +540,7 @@ namespace BaseServices.Controllers
             if (responseCode == 0)
                 return new ObjectResult(new WrapperResponse<object>(WrapperSuccessfulCode.SuccessfulOperation, data));
             string errorCode = serviceCode + "-" + responseCode;
-            return BadRequest(new WrapperResponse<object>(ServiceCode.CHECK_GEOLOCATION, errorCode, apiHeader.IsPersian));
+            return BadRequest(new WrapperResponse<object>(ServiceCode.CHECK_ACCVECTOR_OF_CUSTOMERS, errorCode, apiHeader.IsPersian));
         }
     }
 }
