@@ -131,3 +131,179 @@ CREATE TABLE __Article__ (
     PRIMARY KEY (Id, FPId)
 )
 GO
+-- acccust: customers
+CREATE TABLE __CustomerGroup__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __Customer__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    SubscriptionNo varchar(50) NULL,
+    Credit float NOT NULL DEFAULT 0,
+    Discount1 float NOT NULL DEFAULT 0,
+    Discount2 float NOT NULL DEFAULT 0,
+    PhoneNo varchar(50) NULL,
+    MobileNo varchar(50) NULL,
+    FaxNo varchar(50) NULL,
+    EcCode varchar(50) NULL,
+    Address varchar(255) NULL,
+    Email varchar(100) NULL,
+    CDesc varchar(255) NULL,
+    GroupId int NOT NULL DEFAULT 0,
+    GroupName varchar(100) NULL,
+    Province varchar(50) NULL,
+    City varchar(50) NULL,
+    Zone varchar(50) NULL,
+    [Type] int NOT NULL DEFAULT 0,
+    Active int NOT NULL DEFAULT 1,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __CustomerAndUser__ (
+    CustomerId int NOT NULL,
+    UserId int NOT NULL,
+    UserName varchar(50) NULL,
+    FPId int NOT NULL
+)
+GO
+-- Customers requested from the mobile app, waiting for (or given) the office's approval.
+-- Status: 0 pending, 1 approved, 2 deleted; NeedSync 1: answered, not yet seen by the device.
+CREATE TABLE __Android__Customer__ (
+    Id int NOT NULL PRIMARY KEY,
+    FPId int NOT NULL,
+    UserId int NOT NULL,
+    Name varchar(100) NULL,
+    SubscriptionNo varchar(50) NULL,
+    Credit float NOT NULL DEFAULT 0,
+    Discount1 float NOT NULL DEFAULT 0,
+    Discount2 float NOT NULL DEFAULT 0,
+    PhoneNo varchar(50) NULL,
+    MobileNo varchar(50) NULL,
+    FaxNo varchar(50) NULL,
+    EcCode varchar(50) NULL,
+    Address varchar(255) NULL,
+    Email varchar(100) NULL,
+    CDesc varchar(255) NULL,
+    GroupId int NOT NULL DEFAULT 0,
+    GroupName varchar(100) NULL,
+    Province varchar(50) NULL,
+    City varchar(50) NULL,
+    Zone varchar(50) NULL,
+    [Type] int NOT NULL DEFAULT 0,
+    Active int NOT NULL DEFAULT 1,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    Status int NOT NULL DEFAULT 0,
+    [Check] int NOT NULL DEFAULT 0,
+    NumberOfRequest int NOT NULL DEFAULT 1,
+    PostDate datetime NULL,
+    CheckDate datetime NULL,
+    RequestOfCheck int NOT NULL DEFAULT 0,
+    LatestTimeForRequestOfCheck datetime NULL,
+    NeedSync int NOT NULL DEFAULT 0,
+    CustomerId int NOT NULL DEFAULT 0
+)
+GO
+-- The rows changed in the company database, for the devices' synchronisation.
+CREATE TABLE __Android__LogTrigger__ (
+    Id int NOT NULL PRIMARY KEY,
+    TableName varchar(100) NOT NULL,
+    LKey1 int NOT NULL DEFAULT 0,
+    LKey2 int NOT NULL DEFAULT 0,
+    LKey3 int NOT NULL DEFAULT 0,
+    TKey1 varchar(50) NULL,
+    TKey2 varchar(50) NULL,
+    TKey3 varchar(50) NULL,
+    LastModify datetime NOT NULL,
+    Operation int NOT NULL DEFAULT 0,
+    FPId int NOT NULL DEFAULT 0,
+    OPDesc varchar(255) NULL,
+    SubGroup int NOT NULL DEFAULT 0,
+    Query varchar(max) NULL
+)
+GO
+CREATE TABLE __Broker__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    PhoneNo varchar(50) NULL,
+    FaxNo varchar(50) NULL,
+    Email varchar(100) NULL,
+    EcCode varchar(50) NULL,
+    Address varchar(255) NULL,
+    ZipCode varchar(50) NULL,
+    BDesc varchar(255) NULL,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CostAccId varchar(20) NULL,
+    CostFAccId int NOT NULL DEFAULT 0,
+    IncomeAccId varchar(20) NULL,
+    IncomeFAccId int NOT NULL DEFAULT 0,
+    CommissionPercent float NOT NULL DEFAULT 0,
+    CommissionAmount float NOT NULL DEFAULT 0,
+    CurrencyVal float NOT NULL DEFAULT 0,
+    CurrencyId int NOT NULL DEFAULT 0,
+    InitBal float NOT NULL DEFAULT 0,
+    UserId int NOT NULL DEFAULT 0,
+    SecId int NOT NULL DEFAULT 0,
+    [Type] int NOT NULL DEFAULT 0,
+    LRes int NOT NULL DEFAULT 0,
+    DRes float NOT NULL DEFAULT 0,
+    TRes varchar(50) NULL,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    CostCCId int NOT NULL DEFAULT 0,
+    CostPrjId int NOT NULL DEFAULT 0,
+    IncomeCCId int NOT NULL DEFAULT 0,
+    IncomePrjId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+-- Sales orders: one not yet committed is an open order against the customer's credit.
+CREATE TABLE __SalesOrder__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    SONo int NOT NULL DEFAULT 0,
+    SODate datetime NULL,
+    [Committed] int NOT NULL DEFAULT 0,
+    SOReference int NOT NULL DEFAULT 0,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    CustomerId int NOT NULL DEFAULT 0,
+    Total float NOT NULL DEFAULT 0,
+    Discount float NOT NULL DEFAULT 0,
+    Expense float NOT NULL DEFAULT 0,
+    SODesc varchar(255) NULL,
+    UserId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+-- Cheques: CType > 0 received, < 0 paid. Status: 0 not collected, 1 in collection, 2 collected,
+-- 3 bounced, 4 bounced and paid in cash, 5 transferred, 6 paid in cash. IsTazmin: a guarantee.
+CREATE TABLE __Check__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    CheckNo varchar(30) NULL,
+    CType int NOT NULL DEFAULT 1,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    DueDate datetime NULL,
+    Status int NOT NULL DEFAULT 0,
+    IsTazmin int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO

@@ -34,6 +34,7 @@ namespace BaseServices
             services.AddScoped<WSDataAccessLayer>();
             services.AddScoped<IWSDataAccessLayer>(sp => sp.GetRequiredService<WSDataAccessLayer>());
             services.AddScoped<Services.Implementation.IAccountingContract, Services.Implementation.AccountingRepository>();
+            services.AddScoped<Services.Implementation.ICustomerContract, Services.Implementation.CustomerRepository>();
 
             var jwt = Configuration.GetSection("Jwt");
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)

@@ -86,3 +86,19 @@ namespace BaseServices.Models
         public int FPId { get; set; }
     }
 }
+
+namespace BaseServices.Models
+{
+    /// <summary>A row of __CustomerGroup__.</summary>
+    public class CustomerGroup : BaseModel
+    {
+        [JsonProperty("Id")]
+        public int Id { get; set; }
+
+        [JsonProperty("Name"), CodePage(NeedsToConvert = true)]
+        public string Name { get; set; }
+
+        [JsonProperty("FPId")]
+        public int FPId { get; set; }
+    }
+}
