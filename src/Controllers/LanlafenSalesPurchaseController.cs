@@ -16,12 +16,12 @@ namespace BaseServices.Controllers
     [Route("api/salespurchase")]
     public class LanlafenSalesPurchaseController : Controller
     {
-        private readonly IWSDataAccessLayer _wSDataAccessLayer;
+        private readonly WSDataAccessLayer _wSDataAccessLayer;
 
         /// <summary>
         /// سرویس سطح بالای دسترسی به فروش و خرید تدبیر
         /// </summary>
-        public LanlafenSalesPurchaseController(IWSDataAccessLayer wSDataAccessLayer)
+        public LanlafenSalesPurchaseController(WSDataAccessLayer wSDataAccessLayer)
         {
             this._wSDataAccessLayer = wSDataAccessLayer;
         }
