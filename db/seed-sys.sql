@@ -15,3 +15,6 @@ INSERT INTO __WorkSpace__ (Id, Name, MdbPath, WSType, IsAndroid, PayImprest) VAL
 GO
 INSERT INTO __WSAccess__ (WSId, ugId) VALUES (1, 100)
 GO
+-- acccust: the administrator is a mobile-app user of workspace 1 (the api/accounting and api/customerGroup routes need one).
+INSERT INTO __AndroidUser__ (UserId, WSId, RoleId, Role) VALUES (1, 1, 0, 0)
+GO

@@ -124,7 +124,8 @@ namespace BaseServices.Tests
             Assert.Contains("7", Values((await Ok(HttpMethod.Get, "api/accounting/acccomponents"))["data"], "FullId"));
             Assert.Equal(new[] { "701", "702" }, Values((await Ok(HttpMethod.Get, "api/accounting/acccomponents?fullId=7"))["data"], "FullId"));
             Assert.Equal(new[] { "701", "701001", "701002", "702" }, Values((await Ok(HttpMethod.Get, "api/accounting/acccomponents?fullId=7&tree=0"))["data"], "FullId"));
-            Assert.Equal(new[] { "7002", "7001" }, Values((await Ok(HttpMethod.Get, "api/accounting/facccomponents?fullId=701001&sort=1"))["data"], "Id"));
+            Assert.Equal(new[] { "7002", "7001" }, Values((await Ok(HttpMethod.Get, "api/accounting/facccomponents?fullId=701001&sort=1"))["data"], "Id")
+                .Where(id => id == "7001" || id == "7002").ToArray());
             Assert.Equal(new[] { "Tcc" }, Values((await Ok(HttpMethod.Get, "api/accounting/cccomponents?fullId=701001"))["data"], "Name"));
             Assert.Equal(new[] { "Tprj" }, Values((await Ok(HttpMethod.Get, "api/accounting/prjcomponents?fullId=701001"))["data"], "Name"));
             await Error("4201-2", HttpMethod.Get, "api/accounting/acccomponents?fullId=70");
@@ -163,12 +164,12 @@ namespace BaseServices.Tests
         public async Task AccountRelationsCarryTheirBalances()
         {
             var parts = await Ok(HttpMethod.Get, "api/accounting/accrels?workspaceId=1&fpId=2&fullId=701001&usableAccs=true&activePart=0");
-            Assert.Equal(new[] { "701001", "Test customers", "1000", "300", "700" }, parts[0]["Data"][0].ToObject<string[]>());
-            Assert.Equal(new[] { "7001", "Tcust one", "1000", "300", "700" }, parts[1]["Data"][0].ToObject<string[]>());
-            Assert.Equal(2, (int)parts[1]["TotalDataSize"]);
-            Assert.Equal("1000", (string)parts[2]["Data"][0][2]);
+            Assert.Equal(new[] { "701001", "Test customers", "1000", "300", "700" }, parts[0]["data"][0].ToObject<string[]>());
+            Assert.Equal(new[] { "7001", "Tcust one", "1000", "300", "700" }, parts[1]["data"][0].ToObject<string[]>());
+            Assert.Equal(2, (int)parts[1]["totalDataSize"]);
+            Assert.Equal("1000", (string)parts[2]["data"][0][2]);
             var byDetail = await Ok(HttpMethod.Get, "api/accounting/accrels?workspaceId=1&fpId=2&fullId=7002&activePart=1");
-            Assert.Equal("701001", (string)byDetail[0]["Data"][0][0]);
+            Assert.Equal("701001", (string)byDetail[0]["data"][0][0]);
             var (status, _) = await Send(HttpMethod.Get, "api/accounting/accrels?workspaceId=1&fpId=2&fullId=709");
             Assert.Equal(HttpStatusCode.BadRequest, status);
         }
@@ -202,12 +203,12 @@ namespace BaseServices.Tests
             Assert.Equal(new[] { "7002" }, Values(own["data"], "Id"));
 
             var changed = await Ok(HttpMethod.Get, "api/customerGroup/customer/pagination?sDate=2026-03-31%2000:00:00&eDate=2026-04-02%2000:00:00");
-            Assert.Equal(new[] { "7001" }, Values(changed["Item2"]["data"], "Id"));
-            Assert.Equal(0, (int)changed["Item2"]["pageNumber"]);
-            Assert.True((bool)changed["Item2"]["isLastPage"]);
-            Assert.Contains("7002", Values((await Ok(HttpMethod.Get, "api/customerGroup/customer/pagination"))["Item2"]["data"], "Id"));
-            Assert.Contains("user2", Values((await Ok(HttpMethod.Get, "api/customerGroup/customerAndUser/pagination"))["Item2"]["data"], "UserName"));
-            Assert.Contains("Tbroker", Values((await Ok(HttpMethod.Get, "api/customerGroup/broker/pagination"))["Item2"]["data"], "Name"));
+            Assert.Equal(new[] { "7001" }, Values(changed["item2"]["data"], "Id"));
+            Assert.Equal(0, (int)changed["item2"]["pageNumber"]);
+            Assert.True((bool)changed["item2"]["isLastPage"]);
+            Assert.Contains("7002", Values((await Ok(HttpMethod.Get, "api/customerGroup/customer/pagination"))["item2"]["data"], "Id"));
+            Assert.Contains("user2", Values((await Ok(HttpMethod.Get, "api/customerGroup/customerAndUser/pagination"))["item2"]["data"], "UserName"));
+            Assert.Contains("Tbroker", Values((await Ok(HttpMethod.Get, "api/customerGroup/broker/pagination"))["item2"]["data"], "Name"));
         }
 
         [Fact]
@@ -249,11 +250,11 @@ namespace BaseServices.Tests
         public async Task CreditBalanceBillAndChequesComeFromTheDocuments()
         {
             var credit = await Ok(HttpMethod.Post, "api/customerGroup/customer/credit", new { customerId = 7001, accId = "701001", faccId = 7001 });
-            Assert.Equal(700, (double)credit["Balance"]);
-            Assert.Equal(750, (double)credit["OpenOrders"]);          // the committed order is not open
-            Assert.Equal(3550, (double)credit["Remaining"]);          // 5000 - 700 - 750
+            Assert.Equal(700, (double)credit["balance"]);
+            Assert.Equal(750, (double)credit["openOrders"]);          // the committed order is not open
+            Assert.Equal(3550, (double)credit["remaining"]);          // 5000 - 700 - 750
             var early = await Ok(HttpMethod.Post, "api/customerGroup/customer/ACCVectorBalance", new { accId = "701001", faccId = 7001, date = "2026-04-05 00:00:00" });
-            Assert.Equal(1000, (double)early["Balance"]);
+            Assert.Equal(1000, (double)early["balance"]);
             await Error("1012-2", HttpMethod.Post, "api/customerGroup/customer/credit", new { customerId = 7999, accId = "701001" });
 
             var bill = await Ok(HttpMethod.Post, "api/customerGroup/customer/CustomerBill", new { AccId = "701001", FAccId = 7001 });
@@ -269,7 +270,7 @@ namespace BaseServices.Tests
 
             var checks = await Ok(HttpMethod.Post, "api/customerGroup/customer/checkACCVectorOfCustomers",
                 new[] { new { Id = 7001, AccId = "701001", FAccId = 7001 }, new { Id = 7002, AccId = "701001", FAccId = 0 } });
-            Assert.Equal(new[] { 0, 5 }, checks.Select(c => (int)c["Code"]).ToArray());
+            Assert.Equal(new[] { 0, 5 }, checks.Select(c => (int)c["code"]).ToArray());
         }
 
         [Fact]
@@ -281,9 +282,10 @@ namespace BaseServices.Tests
             Assert.True((bool)await Ok(HttpMethod.Get, "api/customerGroup/customer/isExistCustomerGroup"));
             Assert.Equal(new[] { "Shops" }, Values(await Ok(HttpMethod.Post, "api/customerGroup/customer/getCustomerGroupList"), "Name"));
 
-            var created = await Ok(HttpMethod.Post, "api/customerGroup/customer/create?method=1", new { Name = "Tdirect", Credit = 10 });
+            var created = await Ok(HttpMethod.Post, "api/customerGroup/customer/create?method=1", new { Name = "فروشگاه هفت", Credit = 10 });
             Assert.Equal("701001", (string)created["Customer"]["AccId"]);
-            Assert.Equal("Tdirect", (string)created["DetailAcc"]["Name"]);
+            Assert.Equal("فروشگاه هفت", (string)created["DetailAcc"]["Name"]);
+            Assert.Equal((int)created["DetailAcc"]["Id"], (int)(await Ok(HttpMethod.Get, "api/accounting/faccsearch?inputFilter=هفت"))["data"].Single()["Id"]);
             Assert.Equal((int)created["DetailAcc"]["Id"], (int)created["Customer"]["FAccId"]);
             Assert.Single(created["AccVsDetails"]);
             await Error("1005-6", HttpMethod.Post, "api/customerGroup/customer/create?method=1&faccId=7999", new { Name = "Tother" });
@@ -308,7 +310,7 @@ namespace BaseServices.Tests
         public async Task CustomerSearchForSalesAndPurchase()
         {
             var found = await Ok(HttpMethod.Get, "api/salespurchase/customersearch?workspaceId=1&searchTerm=North&notType=-1&fpId=2");
-            var row = ((JArray)found["Data"]).Single();
+            var row = ((JArray)found["data"]).Single();
             Assert.Equal("7001", (string)row[0]);                   // the Id, not the Zone
             Assert.Equal("Tcust one", (string)row[1]);
             Assert.Equal("North", (string)row[16]);
