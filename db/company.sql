@@ -21,3 +21,188 @@ CREATE TABLE __PayImprestUserAcc__ (
     PrjId int NOT NULL DEFAULT 0
 )
 GO
+
+-- pomimprest: production statistics (POM)
+CREATE TABLE __POMShift__ (
+    Id int NOT NULL PRIMARY KEY,
+    Code int NOT NULL DEFAULT 0,
+    Name varchar(50) NULL,
+    Enable int NOT NULL DEFAULT 1
+)
+GO
+CREATE TABLE __POMStation__ (
+    Id int NOT NULL PRIMARY KEY,
+    Code int NOT NULL DEFAULT 0,
+    Name varchar(50) NULL
+)
+GO
+CREATE TABLE __POMLayout__ (
+    Id int NOT NULL PRIMARY KEY,
+    Enable int NOT NULL DEFAULT 1
+)
+GO
+CREATE TABLE __POMOperation__ (
+    Id int NOT NULL PRIMARY KEY,
+    Name varchar(100) NULL
+)
+GO
+CREATE TABLE __POMBOM__ (
+    Id int NOT NULL PRIMARY KEY,
+    MerchId int NOT NULL,
+    Status int NOT NULL DEFAULT 1
+)
+GO
+CREATE TABLE __POMProductionOrder__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    POrderNo int NOT NULL DEFAULT 0,
+    POName varchar(100) NULL,
+    LineId int NOT NULL DEFAULT 0,
+    BOMId int NOT NULL DEFAULT 0,
+    Status int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __POMProductionOrderOp__ (
+    ProductionOrderId int NOT NULL,
+    OPId int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __POMProductionMethods__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductionOrderId int NOT NULL,
+    IsActive int NOT NULL DEFAULT 1,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductionOrderBOM__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductionOrderId int NOT NULL,
+    StationId int NOT NULL,
+    MerchId int NOT NULL,
+    ProductionMethodId int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductionOrderBOMOPC__ (
+    Id int NOT NULL PRIMARY KEY,
+    BOMId int NOT NULL,
+    OPId int NOT NULL,
+    OrdinalNo int NOT NULL DEFAULT 0,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductInfo__ (
+    Id int NOT NULL PRIMARY KEY,
+    PInfoNo int NOT NULL,
+    ShiftId int NOT NULL,
+    StationId int NOT NULL,
+    LayoutId int NOT NULL,
+    DDate datetime NULL,
+    SRDesc varchar(255) NULL,
+    UserId int NOT NULL,
+    UserName varchar(50) NULL,
+    Status int NOT NULL DEFAULT 0,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductInfoEndProduct__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductInfoId int NOT NULL,
+    EndProductId int NOT NULL,
+    OrderId int NOT NULL,
+    LineId int NOT NULL DEFAULT 0,
+    BOMEndProductId int NOT NULL DEFAULT 0,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductInfoProduction__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductInfoId int NOT NULL,
+    MerchId int NOT NULL,
+    BOMProductionId int NOT NULL DEFAULT 0,
+    UnitId int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    WasteAmount float NOT NULL DEFAULT 0,
+    SRMDesc varchar(255) NULL,
+    ProductOrderId int NOT NULL DEFAULT 0,
+    EndProductBOMId int NOT NULL DEFAULT 0,
+    FPId int NOT NULL,
+    OPId int NOT NULL DEFAULT 0,
+    PropertyId int NOT NULL DEFAULT 0,
+    ProductionMethodId int NULL,
+    Amount1 float NOT NULL DEFAULT 0,
+    Amount2 float NOT NULL DEFAULT 0,
+    IsBPFormula int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __POMProductInfoOutPutProduction__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductInfoId int NOT NULL,
+    MerchId int NOT NULL,
+    BOMProductionId int NOT NULL DEFAULT 0,
+    UnitId int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    WasteAmount float NOT NULL DEFAULT 0,
+    SRMDesc varchar(255) NULL,
+    ProductOrderId int NOT NULL DEFAULT 0,
+    EndProductBOMId int NOT NULL DEFAULT 0,
+    FPId int NOT NULL,
+    OPId int NOT NULL DEFAULT 0,
+    PropertyId int NOT NULL DEFAULT 0,
+    ProductionMethodId int NULL,
+    Amount1 float NOT NULL DEFAULT 0,
+    Amount2 float NOT NULL DEFAULT 0,
+    IsBPFormula int NOT NULL DEFAULT 0,
+    DestProductInfoId int NOT NULL DEFAULT 0,
+    DestROId int NOT NULL DEFAULT 0,
+    DestStationId int NOT NULL DEFAULT 0,
+    DestStockId int NOT NULL DEFAULT 0
+)
+GO
+-- A per-user scratch table; the code fills it with INSERT ... SELECT and no column list.
+CREATE TABLE __TmpOperationsOrder__ (
+    Id int NOT NULL,
+    OPId int NOT NULL,
+    OPName varchar(100) NULL,
+    BOMId int NOT NULL,
+    OrdinalNo int NOT NULL,
+    UserId int NOT NULL
+)
+GO
+CREATE TABLE __Merchandise__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Code varchar(50) NOT NULL,
+    Name varchar(100) NULL,
+    UnitId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __Unit__ (
+    Id int NOT NULL PRIMARY KEY,
+    Name varchar(50) NULL
+)
+GO
+CREATE TABLE __BinAppendix__ (
+    SysId int NOT NULL,
+    FormId int NOT NULL,
+    SubFormId int NOT NULL DEFAULT 0,
+    ObjectId int NOT NULL,
+    ObjectFPId int NOT NULL,
+    Id int NOT NULL,
+    ImageId int NOT NULL DEFAULT 0,
+    ImageGuid uniqueidentifier NULL,
+    FileName varchar(255) NULL,
+    Ext varchar(10) NULL,
+    Title varchar(255) NULL,
+    IDesc varchar(255) NULL,
+    UserId int NOT NULL DEFAULT 0,
+    UserName varchar(50) NULL,
+    AuthorizedViewUserId int NOT NULL DEFAULT 0,
+    IDate datetime NULL,
+    ITime datetime NULL
+)
+GO

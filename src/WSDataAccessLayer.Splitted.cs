@@ -10,6 +10,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
 using MinoTo;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Dapper;
 using MinoTo;
+using BaseServices.Enums;
 
 namespace BaseServices
 {

@@ -11,6 +11,7 @@ using Microsoft.Extensions.Configuration;
 using System.Security.Cryptography;
 using System.Security.Authentication.ExtendedProtection;
 using MinoTo;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {

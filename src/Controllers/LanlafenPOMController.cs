@@ -10,6 +10,8 @@ using System.IdentityModel.Tokens.Jwt;
 using Microsoft.IdentityModel.Tokens;
 using MinoTo;
 using BaseServices.Controllers;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices.Controllers
 {
@@ -17,10 +19,10 @@ namespace BaseServices.Controllers
     [Route("api/pom")]
     public class LanlafenPOMController : Controller
     {
-        protected readonly IWSDataAccessLayer _wSDataAccessLayer;
+        protected readonly WSDataAccessLayer _wSDataAccessLayer;
         protected readonly ISysDataAccessLayer _sysDataAccessLayer;
 
-        public LanlafenPOMController(IWSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
+        public LanlafenPOMController(WSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
         {
             this._wSDataAccessLayer = wSDataAccessLayer;
             this._sysDataAccessLayer = sysDataAccessLayer;

@@ -1,0 +1,179 @@
+using System.Net;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BaseServices.Tests
+{
+    /// <summary>
+    /// Production statistics (api/pom) over a station, shifts, an order with two materials and two
+    /// operations made here (ids 91xx-92xx, fiscal period 2).
+    /// </summary>
+    [Collection("service")]
+    public class PomTests
+    {
+        private readonly ServiceFixture _service;
+        private static readonly object Once = new();
+        private static bool _made;
+
+        public PomTests(ServiceFixture service)
+        {
+            _service = service;
+            lock (Once)
+            {
+                if (_made) return;
+                _service.Execute("Company", @"
+INSERT INTO __POMShift__ (Id, Code, Name, Enable) VALUES (9101, 1, 'Shift A', 1), (9102, 2, 'Shift B', 0);
+INSERT INTO __POMStation__ (Id, Code, Name) VALUES (9111, 1, 'Station X');
+INSERT INTO __POMLayout__ (Id, Enable) VALUES (9121, 1);
+INSERT INTO __Unit__ (Id, Name) VALUES (9131, 'kg');
+INSERT INTO __Merchandise__ (Id, FPId, Code, Name, UnitId) VALUES (9141, 2, 'EP-9141', 'Bread', 9131), (9142, 2, 'M-9142', 'Flour', 9131), (9143, 2, 'M-9143', 'Salt', 9131);
+INSERT INTO __POMBOM__ (Id, MerchId, Status) VALUES (9151, 9141, 1);
+INSERT INTO __POMProductionOrder__ (Id, FPId, POrderNo, POName, LineId, BOMId, Status, Amount) VALUES (9161, 2, 61, 'Order 61', 1, 9151, 0, 100);
+INSERT INTO __POMProductionMethods__ (Id, ProductionOrderId, IsActive, FPId) VALUES (9171, 9161, 1, 2);
+INSERT INTO __POMProductionOrderOp__ (ProductionOrderId, OPId) VALUES (9161, 9181);
+INSERT INTO __POMOperation__ (Id, Name) VALUES (9181, 'Mixing'), (9182, 'Baking');
+INSERT INTO __POMProductionOrderBOM__ (Id, ProductionOrderId, StationId, MerchId, ProductionMethodId, Amount, FPId) VALUES (9191, 9161, 9111, 9142, 9171, 50, 2), (9192, 9161, 9111, 9143, 9171, 5, 2);
+INSERT INTO __POMProductionOrderBOMOPC__ (Id, BOMId, OPId, OrdinalNo, FPId) VALUES (9201, 9191, 9181, 1, 2), (9202, 9191, 9182, 2, 2), (9203, 9192, 9181, 1, 2);");
+                _made = true;
+            }
+        }
+
+        private async Task<(HttpStatusCode, JToken)> SendAsync(HttpMethod method, string uri, JObject signIn, object body = null)
+        {
+            var response = await _service.Client.SendAsync(ServiceFixture.Request(method, uri, signIn, body));
+            var text = await response.Content.ReadAsStringAsync();
+            return (response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));
+        }
+
+        /// <summary>Records a daily report for order 61 and returns it as the list gives it back.</summary>
+        private async Task<JToken> NewReportAsync(JObject admin, string desc)
+        {
+            var (status, _) = await SendAsync(HttpMethod.Post, "api/pom/pomproducinfo/new/1", admin, new
+            {
+                ShiftId = 9101, StationId = 9111, DDate = "2026-12-13", SRDesc = desc, UserName = "admin", Status = 0, FPId = 2,
+                OrderIdSelected = new[] { new { Id = 9161, MerchCode = "EP-9141", LineId = 1, BOMId = 9151 } }
+            });
+            Assert.Equal(HttpStatusCode.OK, status);
+            var (_, list) = await SendAsync(HttpMethod.Get, "api/pom/productinfolist?workspaceId=1&fpid=2&status=-1", admin);
+            return list.Single(r => (string)r["SRDesc"] == desc);
+        }
+
+        [Fact]
+        public async Task DailyReportIsRecordedAndListed()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var report = await NewReportAsync(admin, "day shift 1");
+            Assert.Equal("Shift A", (string)report["ShiftName"]);
+            Assert.Equal("Station X", (string)report["StationName"]);
+            Assert.Equal("Order 61", (string)report["POName"]);
+            Assert.Equal(new DateTime(2026, 12, 13), (DateTime)report["DDate"]);
+            Assert.True((int)report["EndProductMainId"] > 0);
+        }
+
+        [Fact]
+        public async Task ConsumptionRowsAreSavedAndDeleted()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var report = await NewReportAsync(admin, "consumption");
+            var list = $"api/pom/pinfoproductionlist?pinfoid={report["Id"]}&fpid=2&stationid=9111&endproductid={report["EndProductMainId"]}&workspaceId=1";
+            var (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
+            Assert.Equal(new[] { "Flour/Baking", "Flour/Mixing", "Salt/Mixing" }, rows.Select(r => $"{r["Name"]}/{r["OPName"]}").OrderBy(s => s).ToArray());
+            Assert.All(rows, r => Assert.Equal(0, (int)r["Id"]));
+
+            var (status, _) = await SendAsync(HttpMethod.Post, $"api/pom/pomproduction/new/1/2/{report["Id"]}", admin,
+                new { Id = 0, Name = "", MerchId = 9142, Amount = 12.5, WasteAmount = 1, SRMDesc = "ok", OPId = 9181, ProductOrderId = 9161, UnitId = 9131 });
+            Assert.Equal(HttpStatusCode.OK, status);
+            (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
+            var saved = rows.Single(r => (int)r["Id"] != 0);
+            Assert.Equal("Flour", (string)saved["Name"]);
+            Assert.Equal(12.5, (double)saved["Amount"]);
+            Assert.StartsWith("ok(", (string)saved["SRMDesc"]);
+
+            (status, var deleted) = await SendAsync(HttpMethod.Delete, $"api/pom/pomproduction/delete/1/2/{saved["Id"]}", admin);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.True((bool)deleted);
+            (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
+            Assert.All(rows, r => Assert.Equal(0, (int)r["Id"]));
+        }
+
+        [Fact]
+        public async Task OutputRowsAreSavedUpdatedAndDeleted()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var report = await NewReportAsync(admin, "output");
+            var list = $"api/pom/pinfooutputproductionlist?pinfoid={report["Id"]}&fpid=2&stationid=9111&endproductid={report["EndProductMainId"]}&workspaceId=1";
+            var row = new { Id = 0, Name = "", MerchId = 9143, Amount = 3.0, SRMDesc = "", OPId = 9181, ProductOrderId = 9161 };
+            await SendAsync(HttpMethod.Post, $"api/pom/pomoutputproduction/new/1/2/{report["Id"]}", admin, row);
+            var (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
+            var saved = rows.Single(r => (int)r["Id"] != 0);
+            Assert.Equal("Salt", (string)saved["Name"]);
+            Assert.Equal(0, (int)saved["DestStationId"]);
+
+            await SendAsync(HttpMethod.Post, $"api/pom/pomoutputproduction/new/1/2/{report["Id"]}", admin, row with { Id = (int)saved["Id"], Amount = 4.0 });
+            (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
+            Assert.Equal(4.0, (double)rows.Single(r => (int)r["Id"] != 0)["Amount"]);
+
+            var (status, _) = await SendAsync(HttpMethod.Delete, $"api/pom/pomoutputproduction/delete/1/2/{saved["Id"]}", admin);
+            Assert.Equal(HttpStatusCode.OK, status);
+            (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
+            Assert.All(rows, r => Assert.Equal(0, (int)r["Id"]));
+        }
+
+        [Fact]
+        public async Task LookupsListEnabledShiftsStationsOpenOrdersAndDistinctOperations()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var (_, shifts) = await SendAsync(HttpMethod.Get, "api/pom/pomshiftlist/1", admin);
+            Assert.Contains(shifts, s => (int)s["Id"] == 9101 && (string)s["ShiftName"] == "Shift A");
+            Assert.DoesNotContain(shifts, s => (int)s["Id"] == 9102);
+            var (_, stations) = await SendAsync(HttpMethod.Get, "api/pom/pomstationlist/1", admin);
+            Assert.Contains(stations, s => (int)s["Id"] == 9111);
+            var (_, orders) = await SendAsync(HttpMethod.Get, "api/pom/pomorderlist/1/2/9111", admin);
+            var order = Assert.Single(orders);
+            Assert.Equal("EP-9141", (string)order["MerchCode"]);
+            Assert.Equal(9171, (int)order["MethodId"]);
+
+            var report = await NewReportAsync(admin, "operations");
+            var (_, ops) = await SendAsync(HttpMethod.Get, $"api/pom/pomoperationorderlist/9111/{report["EndProductMainId"]}/1", admin);
+            Assert.Equal(new[] { "Mixing", "Baking" }, ops.Select(o => (string)o["OPName"]).ToArray());
+        }
+
+        [Fact]
+        public async Task OperationAndAmountChecks()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var (status, body) = await SendAsync(HttpMethod.Get, "api/pom/pomoperationorderisvalid/9191/9182/1", admin);
+            Assert.True((bool)body);
+            (status, body) = await SendAsync(HttpMethod.Get, "api/pom/pomoperationorderisvalid/9192/9182/1", admin);
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("عملیات انتخاب شده مربوط به این محصول نیست.", (string)body);
+
+            // The order amount is checked only while option 1008 of user 1 is on.
+            (_, body) = await SendAsync(HttpMethod.Get, "api/pom/pomoperationorderamountisvalid/9161/2/150/1", admin);
+            Assert.True((bool)body);
+            _service.Execute("Company", "INSERT INTO __Options__ (UserId, Id, OptionVal) VALUES (1, 1008, '1')");
+            try
+            {
+                (_, body) = await SendAsync(HttpMethod.Get, "api/pom/pomoperationorderamountisvalid/9161/2/100/1", admin);
+                Assert.True((bool)body);
+                (status, body) = await SendAsync(HttpMethod.Get, "api/pom/pomoperationorderamountisvalid/9161/2/150/1", admin);
+                Assert.Equal(HttpStatusCode.BadRequest, status);
+                Assert.Equal("مقدار مورد درخواست از مقدار دستور تولید مورد نظر بیشتر است.", (string)body);
+            }
+            finally
+            {
+                _service.Execute("Company", "DELETE FROM __Options__ WHERE UserId = 1 AND Id = 1008");
+            }
+        }
+
+        [Fact]
+        public async Task AUserWithoutTheFormsRightGets403()
+        {
+            var user2 = await _service.SignInAsync("user2", "user2");
+            var (status, _) = await SendAsync(HttpMethod.Get, "api/pom/productinfolist?workspaceId=1&fpid=2&status=-1", user2);
+            Assert.Equal(HttpStatusCode.Forbidden, status);
+            (status, _) = await SendAsync(HttpMethod.Delete, "api/pom/pomproduction/delete/1/2/1", user2);
+            Assert.Equal(HttpStatusCode.Forbidden, status);
+        }
+    }
+}
