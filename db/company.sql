@@ -206,3 +206,146 @@ CREATE TABLE __BinAppendix__ (
     ITime datetime NULL
 )
 GO
+
+-- pomimprest: imprest (petty-cash advances)
+-- The imprest code finds today's fiscal period by StartDate and EndDate.
+ALTER TABLE __FiscalPeriod__ ADD StartDate datetime NULL
+GO
+ALTER TABLE __FiscalPeriod__ ADD EndDate datetime NULL
+GO
+CREATE TABLE __PayImprestType__ (
+    Id int NOT NULL PRIMARY KEY,
+    AmountLimit float NOT NULL DEFAULT 0,
+    ArticleAmountLimit float NOT NULL DEFAULT 0,
+    UseRemAmount bit NOT NULL DEFAULT 0,
+    RechargeDateLimit int NOT NULL DEFAULT 0,
+    RechargeRatioLimit float NOT NULL DEFAULT 0,
+    CloseDateLimit int NOT NULL DEFAULT 0,
+    PayType int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __PayImprest__ (
+    Id int NOT NULL,
+    ImprestNo int NOT NULL,
+    PDate datetime NOT NULL,
+    IType int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    UseRemAmount bit NOT NULL DEFAULT 0,
+    AccId varchar(20) NOT NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    RechargeDateLimit int NOT NULL DEFAULT 0,
+    RechargeRatioLimit float NOT NULL DEFAULT 0,
+    PDesc varchar(255) NULL,
+    UserId int NOT NULL DEFAULT 0,
+    UseName varchar(50) NULL,
+    EDate datetime NULL,
+    ETime datetime NULL,
+    VerifierId int NOT NULL DEFAULT 0,
+    VerifierUserName varchar(50) NULL,
+    ClosedUserId int NOT NULL DEFAULT 0,
+    ClosedUserName varchar(50) NULL,
+    ApproverId int NOT NULL DEFAULT 0,
+    ApproverUserName varchar(50) NULL,
+    CancelUserId int NOT NULL DEFAULT 0,
+    CancelUseName varchar(50) NULL,
+    FinalizeUserId int NOT NULL DEFAULT 0,
+    FinalizeUserName varchar(50) NULL,
+    CloseDateLimit int NOT NULL DEFAULT 0,
+    PayType int NOT NULL DEFAULT 0,
+    CurrencyVal float NOT NULL DEFAULT 0,
+    CurrencyId int NOT NULL DEFAULT 0,
+    FPId int NOT NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __PayImprestArticle__ (
+    ImprestId int NOT NULL,
+    Id int NOT NULL,
+    Amount float NOT NULL DEFAULT 0,
+    ADate datetime NULL,
+    ADesc varchar(255) NULL,
+    AType int NOT NULL DEFAULT 0,
+    SPNo int NOT NULL DEFAULT 0,
+    RODesc varchar(255) NULL,
+    FTax float NOT NULL DEFAULT 0,
+    UTax float NOT NULL DEFAULT 0,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    Status int NOT NULL DEFAULT 0,
+    SDesc varchar(255) NULL,
+    FPId int NOT NULL,
+    SPId int NOT NULL DEFAULT 0,
+    SPTasvieId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (ImprestId, Id, FPId)
+)
+GO
+CREATE TABLE __PayImprestRemaining__ (
+    ImprestId int NOT NULL,
+    FPId int NOT NULL,
+    Amount float NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __PayImprestRelPay__ (
+    ImprestId int NOT NULL,
+    FPId int NOT NULL,
+    RelType int NOT NULL DEFAULT 0,
+    PayId int NOT NULL
+)
+GO
+CREATE TABLE __PayImprestBlockedAcc__ (
+    AccId varchar(20) NOT NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __PayImprestLog__ (
+    ImprestId int NOT NULL,
+    Id int NOT NULL,
+    PDesc varchar(255) NULL,
+    UserId int NOT NULL,
+    UserName varchar(50) NULL,
+    OpDate datetime NULL,
+    OpTime datetime NULL,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __PayRcv__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    PDate datetime NOT NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __Transaction__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    [Type] int NOT NULL DEFAULT 0,
+    [Committed] int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+-- The company database's copy of the users' names.
+CREATE TABLE __Enroll__ (
+    ugId int NOT NULL PRIMARY KEY,
+    ugName varchar(50) NOT NULL,
+    ugFlag int NOT NULL DEFAULT 0
+)
+GO
+CREATE FUNCTION [dbo].[__GetUserOption__] (@Id int, @UserId int) RETURNS varchar(255)
+AS
+BEGIN
+    RETURN (SELECT OptionVal FROM __Options__ WHERE Id = @Id AND UserId = @UserId)
+END
+GO
+-- The sum of an imprest's spending lines, leaving out the line @ExcludeId (0: none).
+CREATE FUNCTION [dbo].[__PayImprestArticlesSum__] (@ImprestId int, @FPId int, @ExcludeId int) RETURNS float
+AS
+BEGIN
+    RETURN (SELECT COALESCE(SUM(Amount), 0) FROM __PayImprestArticle__ WHERE ImprestId = @ImprestId AND FPId = @FPId AND Id <> @ExcludeId)
+END
+GO

@@ -8,6 +8,8 @@ using Microsoft.AspNetCore.Identity.UI.Services;
 
 using Dapper;
 using MinoTo;
+using BaseServices.Models;
+using BaseServices.Repository.Contract;
 using System.Globalization;
 using System.Data;
 
@@ -133,11 +135,6 @@ namespace BaseServices
                                 if ((nDifDates < preInfo.RechargeDateLimit) && (fRatio < preInfo.RechargeRatioLimit))
                                     return new TadbirServiceResult<PayImprestsQueryResponseModel>(null, "حد تاریخ برای تنخواه قبلی تایید شده برای این حساب محقق نشده و میزان مصرف ثبت شده برای تنخواه قبلی تایید شده برای این حساب به حد مبلغ آن نرسیده است.");
                             }
-
-                            // Reached only after the recharge checks above pass; whenever an
-                            // earlier verified request exists, the method ends here without
-                            // inserting.
-                            return new TadbirServiceResult<PayImprestsQueryResponseModel>(null, "با توجه به تعداد تنخواه گردانهای بررسی نهایی نشده امکان ثبت یا تایید تنخواه جدید برای این حساب وجود ندارد.");
                         }
                     }
 

@@ -9,6 +9,8 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using LanlafenCodePageServices;
 using MinoTo;
+using BaseServices.Models;
+using BaseServices.Repository.Contract;
 using LanlafenScheduling;
 
 namespace BaseServices

@@ -16,7 +16,7 @@ namespace BaseServices
 {
     public partial class WSDataAccessLayer : SysDataAccessLayer, IWSDataAccessLayer
     {
-        public async Task<TadbirServiceResult<PayImprestsQueryResponseModel[]>> GetPayImprestsAsync(int nUserId, PayImprestStatus status, bool includeArticles, int nFilterId)
+        public async Task<TadbirServiceResult<PayImprestsQueryResponseModel[]>> GetPayImprestsAsync(int nUserId, PayImprestStatus status, bool includeArticles, int nFilterId = 0)
         {
             try
             {

@@ -40,7 +40,7 @@ namespace BaseServices
                     if (str != null)
                         return new LanlafenServiceResult<bool>(false, "به لحاظ ثبت سند اختتامیه در دورهٔ مالی جاری امکان حذف مصرف تنخواه وجود ندارد.");
 
-                    var pi = await dbConnection.QueryFirstAsync<PayImprest>(
+                    var pi = await dbConnection.QueryFirstOrDefaultAsync<PayImprest>(
 $@"SELECT * FROM __PayImprest__ WHERE  Id = {nPayImprestId} AND FPId = {nFPId}");
                     if (pi == null)
                         return new LanlafenServiceResult<bool>(false, "تنخواه وجود ندارد یا متعلق به این حساب نیست.");
@@ -108,7 +108,7 @@ $@"DELETE FROM __BinAppendix__ WHERE SysId = 3 AND FormId = 18 AND ObjectId = {n
                         $@"SELECT [AccId], [FAccId], [CCId], [PrjId] FROM __PayImprestUserAcc__ WHERE UserId = {nUserId}");
                     if (acc == null)
                         return new LanlafenServiceResult<bool>(false, "حساب تنخواه کاربر مشخص نیست.");
-                    PayImprest im = await dbConnection.QueryFirstAsync<PayImprest>(
+                    PayImprest im = await dbConnection.QueryFirstOrDefaultAsync<PayImprest>(
 $@"SELECT * FROM __PayImprest__ WHERE  Id = {nId} AND FPId = {nFPId}");
                     if (im == null)
                         return new LanlafenServiceResult<bool>(false, "تنخواه وجود ندارد یا متعلق به این حساب نیست.");
@@ -153,7 +153,7 @@ $@"UPDATE __PayImprest__ SET ClosedUserId = {nUserId}, ClosedUserName = (SELECT 
                     await dbConnection.ExecuteAsync(
 @"INSERT INTO __PayImprestLog__ ( ImprestId, Id, PDesc, UserId, UserName, OpDate, OpTime, FPId) VALUES (" + Environment.NewLine +
 $"{nId},  -- ImprestId{Environment.NewLine}" +
-$"1 + COALESCE((SELECT MAX(Id) FROM __PayImprestLog__ WHERE ImprestId = ImprestId AND FPId = {nFPId}), 0),  -- Id{Environment.NewLine}" +
+$"1 + COALESCE((SELECT MAX(Id) FROM __PayImprestLog__ WHERE ImprestId = {nId} AND FPId = {nFPId}), 0),  -- Id{Environment.NewLine}" +
 "'درخواست بررسی',  -- PDesc" + Environment.NewLine +
 $"{nUserId},  -- UserId{Environment.NewLine}" + 
 $"(SELECT u.ugName FROM __Enroll__ u WHERE {nUserId} = u.ugId),  -- UserName{Environment.NewLine}" +
@@ -188,7 +188,7 @@ $"{nFPId} -- FPId{Environment.NewLine})");
                         $@"SELECT [AccId], [FAccId], [CCId], [PrjId] FROM __PayImprestUserAcc__ WHERE UserId = {nUserId}");
                     if (acc == null)
                         return new LanlafenServiceResult<bool>(false, "حساب تنخواه کاربر مشخص نیست.");
-                    PayImprest im = await dbConnection.QueryFirstAsync<PayImprest>(
+                    PayImprest im = await dbConnection.QueryFirstOrDefaultAsync<PayImprest>(
 $@"SELECT * FROM __PayImprest__ WHERE  Id = {nId} AND FPId = {nFPId}");
                     if (im == null)
                         return new LanlafenServiceResult<bool>(false, "تنخواه وجود ندارد یا متعلق به این حساب نیست.");
@@ -217,7 +217,7 @@ $@"UPDATE __PayImprest__ SET ClosedUserId = 0, ClosedUserName = '' WHERE FPId = 
                     await dbConnection.ExecuteAsync(
 @"INSERT INTO __PayImprestLog__ ( ImprestId, Id, PDesc, UserId, UserName, OpDate, OpTime, FPId) VALUES (" + Environment.NewLine +
 $"{nId},  -- ImprestId{Environment.NewLine}" +
-$"1 + COALESCE((SELECT MAX(Id) FROM __PayImprestLog__ WHERE ImprestId = ImprestId AND FPId = {nFPId}), 0),  -- Id{Environment.NewLine}" +
+$"1 + COALESCE((SELECT MAX(Id) FROM __PayImprestLog__ WHERE ImprestId = {nId} AND FPId = {nFPId}), 0),  -- Id{Environment.NewLine}" +
 "'برگشت از درخواست بررسی',  -- PDesc" + Environment.NewLine +
 $"{nUserId},  -- UserId{Environment.NewLine}" +
 $"(SELECT u.ugName FROM __Enroll__ u WHERE {nUserId} = u.ugId),  -- UserName{Environment.NewLine}" +

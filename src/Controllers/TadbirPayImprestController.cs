@@ -1,7 +1,8 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using BaseServices.DataAccessLayer.Interface;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Swashbuckle.AspNetCore.Annotations;
@@ -18,7 +19,7 @@ namespace BaseServices.Controllers
     [Route("api/imprest")]
     public class TadbirPayImprestController : Controller
     {
-        protected readonly IWSDataAccessLayer _wSDataAccessLayer;
+        protected readonly WSDataAccessLayer _wSDataAccessLayer;
 
         protected readonly ISysDataAccessLayer _sysDataAccessLayer;
 
@@ -245,7 +246,7 @@ namespace BaseServices.Controllers
         /// Both data layers come from dependency injection. The controller holds no state of its
         /// own between requests.
         /// </summary>
-        public TadbirPayImprestController(IWSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
+        public TadbirPayImprestController(WSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
         {
             _wSDataAccessLayer = wSDataAccessLayer;
             _sysDataAccessLayer = sysDataAccessLayer;

@@ -1,4 +1,6 @@
+using System.Data.SqlClient;
 using System.Net;
+using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -174,6 +176,163 @@ INSERT INTO __POMProductionOrderBOMOPC__ (Id, BOMId, OPId, OrdinalNo, FPId) VALU
             Assert.Equal(HttpStatusCode.Forbidden, status);
             (status, _) = await SendAsync(HttpMethod.Delete, "api/pom/pomproduction/delete/1/2/1", user2);
             Assert.Equal(HttpStatusCode.Forbidden, status);
+        }
+    }
+
+    /// <summary>
+    /// Imprests (api/imprest) of a user of their own, "impuser" (id 9301), with imprest account
+    /// 9301 in workspace 1; today lies in fiscal period 2.
+    /// </summary>
+    [Collection("service")]
+    public class ImprestTests
+    {
+        private readonly ServiceFixture _service;
+        private static readonly object Once = new();
+        private static bool _made;
+        private JObject _signIn;
+
+        public ImprestTests(ServiceFixture service)
+        {
+            _service = service;
+            lock (Once)
+            {
+                if (_made) return;
+                _service.Execute("__Sys__", @"
+INSERT INTO __Enroll__ (ugId, ugName, ugFlag, RealName, Password, ServiceAccess) VALUES (9301, 'impuser', 0, 'Imprest User', @hash, 2);
+INSERT INTO __WSAccess__ (WSId, ugId) VALUES (1, 9301);
+INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES (9301, 0, 2, '11110000000'), (9301, 0, 3, '11110000001');",
+                    new { hash = SysDataAccessLayer.HashPassword("impuser") });
+                _service.Execute("Company", @"
+INSERT INTO __Enroll__ (ugId, ugName, ugFlag) VALUES (9301, 'impuser', 0);
+INSERT INTO __PayImprestUserAcc__ (UserId, AccId, FAccId, CCId, PrjId) VALUES (9301, '9301', 0, 0, 0);");
+                _made = true;
+            }
+        }
+
+        private async Task<(HttpStatusCode, JToken)> SendAsync(HttpMethod method, string uri, object body = null)
+        {
+            _signIn ??= await _service.SignInAsync("impuser", "impuser");
+            var response = await _service.Client.SendAsync(ServiceFixture.Request(method, uri, _signIn, body));
+            var text = await response.Content.ReadAsStringAsync();
+            return (response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));
+        }
+
+        private T Query<T>(string sql, object param = null)
+        {
+            using var cn = new SqlConnection(_service.ConnectionString("Company"));
+            return cn.QueryFirstOrDefault<T>(sql, param);
+        }
+
+        /// <summary>Requests an imprest and, as the accounting department would, verifies it.</summary>
+        private async Task<int> NewImprestAsync(double amount, bool verify = true)
+        {
+            var (status, body) = await SendAsync(HttpMethod.Post, "api/imprest", new { Amount = amount, Comments = "trip" });
+            Assert.Equal(HttpStatusCode.OK, status);
+            var id = (int)body["Id"];
+            if (verify)
+                _service.Execute("Company", "UPDATE __PayImprest__ SET VerifierId = 1 WHERE Id = @id AND FPId = 2", new { id });
+            return id;
+        }
+
+        private async Task<JToken> ImprestAsync(int id, int status = -1) =>
+            (await SendAsync(HttpMethod.Get, $"api/imprest?status={status}")).Item2["PayImprests"].SingleOrDefault(p => (int)p["Id"] == id);
+
+        [Fact]
+        public async Task AnImprestIsRequestedListedAndDeleted()
+        {
+            var id = await NewImprestAsync(500000, verify: false);
+            var imprest = await ImprestAsync(id);
+            Assert.Equal(500000, (double)imprest["Amount"]);
+            Assert.Equal("trip", (string)imprest["Description"]);
+            Assert.True((bool)imprest["InVerificationOrPaymentProgress"]);
+            Assert.False((bool)imprest["Consumable"]);
+
+            var (status, _) = await SendAsync(HttpMethod.Delete, $"api/imprest?id={id}&fpid=2");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Null(await ImprestAsync(id));
+        }
+
+        [Fact]
+        public async Task LinesAreAddedEditedAndDeletedAndTheBalanceFollows()
+        {
+            var id = await NewImprestAsync(500000);
+            var (status, body) = await SendAsync(HttpMethod.Post, $"api/imprest/article/{id}/2", new { Amount = 100000, Description = "taxi" });
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal("taxi", (string)body["PayImprestArticle"]["ADesc"]);
+            Assert.Equal(1, (int)body["PayImprestArticle"]["RowNumber"]);
+            Assert.Equal(400000, (double)body["PayImprests"].Single(p => (int)p["Id"] == id)["TotalRemaining"]);
+            var line = (int)body["PayImprestArticle"]["Id"];
+
+            (status, _) = await SendAsync(HttpMethod.Put, $"api/imprest/article/{id}/2/{line}", new { Amount = 150000, Description = "taxi back" });
+            Assert.Equal(HttpStatusCode.OK, status);
+            var imprest = await ImprestAsync(id);
+            Assert.Equal(150000, (double)imprest["ConsumedAmount"]);
+            Assert.Equal(350000, (double)imprest["Remaining"]);
+            Assert.Equal("taxi back", (string)imprest["Articles"].Single()["ADesc"]);
+
+            (status, body) = await SendAsync(HttpMethod.Delete, $"api/imprest/article/{line}/{id}/2");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(500000, (double)body["PayImprests"].Single(p => (int)p["Id"] == id)["TotalRemaining"]);
+        }
+
+        [Fact]
+        public async Task LinesThatBreakTheRulesGetTheCodesErrors()
+        {
+            var id = await NewImprestAsync(200000);
+            var (status, body) = await SendAsync(HttpMethod.Post, $"api/imprest/article/{id}/2", new { Description = "no amount" });
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("مبلغ وارد شده نامعتبر است.", (string)body);
+            (status, body) = await SendAsync(HttpMethod.Post, $"api/imprest/article/{id}/2", new { Amount = 250000, Description = "too much" });
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("مانده با توجه به مبلغ درخواستی منفی می شود و امکان ثبت این مبلغ ردیف مصرف وجود ندارد.", (string)body);
+            var unverified = await NewImprestAsync(1000, verify: false);
+            (status, body) = await SendAsync(HttpMethod.Post, $"api/imprest/article/{unverified}/2", new { Amount = 10, Description = "x" });
+            Assert.Equal("تنخواه تأیید نشده است.", (string)body);
+        }
+
+        [Fact]
+        public async Task AClosedImprestRefusesLinesUntilItIsReopened()
+        {
+            var id = await NewImprestAsync(300000);
+            var (status, body) = await SendAsync(HttpMethod.Put, $"api/imprest/close/{id}/2");
+            Assert.Equal("امکان ثبت درخواست بررسی بدون ورود ردیف مصرف وجود ندارد.", (string)body);
+            await SendAsync(HttpMethod.Post, $"api/imprest/article/{id}/2", new { Amount = 1000, Description = "lunch" });
+
+            (status, _) = await SendAsync(HttpMethod.Put, $"api/imprest/close/{id}/2");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.NotNull(await ImprestAsync(id, status: 1));
+            (status, body) = await SendAsync(HttpMethod.Post, $"api/imprest/article/{id}/2", new { Amount = 1000, Description = "dinner" });
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Equal("امکان ثبت ردیف مصرف برای تنخواه بسته شده وجود ندارد.", (string)body);
+
+            (status, _) = await SendAsync(HttpMethod.Put, $"api/imprest/reopen/{id}/2");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.NotNull(await ImprestAsync(id, status: 0));
+            (status, _) = await SendAsync(HttpMethod.Post, $"api/imprest/article/{id}/2", new { Amount = 1000, Description = "dinner" });
+            Assert.Equal(HttpStatusCode.OK, status);
+            // Each imprest numbers its own log: the request for review and its withdrawal.
+            Assert.Equal(2, Query<int>("SELECT MAX(Id) FROM __PayImprestLog__ WHERE ImprestId = @id AND FPId = 2", new { id }));
+            Assert.Equal("impuser", Query<string>("SELECT UserName FROM __PayImprestLog__ WHERE ImprestId = @id AND Id = 1", new { id }));
+
+            (status, body) = await SendAsync(HttpMethod.Put, "api/imprest/reopen/99999/2");
+            Assert.Equal("تنخواه وجود ندارد یا متعلق به این حساب نیست.", (string)body);
+        }
+
+        [Fact]
+        public async Task ANewRequestAfterAVerifiedOneIsInsertedOnceTheRechargeLimitsAreMet()
+        {
+            await NewImprestAsync(1000);
+            _service.Execute("Company", "INSERT INTO __Options__ (UserId, Id, OptionVal) VALUES (1, 839, '1')");
+            try
+            {
+                var (status, body) = await SendAsync(HttpMethod.Post, "api/imprest", new { Amount = 2000, Comments = "recharge" });
+                Assert.Equal(HttpStatusCode.OK, status);
+                Assert.Equal(2000, (double)body["Amount"]);
+            }
+            finally
+            {
+                _service.Execute("Company", "DELETE FROM __Options__ WHERE UserId = 1 AND Id = 839");
+            }
         }
     }
 }
