@@ -57,7 +57,7 @@ INSERT INTO __POMProductionOrderBOMOPC__ (Id, BOMId, OPId, OrdinalNo, FPId) VALU
             });
             Assert.Equal(HttpStatusCode.OK, status);
             var (_, list) = await SendAsync(HttpMethod.Get, "api/pom/productinfolist?workspaceId=1&fpid=2&status=-1", admin);
-            return list.Single(r => (string)r["SRDesc"] == desc);
+            return list.Single(r => (string)r["srDesc"] == desc);
         }
 
         [Fact]
@@ -65,11 +65,11 @@ INSERT INTO __POMProductionOrderBOMOPC__ (Id, BOMId, OPId, OrdinalNo, FPId) VALU
         {
             var admin = await _service.SignInAsync("admin", "admin");
             var report = await NewReportAsync(admin, "day shift 1");
-            Assert.Equal("Shift A", (string)report["ShiftName"]);
-            Assert.Equal("Station X", (string)report["StationName"]);
-            Assert.Equal("Order 61", (string)report["POName"]);
-            Assert.Equal(new DateTime(2026, 12, 13), (DateTime)report["DDate"]);
-            Assert.True((int)report["EndProductMainId"] > 0);
+            Assert.Equal("Shift A", (string)report["shiftName"]);
+            Assert.Equal("Station X", (string)report["stationName"]);
+            Assert.Equal("Order 61", (string)report["poName"]);
+            Assert.Equal(new DateTime(2026, 12, 13), (DateTime)report["dDate"]);
+            Assert.True((int)report["endProductMainId"] > 0);
         }
 
         [Fact]
@@ -77,25 +77,25 @@ INSERT INTO __POMProductionOrderBOMOPC__ (Id, BOMId, OPId, OrdinalNo, FPId) VALU
         {
             var admin = await _service.SignInAsync("admin", "admin");
             var report = await NewReportAsync(admin, "consumption");
-            var list = $"api/pom/pinfoproductionlist?pinfoid={report["Id"]}&fpid=2&stationid=9111&endproductid={report["EndProductMainId"]}&workspaceId=1";
+            var list = $"api/pom/pinfoproductionlist?pinfoid={report["id"]}&fpid=2&stationid=9111&endproductid={report["endProductMainId"]}&workspaceId=1";
             var (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
-            Assert.Equal(new[] { "Flour/Baking", "Flour/Mixing", "Salt/Mixing" }, rows.Select(r => $"{r["Name"]}/{r["OPName"]}").OrderBy(s => s).ToArray());
-            Assert.All(rows, r => Assert.Equal(0, (int)r["Id"]));
+            Assert.Equal(new[] { "Flour/Baking", "Flour/Mixing", "Salt/Mixing" }, rows.Select(r => $"{r["name"]}/{r["opName"]}").OrderBy(s => s).ToArray());
+            Assert.All(rows, r => Assert.Equal(0, (int)r["id"]));
 
-            var (status, _) = await SendAsync(HttpMethod.Post, $"api/pom/pomproduction/new/1/2/{report["Id"]}", admin,
+            var (status, _) = await SendAsync(HttpMethod.Post, $"api/pom/pomproduction/new/1/2/{report["id"]}", admin,
                 new { Id = 0, Name = "", MerchId = 9142, Amount = 12.5, WasteAmount = 1, SRMDesc = "ok", OPId = 9181, ProductOrderId = 9161, UnitId = 9131 });
             Assert.Equal(HttpStatusCode.OK, status);
             (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
-            var saved = rows.Single(r => (int)r["Id"] != 0);
-            Assert.Equal("Flour", (string)saved["Name"]);
-            Assert.Equal(12.5, (double)saved["Amount"]);
-            Assert.StartsWith("ok(", (string)saved["SRMDesc"]);
+            var saved = rows.Single(r => (int)r["id"] != 0);
+            Assert.Equal("Flour", (string)saved["name"]);
+            Assert.Equal(12.5, (double)saved["amount"]);
+            Assert.StartsWith("ok(", (string)saved["srmDesc"]);
 
-            (status, var deleted) = await SendAsync(HttpMethod.Delete, $"api/pom/pomproduction/delete/1/2/{saved["Id"]}", admin);
+            (status, var deleted) = await SendAsync(HttpMethod.Delete, $"api/pom/pomproduction/delete/1/2/{saved["id"]}", admin);
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.True((bool)deleted);
             (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
-            Assert.All(rows, r => Assert.Equal(0, (int)r["Id"]));
+            Assert.All(rows, r => Assert.Equal(0, (int)r["id"]));
         }
 
         [Fact]
@@ -103,22 +103,22 @@ INSERT INTO __POMProductionOrderBOMOPC__ (Id, BOMId, OPId, OrdinalNo, FPId) VALU
         {
             var admin = await _service.SignInAsync("admin", "admin");
             var report = await NewReportAsync(admin, "output");
-            var list = $"api/pom/pinfooutputproductionlist?pinfoid={report["Id"]}&fpid=2&stationid=9111&endproductid={report["EndProductMainId"]}&workspaceId=1";
+            var list = $"api/pom/pinfooutputproductionlist?pinfoid={report["id"]}&fpid=2&stationid=9111&endproductid={report["endProductMainId"]}&workspaceId=1";
             var row = new { Id = 0, Name = "", MerchId = 9143, Amount = 3.0, SRMDesc = "", OPId = 9181, ProductOrderId = 9161 };
-            await SendAsync(HttpMethod.Post, $"api/pom/pomoutputproduction/new/1/2/{report["Id"]}", admin, row);
+            await SendAsync(HttpMethod.Post, $"api/pom/pomoutputproduction/new/1/2/{report["id"]}", admin, row);
             var (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
-            var saved = rows.Single(r => (int)r["Id"] != 0);
-            Assert.Equal("Salt", (string)saved["Name"]);
-            Assert.Equal(0, (int)saved["DestStationId"]);
+            var saved = rows.Single(r => (int)r["id"] != 0);
+            Assert.Equal("Salt", (string)saved["name"]);
+            Assert.Equal(0, (int)saved["destStationId"]);
 
-            await SendAsync(HttpMethod.Post, $"api/pom/pomoutputproduction/new/1/2/{report["Id"]}", admin, row with { Id = (int)saved["Id"], Amount = 4.0 });
+            await SendAsync(HttpMethod.Post, $"api/pom/pomoutputproduction/new/1/2/{report["id"]}", admin, row with { Id = (int)saved["id"], Amount = 4.0 });
             (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
-            Assert.Equal(4.0, (double)rows.Single(r => (int)r["Id"] != 0)["Amount"]);
+            Assert.Equal(4.0, (double)rows.Single(r => (int)r["id"] != 0)["amount"]);
 
-            var (status, _) = await SendAsync(HttpMethod.Delete, $"api/pom/pomoutputproduction/delete/1/2/{saved["Id"]}", admin);
+            var (status, _) = await SendAsync(HttpMethod.Delete, $"api/pom/pomoutputproduction/delete/1/2/{saved["id"]}", admin);
             Assert.Equal(HttpStatusCode.OK, status);
             (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
-            Assert.All(rows, r => Assert.Equal(0, (int)r["Id"]));
+            Assert.All(rows, r => Assert.Equal(0, (int)r["id"]));
         }
 
         [Fact]
@@ -126,18 +126,18 @@ INSERT INTO __POMProductionOrderBOMOPC__ (Id, BOMId, OPId, OrdinalNo, FPId) VALU
         {
             var admin = await _service.SignInAsync("admin", "admin");
             var (_, shifts) = await SendAsync(HttpMethod.Get, "api/pom/pomshiftlist/1", admin);
-            Assert.Contains(shifts, s => (int)s["Id"] == 9101 && (string)s["ShiftName"] == "Shift A");
-            Assert.DoesNotContain(shifts, s => (int)s["Id"] == 9102);
+            Assert.Contains(shifts, s => (int)s["id"] == 9101 && (string)s["shiftName"] == "Shift A");
+            Assert.DoesNotContain(shifts, s => (int)s["id"] == 9102);
             var (_, stations) = await SendAsync(HttpMethod.Get, "api/pom/pomstationlist/1", admin);
-            Assert.Contains(stations, s => (int)s["Id"] == 9111);
+            Assert.Contains(stations, s => (int)s["id"] == 9111);
             var (_, orders) = await SendAsync(HttpMethod.Get, "api/pom/pomorderlist/1/2/9111", admin);
             var order = Assert.Single(orders);
-            Assert.Equal("EP-9141", (string)order["MerchCode"]);
-            Assert.Equal(9171, (int)order["MethodId"]);
+            Assert.Equal("EP-9141", (string)order["merchCode"]);
+            Assert.Equal(9171, (int)order["methodId"]);
 
             var report = await NewReportAsync(admin, "operations");
-            var (_, ops) = await SendAsync(HttpMethod.Get, $"api/pom/pomoperationorderlist/9111/{report["EndProductMainId"]}/1", admin);
-            Assert.Equal(new[] { "Mixing", "Baking" }, ops.Select(o => (string)o["OPName"]).ToArray());
+            var (_, ops) = await SendAsync(HttpMethod.Get, $"api/pom/pomoperationorderlist/9111/{report["endProductMainId"]}/1", admin);
+            Assert.Equal(new[] { "Mixing", "Baking" }, ops.Select(o => (string)o["opName"]).ToArray());
         }
 
         [Fact]
@@ -228,24 +228,24 @@ INSERT INTO __PayImprestUserAcc__ (UserId, AccId, FAccId, CCId, PrjId) VALUES (9
         {
             var (status, body) = await SendAsync(HttpMethod.Post, "api/imprest", new { Amount = amount, Comments = "trip" });
             Assert.Equal(HttpStatusCode.OK, status);
-            var id = (int)body["Id"];
+            var id = (int)body["id"];
             if (verify)
                 _service.Execute("Company", "UPDATE __PayImprest__ SET VerifierId = 1 WHERE Id = @id AND FPId = 2", new { id });
             return id;
         }
 
         private async Task<JToken> ImprestAsync(int id, int status = -1) =>
-            (await SendAsync(HttpMethod.Get, $"api/imprest?status={status}")).Item2["PayImprests"].SingleOrDefault(p => (int)p["Id"] == id);
+            (await SendAsync(HttpMethod.Get, $"api/imprest?status={status}")).Item2["payImprests"].SingleOrDefault(p => (int)p["id"] == id);
 
         [Fact]
         public async Task AnImprestIsRequestedListedAndDeleted()
         {
             var id = await NewImprestAsync(500000, verify: false);
             var imprest = await ImprestAsync(id);
-            Assert.Equal(500000, (double)imprest["Amount"]);
-            Assert.Equal("trip", (string)imprest["Description"]);
-            Assert.True((bool)imprest["InVerificationOrPaymentProgress"]);
-            Assert.False((bool)imprest["Consumable"]);
+            Assert.Equal(500000, (double)imprest["amount"]);
+            Assert.Equal("trip", (string)imprest["description"]);
+            Assert.True((bool)imprest["inVerificationOrPaymentProgress"]);
+            Assert.False((bool)imprest["consumable"]);
 
             var (status, _) = await SendAsync(HttpMethod.Delete, $"api/imprest?id={id}&fpid=2");
             Assert.Equal(HttpStatusCode.OK, status);
@@ -258,21 +258,21 @@ INSERT INTO __PayImprestUserAcc__ (UserId, AccId, FAccId, CCId, PrjId) VALUES (9
             var id = await NewImprestAsync(500000);
             var (status, body) = await SendAsync(HttpMethod.Post, $"api/imprest/article/{id}/2", new { Amount = 100000, Description = "taxi" });
             Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Equal("taxi", (string)body["PayImprestArticle"]["ADesc"]);
-            Assert.Equal(1, (int)body["PayImprestArticle"]["RowNumber"]);
-            Assert.Equal(400000, (double)body["PayImprests"].Single(p => (int)p["Id"] == id)["TotalRemaining"]);
-            var line = (int)body["PayImprestArticle"]["Id"];
+            Assert.Equal("taxi", (string)body["payImprestArticle"]["aDesc"]);
+            Assert.Equal(1, (int)body["payImprestArticle"]["rowNumber"]);
+            Assert.Equal(400000, (double)body["payImprests"].Single(p => (int)p["id"] == id)["totalRemaining"]);
+            var line = (int)body["payImprestArticle"]["id"];
 
             (status, _) = await SendAsync(HttpMethod.Put, $"api/imprest/article/{id}/2/{line}", new { Amount = 150000, Description = "taxi back" });
             Assert.Equal(HttpStatusCode.OK, status);
             var imprest = await ImprestAsync(id);
-            Assert.Equal(150000, (double)imprest["ConsumedAmount"]);
-            Assert.Equal(350000, (double)imprest["Remaining"]);
-            Assert.Equal("taxi back", (string)imprest["Articles"].Single()["ADesc"]);
+            Assert.Equal(150000, (double)imprest["consumedAmount"]);
+            Assert.Equal(350000, (double)imprest["remaining"]);
+            Assert.Equal("taxi back", (string)imprest["articles"].Single()["aDesc"]);
 
             (status, body) = await SendAsync(HttpMethod.Delete, $"api/imprest/article/{line}/{id}/2");
             Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Equal(500000, (double)body["PayImprests"].Single(p => (int)p["Id"] == id)["TotalRemaining"]);
+            Assert.Equal(500000, (double)body["payImprests"].Single(p => (int)p["id"] == id)["totalRemaining"]);
         }
 
         [Fact]
@@ -327,7 +327,7 @@ INSERT INTO __PayImprestUserAcc__ (UserId, AccId, FAccId, CCId, PrjId) VALUES (9
             {
                 var (status, body) = await SendAsync(HttpMethod.Post, "api/imprest", new { Amount = 2000, Comments = "recharge" });
                 Assert.Equal(HttpStatusCode.OK, status);
-                Assert.Equal(2000, (double)body["Amount"]);
+                Assert.Equal(2000, (double)body["amount"]);
             }
             finally
             {
