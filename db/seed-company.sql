@@ -33,3 +33,12 @@ INSERT INTO __AccVsDetail__ (FullId, FAccId, FPId) VALUES ('102001', 1, 1)
 GO
 INSERT INTO __AccVsCC__ (FullId, CCId, FPId) VALUES ('102001', 1, 1)
 GO
+
+-- pomimprest: the fiscal periods' StartDate/EndDate, the default imprest type (no limits, paid
+-- after consumption) and the users' names in the company database.
+UPDATE __FiscalPeriod__ SET StartDate = SDate, EndDate = EDate
+GO
+INSERT INTO __PayImprestType__ (Id, AmountLimit, ArticleAmountLimit, UseRemAmount, RechargeDateLimit, RechargeRatioLimit, CloseDateLimit, PayType) VALUES (0, 0, 0, 1, 0, 0, 0, 1)
+GO
+INSERT INTO __Enroll__ (ugId, ugName, ugFlag) VALUES (1, 'admin', 0), (2, 'user2', 0)
+GO
