@@ -28,6 +28,7 @@ namespace BaseServices
 
             services.AddControllers().AddNewtonsoftJson();
             services.AddHttpContextAccessor();
+            services.AddScoped<IGeolocationContract>(sp => new GeolocationRepository(Configuration, sp.GetRequiredService<ICodepageConvertor>(), null, null));
             services.AddSingleton<ICodepageConvertor, CodepageConvertor>();
             services.AddSingleton<ISPPCTokenService, SPPCTokenService>();
             services.AddScoped<ISysDataAccessLayer, SysDataAccessLayer>();

@@ -340,7 +340,7 @@ namespace BaseServices.Controllers
             String neshan_service_key = _config.GetValue<string>("Android:NeshanServiceKey");
             // Latitude and longitude are formatted with the server's current culture. A culture
             // that uses a comma as its decimal separator changes the query text.
-            string url = $"https://api.neshan.org/v2/reverse?lat={latitude}&lng={longitude}";
+            string url = $"{_config.GetValue("Android:NeshanBaseAddress", "https://api.neshan.org")}/v2/reverse?lat={latitude}&lng={longitude}";
             try
             {
                 // A new client is created and disposed on every request, so no connection is
@@ -392,7 +392,7 @@ namespace BaseServices.Controllers
             string neshan_service_key = _config.GetValue<string>("Android:NeshanServiceKey");
             // The term is inserted exactly as given. A null input produces "term=" with an empty
             // value.
-            string url = $"https://api.neshan.org/v1/search?lat={latitude}&lng={longitude}&term={input}";
+            string url = $"{_config.GetValue("Android:NeshanBaseAddress", "https://api.neshan.org")}/v1/search?lat={latitude}&lng={longitude}&term={input}";
             try
             {
                 using (HttpClient client = new HttpClient())
@@ -427,7 +427,7 @@ namespace BaseServices.Controllers
         [HttpGet]
         [Microsoft.AspNetCore.Authorization.Authorize]
         [Route("staticMap")]
-        public async Task<IActionResult> StaticMap(int serviceCode = (int)ServiceCode.GEOLOCATION_CALL_SE_API,
+        public async Task<IActionResult> StaticMap(int serviceCode = (int)ServiceCode.GEOLOCATION_STATIC_MAP,
                                                     string type = "dreamy",
                                                     int zoom = 18,
                                                     string center = null,
@@ -443,7 +443,7 @@ namespace BaseServices.Controllers
             HttpClient client = new HttpClient();
             // This call sends the key as a query parameter, while the other provider calls send it
             // in the Api-Key header. The full URL, key included, is logged on failure.
-            var url = $"https://api.neshan.org/v2/static?key={neshan_service_key}&type={type}&zoom={zoom}&center={center}&width={width}&height={height}&marker={marker}";
+            var url = $"{_config.GetValue("Android:NeshanBaseAddress", "https://api.neshan.org")}/v2/static?key={neshan_service_key}&type={type}&zoom={zoom}&center={center}&width={width}&height={height}&marker={marker}";
             try
             {
                 // The whole image is buffered into memory before the response is written.

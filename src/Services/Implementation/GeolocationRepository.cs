@@ -5,7 +5,7 @@ using System.Data.SqlClient;
 using System.Linq;
 using Microsoft.AspNetCore.Identity.UI.Services;
 using BaseServices.Models;
-using BaseServices.Services.Contracts;
+using BaseServices.Repository.Contract;
 using BaseServices.Util;
 using Dapper;
 using Microsoft.Extensions.Configuration;
@@ -479,7 +479,8 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
                     _strQuery =
                         $"(SELECT 0 AS Id, 0 AS CustomerId, Id AS GeolocationId, 0 AS [Default], Province, City, Address, AccurateAddress FROM __Android__Geolocation__ WHERE Id = {startGeoId}) UNION " +
                         $"(SELECT 0 AS Id, 0 AS CustomerId, Id AS GeolocationId, 0 AS [Default], Province, City, Address, AccurateAddress FROM __Android__Geolocation__ WHERE Id = {endGeoId})";
-                    var addresses = ExecuteQuery<CustomerGeolocationInfo>(ref dbConn, _strQuery, ref _errIndex);
+                    var addresses = connection.Query<CustomerGeoLocation, GeoLocation, CustomerGeolocationInfo>(_strQuery,
+                        (cg, g) => new CustomerGeolocationInfo { CustomerGeoLocation = cg, GeoLocation = CodePageReflection<GeoLocation>.fromTadbir(_codepageService, g) }, splitOn: "Province");
                     var start2End = CodePageReflection<CustomerGeolocationInfo>.fromTadbir(_codepageService, addresses.ToList());
                     
                     return (0, start2End);
