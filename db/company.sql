@@ -75,3 +75,53 @@ CREATE TABLE __Android__TourCustomer__ (
     FPId int NOT NULL
 )
 GO
+CREATE TABLE __Android__BrokerTour__ (
+    Id int NOT NULL PRIMARY KEY,
+    BrokerId int NOT NULL,
+    TourId int NOT NULL,
+    Status int NOT NULL DEFAULT 0,          -- BrokerTourStatus
+    AssignTime datetime NULL,
+    StartTime datetime NULL,
+    EndTime datetime NULL,
+    DocType int NOT NULL DEFAULT 0,
+    Options varchar(max) NULL,
+    UserId int NOT NULL DEFAULT 0,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __Broker__ (
+    Id int NOT NULL,
+    Name varchar(100) NULL,
+    PhoneNo varchar(50) NULL,
+    FaxNo varchar(50) NULL,
+    Email varchar(100) NULL,
+    EcCode varchar(50) NULL,
+    Address varchar(500) NULL,
+    ZipCode varchar(20) NULL,
+    BDesc varchar(500) NULL,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CostAccId varchar(20) NULL,
+    CostFAccId int NOT NULL DEFAULT 0,
+    IncomeAccId varchar(20) NULL,
+    IncomeFAccId int NOT NULL DEFAULT 0,
+    CommissionPercent float NOT NULL DEFAULT 0,
+    CommissionAmount float NOT NULL DEFAULT 0,
+    CurrencyVal float NOT NULL DEFAULT 0,
+    CurrencyId int NOT NULL DEFAULT 0,
+    InitBal float NOT NULL DEFAULT 0,
+    UserId int NOT NULL DEFAULT 0,
+    SecId int NOT NULL DEFAULT 0,
+    Type int NOT NULL DEFAULT 0,
+    LRes int NOT NULL DEFAULT 0,
+    DRes float NOT NULL DEFAULT 0,
+    TRes varchar(100) NULL,
+    FPId int NOT NULL,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    CostCCId int NOT NULL DEFAULT 0,
+    CostPrjId int NOT NULL DEFAULT 0,
+    IncomeCCId int NOT NULL DEFAULT 0,
+    IncomePrjId int NOT NULL DEFAULT 0
+)
+GO

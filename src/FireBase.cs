@@ -14,6 +14,16 @@ namespace BaseServices
 {
     public static class Firebase
     {
+        /// <summary>The push service's base address and server key (settings Firebase:BaseAddress, Firebase:ServerKey).</summary>
+        public static string BaseAddress = "https://fcm.googleapis.com";
+        public static string ServerKey = "<FCM_SERVER_KEY>";
+
+        public static void Configure(Microsoft.Extensions.Configuration.IConfiguration configuration)
+        {
+            BaseAddress = configuration["Firebase:BaseAddress"] ?? BaseAddress;
+            ServerKey = configuration["Firebase:ServerKey"] ?? ServerKey;
+        }
+
         #region PushNotification
         /// <summary>
         /// به یا گیرندگان پیام می دهد
@@ -58,11 +68,11 @@ namespace BaseServices
 
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("key", "=<FCM_SERVER_KEY>");
+            httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("key", "=" + ServerKey);
 
             var data = new StringContent(JsonConvert.SerializeObject(message), Encoding.UTF8, "application/json");
 
-            var response = await httpClient.PostAsync("https://fcm.googleapis.com/fcm/send", data);
+            var response = await httpClient.PostAsync(BaseAddress + "/fcm/send", data);
 
 
             // The body is read whatever the HTTP status code.

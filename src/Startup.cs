@@ -29,6 +29,8 @@ namespace BaseServices
             services.AddControllers().AddNewtonsoftJson();
             services.AddHttpContextAccessor();
             services.AddScoped<IGeolocationContract>(sp => new GeolocationRepository(Configuration, sp.GetRequiredService<ICodepageConvertor>(), null, null));
+            services.AddScoped<IFirebaseContract>(sp => new FirebaseRepository(Configuration, sp.GetRequiredService<ICodepageConvertor>(), null, null));
+            Firebase.Configure(Configuration);
             services.AddSingleton<ICodepageConvertor, CodepageConvertor>();
             services.AddSingleton<ISPPCTokenService, SPPCTokenService>();
             services.AddScoped<ISysDataAccessLayer, SysDataAccessLayer>();
