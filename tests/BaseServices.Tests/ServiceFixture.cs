@@ -21,6 +21,8 @@ namespace BaseServices.Tests
         private readonly TdsServer _sqlServer;
         private readonly string _dataFolder;
         public HttpClient Client { get; }
+        public MapServiceStandIn.MapServer MapService { get; }
+        public PushServiceStandIn.PushServer PushService { get; }
         public string SysConnectionString { get; }
 
         public ServiceFixture()
@@ -38,11 +40,16 @@ namespace BaseServices.Tests
                 "--db", "Company=" + Path.Combine(db, "company.sql"), "--seed", "Company=" + Path.Combine(db, "seed-company.sql"),
             });
             SysConnectionString = ConnectionString("__Sys__");
+            MapService = MapServiceStandIn.MapServer.Start(new[] { "--port", "0" });
+            PushService = PushServiceStandIn.PushServer.Start(new[] { "--port", "0",
+                "--tokens", Path.Combine(_dataFolder, "push-tokens.txt"), "--log", Path.Combine(_dataFolder, "push-received.jsonl") });
             _host = Program.BuildWebHost(new[]
             {
                 "--ConnectionStrings:SysConnection=" + SysConnectionString,
                 "--urls", "http://127.0.0.1:0",
                 "--contentRoot", Path.Combine(root, "src"),
+                "--Android:NeshanBaseAddress=http://127.0.0.1:" + MapService.Port,
+                "--Firebase:BaseAddress=http://127.0.0.1:" + PushService.Port,
             });
             _host.Start();
             var address = _host.ServerFeatures.Get<IServerAddressesFeature>().Addresses.First();
@@ -83,6 +90,8 @@ namespace BaseServices.Tests
             Client.Dispose();
             _host.Dispose();
             _sqlServer.Dispose();
+            MapService.Dispose();
+            PushService.Dispose();
             try { Directory.Delete(_dataFolder, true); } catch (IOException) { }
         }
     }
