@@ -158,6 +158,7 @@ namespace SqlServerStandIn
             t = UnionParens(t);
             t = UpdatableCte(t);
             t = Concat(t, ctx);
+            t = SelectNames(t);
             t = Ddl(t);
             return Render(t);
         }
@@ -531,6 +532,37 @@ namespace SqlServerStandIn
             else { o.AddRange(rest); o.Add(new Tok(TK.Word, "WHERE")); }
             o.AddRange(Tokenize("rowid IN (")); o.AddRange(sel); o.Add(new Tok(TK.RP, ")"));
             return o;
+        }
+
+        // ---------------- SELECT col: the column named as written ----------------
+        // SQLite names an unaliased column by its declared spelling (GeoLocationId), SQL Server as the
+        // query writes it (GeolocationId); a dynamic Dapper row is case-sensitive. So a select-list
+        // element that is only a column name (x or t.x) gets AS "x" as written.
+        static List<Tok> SelectNames(List<Tok> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!t[i].Is("SELECT")) continue;
+                int j = i + 1, d = 0, start = j;
+                if (j < t.Count && t[j].IsAny("DISTINCT", "ALL")) start = ++j;
+                for (; j <= t.Count; j++)
+                {
+                    bool end = j == t.Count || t[j].K == TK.Semi || (d == 0 && (t[j].K == TK.RP || t[j].IsAny("FROM", "INTO", "WHERE", "UNION", "ORDER", "GROUP")));
+                    if (end || (d == 0 && t[j].K == TK.Comma))
+                    {
+                        int n = j - start;
+                        var last = t[j - 1];
+                        bool bare = (n == 1 || (n == 3 && t[start].IsName && t[start + 1].K == TK.Dot)) && last.IsName &&
+                                    !last.IsAny("NULL", "DISTINCT", "ALL", "CURRENT_TIMESTAMP", "rowid");
+                        if (bare) { t.InsertRange(j, new[] { new Tok(TK.Word, "AS"), new Tok(TK.QIdent, last.T) }); j += 2; }
+                        if (end) break;
+                        start = j + 1;
+                    }
+                    else if (t[j].K == TK.LP) d++;
+                    else if (t[j].K == TK.RP) d--;
+                }
+            }
+            return t;
         }
 
         // ---------------- string + ----------------

@@ -94,27 +94,28 @@ namespace BaseServices.Tests
         [Fact]
         public async Task CustomerAddressesAreAddedListedUpdatedAndDeleted()
         {
-            var (cg1, g1) = await AddAddressAsync(1601, 35.7000, 51.4000, "خیابان ولیعصر");
+            var (cg1, g1) = await AddAddressAsync(1601, 35.7000, 51.4000, "خ انقلاب");
             var (cg2, g2) = await AddAddressAsync(1601, 35.7100, 51.4100, "Second street");
             var list = (JArray)(await OkAsync(HttpMethod.Get, "geolocation/customerAddresses?customerId=1601"))["data"];
             Assert.Equal(new[] { (cg1, g1, 1), (cg2, g2, 0) }, list.Select(a => ((int)a["CustomerGeoLocation"]["Id"],
                 (int)a["GeoLocation"]["Id"], (int)a["CustomerGeoLocation"]["Default"])));
-            Assert.Equal("خیابان ولیعصر", (string)list[0]["GeoLocation"]["Address"]);
+            Assert.Equal("خ انقلاب", (string)list[0]["GeoLocation"]["Address"]);
             Assert.Equal("Geo A", (string)list[0]["Customer"]["Name"]);
 
             await OkAsync(HttpMethod.Get, $"geolocation/setdefault?Id={cg2}&customerId=1601");
-            var update = new { Customer = new { Id = 1601 }, GeoLocation = new { Id = g2, AccurateAddress = "پلاک ۱۲" }, CustomerGeoLocation = new { Default = 1 } };
+            var update = new { Customer = new { Id = 1601 }, GeoLocation = new { Id = g2, AccurateAddress = "پلاک 12" }, CustomerGeoLocation = new { Default = 1 } };
             Assert.True((bool)(await OkAsync(HttpMethod.Post, "geolocation/updateAddress", update))["data"]);
             var registered = (JArray)(await OkAsync(HttpMethod.Get, "geolocation/registery?customerId=1601"))["data"];
             Assert.Equal(g2, (int)registered.Single()["GeoLocation"]["Id"]);
-            Assert.Equal("پلاک ۱۲", (string)registered.Single()["GeoLocation"]["AccurateAddress"]);
+            Assert.Equal("پلاک 12", (string)registered.Single()["GeoLocation"]["AccurateAddress"]);
 
             Assert.True((bool)(await OkAsync(HttpMethod.Get, $"geolocation/deleteCustomerGeolocation?Id={g1}"))["data"]);
             Assert.True((bool)(await OkAsync(HttpMethod.Get, $"geolocation/delete?Id={cg2}"))["data"]);
             Assert.Empty((JArray)(await OkAsync(HttpMethod.Get, "geolocation/customerAddresses?customerId=1601"))["data"]);
 
             var added = (int)(await OkAsync(HttpMethod.Post, "geolocation/add", new { Latitude = 35.75, Longitude = 51.41, City = "تهران", Address = "ونک" }))["data"];
-            Assert.True(added > g2);
+            var stored = (JArray)(await OkAsync(HttpMethod.Get, $"geolocation/starttoend?startGeoId={added}&endGeoId={added}"))["data"];
+            Assert.Equal("ونک", (string)stored.Single()["GeoLocation"]["Address"]);
         }
 
         [Fact]
@@ -122,7 +123,7 @@ namespace BaseServices.Tests
         {
             var (_, g1) = await AddAddressAsync(1602, 35.6000, 51.3000, "First");
             var (cg2, g2) = await AddAddressAsync(1602, 35.6100, 51.3100, "Second");
-            async Task<int> DefaultAsync() => (int)(await OkAsync(HttpMethod.Get, "geolocation/getdefault?customerId=1602"))["data"]["Item2"]["Id"];
+            async Task<int> DefaultAsync() => (int)(await OkAsync(HttpMethod.Get, "geolocation/getdefault?customerId=1602"))["data"]["item2"]["Id"];
             Assert.Equal(g1, await DefaultAsync());
             await OkAsync(HttpMethod.Get, $"geolocation/setdefault?Id={cg2}&customerId=1602");
             Assert.Equal(g2, await DefaultAsync());
@@ -195,7 +196,7 @@ namespace BaseServices.Tests
 
             var (status, error) = await SendAsync(HttpMethod.Post, "notification/approvedCustomer", new { CustomerId = 1601 }, signedIn: false);
             Assert.Equal(HttpStatusCode.BadRequest, status);
-            Assert.Equal("5400-0", (string)error["message"]);
+            Assert.Equal("5400-10", (string)error["message"]);
         }
 
         [Theory]

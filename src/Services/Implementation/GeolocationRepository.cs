@@ -480,7 +480,7 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
                         $"(SELECT 0 AS Id, 0 AS CustomerId, Id AS GeolocationId, 0 AS [Default], Province, City, Address, AccurateAddress FROM __Android__Geolocation__ WHERE Id = {startGeoId}) UNION " +
                         $"(SELECT 0 AS Id, 0 AS CustomerId, Id AS GeolocationId, 0 AS [Default], Province, City, Address, AccurateAddress FROM __Android__Geolocation__ WHERE Id = {endGeoId})";
                     var addresses = connection.Query<CustomerGeoLocation, GeoLocation, CustomerGeolocationInfo>(_strQuery,
-                        (cg, g) => new CustomerGeolocationInfo { CustomerGeoLocation = cg, GeoLocation = CodePageReflection<GeoLocation>.fromTadbir(_codepageService, g) }, splitOn: "Province");
+                        (cg, g) => new CustomerGeolocationInfo { CustomerGeoLocation = cg, GeoLocation = CodePageReflection<GeoLocation>.fromTadbir(_codepageService, g) }, splitOn: "Default");
                     var start2End = CodePageReflection<CustomerGeolocationInfo>.fromTadbir(_codepageService, addresses.ToList());
                     
                     return (0, start2End);
