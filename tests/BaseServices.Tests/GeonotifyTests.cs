@@ -138,16 +138,16 @@ namespace BaseServices.Tests
         [Fact]
         public async Task ProximitySearchFindsTheDefaultAddressesWithinTheRadiusAndStartToEndGivesBothEnds()
         {
-            var (_, near) = await AddAddressAsync(1603, 29.6000, 52.5500, "Near");
+            var (_, near) = await AddAddressAsync(1603, 29.6000, 52.5500, "خ زند");
             var (_, far) = await AddAddressAsync(1604, 29.6135, 52.5500, "1.5 km north");
-            async Task<int[]> FoundAsync(int km) =>
+            async Task<(int, string)[]> FoundAsync(int km) =>
                 ((JArray)(await OkAsync(HttpMethod.Get, $"geolocation/getCustomerGeolocationsByProximitySearch?pointLatitude=29.6&pointLongitude=52.55&distanceOnKm={km}"))["data"])
-                .Select(i => (int)i["Customer"]["Id"]).ToArray();
-            Assert.Equal(new[] { 1603 }, await FoundAsync(1));
-            Assert.Equal(new[] { 1603, 1604 }, await FoundAsync(2));
+                .Select(i => ((int)i["Customer"]["Id"], (string)i["GeoLocation"]["Address"])).ToArray();
+            Assert.Equal(new[] { (1603, "خ زند") }, await FoundAsync(1));
+            Assert.Equal(new[] { (1603, "خ زند"), (1604, "1.5 km north") }, await FoundAsync(2));
 
             var ends = (JArray)(await OkAsync(HttpMethod.Get, $"geolocation/starttoend?startGeoId={near}&endGeoId={far}"))["data"];
-            Assert.Equal(new[] { (near, "Near"), (far, "1.5 km north") },
+            Assert.Equal(new[] { (near, "خ زند"), (far, "1.5 km north") },
                 ends.Select(e => ((int)e["CustomerGeoLocation"]["GeoLocationId"], (string)e["GeoLocation"]["Address"])));
         }
 

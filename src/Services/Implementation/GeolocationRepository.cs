@@ -608,7 +608,7 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
                             {
                                 Customer = CodePageReflection<Customer>.fromTadbir(_codepageService, t.Customer),
                                 CustomerGeoLocation = t.CustomerGeoLocation,
-                                GeoLocation = t.GeoLocation
+                                GeoLocation = CodePageReflection<GeoLocation>.fromTadbir(_codepageService, t.GeoLocation)
                             });
                     }
                     
