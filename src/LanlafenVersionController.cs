@@ -9,6 +9,7 @@ using Swashbuckle.AspNetCore.Annotations;
 using System.Reflection;
 using System.Diagnostics;
 using MinoTo;
+using BaseServices.Repository.Contract;
 using System.Net.Http;
 using System.Text;
 using Microsoft.AspNetCore.Authorization;
@@ -20,7 +21,7 @@ namespace BaseServices
     [Produces("application/json")]
     public class LanlafenVersionController : Controller
     {
-        private readonly IWSDataAccessLayer _wsDataAccessLayer;
+        private readonly WSDataAccessLayer _wsDataAccessLayer;
         private readonly ISysDataAccessLayer _sysDataAccessLayer;
 
         [HttpGet]
@@ -170,7 +171,7 @@ namespace BaseServices
             return new ObjectResult(webChangeLog);
         }
 
-        public LanlafenVersionController(IWSDataAccessLayer wsDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
+        public LanlafenVersionController(WSDataAccessLayer wsDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
         {
             _wsDataAccessLayer = wsDataAccessLayer;
             _sysDataAccessLayer = sysDataAccessLayer;

@@ -9,6 +9,8 @@ using BaseServices.LanlafenImport;
 using BaseServices.LanlafenImport.Models;
 using Dapper;
 using MinoTo;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {

@@ -28,6 +28,7 @@ namespace BaseServices.Repository.Contract {
 		bool LanlafenLogEvent(EventLog eventLog);
 		bool IsAdmin(int nUserId);
 		Task<(Object ajaxResult, object detailInfo)> GetUserAccessibleWorkspaces(int nUserId, bool bPayroll = false);
+		WorkSpace[] GetUserAccessibleWorkspaces(int nUserId, bool bPayroll, out string exceptionStr);
 		Task<(Object ajaxResult, object detailInfo)> GetAccessibleAndroidWorkspaces();
 		/// <summary>
 		/// Errors are reported through exceptionStr.
