@@ -68,7 +68,7 @@ namespace BaseServices.Tests
             for (int i = 0; i < 100; i++)
             {
                 var session = (JObject)await Ok(HttpMethod.Get, $"api/import/session/{sessionId}");
-                if ((int)session["Status"] != 0 && (int)session["Status"] != 1) return session;
+                if ((int)session["status"] != 0 && (int)session["status"] != 1) return session;
                 await Task.Delay(100);
             }
             throw new TimeoutException("session " + sessionId);
@@ -81,15 +81,15 @@ namespace BaseServices.Tests
         public async Task ProjectsAreCreatedReadChangedAndDeleted()
         {
             var project = await NewProject("UDTestImportProjects");
-            int id = (int)project["Id"];
-            Assert.Equal(new[] { "Code", "Name", "Amount", "SessionId", "ExcelRow" }, project["Fields"].Select(f => (string)f["Name"]));
-            Assert.Contains(project["Scripts"], s => (int)s["SpecialType"] == 1 && ((string)s["SQL"]).Contains("CREATE TABLE UDTestImportProjects"));
+            int id = (int)project["id"];
+            Assert.Equal(new[] { "Code", "Name", "Amount", "SessionId", "ExcelRow" }, project["fields"].Select(f => (string)f["name"]));
+            Assert.Contains(project["scripts"], s => (int)s["specialType"] == 1 && ((string)s["sql"]).Contains("CREATE TABLE UDTestImportProjects"));
 
-            Assert.Contains(await Ok(HttpMethod.Get, "api/import/project"), p => (int)p["Id"] == id);
-            project["Name"] = "renamed " + id;
-            project["Description"] = "changed";
+            Assert.Contains(await Ok(HttpMethod.Get, "api/import/project"), p => (int)p["id"] == id);
+            project["name"] = "renamed " + id;
+            project["description"] = "changed";
             await Ok(HttpMethod.Put, "api/import/project/1", project);
-            Assert.Equal("changed", (string)(await Ok(HttpMethod.Get, $"api/import/project/{id}"))["Description"]);
+            Assert.Equal("changed", (string)(await Ok(HttpMethod.Get, $"api/import/project/{id}"))["description"]);
 
             await Ok(HttpMethod.Delete, $"api/import/project?id={id}");
             Assert.Equal("Not Found", (await Send(HttpMethod.Get, $"api/import/project/{id}")).Body);
@@ -111,37 +111,37 @@ namespace BaseServices.Tests
         public async Task FieldsAreMappedAndKeptOnRefresh()
         {
             var project = await NewProject("UDTestImportFields");
-            int id = (int)project["Id"];
+            int id = (int)project["id"];
             Assert.Contains("UDTestImportFields", (await Ok(HttpMethod.Get, "api/import/tables?workspaceId=1&payroll=false")).Select(t => (string)t));
 
             var fields = await Ok(HttpMethod.Get, $"api/import/project/{id}/fields");
-            Assert.Equal(new[] { "A", "B", "C", "", "" }, fields.Select(f => (string)f["ExcelColumn"]));
-            Assert.Equal(new[] { 2, 2, 2, 4, 3 }, fields.Select(f => (int)f["SourceValue"]));
+            Assert.Equal(new[] { "A", "B", "C", "", "" }, fields.Select(f => (string)f["excelColumn"]));
+            Assert.Equal(new[] { 2, 2, 2, 4, 3 }, fields.Select(f => (int)f["sourceValue"]));
             var amount = fields[2];
-            amount["ExcelColumn"] = "E";
+            amount["excelColumn"] = "E";
             await Ok(HttpMethod.Put, "api/import/field", amount);
 
             var refreshed = await Ok(HttpMethod.Put, $"api/import/project/1/refresh/{id}");
-            Assert.Equal(new[] { "A", "B", "E", "", "" }, refreshed.Select(f => (string)f["ExcelColumn"]));
+            Assert.Equal(new[] { "A", "B", "E", "", "" }, refreshed.Select(f => (string)f["excelColumn"]));
         }
 
         [Fact]
         public async Task ScriptsAndParametersAreKeptPerProject()
         {
-            int id = (int)(await NewProject("UDTestImportScripts"))["Id"];
+            int id = (int)(await NewProject("UDTestImportScripts"))["id"];
             await AddScript(id, 2, "UPDATE UDTestImportScripts SET Amount = 0");
             var script = (JObject)await Ok(HttpMethod.Post, "api/import/script", new { ProjectId = id, ScriptType = 2, SQL = "SELECT 1", Description = "second" });
-            Assert.Equal(3, (int)script["Id"]);
-            Assert.Equal(2, (int)script["ScriptOrder"]);
-            script["SQL"] = "SELECT 2";
+            Assert.Equal(3, (int)script["id"]);
+            Assert.Equal(2, (int)script["scriptOrder"]);
+            script["sql"] = "SELECT 2";
             await Ok(HttpMethod.Put, "api/import/script", script);
             await Ok(HttpMethod.Delete, $"api/import/project/{id}/script/2");
             var scripts = await Ok(HttpMethod.Get, $"api/import/project/{id}/scripts");
-            Assert.Equal(new[] { "CREATE TABLE", "SELECT 2" }, scripts.Select(s => ((string)s["SQL"]).Contains("CREATE TABLE") ? "CREATE TABLE" : (string)s["SQL"]));
+            Assert.Equal(new[] { "CREATE TABLE", "SELECT 2" }, scripts.Select(s => ((string)s["sql"]).Contains("CREATE TABLE") ? "CREATE TABLE" : (string)s["sql"]));
 
             var para = await Ok(HttpMethod.Post, "api/import/para", new { ProjectId = id, Name = "@pRate", FriendlyName = "rate", Value = "2" });
-            Assert.Equal(1, (int)para["Id"]);
-            Assert.Equal("@pRate", (string)(await Ok(HttpMethod.Get, $"api/import/project/{id}"))["Parameters"][0]["Name"]);
+            Assert.Equal(1, (int)para["id"]);
+            Assert.Equal("@pRate", (string)(await Ok(HttpMethod.Get, $"api/import/project/{id}"))["parameters"][0]["name"]);
         }
 
         [Fact]
@@ -169,24 +169,24 @@ namespace BaseServices.Tests
         public async Task ACsvFileIsImportedIntoTheStagingTableAndLogged()
         {
             var project = await NewProject("UDTestImportCsv", new { SourceType = 1, TextType = 0, Separator = ",", CodePage = "UTF-8" });
-            int id = (int)project["Id"];
+            int id = (int)project["id"];
             await AddScript(id, 2, "UPDATE UDTestImportCsv SET Amount = Amount * @pRate WHERE SessionId = @pSessionId");
             await Ok(HttpMethod.Post, "api/import/para", new { ProjectId = id, Name = "@pRate", Value = "1" });
 
             var session = await Run(id, "a.csv", Encoding.UTF8.GetBytes("Code,Name,Amount\n1,Ali,10.5\n2,رضا,20\n"), ("paramValues", "2"));
-            Assert.Equal(4, (int)session["Status"]);
-            Assert.Equal(100.0, (double)session["Progress"]);
-            int sessionId = (int)session["Id"];
+            Assert.Equal(4, (int)session["status"]);
+            Assert.Equal(100.0, (double)session["progress"]);
+            int sessionId = (int)session["id"];
             using var cn = new System.Data.SqlClient.SqlConnection(_service.ConnectionString("Company"));
             var rows = Dapper.SqlMapper.Query<(int, string, double, int, int)>(cn, "SELECT Code, Name, Amount, SessionId, ExcelRow FROM UDTestImportCsv ORDER BY Code").ToArray();
             Assert.Equal(new[] { (1, "Ali", 21.0, sessionId, 1), (2, "رضا", 40.0, sessionId, 2) }, rows);
 
             var rowLogs = await Ok(HttpMethod.Get, $"api/import/session/logs/rows/{sessionId}");
             Assert.Equal(2, rowLogs.Count());
-            Assert.Contains("INSERT INTO [UDTestImportCsv]", (string)rowLogs[0]["InsertScript"]);
+            Assert.Contains("INSERT INTO [UDTestImportCsv]", (string)rowLogs[0]["insertScript"]);
             var scriptLogs = await Ok(HttpMethod.Get, $"api/import/session/logs/script/{sessionId}");
-            Assert.Equal(new[] { 2 }, scriptLogs.Where(l => (int)l["ScriptId"] != 1).Select(l => (int)l["Result"]));
-            Assert.Contains(await Ok(HttpMethod.Get, "api/import/session?PageNumber=1&PageSize=50"), s => (int)s["Id"] == sessionId);
+            Assert.Equal(new[] { 2 }, scriptLogs.Where(l => (int)l["scriptId"] != 1).Select(l => (int)l["result"]));
+            Assert.Contains(await Ok(HttpMethod.Get, "api/import/session?PageNumber=1&PageSize=50"), s => (int)s["id"] == sessionId);
             var (_, dump) = await Send(HttpMethod.Get, $"api/import/session/{sessionId}/sqldump");
             Assert.Contains("INSERT INTO [UDTestImportCsv]", dump);
             Assert.Contains("SET Amount = Amount * @pRate", dump);
@@ -195,10 +195,10 @@ namespace BaseServices.Tests
         [Fact]
         public async Task AnExcelSheetIsImportedAfterItsSkippedRows()
         {
-            int id = (int)(await NewProject("UDTestImportXlsx"))["Id"];
+            int id = (int)(await NewProject("UDTestImportXlsx"))["id"];
             var xlsx = Xlsx(2, new object[] { "code", "name", "amount" }, new object[] { 7, "x", 1.25 }, new object[] { 8, "y", 2 }, new object[] { 9, "z", 3 });
             var session = await Run(id, "a.xlsx", xlsx, ("skipRows", "3"), ("rowLimit", "2"));
-            Assert.True((int)session["Status"] == 4, (string)session["ExceptionString"]);
+            Assert.True((int)session["status"] == 4, (string)session["exceptionString"]);
             using var cn = new System.Data.SqlClient.SqlConnection(_service.ConnectionString("Company"));
             var rows = Dapper.SqlMapper.Query<(int, string, double, int)>(cn, "SELECT Code, Name, Amount, ExcelRow FROM UDTestImportXlsx ORDER BY Code").ToArray();
             Assert.Equal(new[] { (7, "x", 1.25, 4), (8, "y", 2.0, 5) }, rows);
@@ -207,55 +207,55 @@ namespace BaseServices.Tests
         [Fact]
         public async Task AFailingScriptFailsTheSessionAndIsLogged()
         {
-            int id = (int)(await NewProject("UDTestImportFail"))["Id"];
+            int id = (int)(await NewProject("UDTestImportFail"))["id"];
             await AddScript(id, 0, "UPDATE UDNoSuchTable SET X = 1");
             var session = await Run(id, "a.xlsx", Xlsx(0, new object[] { "h" }, new object[] { 1 }));
-            Assert.Equal(3, (int)session["Status"]);
-            var errors = await Ok(HttpMethod.Get, $"api/import/session/logs/script/{(int)session["Id"]}?onlyErrors=true");
-            Assert.Contains("UDNoSuchTable", (string)errors.Single()["Exception"]);
-            Assert.Equal((HttpStatusCode.BadRequest, "این جلسه در حال اجرا نیست."), await Send(HttpMethod.Post, $"api/import/cancel/{(int)session["Id"]}"));
+            Assert.Equal(3, (int)session["status"]);
+            var errors = await Ok(HttpMethod.Get, $"api/import/session/logs/script/{(int)session["id"]}?onlyErrors=true");
+            Assert.Contains("UDNoSuchTable", (string)errors.Single()["exception"]);
+            Assert.Equal((HttpStatusCode.BadRequest, "این جلسه در حال اجرا نیست."), await Send(HttpMethod.Post, $"api/import/cancel/{(int)session["id"]}"));
         }
 
         [Fact]
         public async Task ValidationRowsPauseTheSessionWhichIsResumedOrCanceled()
         {
-            int id = (int)(await NewProject("UDTestImportCheck"))["Id"];
+            int id = (int)(await NewProject("UDTestImportCheck"))["id"];
             await AddScript(id, 1, "SELECT Code, Name FROM UDTestImportCheck WHERE Amount > 5", ignorable: true);
             await AddScript(id, 2, "UPDATE UDTestImportCheck SET Name = 'done'");
             var xlsx = Xlsx(0, new object[] { "code", "name", "amount" }, new object[] { 1, "a", 9 });
 
             var paused = await Run(id, "a.xlsx", xlsx);
-            Assert.Equal(5, (int)paused["Status"]);
-            int sessionId = (int)paused["Id"];
+            Assert.Equal(5, (int)paused["status"]);
+            int sessionId = (int)paused["id"];
             var results = await Ok(HttpMethod.Get, $"api/import/session/verification/results?id={sessionId}");
-            Assert.Equal(1, (int)JObject.Parse((string)results.Single()["Result"])["Code"]);
+            Assert.Equal(1, (int)JObject.Parse((string)results.Single()["result"])["Code"]);
             var (status, _) = await Send(HttpMethod.Get, $"api/import/session/verification/results/excel?id={sessionId}");
             Assert.Equal(HttpStatusCode.OK, status);
 
             await Ok(HttpMethod.Post, $"api/import/resume/{sessionId}");
-            for (int i = 0; i < 50 && (int)(await Ok(HttpMethod.Get, $"api/import/session/{sessionId}"))["Status"] == 0; i++) await Task.Delay(100);
-            Assert.Equal(4, (int)(await Ok(HttpMethod.Get, $"api/import/session/{sessionId}"))["Status"]);
+            for (int i = 0; i < 50 && (int)(await Ok(HttpMethod.Get, $"api/import/session/{sessionId}"))["status"] == 0; i++) await Task.Delay(100);
+            Assert.Equal(4, (int)(await Ok(HttpMethod.Get, $"api/import/session/{sessionId}"))["status"]);
             using var cn = new System.Data.SqlClient.SqlConnection(_service.ConnectionString("Company"));
             Assert.Equal("done", Dapper.SqlMapper.ExecuteScalar<string>(cn, "SELECT Name FROM UDTestImportCheck"));
 
             var second = await Run(id, "a.xlsx", xlsx);
-            await Ok(HttpMethod.Post, $"api/import/cancel/{(int)second["Id"]}");
-            Assert.Equal(2, (int)(await Ok(HttpMethod.Get, $"api/import/session/{(int)second["Id"]}"))["Status"]);
-            await Ok(HttpMethod.Delete, $"api/import/session/{(int)second["Id"]}");
-            Assert.Equal("", (await Send(HttpMethod.Get, $"api/import/session/{(int)second["Id"]}")).Body);
+            await Ok(HttpMethod.Post, $"api/import/cancel/{(int)second["id"]}");
+            Assert.Equal(2, (int)(await Ok(HttpMethod.Get, $"api/import/session/{(int)second["id"]}"))["status"]);
+            await Ok(HttpMethod.Delete, $"api/import/session/{(int)second["id"]}");
+            Assert.Equal("", (await Send(HttpMethod.Get, $"api/import/session/{(int)second["id"]}")).Body);
         }
 
         [Fact]
         public async Task ProjectsTravelAsZipAndAsDesktopXml()
         {
             var project = await NewProject("UDTestImportFiles");
-            int id = (int)project["Id"];
+            int id = (int)project["id"];
             await AddScript(id, 2, "SELECT 1");
 
             var zip = await _service.Client.SendAsync(WithFile(HttpMethod.Post, $"api/import/zip/save/{id}", "sample.csv", Encoding.UTF8.GetBytes("1,a")));
             var zipBytes = await zip.Content.ReadAsByteArrayAsync();
             var loaded = await Ok(HttpMethod.Post, "api/import/zip/load/1/false", content: Form("p.zip", zipBytes));
-            Assert.Equal("project UDTestImportFiles 2", (string)loaded["Name"]);
+            Assert.Equal("project UDTestImportFiles 2", (string)loaded["name"]);
             var sample = await _service.Client.SendAsync(WithFile(HttpMethod.Post, "api/import/zip/sample/download", "p.zip", zipBytes));
             Assert.Equal("1,a", await sample.Content.ReadAsStringAsync());
 
@@ -267,9 +267,9 @@ namespace BaseServices.Tests
             Assert.Contains("<TempTableName>UDTestImportFiles</TempTableName>", xml);
             xml = xml.Replace("UDTestImportFiles", "UDTestImportFromXml");
             var created = await Ok(HttpMethod.Post, "api/import/xml/1/true", content: Form("desk.xml", Encoding.UTF8.GetBytes(xml)));
-            Assert.Equal("UDTestImportFromXml", (string)created["TempTableName"]);
-            Assert.Equal(new[] { "A", "B", "C", "", "" }, created["Fields"].Select(f => (string)f["ExcelColumn"]));
-            Assert.Contains(created["Scripts"], s => (string)s["SQL"] == "SELECT 1");
+            Assert.Equal("UDTestImportFromXml", (string)created["tempTableName"]);
+            Assert.Equal(new[] { "A", "B", "C", "", "" }, created["fields"].Select(f => (string)f["excelColumn"]));
+            Assert.Contains(created["scripts"], s => (string)s["sql"] == "SELECT 1");
         }
 
         private HttpRequestMessage WithFile(HttpMethod method, string uri, string fileName, byte[] file)
