@@ -45,7 +45,7 @@ namespace BaseServices.Tests
             Assert.Equal("1.0.0", JToken.Parse(body).ToString());
             var (unknown, error) = await GetAsync("api/version/db?workspaceId=99", signIn);
             Assert.Equal(HttpStatusCode.BadRequest, unknown);
-            Assert.StartsWith("GetDatabaseVersion : ws == null", error);
+            Assert.StartsWith("GetDatabaseVersion : ws == null", JToken.Parse(error).ToString());
         }
 
         [Fact]
