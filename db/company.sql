@@ -349,3 +349,140 @@ BEGIN
     RETURN (SELECT COALESCE(SUM(Amount), 0) FROM __PayImprestArticle__ WHERE ImprestId = @ImprestId AND FPId = @FPId AND Id <> @ExcludeId)
 END
 GO
+
+-- cartable: the workflow (work items sent between users and groups, operations, folders,
+-- attachments of documents and report rows).
+CREATE TABLE __WFActivityType__ (
+    Id int NOT NULL PRIMARY KEY,
+    Name varchar(50) NOT NULL DEFAULT '',
+    TDesc varchar(255) NULL,
+    IsSys bit NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __WFOperationType__ (
+    Id int NOT NULL PRIMARY KEY,
+    Name varchar(50) NOT NULL DEFAULT '',
+    DescIsReq bit NOT NULL DEFAULT 0,
+    ODesc varchar(255) NULL,
+    DefOrder int NOT NULL DEFAULT 0,
+    DefHidden bit NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __WFActivity__ (
+    Id int NOT NULL PRIMARY KEY,
+    ANo int NOT NULL,
+    ADate datetime NULL,
+    ATime datetime NULL,
+    FromId int NOT NULL DEFAULT 0,
+    FromName varchar(50) NULL,
+    SenderId int NOT NULL DEFAULT 0,
+    SenderName varchar(50) NULL,
+    Receivers varchar(max) NULL,
+    CCReceivers varchar(max) NULL,
+    TypeId int NOT NULL DEFAULT 0,
+    Subject varchar(255) NULL,
+    Content varchar(max) NULL,
+    RefId int NOT NULL DEFAULT 0,
+    RefType int NOT NULL DEFAULT 0,
+    Priority int NOT NULL DEFAULT 1,
+    Secret bit NOT NULL DEFAULT 0,
+    Published bit NOT NULL DEFAULT 0,
+    Archived bit NOT NULL DEFAULT 0,
+    OpStatus int NOT NULL DEFAULT 1,        -- 0: an operation the sender has not seen
+    SeqNumber int NOT NULL DEFAULT 0,
+    CDate datetime NULL,
+    CTime datetime NULL
+)
+GO
+-- One row a receiver (group members each get their own, with the group's id and name).
+CREATE TABLE __WFWorkItem__ (
+    ActivityId int NOT NULL,
+    Id int NOT NULL,
+    ReceiverId int NOT NULL,
+    ReceiverName varchar(50) NULL,
+    GroupId int NOT NULL DEFAULT 0,
+    GroupName varchar(50) NULL,
+    RcvType int NOT NULL DEFAULT 0,         -- ActivityRcvType
+    Status bit NOT NULL DEFAULT 0,          -- 1: seen
+    OpStatus int NOT NULL DEFAULT 1,        -- 0: an operation the receiver has not seen
+    FolderId int NOT NULL DEFAULT 0,
+    LastVisitedOperationId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (ActivityId, Id)
+)
+GO
+CREATE TABLE __WFOperation__ (
+    ActivityId int NOT NULL,
+    Id int NOT NULL,
+    RefOpId int NOT NULL DEFAULT 0,
+    TypeId int NOT NULL,
+    FromId int NOT NULL DEFAULT 0,
+    FromName varchar(50) NULL,
+    UserId int NOT NULL,
+    UserName varchar(50) NULL,
+    IsPrivate bit NOT NULL DEFAULT 0,
+    ODate datetime NULL,
+    OTime datetime NULL,
+    ODesc varchar(max) NULL,
+    SeqNumber int NOT NULL DEFAULT 0,
+    PRIMARY KEY (ActivityId, Id)
+)
+GO
+CREATE TABLE __WFFolder__ (
+    Id int NOT NULL PRIMARY KEY,
+    Name varchar(50) NOT NULL,
+    FDesc varchar(255) NULL,
+    UserId int NOT NULL
+)
+GO
+CREATE TABLE __WFAttachment__ (
+    ActivityId int NOT NULL,
+    Id int NOT NULL,
+    Name varchar(255) NULL,
+    AttachmentType int NOT NULL,            -- WFAttachmentType
+    UserId int NOT NULL DEFAULT 0,
+    UserName varchar(50) NULL,
+    SysId int NOT NULL DEFAULT 0,
+    FormId int NOT NULL DEFAULT 0,
+    SubFormId int NOT NULL DEFAULT 0,
+    ObjFPId int NOT NULL DEFAULT 0,
+    StoreId int NOT NULL DEFAULT 0,         -- a list's __WFKeyValueStore__
+    ImageId int NOT NULL DEFAULT 0,
+    ADate datetime NULL,
+    ATime datetime NULL,
+    ADesc varchar(255) NULL,
+    PRIMARY KEY (ActivityId, Id)
+)
+GO
+CREATE TABLE __WFArgument__ (
+    ActivityId int NOT NULL,
+    AttachmentId int NOT NULL,
+    Id int NOT NULL,
+    AName varchar(50) NULL,
+    ADataType varchar(20) NULL,
+    AValue varchar(255) NULL,
+    PRIMARY KEY (ActivityId, AttachmentId, Id)
+)
+GO
+CREATE TABLE __WFKeyValueStore__ (
+    Id int NOT NULL PRIMARY KEY,
+    Title varchar(255) NULL
+)
+GO
+-- A tree of nodes: FormInfo, Fields (Field: Width, Format, DecimalPoint) and Records (Record: cells).
+CREATE TABLE __WFKeyValue__ (
+    StoreId int NOT NULL,
+    Id int NOT NULL,
+    ParentId int NOT NULL DEFAULT 0,
+    KeyName varchar(255) NULL,
+    RecordValue varchar(max) NULL,
+    PRIMARY KEY (StoreId, Id)
+)
+GO
+-- Activity ids handed out and not yet written.
+CREATE TABLE __WFReserved__ (
+    Id int NOT NULL PRIMARY KEY,
+    UserId int NOT NULL DEFAULT 0
+)
+GO
+ALTER TABLE __BinAppendix__ ADD OldAppendixNo int NOT NULL DEFAULT 0
+GO

@@ -13,3 +13,10 @@ INSERT INTO __PayImprestType__ (Id, AmountLimit, ArticleAmountLimit, UseRemAmoun
 GO
 INSERT INTO __Enroll__ (ugId, ugName, ugFlag) VALUES (1, 'admin', 0), (2, 'user2', 0)
 GO
+
+-- cartable: work item types and operation types (1, 2 and 17 are the system's own).
+INSERT INTO __WFActivityType__ (Id, Name, TDesc, IsSys) VALUES (1, 'Letter', '', 0), (2, 'Request', '', 0), (3, 'System', '', 1)
+GO
+INSERT INTO __WFOperationType__ (Id, Name, DescIsReq, ODesc, DefOrder, DefHidden) VALUES
+    (1, 'Sent', 0, '', 0, 1), (2, 'Referred', 0, '', 0, 1), (3, 'Done', 0, '', 1, 0), (4, 'Reply', 1, '', 2, 0), (17, 'Archived', 0, '', 0, 1)
+GO

@@ -15,3 +15,8 @@ INSERT INTO __WorkSpace__ (Id, Name, MdbPath, WSType, IsAndroid, PayImprest) VAL
 GO
 INSERT INTO __WSAccess__ (WSId, ugId) VALUES (1, 100)
 GO
+
+-- cartable: the group "staff" may use the whole cartable (work, referral, archive, folders).
+INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
+    (100, 155, 5, '11111111111'), (100, 155, 6, '11111111111'), (100, 155, 7, '11111111111'), (100, 155, 8, '11111111111')
+GO

@@ -3,3 +3,4 @@ namespace BaseServices.BaseModels { }
 namespace BaseServices.Validations { }
 namespace BaseServices.Contexts { }
 namespace LanlafenScheduling { }
+namespace MinoTo.Extension { }

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Identity;
 using System.Transactions;
 using System.Web;
 using MinoTo;
+using BaseServices.Repository.Contract;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting.Internal;
 

@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using MinoTo;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {

@@ -7,6 +7,8 @@ using System.Linq;
 using Dapper;
 
 using MinoTo;
+using BaseServices.Models;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {

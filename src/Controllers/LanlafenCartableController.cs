@@ -11,6 +11,8 @@ using System.Security.Claims;
 using MinoTo.Extension;
 using System.Dynamic;
 using LanlafenCodePageServices;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices.Controllers
 {
@@ -18,9 +20,9 @@ namespace BaseServices.Controllers
     [Route("api/cartable")]
     public class LanlafenCartableController : Controller
     {
-        protected readonly IWSDataAccessLayer _wSDataAccessLayer;
+        protected readonly WSDataAccessLayer _wSDataAccessLayer;
         protected readonly ISysDataAccessLayer _sysDataAccessLayer;
-        public LanlafenCartableController(IWSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
+        public LanlafenCartableController(WSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
         {
             _wSDataAccessLayer = wSDataAccessLayer;
             _sysDataAccessLayer = sysDataAccessLayer;

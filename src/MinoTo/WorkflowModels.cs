@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BaseServices;
 
 
 namespace MinoTo
@@ -18,7 +19,7 @@ namespace MinoTo
         public int GroupId { get; set; }
         public string GroupName { get; set; }
         public ActivityRcvType RcvType { get; set; }
-        public WFWorkItemStatus Status { get; set; }
+        public bool Status { get; set; }
         public int OpStatus { get; set; }
         public bool HasSeenLastOperation { get; set; }
         public int FolderId { get; set; }

@@ -63,5 +63,6 @@ namespace BaseServices.Repository.Contract {
 		Task<string> CheckPayImprestLoginForUserAsync(int userId);
 		Task<WorkSpace> GetPayImprestWorkspaceAsync(int userId);
 		Task<int> PayImprestGetMaxBinFileSizeForUserAsync(int userId);
+		Task<Tuple<LanlafenUserGroup[], string>> GetUsersAndGroupsAsync(bool users, bool groups);
     }
 }
