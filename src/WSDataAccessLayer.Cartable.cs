@@ -313,6 +313,9 @@ namespace BaseServices
                 op.Appendixes = _GetBinAppendicesStructured(connection, 155, 2, op.Id, activityId, 0, userId);
                 op.Replies = operations.Where(r => r.RefOpId == op.Id && r.RefOpId != 0).ToArray();
             }
+            int lastOpId = operations.Count == 0 ? 0 : operations.Max(o => o.Id);
+            foreach (var w in activity.WorkItems)
+                w.HasSeenLastOperation = w.LastVisitedOperationId >= lastOpId;
             activity.Operations = operations.Where(op => op.RefOpId == 0 || !operations.Any(o => o.Id == op.RefOpId)).ToArray();
 
             activity.Attachments = (await dapper.QueryAsync<WFAttachment>(
@@ -339,7 +342,7 @@ namespace BaseServices
             if (activity.WorkItem != null)
                 await dapper.ExecuteAsync(
                     "UPDATE __WFWorkItem__ SET Status = 1, OpStatus = 1, LastVisitedOperationId = @last WHERE ActivityId = @activityId AND ReceiverId = @userId",
-                    new { last = operations.Count == 0 ? 0 : operations.Max(o => o.Id), activityId, userId });
+                    new { last = lastOpId, activityId, userId });
             if (isSender)
                 await dapper.ExecuteAsync("UPDATE __WFActivity__ SET OpStatus = 1 WHERE Id = @activityId", new { activityId });
             return new Tuple<WFActivity, string>(activity, null);
