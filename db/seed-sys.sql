@@ -15,6 +15,9 @@ INSERT INTO __WorkSpace__ (Id, Name, MdbPath, WSType, IsAndroid, PayImprest) VAL
 GO
 INSERT INTO __WSAccess__ (WSId, ugId) VALUES (1, 100)
 GO
+-- acccust: the administrator is a mobile-app user of workspace 1 (the api/accounting and api/customerGroup routes need one).
+INSERT INTO __AndroidUser__ (UserId, WSId, RoleId, Role) VALUES (1, 1, 0, 0)
+GO
 
 -- cartable: the group "staff" may use the whole cartable (work, referral, archive, folders).
 INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
