@@ -5,9 +5,9 @@ using Xunit;
 namespace BaseServices.Tests
 {
     /// <summary>
-    /// The workflow cartable (api/cartable) between users made here: 9301 "carta" (sender),
-    /// 9302 "cartb" and 9303 "cartc" in the group 9310 "cartgroup", which has the cartable's
-    /// rights and the right to view imprests (9304 "cartd" has no rights); imprest 9320 (no 932)
+    /// The workflow cartable (api/cartable) between users made here: 19301 "carta" (sender),
+    /// 19302 "cartb" and 19303 "cartc" in the group 19310 "cartgroup", which has the cartable's
+    /// rights and the right to view imprests (19304 "cartd" has no rights); imprest 19320 (no 1932)
     /// in fiscal period 1 as the document attached. Texts are in code page 1256 letters (Arabic yeh).
     /// </summary>
     [Collection("service")]
@@ -23,16 +23,16 @@ namespace BaseServices.Tests
             lock (Once)
             {
                 if (_made) return;
-                foreach (var (id, name) in new[] { (9301, "carta"), (9302, "cartb"), (9303, "cartc"), (9304, "cartd") })
+                foreach (var (id, name) in new[] { (19301, "carta"), (19302, "cartb"), (19303, "cartc"), (19304, "cartd") })
                     _service.Execute("__Sys__", "INSERT INTO __Enroll__ (ugId, ugName, ugFlag, RealName, Password, ServiceAccess) VALUES (@id, @name, 0, @name, @hash, 2)",
                         new { id, name, hash = SysDataAccessLayer.HashPassword(name) });
                 _service.Execute("__Sys__", @"
-INSERT INTO __Enroll__ (ugId, ugName, ugFlag, RealName) VALUES (9310, 'cartgroup', 1, 'Cartable group');
-INSERT INTO __UserGroup__ (GroupId, UserId) VALUES (9310, 9301), (9310, 9302), (9310, 9303), (9311, 9304);
-INSERT INTO __WSAccess__ (WSId, ugId) VALUES (1, 9310), (1, 9311);
+INSERT INTO __Enroll__ (ugId, ugName, ugFlag, RealName) VALUES (19310, 'cartgroup', 1, 'Cartable group');
+INSERT INTO __UserGroup__ (GroupId, UserId) VALUES (19310, 19301), (19310, 19302), (19310, 19303), (19311, 19304);
+INSERT INTO __WSAccess__ (WSId, ugId) VALUES (1, 19310), (1, 19311);
 INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
-    (9310, 155, 5, '11111111111'), (9310, 155, 6, '11111111111'), (9310, 155, 7, '11111111111'), (9310, 155, 8, '11111111111'), (9310, 3, 17, '1')");
-                _service.Execute("Company", "INSERT INTO __PayImprest__ (Id, ImprestNo, PDate, AccId, FPId) VALUES (9320, 932, '2025-05-01', '1101', 1)");
+    (19310, 155, 5, '11111111111'), (19310, 155, 6, '11111111111'), (19310, 155, 7, '11111111111'), (19310, 155, 8, '11111111111'), (19310, 3, 17, '1')");
+                _service.Execute("Company", "INSERT INTO __PayImprest__ (Id, ImprestNo, PDate, AccId, FPId) VALUES (19320, 1932, '2025-05-01', '1101', 1)");
                 _made = true;
             }
         }
@@ -75,12 +75,12 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             var b = await _service.SignInAsync("cartb", "cartb");
             var c = await _service.SignInAsync("cartc", "cartc");
 
-            var form = await OkAsync(HttpMethod.Get, "api/cartable/prepareform?workspaceId=1&sysId=3&formId=17&fpId=1&entityNo=932", a);
-            Assert.Equal("تنخواه شماره ۹۳۲", (string)form["name"]);
-            Assert.Equal("9320", (string)form["arguments"][0]["aValue"]);
+            var form = await OkAsync(HttpMethod.Get, "api/cartable/prepareform?workspaceId=1&sysId=3&formId=17&fpId=1&entityNo=1932", a);
+            Assert.Equal("تنخواه شماره ۱۹۳۲", (string)form["name"]);
+            Assert.Equal("19320", (string)form["arguments"][0]["aValue"]);
 
-            const string subject = "پيگيري تنخواه 932";
-            int id = (int)await OkAsync(HttpMethod.Post, "api/cartable", a, NewActivity(subject, new object[] { new { UserId = 9310, RcvType = 0 } }, new[] { form }));
+            const string subject = "پيگيري تنخواه 1932";
+            int id = (int)await OkAsync(HttpMethod.Post, "api/cartable", a, NewActivity(subject, new object[] { new { UserId = 19310, RcvType = 0 } }, new[] { form }));
 
             // The group's members each get it, unread.
             var (bInbox, bRows) = await InboxAsync(b);
@@ -97,7 +97,7 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             Assert.Equal(3, activity["workItems"].Count());
             var attachment = activity["attachments"].Single();
             Assert.Equal((int)WFAttachmentTypeUrl, (int)attachment["attachmentType"]);
-            Assert.Equal("9320", (string)attachment["arguments"].Single()["aValue"]);
+            Assert.Equal("19320", (string)attachment["arguments"].Single()["aValue"]);
             Assert.Equal(0, (int)(await OkAsync(HttpMethod.Get, "api/cartable/stats?workspaceId=1", b))["unreadInboxWorks"]);
 
             // b acts on it: the sender's outbox and c's in-tray show a new operation.
@@ -137,16 +137,16 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             Assert.DoesNotContain(types, t => (string)t["name"] == "System");
             Assert.True((bool)types.Single(t => (string)t["name"] == "Letter")["userDefault"]);
 
-            _service.Execute("Company", "INSERT INTO __Options__ (UserId, Id, OptionVal) VALUES (9301, 660, '4')");
+            _service.Execute("Company", "INSERT INTO __Options__ (UserId, Id, OptionVal) VALUES (19301, 660, '4')");
             var ops = await OkAsync(HttpMethod.Get, "api/cartable/operationTypes?workspaceId=1", a);
             Assert.Equal(new[] { "Done", "Reply" }, ops.Select(t => (string)t["name"]));
             Assert.True((bool)ops.Single(t => (string)t["name"] == "Reply")["userDefault"]);
 
             var groups = await OkAsync(HttpMethod.Get, "api/cartable/usersgroups?users=false", a);
             Assert.All(groups, g => Assert.True((bool)g["isGroup"]));
-            Assert.Contains(groups, g => (int)g["id"] == 9310 && (string)g["name"] == "cartgroup");
+            Assert.Contains(groups, g => (int)g["id"] == 19310 && (string)g["name"] == "cartgroup");
             var all = await OkAsync(HttpMethod.Get, "api/cartable/usersgroups", a);
-            Assert.Contains(all, u => (int)u["id"] == 9302 && !(bool)u["isGroup"]);
+            Assert.Contains(all, u => (int)u["id"] == 19302 && !(bool)u["isGroup"]);
         }
 
         [Fact]
@@ -157,17 +157,17 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             var d = await _service.SignInAsync("cartd", "cartd");
 
             // No rights, no direct receiver, no subject.
-            var (status, json, _) = await SendAsync(HttpMethod.Post, "api/cartable", d, NewActivity("x", new object[] { new { UserId = 9301, RcvType = 0 } }));
+            var (status, json, _) = await SendAsync(HttpMethod.Post, "api/cartable", d, NewActivity("x", new object[] { new { UserId = 19301, RcvType = 0 } }));
             Assert.Equal(HttpStatusCode.Forbidden, status);
-            (status, json, _) = await SendAsync(HttpMethod.Post, "api/cartable", a, NewActivity("x", new object[] { new { UserId = 9302, RcvType = 1 } }));
+            (status, json, _) = await SendAsync(HttpMethod.Post, "api/cartable", a, NewActivity("x", new object[] { new { UserId = 19302, RcvType = 1 } }));
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal("حداقل یک گیرنده مستقیم را مشخص کنید.", (string)json);
-            (status, json, _) = await SendAsync(HttpMethod.Post, "api/cartable", a, NewActivity("  ", new object[] { new { UserId = 9302, RcvType = 0 } }));
+            (status, json, _) = await SendAsync(HttpMethod.Post, "api/cartable", a, NewActivity("  ", new object[] { new { UserId = 19302, RcvType = 0 } }));
             Assert.Equal("لطفا موضوع را وارد کنید.", (string)json);
 
             // A copy (CC) receiver gets it too; someone who neither sent nor received it sees nothing.
             int id = (int)await OkAsync(HttpMethod.Post, "api/cartable", a,
-                NewActivity("copy", new object[] { new { UserId = 9302, RcvType = 0 }, new { UserId = 9303, RcvType = 1 } }));
+                NewActivity("copy", new object[] { new { UserId = 19302, RcvType = 0 }, new { UserId = 19303, RcvType = 1 } }));
             var c = await _service.SignInAsync("cartc", "cartc");
             Assert.Contains((await InboxAsync(c, 8)).Item2, r => (int)r["id"] == id && (string)r["ccReceivers"] == "cartc");
             (status, json, _) = await SendAsync(HttpMethod.Get, $"api/cartable/activity?workspaceId=1&activityId={id}", d);
