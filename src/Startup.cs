@@ -36,6 +36,8 @@ namespace BaseServices
             services.AddSingleton<IBackgroundTaskQueue, BackgroundTaskQueue>();
             services.AddHostedService<QueuedHostedService>();
             services.AddScoped<IExcelProcessor, ExcelProcessor>();
+            services.AddScoped<Services.Implementation.IAccountingContract, Services.Implementation.AccountingRepository>();
+            services.AddScoped<Services.Implementation.ICustomerContract, Services.Implementation.CustomerRepository>();
 
             var jwt = Configuration.GetSection("Jwt");
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
