@@ -616,3 +616,184 @@ CREATE TABLE __Check__ (
     PRIMARY KEY (Id, FPId)
 )
 GO
+-- dashboard
+-- Each user's dashboard pages, the widgets (one row per widget of any kind, WidgetType: 0 report
+-- chart, 1 account diagram, 2 merchandise sales, 3 ratio chart, 4 ratio gauge), the page each is
+-- on, and each kind's own rows.
+CREATE TABLE __WebDashboardPage__ (
+    UserId int NOT NULL,
+    Id int NOT NULL,
+    Title nvarchar(100) NULL,
+    PageOrder int NOT NULL DEFAULT 0,
+    LayoutType varchar(10) NULL,
+    PRIMARY KEY (UserId, Id)
+)
+GO
+CREATE TABLE __WebDashboardWidget__ (
+    Id int NOT NULL PRIMARY KEY,
+    WidgetType int NOT NULL DEFAULT 0,
+    WidgetOrder int NOT NULL DEFAULT 0,
+    Title nvarchar(100) NULL,
+    ReportId int NOT NULL DEFAULT 0,
+    ChartType nvarchar(50) NULL,
+    HorizColumnFieldNo int NOT NULL DEFAULT 0,
+    HorizColumnFieldNo2 int NOT NULL DEFAULT -1,
+    ChartDateGroupingMethod int NOT NULL DEFAULT 0,
+    HorizontalAxisText nvarchar(255) NULL,
+    DiagramId int NOT NULL DEFAULT 0,
+    Shamsi bit NOT NULL DEFAULT 0,
+    YearInLegends bit NOT NULL DEFAULT 0,
+    OnlyCommitted int NOT NULL DEFAULT 0,
+    ShowCode bit NOT NULL DEFAULT 0,
+    Comparison bit NOT NULL DEFAULT 0,
+    NoPrice bit NOT NULL DEFAULT 0,
+    FormulaId int NOT NULL DEFAULT 0,
+    DrillDownId int NOT NULL DEFAULT 0,
+    BoundToPeriod bit NOT NULL DEFAULT 0,
+    FractionDigits int NOT NULL DEFAULT 0,
+    ColorField bigint NOT NULL DEFAULT 0,
+    FPId int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __WebDashboardPageWidget__ (
+    UserId int NOT NULL,
+    PageId int NOT NULL,
+    WidgetId int NOT NULL
+)
+GO
+-- A report chart's parameter values, value columns, filter and sort expressions.
+CREATE TABLE __WebDashboardURChartParamValue__ (
+    WidgetId int NOT NULL,
+    Id int NOT NULL,
+    Value nvarchar(255) NULL
+)
+GO
+CREATE TABLE __WebDashboardURChartVFieldNo__ (
+    WidgetId int NOT NULL,
+    Id int NOT NULL,
+    FieldNo int NOT NULL,
+    FieldName nvarchar(128) NULL,
+    Color bigint NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __WebDashboardURChartFilterExp__ (
+    WidgetId int NOT NULL,
+    Id int NOT NULL,
+    Expression nvarchar(max) NULL
+)
+GO
+CREATE TABLE __WebDashboardURChartSortExp__ (
+    WidgetId int NOT NULL,
+    Id int NOT NULL,
+    Expression nvarchar(max) NULL
+)
+GO
+CREATE TABLE __WebDashboardMerchChartItem__ (
+    Id int NOT NULL,
+    WidgetId int NOT NULL,
+    MerchId int NOT NULL,
+    Color bigint NOT NULL DEFAULT 0
+)
+GO
+-- A ratio widget's drill-down path: DrillDownId 0 narrows the period to StartDate..EndDate.
+CREATE TABLE __WebDashboardDrillDownNode__ (
+    WidgetId int NOT NULL,
+    Id int NOT NULL,
+    DrillDownId int NOT NULL DEFAULT 0,
+    ValueId varchar(50) NULL,
+    ValueName nvarchar(255) NULL,
+    DateType int NOT NULL DEFAULT 0,
+    StartDate datetime NULL,
+    EndDate datetime NULL
+)
+GO
+-- Account diagrams: FuId 0 balance, 1 debit turnover, 2 credit turnover, 3 net turnover; an item is
+-- an account (FullId), else a detail account, cost centre or project (the first non-zero id).
+CREATE TABLE __Diagram__ (
+    DMCode int NOT NULL,
+    FPId int NOT NULL,
+    FuId int NOT NULL DEFAULT 0,
+    Name varchar(100) NULL,
+    DMDesc varchar(255) NULL,
+    PRIMARY KEY (DMCode, FPId)
+)
+GO
+CREATE TABLE __DiagramItems__ (
+    DMCode int NOT NULL,
+    FPId int NOT NULL,
+    FullId varchar(20) NOT NULL DEFAULT '0',
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0
+)
+GO
+-- Financial ratios: FuncCode is a T-SQL expression of the value over @pFPId, @pUserId,
+-- @pStartDate, @pEndDate and the drill-downs' @pDrillDown... parameters (NULL when not drilled).
+-- A group sees the formulas listed for it in __FRFormulaAccess__ (user 1 sees all).
+CREATE TABLE __FRFormula__ (
+    Id int NOT NULL PRIMARY KEY,
+    Active int NOT NULL DEFAULT 1,
+    Name varchar(100) NULL,
+    FDesc varchar(255) NULL,
+    MinValue float NOT NULL DEFAULT 0,
+    MaxValue float NOT NULL DEFAULT 0,
+    FuncCode varchar(max) NULL
+)
+GO
+CREATE TABLE __FRFormulaAccess__ (
+    FormulaId int NOT NULL,
+    GroupId int NOT NULL
+)
+GO
+CREATE TABLE __FRFormulaDrillDown__ (
+    FormulaId int NOT NULL,
+    Id int NOT NULL,
+    Name varchar(100) NULL,
+    IsLayered int NOT NULL DEFAULT 0,
+    BaseParam int NOT NULL DEFAULT 0,
+    URSearchId int NOT NULL DEFAULT 0,
+    URLookupId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (FormulaId, Id)
+)
+GO
+-- Sales and purchase invoices (FactorType 1: sale) and their lines, for the merchandise charts.
+CREATE TABLE __SPFactor__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    FactorNo int NOT NULL DEFAULT 0,
+    FactorType int NOT NULL DEFAULT 1,
+    CustomerId int NOT NULL DEFAULT 0,
+    SPDesc varchar(255) NULL,
+    Cancelled int NOT NULL DEFAULT 0,
+    SPDate datetime NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __SPArticle__ (
+    SPId int NOT NULL,
+    FPId int NOT NULL,
+    Id int NOT NULL DEFAULT 0,
+    MerchandiseId int NOT NULL,
+    Amount float NOT NULL DEFAULT 0,
+    UnitPrice float NOT NULL DEFAULT 0,
+    DRes float NOT NULL DEFAULT 0
+)
+GO
+-- The same __Merchandise__ as pomimprest's section: created here only when missing.
+IF OBJECT_ID(N'[dbo].[__Merchandise__]') IS NULL
+CREATE TABLE __Merchandise__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Code varchar(50) NOT NULL,
+    Name varchar(100) NULL,
+    UnitId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+-- A detail account's code: its Id.
+CREATE FUNCTION [dbo].[GetFAccCode] (@FAccId int, @FPId int) RETURNS varchar(20)
+AS
+BEGIN
+    RETURN (SELECT CAST(Id AS varchar(20)) FROM __DetailAcc__ WHERE Id = @FAccId AND FPId = @FPId)
+END
+GO

@@ -14,6 +14,7 @@ using QRCoder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using System.Collections.Concurrent;
+using BinAppendix = BaseServices.Models.BinAppendix;
 
 namespace BaseServices
 {
@@ -200,16 +201,16 @@ namespace BaseServices
                      Id = appendixNo,
                      ImageId = newImage.Id,
                      ImageGuid = newImage.ImageGuid,
-                     FileName = newImage.FileName,
-                     Ext = newImage.Ext,
-                     Title = newImage.Title,
-                     IDesc = newImage.IDesc,
+                     _FileName = newImage.FileName,
+                     _Ext = newImage.Ext,
+                     _Title = newImage.Title,
+                     _IDesc = newImage.IDesc,
                      UserId = newImage.UserId,
-                     UserName = newImage.UserName,
+                     _UserName = newImage.UserName,
                      AuthorizedViewUserId = 0,
                      OldAppendixNo = 0,
-                     IDate = newImage.IDate,
-                     ITime = newImage.ITime
+                     IDate = newImage.IDate.ToString(),
+                     ITime = newImage.ITime.ToString()
                   };
 
                   dapper.Execute(@"INSERT INTO __BinAppendix__ (
@@ -265,6 +266,10 @@ namespace BaseServices
          }
       }
 
+#if OLD_WIDGET_LAYOUT
+      // Kept out of the build: this older version writes the widget columns of a layout that no
+      // reader uses any more; api/dashboard/chart/{pageId} runs AddUrReportWidgetToDatabase
+      // (WSDataAccessLayer.19.cs), which writes the layout GetDashboardChartData reads.
       /// <summary>
       /// Creates a widget from a report chart and places it on one page of the user's dashboard.
       /// The arrays are joined with the class's separator constants into single text columns, and
@@ -339,6 +344,7 @@ namespace BaseServices
             return new LanlafenServiceResult<WebDashboardWidget>(newWidget, "");
          }
       }
+#endif
       public async Task<LanlafenServiceResult<WebDashboardPage[]>> GetUserDashboardPages(int workspaceId, int userId)
       {
          try

@@ -451,7 +451,7 @@ namespace BaseServices
         /// that widget in place. Either way the result is the widget as read back by
         /// GetAccChartData.
         /// </summary>
-        public async Task<TadbirServiceResult<WebDashboardWidget>> SetDashboardAccChart(int workspaceId, int fpId, int userId, int pageId, WebDashboardWidget widget)
+        public async Task<LanlafenServiceResult<WebDashboardWidget>> SetDashboardAccChart(int workspaceId, int fpId, int userId, int pageId, WebDashboardWidget widget)
         {
             try
             {

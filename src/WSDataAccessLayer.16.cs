@@ -8,6 +8,9 @@ using System.Data.SqlClient;
 using MinoTo;
 using System.Data;
 using BaseServices;
+using SubSystems = BaseServices.Enums.SubSystems;
+using AccessRightPos = BaseServices.Enums.AccessRightPos;
+using FiscalPeriod = BaseServices.Models.FiscalPeriod;
 
 namespace BaseServices
 {
@@ -121,10 +124,10 @@ namespace BaseServices
                     List<double[]> values = new List<double[]>();
 
                     PersianCalendar pc = new PersianCalendar();
-                    DateTime start = fp.StartDate;
+                    DateTime start = fp.SDate;
                     // Each pass adds exactly one label and one values array, so HorizontalLabels
                     // and Values always have the same length.
-                    while (start < fp.EndDate)
+                    while (start < fp.EDate)
                     {
                         if (widget.Shamsi)
                         {
@@ -147,11 +150,11 @@ namespace BaseServices
                             monthNames.Add(monthName);
                         }
 
-                        // In Shamsi mode the month ends on the last day of the Persian month, at
-                        // midnight.
+                        // end is the first day after the month (TDate < end): in Shamsi mode the
+                        // day after the Persian month's last day.
                         DateTime end =
                                     widget.Shamsi ? pc.ToDateTime(pc.GetYear(start), pc.GetMonth(start),
-                                                 pc.GetDaysInMonth(pc.GetYear(start), pc.GetMonth(start)), 0, 0, 0, 0) :
+                                                 pc.GetDaysInMonth(pc.GetYear(start), pc.GetMonth(start)), 0, 0, 0, 0).AddDays(1) :
                                     start.AddDays(DateTime.DaysInMonth(start.Year, start.Month));
                         if (pc.GetDayOfMonth(end) > 32)
                         {
@@ -211,7 +214,7 @@ namespace BaseServices
                             // range.
                             if (diagram.FuId == AccFuncType.Balance)
                             {
-                                query += fp.StartDate.ToString("yyyy-MM-dd");
+                                query += fp.SDate.ToString("yyyy-MM-dd");
                             }
                             else
                             {
@@ -227,8 +230,8 @@ namespace BaseServices
                         // One array per month, with one value per diagram item in item order.
                         values.Add(monthValues.ToArray());
 
-                        // The next month starts on the day after this month's end.
-                        start = end.AddDays(1);
+                        // The next month starts where this one ends.
+                        start = end;
                     }
 
                     widget.GenericChartData = new LanlafenAccDashboardChartData
@@ -420,8 +423,8 @@ namespace BaseServices
                     List<double[]> values = new List<double[]>();
 
                     PersianCalendar pc = new PersianCalendar();
-                    DateTime start = fp.StartDate;
-                    while (start < fp.EndDate)
+                    DateTime start = fp.SDate;
+                    while (start < fp.EDate)
                     {
                         if (widget.Shamsi)
                         {
@@ -444,7 +447,7 @@ namespace BaseServices
 
                         DateTime end =
                                     widget.Shamsi ? pc.ToDateTime(pc.GetYear(start), pc.GetMonth(start),
-                                                 pc.GetDaysInMonth(pc.GetYear(start), pc.GetMonth(start)), 0, 0, 0, 0) :
+                                                 pc.GetDaysInMonth(pc.GetYear(start), pc.GetMonth(start)), 0, 0, 0, 0).AddDays(1) :
                                     start.AddDays(DateTime.DaysInMonth(start.Year, start.Month));
                         if (pc.GetDayOfMonth(end) > 32)
                         {
@@ -497,7 +500,7 @@ namespace BaseServices
                         }
                         values.Add(monthValues.ToArray());
 
-                        start = end.AddDays(1);
+                        start = end;
                     }
 
                     widget.GenericChartData = new LanlafenAccDashboardChartData

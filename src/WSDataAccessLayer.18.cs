@@ -8,6 +8,7 @@ using Microsoft.Extensions.Configuration;
 using System.Data.Common;
 using System.Data.SqlClient;
 using MinoTo;
+using LanlafenOption = BaseServices.Enums.LanlafenOption;
 
 
 namespace BaseServices

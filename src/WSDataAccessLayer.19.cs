@@ -18,6 +18,7 @@ using MailKit;
 using MailKit.Net.Smtp;
 using MimeKit;
 using TadbirCodePageServices;
+using TadbirColumnMetaInfo = MinoTo.LanlafenColumnMetaInfo;
 namespace BaseServices
 {
     /// <summary>

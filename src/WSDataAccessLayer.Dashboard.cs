@@ -110,10 +110,12 @@ namespace BaseServices
                             sortExpressions.Clear();
                         }
 
-                        // The widget row is deleted and re-inserted with the same Id instead of
-                        // updated, so WidgetOrder and the rest come entirely from the incoming
-                        // widget.
+                        // The widget row and its link and chart rows are deleted and re-inserted
+                        // with the same Id instead of updated, so WidgetOrder and the rest come
+                        // entirely from the incoming widget.
                         await connection.ExecuteAsync($"DELETE FROM __WebDashboardWidget__ WHERE Id = {widget.Id}");
+                        foreach (var table in new[] { "__WebDashboardPageWidget__", "__WebDashboardURChartParamValue__", "__WebDashboardURChartVFieldNo__", "__WebDashboardURChartFilterExp__", "__WebDashboardURChartSortExp__" })
+                            await connection.ExecuteAsync($"DELETE FROM {table} WHERE WidgetId = {widget.Id}");
                     }
 
                     // Title, ChartType and HorizontalAxisText go in as Dapper parameters; the
@@ -145,8 +147,7 @@ namespace BaseServices
                         {widget.FPId}-- FPId{Environment.NewLine}
                         )", new { Title = widget.Title, ChartType = widget.ChartType, HorizontalAxisText = widget.HorizontalAxisText });
 
-                    // Links the widget to the user's page. For an existing widget this row is
-                    // inserted again without being deleted here first.
+                    // Links the widget to the user's page.
                     await connection.ExecuteAsync($@"INSERT INTO __WebDashboardPageWidget__ ( [UserId], [PageId], [WidgetId]) VALUES ({Environment.NewLine}
                         {userId}, --UserId{Environment.NewLine}
                         {pageId}, --PageId{Environment.NewLine}

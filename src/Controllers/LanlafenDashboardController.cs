@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using MinoTo;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices.Controllers
 {
@@ -13,10 +14,10 @@ namespace BaseServices.Controllers
     [Route("api/dashboard")]
     public class LanlafenDashboardController : Controller
     {
-        protected readonly IWSDataAccessLayer _wSDataAccessLayer;
+        protected readonly WSDataAccessLayer _wSDataAccessLayer;
         protected readonly ISysDataAccessLayer _sysDataAccessLayer;
 
-        public LanlafenDashboardController(IWSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
+        public LanlafenDashboardController(WSDataAccessLayer wSDataAccessLayer, ISysDataAccessLayer sysDataAccessLayer)
         {
             _wSDataAccessLayer = wSDataAccessLayer;
             _sysDataAccessLayer = sysDataAccessLayer;
@@ -284,10 +285,10 @@ namespace BaseServices.Controllers
 
             // Every chart setting, including the title, is forwarded field by field from the body.
             // Only pageId and userId come from elsewhere.
-            var result = await _wSDataAccessLayer.SendChartToDashboard(chartParams.WorkspaceId, chartParams.FpId, userId,
-                chartParams.ReportId, chartParams.ChartType, chartParams.ParamValues, chartParams.FilterExpressions,
+            var result = await _wSDataAccessLayer.AddUrReportWidgetToDatabase(chartParams.WorkspaceId, chartParams.FpId, userId,
+                chartParams.ReportId, chartParams.ParamValues, chartParams.FilterExpressions,
                 chartParams.SortExpressions, chartParams.HorizColumnFieldNo, chartParams.HorizColumnFieldNo2,
-                chartParams.DateGroupingMethod, chartParams.VerticalColumnFieldNos, chartParams.Title, pageId);
+                chartParams.DateGroupingMethod, chartParams.VerticalColumnFieldNos, pageId, chartParams.Title, chartParams.ChartType);
 
             if (!string.IsNullOrEmpty(result.ExceptionString))
                 return BadRequest(result.ExceptionString);

@@ -5,7 +5,7 @@ namespace BaseServices
     // The dashboard records that a report chart on the dashboard (WSDataAccessLayer.11.cs) reads;
     // the dashboard's other members belong with its own files.
 
-    public class WebDashboardWidget
+    public partial class WebDashboardWidget
     {
         public int Id { get; set; }
         public int ReportId { get; set; }
