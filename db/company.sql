@@ -21,6 +21,612 @@ CREATE TABLE __PayImprestUserAcc__ (
     PrjId int NOT NULL DEFAULT 0
 )
 GO
+-- acccust
+-- The accounts tree: __CodeLength__ gives each level's code length; an account's FullId is its
+-- parent's FullId followed by its own level's digits. FAccMode/CCMode/PrjMode: 0 none,
+-- 1 optional, 2 required.
+CREATE TABLE __CodeLength__ (
+    LevelId int NOT NULL PRIMARY KEY,
+    Length int NOT NULL
+)
+GO
+CREATE TABLE __Account__ (
+    FullId varchar(20) NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    AccLevel int NOT NULL DEFAULT 0,
+    FAccMode int NOT NULL DEFAULT 0,
+    CCMode int NOT NULL DEFAULT 0,
+    PrjMode int NOT NULL DEFAULT 0,
+    PRIMARY KEY (FullId, FPId)
+)
+GO
+CREATE TABLE __DetailAcc__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    AccLevel int NOT NULL DEFAULT 0,
+    T1 varchar(50) NULL, T2 varchar(50) NULL, T3 varchar(50) NULL, T4 varchar(50) NULL,
+    T5 varchar(50) NULL, T6 varchar(50) NULL, T7 varchar(50) NULL, T8 varchar(50) NULL,
+    Debit float NOT NULL DEFAULT 0,
+    Credit float NOT NULL DEFAULT 0,
+    Budget float NOT NULL DEFAULT 0,
+    CurrencyBudget float NOT NULL DEFAULT 0,
+    CurrencyVal float NOT NULL DEFAULT 0,
+    CurrencyId int NOT NULL DEFAULT 0,
+    AccDesc varchar(255) NULL,
+    LRes int NOT NULL DEFAULT 0,
+    DRes float NOT NULL DEFAULT 0,
+    TRes varchar(50) NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __CostCenter__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __Project__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __AccVsDetail__ (
+    FullId varchar(20) NOT NULL,
+    FAccId int NOT NULL,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __AccVsCC__ (
+    FullId varchar(20) NOT NULL,
+    CCId int NOT NULL,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __AccVsPrj__ (
+    FullId varchar(20) NOT NULL,
+    PrjId int NOT NULL,
+    FPId int NOT NULL
+)
+GO
+-- A user's or group's (ugId) accounts: when it has rows in a period, it uses only the accounts
+-- under their AccCode.
+CREATE TABLE __GrpAccAccess__ (
+    ugId int NOT NULL,
+    FPId int NOT NULL,
+    AccCode varchar(20) NOT NULL DEFAULT '',
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    AccessType int NOT NULL DEFAULT 0
+)
+GO
+-- Accounting documents (vouchers) and their lines.
+CREATE TABLE __Transaction__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    SanadNo int NOT NULL DEFAULT 0,
+    TDesc varchar(255) NULL,
+    TDate datetime NULL,
+    [Type] int NOT NULL DEFAULT 0,
+    [Committed] int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __Article__ (
+    Id int NOT NULL,
+    TransId int NOT NULL,
+    FPId int NOT NULL,
+    AccountId varchar(20) NOT NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CostCenter int NOT NULL DEFAULT 0,
+    Project int NOT NULL DEFAULT 0,
+    Debit float NOT NULL DEFAULT 0,
+    Credit float NOT NULL DEFAULT 0,
+    ADesc varchar(255) NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+-- acccust: customers
+CREATE TABLE __CustomerGroup__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __Customer__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    SubscriptionNo varchar(50) NULL,
+    Credit float NOT NULL DEFAULT 0,
+    Discount1 float NOT NULL DEFAULT 0,
+    Discount2 float NOT NULL DEFAULT 0,
+    PhoneNo varchar(50) NULL,
+    MobileNo varchar(50) NULL,
+    FaxNo varchar(50) NULL,
+    EcCode varchar(50) NULL,
+    Address varchar(255) NULL,
+    Email varchar(100) NULL,
+    CDesc varchar(255) NULL,
+    GroupId int NOT NULL DEFAULT 0,
+    GroupName varchar(100) NULL,
+    Province varchar(50) NULL,
+    City varchar(50) NULL,
+    Zone varchar(50) NULL,
+    [Type] int NOT NULL DEFAULT 0,
+    Active int NOT NULL DEFAULT 1,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __CustomerAndUser__ (
+    CustomerId int NOT NULL,
+    UserId int NOT NULL,
+    UserName varchar(50) NULL,
+    FPId int NOT NULL
+)
+GO
+-- Customers requested from the mobile app, waiting for (or given) the office's approval.
+-- Status: 0 pending, 1 approved, 2 deleted; NeedSync 1: answered, not yet seen by the device.
+CREATE TABLE __Android__Customer__ (
+    Id int NOT NULL PRIMARY KEY,
+    FPId int NOT NULL,
+    UserId int NOT NULL,
+    Name varchar(100) NULL,
+    SubscriptionNo varchar(50) NULL,
+    Credit float NOT NULL DEFAULT 0,
+    Discount1 float NOT NULL DEFAULT 0,
+    Discount2 float NOT NULL DEFAULT 0,
+    PhoneNo varchar(50) NULL,
+    MobileNo varchar(50) NULL,
+    FaxNo varchar(50) NULL,
+    EcCode varchar(50) NULL,
+    Address varchar(255) NULL,
+    Email varchar(100) NULL,
+    CDesc varchar(255) NULL,
+    GroupId int NOT NULL DEFAULT 0,
+    GroupName varchar(100) NULL,
+    Province varchar(50) NULL,
+    City varchar(50) NULL,
+    Zone varchar(50) NULL,
+    [Type] int NOT NULL DEFAULT 0,
+    Active int NOT NULL DEFAULT 1,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    Status int NOT NULL DEFAULT 0,
+    [Check] int NOT NULL DEFAULT 0,
+    NumberOfRequest int NOT NULL DEFAULT 1,
+    PostDate datetime NULL,
+    CheckDate datetime NULL,
+    RequestOfCheck int NOT NULL DEFAULT 0,
+    LatestTimeForRequestOfCheck datetime NULL,
+    NeedSync int NOT NULL DEFAULT 0,
+    CustomerId int NOT NULL DEFAULT 0
+)
+GO
+-- The rows changed in the company database, for the devices' synchronisation.
+CREATE TABLE __Android__LogTrigger__ (
+    Id int NOT NULL PRIMARY KEY,
+    TableName varchar(100) NOT NULL,
+    LKey1 int NOT NULL DEFAULT 0,
+    LKey2 int NOT NULL DEFAULT 0,
+    LKey3 int NOT NULL DEFAULT 0,
+    TKey1 varchar(50) NULL,
+    TKey2 varchar(50) NULL,
+    TKey3 varchar(50) NULL,
+    LastModify datetime NOT NULL,
+    Operation int NOT NULL DEFAULT 0,
+    FPId int NOT NULL DEFAULT 0,
+    OPDesc varchar(255) NULL,
+    SubGroup int NOT NULL DEFAULT 0,
+    Query varchar(max) NULL
+)
+GO
+CREATE TABLE __Broker__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Name varchar(100) NULL,
+    PhoneNo varchar(50) NULL,
+    FaxNo varchar(50) NULL,
+    Email varchar(100) NULL,
+    EcCode varchar(50) NULL,
+    Address varchar(255) NULL,
+    ZipCode varchar(50) NULL,
+    BDesc varchar(255) NULL,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CostAccId varchar(20) NULL,
+    CostFAccId int NOT NULL DEFAULT 0,
+    IncomeAccId varchar(20) NULL,
+    IncomeFAccId int NOT NULL DEFAULT 0,
+    CommissionPercent float NOT NULL DEFAULT 0,
+    CommissionAmount float NOT NULL DEFAULT 0,
+    CurrencyVal float NOT NULL DEFAULT 0,
+    CurrencyId int NOT NULL DEFAULT 0,
+    InitBal float NOT NULL DEFAULT 0,
+    UserId int NOT NULL DEFAULT 0,
+    SecId int NOT NULL DEFAULT 0,
+    [Type] int NOT NULL DEFAULT 0,
+    LRes int NOT NULL DEFAULT 0,
+    DRes float NOT NULL DEFAULT 0,
+    TRes varchar(50) NULL,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    CostCCId int NOT NULL DEFAULT 0,
+    CostPrjId int NOT NULL DEFAULT 0,
+    IncomeCCId int NOT NULL DEFAULT 0,
+    IncomePrjId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+-- Sales orders: one not yet committed is an open order against the customer's credit.
+CREATE TABLE __SalesOrder__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    SONo int NOT NULL DEFAULT 0,
+    SODate datetime NULL,
+    [Committed] int NOT NULL DEFAULT 0,
+    SOReference int NOT NULL DEFAULT 0,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    CustomerId int NOT NULL DEFAULT 0,
+    Total float NOT NULL DEFAULT 0,
+    Discount float NOT NULL DEFAULT 0,
+    Expense float NOT NULL DEFAULT 0,
+    SODesc varchar(255) NULL,
+    UserId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+-- Cheques: CType > 0 received, < 0 paid. Status: 0 not collected, 1 in collection, 2 collected,
+-- 3 bounced, 4 bounced and paid in cash, 5 transferred, 6 paid in cash. IsTazmin: a guarantee.
+CREATE TABLE __Check__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    CheckNo varchar(30) NULL,
+    CType int NOT NULL DEFAULT 1,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    DueDate datetime NULL,
+    Status int NOT NULL DEFAULT 0,
+    IsTazmin int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+
+-- pomimprest: production statistics (POM)
+CREATE TABLE __POMShift__ (
+    Id int NOT NULL PRIMARY KEY,
+    Code int NOT NULL DEFAULT 0,
+    Name varchar(50) NULL,
+    Enable int NOT NULL DEFAULT 1
+)
+GO
+CREATE TABLE __POMStation__ (
+    Id int NOT NULL PRIMARY KEY,
+    Code int NOT NULL DEFAULT 0,
+    Name varchar(50) NULL
+)
+GO
+CREATE TABLE __POMLayout__ (
+    Id int NOT NULL PRIMARY KEY,
+    Enable int NOT NULL DEFAULT 1
+)
+GO
+CREATE TABLE __POMOperation__ (
+    Id int NOT NULL PRIMARY KEY,
+    Name varchar(100) NULL
+)
+GO
+CREATE TABLE __POMBOM__ (
+    Id int NOT NULL PRIMARY KEY,
+    MerchId int NOT NULL,
+    Status int NOT NULL DEFAULT 1
+)
+GO
+CREATE TABLE __POMProductionOrder__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    POrderNo int NOT NULL DEFAULT 0,
+    POName varchar(100) NULL,
+    LineId int NOT NULL DEFAULT 0,
+    BOMId int NOT NULL DEFAULT 0,
+    Status int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __POMProductionOrderOp__ (
+    ProductionOrderId int NOT NULL,
+    OPId int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __POMProductionMethods__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductionOrderId int NOT NULL,
+    IsActive int NOT NULL DEFAULT 1,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductionOrderBOM__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductionOrderId int NOT NULL,
+    StationId int NOT NULL,
+    MerchId int NOT NULL,
+    ProductionMethodId int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductionOrderBOMOPC__ (
+    Id int NOT NULL PRIMARY KEY,
+    BOMId int NOT NULL,
+    OPId int NOT NULL,
+    OrdinalNo int NOT NULL DEFAULT 0,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductInfo__ (
+    Id int NOT NULL PRIMARY KEY,
+    PInfoNo int NOT NULL,
+    ShiftId int NOT NULL,
+    StationId int NOT NULL,
+    LayoutId int NOT NULL,
+    DDate datetime NULL,
+    SRDesc varchar(255) NULL,
+    UserId int NOT NULL,
+    UserName varchar(50) NULL,
+    Status int NOT NULL DEFAULT 0,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductInfoEndProduct__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductInfoId int NOT NULL,
+    EndProductId int NOT NULL,
+    OrderId int NOT NULL,
+    LineId int NOT NULL DEFAULT 0,
+    BOMEndProductId int NOT NULL DEFAULT 0,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __POMProductInfoProduction__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductInfoId int NOT NULL,
+    MerchId int NOT NULL,
+    BOMProductionId int NOT NULL DEFAULT 0,
+    UnitId int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    WasteAmount float NOT NULL DEFAULT 0,
+    SRMDesc varchar(255) NULL,
+    ProductOrderId int NOT NULL DEFAULT 0,
+    EndProductBOMId int NOT NULL DEFAULT 0,
+    FPId int NOT NULL,
+    OPId int NOT NULL DEFAULT 0,
+    PropertyId int NOT NULL DEFAULT 0,
+    ProductionMethodId int NULL,
+    Amount1 float NOT NULL DEFAULT 0,
+    Amount2 float NOT NULL DEFAULT 0,
+    IsBPFormula int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __POMProductInfoOutPutProduction__ (
+    Id int NOT NULL PRIMARY KEY,
+    ProductInfoId int NOT NULL,
+    MerchId int NOT NULL,
+    BOMProductionId int NOT NULL DEFAULT 0,
+    UnitId int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    WasteAmount float NOT NULL DEFAULT 0,
+    SRMDesc varchar(255) NULL,
+    ProductOrderId int NOT NULL DEFAULT 0,
+    EndProductBOMId int NOT NULL DEFAULT 0,
+    FPId int NOT NULL,
+    OPId int NOT NULL DEFAULT 0,
+    PropertyId int NOT NULL DEFAULT 0,
+    ProductionMethodId int NULL,
+    Amount1 float NOT NULL DEFAULT 0,
+    Amount2 float NOT NULL DEFAULT 0,
+    IsBPFormula int NOT NULL DEFAULT 0,
+    DestProductInfoId int NOT NULL DEFAULT 0,
+    DestROId int NOT NULL DEFAULT 0,
+    DestStationId int NOT NULL DEFAULT 0,
+    DestStockId int NOT NULL DEFAULT 0
+)
+GO
+-- A per-user scratch table; the code fills it with INSERT ... SELECT and no column list.
+CREATE TABLE __TmpOperationsOrder__ (
+    Id int NOT NULL,
+    OPId int NOT NULL,
+    OPName varchar(100) NULL,
+    BOMId int NOT NULL,
+    OrdinalNo int NOT NULL,
+    UserId int NOT NULL
+)
+GO
+CREATE TABLE __Merchandise__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    Code varchar(50) NOT NULL,
+    Name varchar(100) NULL,
+    UnitId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __Unit__ (
+    Id int NOT NULL PRIMARY KEY,
+    Name varchar(50) NULL
+)
+GO
+CREATE TABLE __BinAppendix__ (
+    SysId int NOT NULL,
+    FormId int NOT NULL,
+    SubFormId int NOT NULL DEFAULT 0,
+    ObjectId int NOT NULL,
+    ObjectFPId int NOT NULL,
+    Id int NOT NULL,
+    ImageId int NOT NULL DEFAULT 0,
+    ImageGuid uniqueidentifier NULL,
+    FileName varchar(255) NULL,
+    Ext varchar(10) NULL,
+    Title varchar(255) NULL,
+    IDesc varchar(255) NULL,
+    UserId int NOT NULL DEFAULT 0,
+    UserName varchar(50) NULL,
+    AuthorizedViewUserId int NOT NULL DEFAULT 0,
+    IDate datetime NULL,
+    ITime datetime NULL
+)
+GO
+
+-- pomimprest: imprest (petty-cash advances)
+-- The imprest code finds today's fiscal period by StartDate and EndDate.
+ALTER TABLE __FiscalPeriod__ ADD StartDate datetime NULL
+GO
+ALTER TABLE __FiscalPeriod__ ADD EndDate datetime NULL
+GO
+CREATE TABLE __PayImprestType__ (
+    Id int NOT NULL PRIMARY KEY,
+    AmountLimit float NOT NULL DEFAULT 0,
+    ArticleAmountLimit float NOT NULL DEFAULT 0,
+    UseRemAmount bit NOT NULL DEFAULT 0,
+    RechargeDateLimit int NOT NULL DEFAULT 0,
+    RechargeRatioLimit float NOT NULL DEFAULT 0,
+    CloseDateLimit int NOT NULL DEFAULT 0,
+    PayType int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __PayImprest__ (
+    Id int NOT NULL,
+    ImprestNo int NOT NULL,
+    PDate datetime NOT NULL,
+    IType int NOT NULL DEFAULT 0,
+    Amount float NOT NULL DEFAULT 0,
+    UseRemAmount bit NOT NULL DEFAULT 0,
+    AccId varchar(20) NOT NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    RechargeDateLimit int NOT NULL DEFAULT 0,
+    RechargeRatioLimit float NOT NULL DEFAULT 0,
+    PDesc varchar(255) NULL,
+    UserId int NOT NULL DEFAULT 0,
+    UseName varchar(50) NULL,
+    EDate datetime NULL,
+    ETime datetime NULL,
+    VerifierId int NOT NULL DEFAULT 0,
+    VerifierUserName varchar(50) NULL,
+    ClosedUserId int NOT NULL DEFAULT 0,
+    ClosedUserName varchar(50) NULL,
+    ApproverId int NOT NULL DEFAULT 0,
+    ApproverUserName varchar(50) NULL,
+    CancelUserId int NOT NULL DEFAULT 0,
+    CancelUseName varchar(50) NULL,
+    FinalizeUserId int NOT NULL DEFAULT 0,
+    FinalizeUserName varchar(50) NULL,
+    CloseDateLimit int NOT NULL DEFAULT 0,
+    PayType int NOT NULL DEFAULT 0,
+    CurrencyVal float NOT NULL DEFAULT 0,
+    CurrencyId int NOT NULL DEFAULT 0,
+    FPId int NOT NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+CREATE TABLE __PayImprestArticle__ (
+    ImprestId int NOT NULL,
+    Id int NOT NULL,
+    Amount float NOT NULL DEFAULT 0,
+    ADate datetime NULL,
+    ADesc varchar(255) NULL,
+    AType int NOT NULL DEFAULT 0,
+    SPNo int NOT NULL DEFAULT 0,
+    RODesc varchar(255) NULL,
+    FTax float NOT NULL DEFAULT 0,
+    UTax float NOT NULL DEFAULT 0,
+    AccId varchar(20) NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0,
+    Status int NOT NULL DEFAULT 0,
+    SDesc varchar(255) NULL,
+    FPId int NOT NULL,
+    SPId int NOT NULL DEFAULT 0,
+    SPTasvieId int NOT NULL DEFAULT 0,
+    PRIMARY KEY (ImprestId, Id, FPId)
+)
+GO
+CREATE TABLE __PayImprestRemaining__ (
+    ImprestId int NOT NULL,
+    FPId int NOT NULL,
+    Amount float NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __PayImprestRelPay__ (
+    ImprestId int NOT NULL,
+    FPId int NOT NULL,
+    RelType int NOT NULL DEFAULT 0,
+    PayId int NOT NULL
+)
+GO
+CREATE TABLE __PayImprestBlockedAcc__ (
+    AccId varchar(20) NOT NULL,
+    FAccId int NOT NULL DEFAULT 0,
+    CCId int NOT NULL DEFAULT 0,
+    PrjId int NOT NULL DEFAULT 0
+)
+GO
+CREATE TABLE __PayImprestLog__ (
+    ImprestId int NOT NULL,
+    Id int NOT NULL,
+    PDesc varchar(255) NULL,
+    UserId int NOT NULL,
+    UserName varchar(50) NULL,
+    OpDate datetime NULL,
+    OpTime datetime NULL,
+    FPId int NOT NULL
+)
+GO
+CREATE TABLE __PayRcv__ (
+    Id int NOT NULL,
+    FPId int NOT NULL,
+    PDate datetime NOT NULL,
+    PRIMARY KEY (Id, FPId)
+)
+GO
+-- The company database's copy of the users' names.
+CREATE TABLE __Enroll__ (
+    ugId int NOT NULL PRIMARY KEY,
+    ugName varchar(50) NOT NULL,
+    ugFlag int NOT NULL DEFAULT 0
+)
+GO
+CREATE FUNCTION [dbo].[__GetUserOption__] (@Id int, @UserId int) RETURNS varchar(255)
+AS
+BEGIN
+    RETURN (SELECT OptionVal FROM __Options__ WHERE Id = @Id AND UserId = @UserId)
+END
+GO
+-- The sum of an imprest's spending lines, leaving out the line @ExcludeId (0: none).
+CREATE FUNCTION [dbo].[__PayImprestArticlesSum__] (@ImprestId int, @FPId int, @ExcludeId int) RETURNS float
+AS
+BEGIN
+    RETURN (SELECT COALESCE(SUM(Amount), 0) FROM __PayImprestArticle__ WHERE ImprestId = @ImprestId AND FPId = @FPId AND Id <> @ExcludeId)
+END
+GO
 -- reports
 -- User reports: each report (__URReport__) runs the procedure ProcName with its parameters
 -- (__URReportParam__) and shows the columns registered for that procedure (__DbObj__,
@@ -330,292 +936,6 @@ CREATE TABLE __CalendarEventsUserColumn__ (
 )
 GO
 INSERT INTO __CalendarEvents__ (Id, Name) VALUES (0, 'Default')
--- acccust
--- The accounts tree: __CodeLength__ gives each level's code length; an account's FullId is its
--- parent's FullId followed by its own level's digits. FAccMode/CCMode/PrjMode: 0 none,
--- 1 optional, 2 required.
-CREATE TABLE __CodeLength__ (
-    LevelId int NOT NULL PRIMARY KEY,
-    Length int NOT NULL
-)
-GO
-CREATE TABLE __Account__ (
-    FullId varchar(20) NOT NULL,
-    FPId int NOT NULL,
-    Name varchar(100) NULL,
-    AccLevel int NOT NULL DEFAULT 0,
-    FAccMode int NOT NULL DEFAULT 0,
-    CCMode int NOT NULL DEFAULT 0,
-    PrjMode int NOT NULL DEFAULT 0,
-    PRIMARY KEY (FullId, FPId)
-)
-GO
-CREATE TABLE __DetailAcc__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    Name varchar(100) NULL,
-    AccLevel int NOT NULL DEFAULT 0,
-    T1 varchar(50) NULL, T2 varchar(50) NULL, T3 varchar(50) NULL, T4 varchar(50) NULL,
-    T5 varchar(50) NULL, T6 varchar(50) NULL, T7 varchar(50) NULL, T8 varchar(50) NULL,
-    Debit float NOT NULL DEFAULT 0,
-    Credit float NOT NULL DEFAULT 0,
-    Budget float NOT NULL DEFAULT 0,
-    CurrencyBudget float NOT NULL DEFAULT 0,
-    CurrencyVal float NOT NULL DEFAULT 0,
-    CurrencyId int NOT NULL DEFAULT 0,
-    AccDesc varchar(255) NULL,
-    LRes int NOT NULL DEFAULT 0,
-    DRes float NOT NULL DEFAULT 0,
-    TRes varchar(50) NULL,
-    PRIMARY KEY (Id, FPId)
-)
-GO
-CREATE TABLE __CostCenter__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    Name varchar(100) NULL,
-    PRIMARY KEY (Id, FPId)
-)
-GO
-CREATE TABLE __Project__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    Name varchar(100) NULL,
-    PRIMARY KEY (Id, FPId)
-)
-GO
-CREATE TABLE __AccVsDetail__ (
-    FullId varchar(20) NOT NULL,
-    FAccId int NOT NULL,
-    FPId int NOT NULL
-)
-GO
-CREATE TABLE __AccVsCC__ (
-    FullId varchar(20) NOT NULL,
-    CCId int NOT NULL,
-    FPId int NOT NULL
-)
-GO
-CREATE TABLE __AccVsPrj__ (
-    FullId varchar(20) NOT NULL,
-    PrjId int NOT NULL,
-    FPId int NOT NULL
-)
-GO
--- A user's or group's (ugId) accounts: when it has rows in a period, it uses only the accounts
--- under their AccCode.
-CREATE TABLE __GrpAccAccess__ (
-    ugId int NOT NULL,
-    FPId int NOT NULL,
-    AccCode varchar(20) NOT NULL DEFAULT '',
-    FAccId int NOT NULL DEFAULT 0,
-    CCId int NOT NULL DEFAULT 0,
-    PrjId int NOT NULL DEFAULT 0,
-    AccessType int NOT NULL DEFAULT 0
-)
-GO
--- Accounting documents (vouchers) and their lines.
-CREATE TABLE __Transaction__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    SanadNo int NOT NULL DEFAULT 0,
-    TDesc varchar(255) NULL,
-    TDate datetime NULL,
-    [Type] int NOT NULL DEFAULT 0,
-    [Committed] int NOT NULL DEFAULT 0,
-    PRIMARY KEY (Id, FPId)
-)
-GO
-CREATE TABLE __Article__ (
-    Id int NOT NULL,
-    TransId int NOT NULL,
-    FPId int NOT NULL,
-    AccountId varchar(20) NOT NULL,
-    FAccId int NOT NULL DEFAULT 0,
-    CostCenter int NOT NULL DEFAULT 0,
-    Project int NOT NULL DEFAULT 0,
-    Debit float NOT NULL DEFAULT 0,
-    Credit float NOT NULL DEFAULT 0,
-    ADesc varchar(255) NULL,
-    PRIMARY KEY (Id, FPId)
-)
-GO
--- acccust: customers
-CREATE TABLE __CustomerGroup__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    Name varchar(100) NULL,
-    PRIMARY KEY (Id, FPId)
-)
-GO
-CREATE TABLE __Customer__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    Name varchar(100) NULL,
-    SubscriptionNo varchar(50) NULL,
-    Credit float NOT NULL DEFAULT 0,
-    Discount1 float NOT NULL DEFAULT 0,
-    Discount2 float NOT NULL DEFAULT 0,
-    PhoneNo varchar(50) NULL,
-    MobileNo varchar(50) NULL,
-    FaxNo varchar(50) NULL,
-    EcCode varchar(50) NULL,
-    Address varchar(255) NULL,
-    Email varchar(100) NULL,
-    CDesc varchar(255) NULL,
-    GroupId int NOT NULL DEFAULT 0,
-    GroupName varchar(100) NULL,
-    Province varchar(50) NULL,
-    City varchar(50) NULL,
-    Zone varchar(50) NULL,
-    [Type] int NOT NULL DEFAULT 0,
-    Active int NOT NULL DEFAULT 1,
-    AccId varchar(20) NULL,
-    FAccId int NOT NULL DEFAULT 0,
-    CCId int NOT NULL DEFAULT 0,
-    PrjId int NOT NULL DEFAULT 0,
-    PRIMARY KEY (Id, FPId)
-)
-GO
-CREATE TABLE __CustomerAndUser__ (
-    CustomerId int NOT NULL,
-    UserId int NOT NULL,
-    UserName varchar(50) NULL,
-    FPId int NOT NULL
-)
-GO
--- Customers requested from the mobile app, waiting for (or given) the office's approval.
--- Status: 0 pending, 1 approved, 2 deleted; NeedSync 1: answered, not yet seen by the device.
-CREATE TABLE __Android__Customer__ (
-    Id int NOT NULL PRIMARY KEY,
-    FPId int NOT NULL,
-    UserId int NOT NULL,
-    Name varchar(100) NULL,
-    SubscriptionNo varchar(50) NULL,
-    Credit float NOT NULL DEFAULT 0,
-    Discount1 float NOT NULL DEFAULT 0,
-    Discount2 float NOT NULL DEFAULT 0,
-    PhoneNo varchar(50) NULL,
-    MobileNo varchar(50) NULL,
-    FaxNo varchar(50) NULL,
-    EcCode varchar(50) NULL,
-    Address varchar(255) NULL,
-    Email varchar(100) NULL,
-    CDesc varchar(255) NULL,
-    GroupId int NOT NULL DEFAULT 0,
-    GroupName varchar(100) NULL,
-    Province varchar(50) NULL,
-    City varchar(50) NULL,
-    Zone varchar(50) NULL,
-    [Type] int NOT NULL DEFAULT 0,
-    Active int NOT NULL DEFAULT 1,
-    AccId varchar(20) NULL,
-    FAccId int NOT NULL DEFAULT 0,
-    CCId int NOT NULL DEFAULT 0,
-    PrjId int NOT NULL DEFAULT 0,
-    Status int NOT NULL DEFAULT 0,
-    [Check] int NOT NULL DEFAULT 0,
-    NumberOfRequest int NOT NULL DEFAULT 1,
-    PostDate datetime NULL,
-    CheckDate datetime NULL,
-    RequestOfCheck int NOT NULL DEFAULT 0,
-    LatestTimeForRequestOfCheck datetime NULL,
-    NeedSync int NOT NULL DEFAULT 0,
-    CustomerId int NOT NULL DEFAULT 0
-)
-GO
--- The rows changed in the company database, for the devices' synchronisation.
-CREATE TABLE __Android__LogTrigger__ (
-    Id int NOT NULL PRIMARY KEY,
-    TableName varchar(100) NOT NULL,
-    LKey1 int NOT NULL DEFAULT 0,
-    LKey2 int NOT NULL DEFAULT 0,
-    LKey3 int NOT NULL DEFAULT 0,
-    TKey1 varchar(50) NULL,
-    TKey2 varchar(50) NULL,
-    TKey3 varchar(50) NULL,
-    LastModify datetime NOT NULL,
-    Operation int NOT NULL DEFAULT 0,
-    FPId int NOT NULL DEFAULT 0,
-    OPDesc varchar(255) NULL,
-    SubGroup int NOT NULL DEFAULT 0,
-    Query varchar(max) NULL
-)
-GO
-CREATE TABLE __Broker__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    Name varchar(100) NULL,
-    PhoneNo varchar(50) NULL,
-    FaxNo varchar(50) NULL,
-    Email varchar(100) NULL,
-    EcCode varchar(50) NULL,
-    Address varchar(255) NULL,
-    ZipCode varchar(50) NULL,
-    BDesc varchar(255) NULL,
-    AccId varchar(20) NULL,
-    FAccId int NOT NULL DEFAULT 0,
-    CostAccId varchar(20) NULL,
-    CostFAccId int NOT NULL DEFAULT 0,
-    IncomeAccId varchar(20) NULL,
-    IncomeFAccId int NOT NULL DEFAULT 0,
-    CommissionPercent float NOT NULL DEFAULT 0,
-    CommissionAmount float NOT NULL DEFAULT 0,
-    CurrencyVal float NOT NULL DEFAULT 0,
-    CurrencyId int NOT NULL DEFAULT 0,
-    InitBal float NOT NULL DEFAULT 0,
-    UserId int NOT NULL DEFAULT 0,
-    SecId int NOT NULL DEFAULT 0,
-    [Type] int NOT NULL DEFAULT 0,
-    LRes int NOT NULL DEFAULT 0,
-    DRes float NOT NULL DEFAULT 0,
-    TRes varchar(50) NULL,
-    CCId int NOT NULL DEFAULT 0,
-    PrjId int NOT NULL DEFAULT 0,
-    CostCCId int NOT NULL DEFAULT 0,
-    CostPrjId int NOT NULL DEFAULT 0,
-    IncomeCCId int NOT NULL DEFAULT 0,
-    IncomePrjId int NOT NULL DEFAULT 0,
-    PRIMARY KEY (Id, FPId)
-)
-GO
--- Sales orders: one not yet committed is an open order against the customer's credit.
-CREATE TABLE __SalesOrder__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    SONo int NOT NULL DEFAULT 0,
-    SODate datetime NULL,
-    [Committed] int NOT NULL DEFAULT 0,
-    SOReference int NOT NULL DEFAULT 0,
-    AccId varchar(20) NULL,
-    FAccId int NOT NULL DEFAULT 0,
-    CCId int NOT NULL DEFAULT 0,
-    PrjId int NOT NULL DEFAULT 0,
-    CustomerId int NOT NULL DEFAULT 0,
-    Total float NOT NULL DEFAULT 0,
-    Discount float NOT NULL DEFAULT 0,
-    Expense float NOT NULL DEFAULT 0,
-    SODesc varchar(255) NULL,
-    UserId int NOT NULL DEFAULT 0,
-    PRIMARY KEY (Id, FPId)
-)
-GO
--- Cheques: CType > 0 received, < 0 paid. Status: 0 not collected, 1 in collection, 2 collected,
--- 3 bounced, 4 bounced and paid in cash, 5 transferred, 6 paid in cash. IsTazmin: a guarantee.
-CREATE TABLE __Check__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    CheckNo varchar(30) NULL,
-    CType int NOT NULL DEFAULT 1,
-    AccId varchar(20) NULL,
-    FAccId int NOT NULL DEFAULT 0,
-    Amount float NOT NULL DEFAULT 0,
-    DueDate datetime NULL,
-    Status int NOT NULL DEFAULT 0,
-    IsTazmin int NOT NULL DEFAULT 0,
-    PRIMARY KEY (Id, FPId)
-)
-GO
 -- dashboard
 -- Each user's dashboard pages, the widgets (one row per widget of any kind, WidgetType: 0 report
 -- chart, 1 account diagram, 2 merchandise sales, 3 ratio chart, 4 ratio gauge), the page each is
@@ -777,17 +1097,6 @@ CREATE TABLE __SPArticle__ (
     Amount float NOT NULL DEFAULT 0,
     UnitPrice float NOT NULL DEFAULT 0,
     DRes float NOT NULL DEFAULT 0
-)
-GO
--- The same __Merchandise__ as pomimprest's section: created here only when missing.
-IF OBJECT_ID(N'[dbo].[__Merchandise__]') IS NULL
-CREATE TABLE __Merchandise__ (
-    Id int NOT NULL,
-    FPId int NOT NULL,
-    Code varchar(50) NOT NULL,
-    Name varchar(100) NULL,
-    UnitId int NOT NULL DEFAULT 0,
-    PRIMARY KEY (Id, FPId)
 )
 GO
 -- A detail account's code: its Id.

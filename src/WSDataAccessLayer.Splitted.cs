@@ -10,12 +10,13 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
 using MinoTo;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {
     public partial class WSDataAccessLayer : SysDataAccessLayer, IWSDataAccessLayer
     {
-        public async Task<TadbirServiceResult<PayImprestsQueryResponseModel[]>> GetPayImprestsAsync(int nUserId, PayImprestStatus status, bool includeArticles, int nFilterId)
+        public async Task<TadbirServiceResult<PayImprestsQueryResponseModel[]>> GetPayImprestsAsync(int nUserId, PayImprestStatus status, bool includeArticles, int nFilterId = 0)
         {
             try
             {
