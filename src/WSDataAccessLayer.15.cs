@@ -7,6 +7,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using TadbirCodePageServices;
+using TadbirColumnMetaInfo = MinoTo.LanlafenColumnMetaInfo;
+using TadbirUserGroup = MinoTo.LanlafenUserGroup;
 using MinoTo;
 
 namespace BaseServices

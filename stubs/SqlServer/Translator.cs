@@ -328,7 +328,14 @@ namespace SqlServerStandIn
                             o.Add(new Tok(TK.Word, fn == "GETUTCDATE" ? "strftime('%Y-%m-%d %H:%M:%f','now')" : "strftime('%Y-%m-%d %H:%M:%f','now','localtime')", k.Sp));
                             i = close; continue;
                         }
-                    case "ISNULL": o.Add(new Tok(TK.Word, "ifnull", k.Sp)); continue;
+                    case "ISNULL": case "COALESCE":
+                        {
+                            // COALESCE(SUM(x), 0) is of SUM's type (float over float columns); SQLite would give the integer 0 for no rows.
+                            int close = Match(t, i + 1);
+                            if (t[i + 2].Is("SUM") && t[close - 1].K == TK.Num && t[close - 1].T == "0" && t[close - 2].K == TK.Comma)
+                                t[close - 1] = new Tok(TK.Num, "0.0", t[close - 1].Sp);
+                            o.Add(fn == "ISNULL" ? new Tok(TK.Word, "ifnull", k.Sp) : k); continue;
+                        }
                     case "SUBSTRING": o.Add(new Tok(TK.Word, "substr", k.Sp)); continue;
                     case "LEFT": o.Add(new Tok(TK.Word, "__left", k.Sp)); continue;
                     case "RIGHT": o.Add(new Tok(TK.Word, "__right", k.Sp)); continue;

@@ -82,6 +82,13 @@ namespace BaseServices.Tests
             _ => token
         };
 
+        /// <summary>The status and the text of an error answer (a JSON string).</summary>
+        private async Task<(HttpStatusCode, string)> Error(HttpMethod method, string uri, object body = null)
+        {
+            var (status, text) = await Send(method, uri, body);
+            return (status, (string)JToken.Parse(text));
+        }
+
         private async Task<int> NewPage(string title) => (int)(await Ok(HttpMethod.Post, "pages/1/new", title))["id"];
 
         private async Task<int[]> WidgetIds(int pageId) => (await Ok(HttpMethod.Get, $"widgets/1/{pageId}")).Select(w => (int)w["id"]).ToArray();
@@ -111,8 +118,8 @@ namespace BaseServices.Tests
         public async Task PageTitlesMustBeGivenAndUnique()
         {
             await NewPage("DBT unique");
-            Assert.Equal((HttpStatusCode.BadRequest, "عنوان برگه خالی است."), await Send(HttpMethod.Post, "pages/1/new", "  "));
-            Assert.Equal((HttpStatusCode.BadRequest, "عنوان برگه تکراری است."), await Send(HttpMethod.Post, "pages/1/new", "DBT unique"));
+            Assert.Equal((HttpStatusCode.BadRequest, "عنوان برگه خالی است."), await Error(HttpMethod.Post, "pages/1/new", "  "));
+            Assert.Equal((HttpStatusCode.BadRequest, "عنوان برگه تکراری است."), await Error(HttpMethod.Post, "pages/1/new", "DBT unique"));
         }
 
         [Fact]
@@ -183,7 +190,8 @@ namespace BaseServices.Tests
 
             saved["title"] = "Sales by region again";
             await Ok(HttpMethod.Put, $"chart/1/2/{page}", saved);
-            await Ok(HttpMethod.Put, $"widgets/1/{id}/true");
+            // One link row again: the only widget of the page has no neighbour to swap with.
+            Assert.Equal((HttpStatusCode.BadRequest, "انتقال انجام‌پذیر نیست."), await Error(HttpMethod.Put, $"widgets/1/{id}/true"));
             Assert.Equal(new[] { "Sales by region again" }, (await Ok(HttpMethod.Get, $"widgets/1/{page}")).Select(w => (string)w["title"]));
         }
 
@@ -219,7 +227,7 @@ namespace BaseServices.Tests
 
         [Fact]
         public async Task MerchandiseChartNeedsAnItem() =>
-            Assert.Equal((HttpStatusCode.BadRequest, "کالایی انتخاب نشده"), await Send(HttpMethod.Post, "merchchart/1/2/0", new { Title = "none", Items = new object[0] }));
+            Assert.Equal((HttpStatusCode.BadRequest, "کالایی انتخاب نشده"), await Error(HttpMethod.Post, "merchchart/1/2/0", new { Title = "none", Items = new object[0] }));
 
         // ---- 6. Financial ratios
         [Fact]

@@ -65,5 +65,6 @@ namespace BaseServices.Repository.Contract {
 		Task<int> PayImprestGetMaxBinFileSizeForUserAsync(int userId);
 		int[] GetSavedColumnWidths(int userId, int sysId, int formId, int subFormId, out string exceptionStr);
 		bool SavedColumnWidths(int userId, int sysId, int formId, int subFormId, int[] widths, out string exceptionStr);
+		Task<Tuple<LanlafenUserGroup[], string>> GetUsersAndGroupsAsync(bool users, bool groups);
     }
 }
