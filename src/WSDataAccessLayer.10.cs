@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Threading.Tasks;
 using MinoTo;
+using BaseServices.Repository.Contract;
 using Dapper;
 using System.IO;
 using LanlafenCodePageServices;

@@ -10,6 +10,7 @@ using TadbirCodePageServices;
 using TadbirColumnMetaInfo = MinoTo.LanlafenColumnMetaInfo;
 using TadbirUserGroup = MinoTo.LanlafenUserGroup;
 using MinoTo;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Dapper;
 using System.Data.SqlClient;
 using MinoTo;
+using BaseServices.Repository.Contract;
 using System.Data;
 using BaseServices;
 using SubSystems = BaseServices.Enums.SubSystems;

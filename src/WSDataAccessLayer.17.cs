@@ -7,6 +7,7 @@ using System.Data;
 using System.Data.SqlClient;
 using SysServices;
 using MinoTo;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Dapper;
 using System.Security.Cryptography;
 using MinoTo;
+using BaseServices.Repository.Contract;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Mail;
 using System.Threading.Tasks;
 using MinoTo;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {
