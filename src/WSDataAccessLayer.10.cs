@@ -6,6 +6,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Threading.Tasks;
 using MinoTo;
+using BaseServices.Repository.Contract;
 using Dapper;
 using System.IO;
 using LanlafenCodePageServices;
@@ -14,11 +15,50 @@ using QRCoder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using System.Collections.Concurrent;
+using BinAppendix = BaseServices.Models.BinAppendix;
 
 namespace BaseServices
 {
    public partial class WSDataAccessLayer : SysDataAccessLayer, IWSDataAccessLayer
    {
+      public int NewBinAppendices(int workspaceId, int sysId, int formId, int subFormId, int entityId, int entityFPId, int userId, string name, IFormFileCollection files, out string exceptionStr)
+      {
+          var ws = GetWorkspaceInfo(workspaceId, out exceptionStr);
+          if (ws != null)
+          {
+              using (SqlConnection cn = GetConnection(ws, false))
+              {
+                  try
+                  {
+                      cn.Open();
+                      var binMaxFileSize = _GetBinMaxFileSize(cn);
+                      foreach (var formFile in files)
+                      {
+                          if (formFile.Length > binMaxFileSize)
+                          {
+                              double fileLen = (double)formFile.Length / (1024 * 1024);
+                              double allowedLen = (double)binMaxFileSize / (1024 * 1024);
+                              exceptionStr = $" اندازهٔ فایل {formFile.Name} برابر با {fileLen:0.00} مگابایت و بیشتر از حداکثر اندازهٔ تنظیم شده توسط مدیر سیستم برابر با {allowedLen:0.00} مگابایت است.";
+                              return 0;
+                          }
+                          if (Array.IndexOf(ValidExtensions, Path.GetExtension(formFile.FileName).ToLower()) == -1)
+                          {
+                              exceptionStr = $@"پسوند فایل {formFile.Name} جز پسوندهای مجاز نیست. پسوندهای مجاز توسط مدیر سیستم قابل تغییرند. ";
+                              return 0;
+                          }
+                      }
+                      return NewBinAppendices(cn, workspaceId, sysId, formId, subFormId, entityId, entityFPId, userId, name, files, out exceptionStr);
+                  }
+                  catch (Exception ex)
+                  {
+                      exceptionStr = ex.ToString();
+                      return 0;
+                  }
+              }
+          }
+          exceptionStr = $"NewBinAppendices: ws == null : workspaceId : {workspaceId} {exceptionStr}";
+          return 0;
+      }
       /// <summary>
       /// Stores each uploaded file as an image record plus one __BinAppendix__ row against the
       /// object identified by sysId, formId, entityId and entityFPId. Returns the appendix number
@@ -162,16 +202,16 @@ namespace BaseServices
                      Id = appendixNo,
                      ImageId = newImage.Id,
                      ImageGuid = newImage.ImageGuid,
-                     FileName = newImage.FileName,
-                     Ext = newImage.Ext,
-                     Title = newImage.Title,
-                     IDesc = newImage.IDesc,
+                     _FileName = newImage.FileName,
+                     _Ext = newImage.Ext,
+                     _Title = newImage.Title,
+                     _IDesc = newImage.IDesc,
                      UserId = newImage.UserId,
-                     UserName = newImage.UserName,
+                     _UserName = newImage.UserName,
                      AuthorizedViewUserId = 0,
                      OldAppendixNo = 0,
-                     IDate = newImage.IDate,
-                     ITime = newImage.ITime
+                     IDate = newImage.IDate.ToString(),
+                     ITime = newImage.ITime.ToString()
                   };
 
                   dapper.Execute(@"INSERT INTO __BinAppendix__ (
@@ -227,6 +267,10 @@ namespace BaseServices
          }
       }
 
+#if OLD_WIDGET_LAYOUT
+      // Kept out of the build: this older version writes the widget columns of a layout that no
+      // reader uses any more; api/dashboard/chart/{pageId} runs AddUrReportWidgetToDatabase
+      // (WSDataAccessLayer.19.cs), which writes the layout GetDashboardChartData reads.
       /// <summary>
       /// Creates a widget from a report chart and places it on one page of the user's dashboard.
       /// The arrays are joined with the class's separator constants into single text columns, and
@@ -301,6 +345,7 @@ namespace BaseServices
             return new LanlafenServiceResult<WebDashboardWidget>(newWidget, "");
          }
       }
+#endif
       public async Task<LanlafenServiceResult<WebDashboardPage[]>> GetUserDashboardPages(int workspaceId, int userId)
       {
          try

@@ -7,7 +7,10 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using TadbirCodePageServices;
+using TadbirColumnMetaInfo = MinoTo.LanlafenColumnMetaInfo;
+using TadbirUserGroup = MinoTo.LanlafenUserGroup;
 using MinoTo;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {
@@ -451,7 +454,7 @@ namespace BaseServices
         /// that widget in place. Either way the result is the widget as read back by
         /// GetAccChartData.
         /// </summary>
-        public async Task<TadbirServiceResult<WebDashboardWidget>> SetDashboardAccChart(int workspaceId, int fpId, int userId, int pageId, WebDashboardWidget widget)
+        public async Task<LanlafenServiceResult<WebDashboardWidget>> SetDashboardAccChart(int workspaceId, int fpId, int userId, int pageId, WebDashboardWidget widget)
         {
             try
             {

@@ -5,6 +5,8 @@ using System.Data.SqlClient;
 using System.Linq;
 using Dapper;
 using MinoTo;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
 
 
 namespace BaseServices
@@ -139,7 +141,7 @@ namespace BaseServices
         /// <summary>
         /// Returns null on any error, with the message in exceptionStr.
         /// </summary>
-        public string GetOption(int workspaceId, int userId, MinoTo.LanlafenOption option, string defValue, out string exceptionStr)
+        public string GetOption(int workspaceId, int userId, Enums.LanlafenOption option, string defValue, out string exceptionStr)
         {
             WorkSpace ws = GetWorkspaceInfo(workspaceId, out exceptionStr);
             if (ws != null)
@@ -169,7 +171,7 @@ namespace BaseServices
         /// A missing row returns defValue. A stored empty string is returned as is, not replaced by
         /// defValue.
         /// </summary>
-        private string GetOption(SqlConnection openConnection, int userId, MinoTo.LanlafenOption option, string defValue = "")
+        private string GetOption(SqlConnection openConnection, int userId, Enums.LanlafenOption option, string defValue = "")
         {
             IDbConnection cn = openConnection;
 
@@ -181,7 +183,7 @@ namespace BaseServices
             return optionVal;
         }
 
-        public bool SetOption(int workspaceId, int userId, MinoTo.LanlafenOption option, string value, out string exceptionStr)
+        public bool SetOption(int workspaceId, int userId, Enums.LanlafenOption option, string value, out string exceptionStr)
         {
             WorkSpace ws = GetWorkspaceInfo(workspaceId, out exceptionStr);
             if (ws != null)
@@ -211,7 +213,7 @@ namespace BaseServices
         /// Only an existing option row is updated; none is inserted. A null value is stored as an
         /// empty string.
         /// </summary>
-        private bool SetOption(SqlConnection openConnection, int userId, MinoTo.LanlafenOption option, string value)
+        private bool SetOption(SqlConnection openConnection, int userId, Enums.LanlafenOption option, string value)
         {
             using (SqlCommand cmd = new SqlCommand(
                 String.Format("UPDATE __Options__ SET OptionVal = @OptionVal WHERE UserId = {0} AND Id = {1}", userId, (int)option), 
@@ -221,40 +223,6 @@ namespace BaseServices
                 cmd.ExecuteNonQuery();
             }
             return true;
-        }
-
-        /// <summary>
-        /// Builds bijective base-26 spreadsheet column names: 1 → A, 26 → Z, 27 → AA, 28 → AB. Zero
-        /// or a negative number gives "".
-        /// </summary>
-        private string GetExcelColumnName(int columnNumber)
-        {
-            int dividend = columnNumber;
-            string columnName = String.Empty;
-            int modulo;
-
-            while (dividend > 0)
-            {
-                // Subtracting 1 before the modulo maps 1..26 to A..Z with no zero digit.
-                modulo = (dividend - 1) % 26;
-                columnName = Convert.ToChar(65 + modulo).ToString() + columnName;
-                dividend = (dividend - modulo) / 26;
-            }
-            return columnName;
-        }
-
-        /// <summary>
-        /// Returns a zero-based index, so "A" gives 0 and "IU" (column 255) gives 254. Only columns
-        /// 1..255 are searched.
-        /// </summary>
-        private int GetExcelColumnIndex(string columnName)
-        {
-            for (int i = 1; i < 256; i++)
-            {
-                if (GetExcelColumnName(i) == columnName)
-                    return (i - 1);
-            }
-            return 0;
         }
 
         public bool ImportData(int workspaceId, int userId, int reportId, int commandId, string[][] data, bool rebuildTempTable, out string exceptionStr)
@@ -499,7 +467,7 @@ namespace BaseServices
                         // to A, B, C and so on. For example, 5 fields with option "C$$F$A" give C,
                         // F, A, while "C$F" gives A, B, C.
                         string[] imprortTblColNames = null;
-                        string importTblColNames = GetOption(openConnection, userId, MinoTo.LanlafenOption.ImportTableColumnNames);
+                        string importTblColNames = GetOption(openConnection, userId, Enums.LanlafenOption.ImportTableColumnNames);
                         if (importTblColNames != "")
                             imprortTblColNames = importTblColNames.Split(new char[] { '$' }, StringSplitOptions.RemoveEmptyEntries);
 
@@ -519,13 +487,13 @@ namespace BaseServices
 
                         int ownerId;
                         // Owner id defaults to 1 when the option is missing or not an integer.
-                        if (!Int32.TryParse(GetOption(openConnection, userId, MinoTo.LanlafenOption.ImportTableOwnerId, "1"), out ownerId))
+                        if (!Int32.TryParse(GetOption(openConnection, userId, Enums.LanlafenOption.ImportTableOwnerId, "1"), out ownerId))
                             ownerId = 1;
                         ltsCommands[nCommandIndex].ImportTbl.OwnerId = ownerId;
 
                         int topRowId;
                         // Top row id defaults to 0 the same way and is stored in ImportTbl.UserId.
-                        if (!Int32.TryParse(GetOption(openConnection, userId, MinoTo.LanlafenOption.ImportTableTopRowId, "0"), out topRowId))
+                        if (!Int32.TryParse(GetOption(openConnection, userId, Enums.LanlafenOption.ImportTableTopRowId, "0"), out topRowId))
                             topRowId = 0;
                         ltsCommands[nCommandIndex].ImportTbl.UserId = topRowId;
                     }

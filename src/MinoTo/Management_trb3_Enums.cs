@@ -54,7 +54,12 @@ namespace MinoTo
 		dbFarLongToText = 11,
 		// Summary:
 		//     The field is of type Short.
-		dbFarShort = 12
+		dbFarShort = 12,
+		// The names the user-report code uses.
+		ftBool = dbFarBoolean, ftInteger = dbFarLong, INTEGER = dbFarLong, ftFloat = dbFarDouble,
+		ftString = dbFarText, STRING = dbFarText, ftId = dbFarLongToText, ftDate = dbFarDate, ftTime = dbFarTime, Time = dbFarTime,
+		// The names WSDataAccessLayer.15.cs writes a listed report's column types under; a Shamsi date kept as a number has its own.
+		ftDouble = dbFarDouble, ftInt = dbFarLong, ftShamsiTime = 13
 	}
 
 	/// <summary>
@@ -62,6 +67,7 @@ namespace MinoTo
 	/// </summary>
 	public enum LanlafenColumnFormatType : int
 	{
+		NormalText = 0,
 		// Summary:
 		//     Readonly Cell
 		RO_CELL = 1,
