@@ -431,6 +431,56 @@ namespace BaseServices
             return new Tuple<WFKeyValueStoreData, string>(null, errorMsg);
         }
 
+        /// <summary>
+        /// A report attachment's report (the one that stands for the attached form: its SysId,
+        /// FormId and SubFormId) with its parameters valued from the attachment's arguments, each
+        /// argument giving the parameter whose "SysName:SysDataType" is its "AName:ADataType".
+        /// </summary>
+        public async Task<Tuple<CartableUserReportInfo, string>> GetReportAttachmentArguments(int workspaceId, int activityId, int attachmentId)
+        {
+            string errorMsg;
+            var ws = GetWorkspaceInfo(workspaceId, out errorMsg);
+            if (ws != null)
+            {
+                using (SqlConnection connection = GetConnection(ws, false))
+                {
+                    try
+                    {
+                        await connection.OpenAsync();
+                        IDbConnection dapper = connection;
+                        var attachment = await dapper.QueryFirstOrDefaultAsync<WFAttachment>(
+                            "SELECT * FROM __WFAttachment__ WHERE ActivityId = @activityId AND Id = @attachmentId", new { activityId, attachmentId });
+                        if (attachment == null)
+                            return new Tuple<CartableUserReportInfo, string>(null, "پیوست مورد نظر یافت نشد.");
+                        var report = await dapper.QueryFirstOrDefaultAsync<URReport>(
+                            "SELECT TOP 1 * FROM __URReport__ WHERE SysId = @SysId AND FormId = @FormId AND SubFormId = @SubFormId ORDER BY Id",
+                            new { attachment.SysId, attachment.FormId, attachment.SubFormId });
+                        if (report == null)
+                            return new Tuple<CartableUserReportInfo, string>(null, "گزارش پیوست مورد نظر یافت نشد.");
+                        var arguments = (await dapper.QueryAsync<WFArgument>(
+                            "SELECT * FROM __WFArgument__ WHERE ActivityId = @activityId AND AttachmentId = @attachmentId ORDER BY Id", new { activityId, attachmentId }))
+                            .GroupBy(a => a.AName + ":" + a.ADataType).ToDictionary(g => g.Key, g => g.First().AValue);
+                        var reportParams = GetReportParams(connection, workspaceId, report.Id, attachment.ObjFPId, attachment.UserId, arguments, out errorMsg);
+                        if (!string.IsNullOrEmpty(errorMsg))
+                            return new Tuple<CartableUserReportInfo, string>(null, errorMsg);
+                        return new Tuple<CartableUserReportInfo, string>(new CartableUserReportInfo
+                        {
+                            ReportId = report.Id,
+                            FpId = attachment.ObjFPId,
+                            Report = GetReportInfo(connection, report.Id, out _),
+                            Params = reportParams,
+                            ParamValues = reportParams.Select(p => p.CurrentValue).ToArray()
+                        }, null);
+                    }
+                    catch (Exception exp)
+                    {
+                        errorMsg = exp.ToString();
+                    }
+                }
+            }
+            return new Tuple<CartableUserReportInfo, string>(null, errorMsg);
+        }
+
         #endregion
 
         private class WFKeyValueNode

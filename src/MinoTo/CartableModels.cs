@@ -257,4 +257,18 @@ namespace MinoTo
         public int Format { get; set; }
         public int DecimalPoint { get; set; }
     }
+
+    /// <summary>
+    /// What opens a report attachment: the report that stands for the attached form, its fiscal
+    /// period and its parameters with the attachment's arguments as their values (ParamValues in
+    /// the parameters' order, as the report's data route takes them).
+    /// </summary>
+    public class CartableUserReportInfo
+    {
+        public int ReportId { get; set; }
+        public int FpId { get; set; }
+        public URReport Report { get; set; }
+        public URReportParam[] Params { get; set; }
+        public string[] ParamValues { get; set; }
+    }
 }
