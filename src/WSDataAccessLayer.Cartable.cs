@@ -434,7 +434,8 @@ namespace BaseServices
         /// <summary>
         /// A report attachment's report (the one that stands for the attached form: its SysId,
         /// FormId and SubFormId) with its parameters valued from the attachment's arguments, each
-        /// argument giving the parameter whose "SysName:SysDataType" is its "AName:ADataType".
+        /// argument (AName "Id", ADataType "int") giving the parameter of that SysName and SysDataType
+        /// ("@Id", "int").
         /// </summary>
         public async Task<Tuple<CartableUserReportInfo, string>> GetReportAttachmentArguments(int workspaceId, int activityId, int attachmentId)
         {
@@ -455,11 +456,11 @@ namespace BaseServices
                         var report = await dapper.QueryFirstOrDefaultAsync<URReport>(
                             "SELECT TOP 1 * FROM __URReport__ WHERE SysId = @SysId AND FormId = @FormId AND SubFormId = @SubFormId ORDER BY Id",
                             new { attachment.SysId, attachment.FormId, attachment.SubFormId });
-                        if (report == null)
+                        if (report == null || attachment.StoreId != 0)   // a list is read back through GetKeyValueStoreData
                             return new Tuple<CartableUserReportInfo, string>(null, "گزارش پیوست مورد نظر یافت نشد.");
                         var arguments = (await dapper.QueryAsync<WFArgument>(
                             "SELECT * FROM __WFArgument__ WHERE ActivityId = @activityId AND AttachmentId = @attachmentId ORDER BY Id", new { activityId, attachmentId }))
-                            .GroupBy(a => a.AName + ":" + a.ADataType).ToDictionary(g => g.Key, g => g.First().AValue);
+                            .GroupBy(a => (a.AName.StartsWith("@") ? "" : "@") + a.AName + ":" + a.ADataType).ToDictionary(g => g.Key, g => g.First().AValue);
                         var reportParams = GetReportParams(connection, workspaceId, report.Id, attachment.ObjFPId, attachment.UserId, arguments, out errorMsg);
                         if (!string.IsNullOrEmpty(errorMsg))
                             return new Tuple<CartableUserReportInfo, string>(null, errorMsg);

@@ -8,7 +8,8 @@ namespace BaseServices.Tests
     /// The workflow cartable (api/cartable) between users made here: 19301 "carta" (sender),
     /// 19302 "cartb" and 19303 "cartc" in the group 19310 "cartgroup", which has the cartable's
     /// rights and the right to view imprests (19304 "cartd" has no rights); imprest 19320 (no 1932)
-    /// in fiscal period 1 as the document attached. Texts are in code page 1256 letters (Arabic yeh).
+    /// in fiscal period 1 as the document attached, user report 19401 "Rows" (rows sent as a
+    /// list) and 19402, the imprest form's report. Texts are in code page 1256 letters (Arabic yeh).
     /// </summary>
     [Collection("service")]
     public class CartableTests
@@ -33,6 +34,21 @@ INSERT INTO __WSAccess__ (WSId, ugId) VALUES (1, 19310), (1, 19311);
 INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
     (19310, 155, 5, '11111111111'), (19310, 155, 6, '11111111111'), (19310, 155, 7, '11111111111'), (19310, 155, 8, '11111111111'), (19310, 3, 17, '1')");
                 _service.Execute("Company", "INSERT INTO __PayImprest__ (Id, ImprestNo, PDate, AccId, FPId) VALUES (19320, 1932, '2025-05-01', '1101', 1)");
+                _service.Execute("__Sys__", "INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES (19310, 0, -1, '1')");
+                foreach (var sql in new[]
+                {
+                    "CREATE TABLE CRT_Row (Id int NOT NULL PRIMARY KEY, Name varchar(50) NULL, Amount float NULL)",
+                    "INSERT INTO CRT_Row VALUES (1, 'Pen', 12.5), (2, 'Ink', 40), (3, 'Pad', 3)",
+                    "CREATE PROCEDURE CRT_Rows @pMinAmount float AS SELECT Id, Name, Amount FROM CRT_Row WHERE Amount >= @pMinAmount ORDER BY Id",
+                    "CREATE PROCEDURE CRT_Imprest @Id int AS SELECT Id, ImprestNo FROM __PayImprest__ WHERE Id = @Id",
+                    "INSERT INTO __URReport__ (Id, Name, ProcName, SysId, FormId, SubFormId, DirectlyAccessible, FirstColStatus) VALUES (19401, 'Rows', 'CRT_Rows', 0, -1, 0, 1, 2), (19402, 'Imprest', 'CRT_Imprest', 3, 17, 0, 0, 2)",
+                    "INSERT INTO __URReportParam__ (ReportId, Id, Name, SysName, SysDataType, SearchType, DefValue) VALUES (19401, 1, 'Min amount', '@pMinAmount', 'float', 29, '0'), (19402, 1, 'Imprest', '@Id', 'int', 29, '0')",
+                    "INSERT INTO __DbObj__ VALUES (19401, 'CRT_Rows')",
+                    "INSERT INTO __UserTablesFields__ VALUES (19401, 1, 'Id', 1, 4, 0), (19401, 2, 'Name', 3, 50, 0), (19401, 3, 'Amount', 2, 8, 2)",
+                    "INSERT INTO __URUserTablesFieldsEx__ VALUES (19401, 'Id', 'int', 4, 0), (19401, 'Name', 'varchar', 50, 0), (19401, 'Amount', 'float', 8, 0)",
+                    "INSERT INTO __URReportAccess__ VALUES (19310, 19401, '1000000'), (19310, 19402, '1000000')",
+                })
+                    _service.Execute("Company", sql);
                 _made = true;
             }
         }
@@ -88,7 +104,8 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             Assert.Equal(subject, (string)row["subject"]);
             Assert.Equal("cartgroup", (string)row["receiver"]);
             Assert.True((bool)row["isNew"]);
-            Assert.Equal(1, Header(bInbox, "unreadinboxworks"));
+            int unread = Header(bInbox, "unreadinboxworks");
+            Assert.Equal(bRows.Count(r => (bool)r["isNew"]), unread);
             Assert.Contains((await InboxAsync(c)).Item2, r => (int)r["id"] == id);
 
             // Viewing it reads it: the attachment is there, and the unread count drops.
@@ -98,7 +115,7 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             var attachment = activity["attachments"].Single();
             Assert.Equal((int)WFAttachmentTypeUrl, (int)attachment["attachmentType"]);
             Assert.Equal("19320", (string)attachment["arguments"].Single()["aValue"]);
-            Assert.Equal(0, (int)(await OkAsync(HttpMethod.Get, "api/cartable/stats?workspaceId=1", b))["unreadInboxWorks"]);
+            Assert.Equal(unread - 1, (int)(await OkAsync(HttpMethod.Get, "api/cartable/stats?workspaceId=1", b))["unreadInboxWorks"]);
 
             // b acts on it: the sender's outbox and c's in-tray show a new operation.
             int opId = (int)await OkAsync(HttpMethod.Post, "api/cartable/operation", b, new { WorkspaceId = 1, ActivityId = id, TypeId = 3, ODesc = "انجام شد" });
@@ -128,6 +145,44 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
         }
 
         private const int WFAttachmentTypeUrl = 4;
+
+        [Fact]
+        public async Task ReportRowsGoToTheCartableAsADraftListThatIsSentOnAndAnAttachedFormOpensItsReport()
+        {
+            var a = await _service.SignInAsync("carta", "carta");
+            var b = await _service.SignInAsync("cartb", "cartb");
+
+            int draftId = (int)await OkAsync(HttpMethod.Post, "api/cartable/listattachment", a,
+                new { WorkspaceId = 1, ReportId = 19401, FpId = 1, ParamValues = new[] { "10" }, ListTitle = "Big rows", PageSize = 10 });
+            var (_, drafts, _) = await SendAsync(HttpMethod.Get, "api/cartable/outbox?workspaceId=1&status=2&typeId=-1&priority=-1&published=false", a);
+            Assert.Equal("Big rows", (string)drafts.Single(r => (int)r["id"] == draftId)["subject"]);
+
+            await OkAsync(HttpMethod.Post, "api/cartable", a, new
+            {
+                DraftId = draftId, WorkspaceId = 1, TypeId = 1, Subject = "Big rows", Content = "see the list", Priority = 1,
+                Receivers = new[] { new { UserId = 19302, RcvType = 0 } }
+            });
+            Assert.Contains((await InboxAsync(b)).Item2, r => (int)r["id"] == draftId);
+            var list = await OkAsync(HttpMethod.Get, $"api/cartable/listattachment?workspaceId=1&activityId={draftId}&attachmentId=1", b);
+            Assert.Equal("Big rows", (string)list["title"]);
+            Assert.Equal(new[] { "Id", "Name", "Amount" }, list["fields"].Select(f => (string)f["name"]));
+            Assert.Equal(new[] { "Pen", "Ink" }, list["records"].Select(r => (string)r[1]));
+            Assert.Equal(12.5, double.Parse((string)list["records"][0][2], System.Globalization.CultureInfo.InvariantCulture));
+            var (status, json, _) = await SendAsync(HttpMethod.Post, "api/cartable/listattachment", a,
+                new { WorkspaceId = 1, ReportId = 19401, FpId = 1, ParamValues = new[] { "1000" }, ListTitle = "None", PageSize = 10 });
+            Assert.Equal("لیست نهایی اطلاعات خالی است.", (string)json);
+
+            var form = await OkAsync(HttpMethod.Get, "api/cartable/prepareform?workspaceId=1&sysId=3&formId=17&fpId=1&entityNo=1932", a);
+            int id = (int)await OkAsync(HttpMethod.Post, "api/cartable", a, NewActivity("form", new object[] { new { UserId = 19302, RcvType = 0 } }, new[] { form }));
+            var info = await OkAsync(HttpMethod.Get, $"api/cartable/repparams?workspaceId=1&activityId={id}&attachmentId=1", b);
+            Assert.Equal(19402, (int)info["reportId"]);
+            Assert.Equal(new[] { "19320" }, info["paramValues"].Select(v => (string)v));
+            (status, json, _) = await SendAsync(HttpMethod.Get, $"api/cartable/repparams?workspaceId=1&activityId={draftId}&attachmentId=1", b);
+            Assert.Equal("گزارش پیوست مورد نظر یافت نشد.", (string)json);
+            var d = await _service.SignInAsync("cartd", "cartd");
+            (status, json, _) = await SendAsync(HttpMethod.Get, $"api/cartable/repparams?workspaceId=1&activityId={id}&attachmentId=1", d);
+            Assert.Equal(HttpStatusCode.Forbidden, status);
+        }
 
         [Fact]
         public async Task LookUpsListTypesWithTheUsersDefaultAndUsersAndGroups()
