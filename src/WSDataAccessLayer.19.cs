@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Dapper;
 using System.Security.Cryptography;
 using MinoTo;
+using BaseServices.Repository.Contract;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
@@ -18,6 +19,7 @@ using MailKit;
 using MailKit.Net.Smtp;
 using MimeKit;
 using TadbirCodePageServices;
+using TadbirColumnMetaInfo = MinoTo.LanlafenColumnMetaInfo;
 namespace BaseServices
 {
     /// <summary>
