@@ -4,13 +4,12 @@ using BaseServices.Models;
 namespace BaseServices
 {
     /// <summary>
-    /// Thumbnail lookups return the raw bytes with their MIME type, so callers can stream the image
-    /// without guessing its format.
+    /// Thumbnail lookups return the raw bytes with the image's file name.
     /// </summary>
     public interface IImageContract
     {
-        Task<(byte[] imageByteArray, string mimeType)> GetThumbnailByMerchId(APIHeader header, int merchId, System.Guid imageGuid);
-        Task<(byte[] imageByteArray, string mimeType)> GetThumbnailByImageId(APIHeader header, int imageId, System.Guid imageGuid);
+        Task<(byte[] ByteArray, string FileName)> GetThumbnailByMerchId(APIHeader header, int merchId, System.Guid imageGuid);
+        Task<(byte[] ByteArray, string FileName)> GetThumbnailByImageId(APIHeader header, int imageId, System.Guid imageGuid);
         Task<(int status, dynamic imageIdList)> GetListImageIds(APIHeader header, int merchId);
     }
 }

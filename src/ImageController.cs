@@ -6,6 +6,7 @@ using BaseServices.Enums;
 using BaseServices.Filters;
 using BaseServices.Validations;
 using BaseServices.Models;
+using BaseServices.Repository.Contract;
 using BaseServices.Services.Contract.LanlafenExchange;
 using BaseServices.Services.Implementation.Utility;
 using System;
@@ -41,7 +42,7 @@ namespace BaseServices
             {
                 return false;
             }
-            if (!_sysDataAccessLayer.IsAccessAndroidUser(apiHeader.WSId, apiHeader.UserId))
+            if (!_sysDataAccessLayer.IsAndroidUser(apiHeader.WSId, apiHeader.UserId))
                 return false;
 
             if (!_wsDataAccessLayer.IsFiscalPeriodAccessibleForUser(apiHeader.WSId, apiHeader.FPId,
@@ -143,9 +144,7 @@ namespace BaseServices
             var (error, successData) = (responseCode, data);
 
             if (error != 0) return null;
-            // Data must be a List<(int id, string addres)>. Any other runtime type throws
-            // InvalidCastException here.
-            var imageIds = (List<(int id, string addres)>)successData;
+            var imageIds = (List<(int id, Guid guid)>)successData;
 
             for (int i = 0; i < imageIds.Count; i++)
             {

@@ -3,6 +3,8 @@ using System.Linq;
 using System.IO;
 using System.Drawing;
 using MinoTo;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

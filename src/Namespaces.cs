@@ -1,3 +1,4 @@
 // Namespaces that using lines of the project name and that hold no type of their own.
 namespace BaseServices.BaseModels { }
 namespace BaseServices.Validations { }
+namespace BaseServices.Services.Contract.LanlafenExchange { }

@@ -33,6 +33,8 @@ namespace BaseServices
             services.AddScoped<ISysDataAccessLayer, SysDataAccessLayer>();
             services.AddScoped<WSDataAccessLayer>();
             services.AddScoped<IWSDataAccessLayer>(sp => sp.GetRequiredService<WSDataAccessLayer>());
+            services.AddScoped<IImgDataAccessLayer, BaseServices.Repository.ImgDataAccessLayer>();
+            services.AddScoped<IImageContract>(sp => new ImageRepository(Configuration, sp.GetRequiredService<ICodepageConvertor>(), sp.GetRequiredService<IImgDataAccessLayer>(), null));
 
             var jwt = Configuration.GetSection("Jwt");
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)

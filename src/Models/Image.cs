@@ -1,3 +1,4 @@
+global using LanlafenImage = BaseServices.Models.Image;
 using BaseServices.Util;
 using Newtonsoft.Json;
 using System;
@@ -11,21 +12,19 @@ namespace BaseServices.Models
         public int Id { get; set; }
 
         /// <summary>
-        /// Private members are not serialized by default. JSON goes only through the public
+        /// Non-public members are not serialized by default. JSON goes only through the public
         /// underscore-prefixed wrappers below.
         /// </summary>
-        string ImageData { get; set; }
+        internal byte[] ImageData { get; set; }
 
         [JsonProperty("ImageData")]
         public byte[] _ImageData
         {
-            // ImageData must be set before it is read, because Encoding.ASCII.GetBytes throws
-            // ArgumentNullException on null.
             get
-            { return System.Text.Encoding.ASCII.GetBytes(ImageData); }
+            { return ImageData; }
 
             set
-            { ImageData = System.Text.Encoding.ASCII.GetString(value); }
+            { ImageData = value; }
         }
 
         /// <summary>
@@ -42,8 +41,8 @@ namespace BaseServices.Models
             { FileName = value; }
         }
 
-        string FileName { get; set; }
-        string Thumbnail { get; set; }
+        internal string FileName { get; set; }
+        internal byte[] Thumbnail { get; set; }
 
         [JsonProperty("Ext")]
         public string Ext { get; set; }
@@ -78,13 +77,11 @@ namespace BaseServices.Models
         [JsonProperty("Thumbnail")]
         public byte[] _Thumbnail
         {
-            // Same rule as ImageData: Thumbnail must be set before it is read, or the getter
-            // throws on null.
             get
-            { return System.Text.Encoding.ASCII.GetBytes(Thumbnail); }
+            { return Thumbnail; }
 
             set
-            { Thumbnail = System.Text.Encoding.ASCII.GetString(value); }
+            { Thumbnail = value; }
         }
 
         [JsonProperty("UserId")]
@@ -100,13 +97,13 @@ namespace BaseServices.Models
             { UserName = value; }
         }
 
-        string UserName { get; set; }
+        internal string UserName { get; set; }
 
         /// <summary>
         /// When left unset, IDate stays DateTime.MinValue and is still formatted on read. ITime
         /// behaves the same way.
         /// </summary>
-        DateTime IDate;
+        internal DateTime IDate;
 
         [JsonProperty("IDate")]
         public string _IDate
@@ -122,7 +119,7 @@ namespace BaseServices.Models
 
         }
 
-        DateTime ITime;
+        internal DateTime ITime;
 
         [JsonProperty("ITime")]
         public string _ITime
@@ -148,9 +145,9 @@ namespace BaseServices.Models
             { Title = value; }
         }
 
-        string Title { get; set; }
+        internal string Title { get; set; }
 
-        string IDesc { get; set; }
+        internal string IDesc { get; set; }
 
         [JsonProperty("IDesc")]
         public string _IDesc

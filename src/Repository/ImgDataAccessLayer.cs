@@ -66,9 +66,83 @@ namespace BaseServices.Repository
             }
         }
 
+        /// <summary>
+        /// __BinAppendix__ is kept in each workspace's company database (where the appendices
+        /// write it): its name there, through the database that __WorkSpace__.MdbPath names.
+        /// </summary>
+        private string BinAppendixTable(int wsId)
+        {
+            using var connection = new SqlConnection(_configService.GetConnectionString("SysConnection"));
+            var mdbPath = connection.QueryFirstOrDefault<string>("SELECT MdbPath FROM __WorkSpace__ WHERE Id = @wsId", new { wsId });
+            return $"[{mdbPath}]..__BinAppendix__";
+        }
+
         #endregion
 
         #region BL Method
+
+        /// <summary>
+        /// One stored file by its id and GUID, or null when there is none.
+        /// </summary>
+        public LanlafenImage GetImage(int imageId, Guid imageGuid)
+        {
+            using (var connection = ImgDataConnection)
+            {
+                return connection.QueryFirstOrDefault<LanlafenImage>(
+                    "SELECT Id, ImageGuid, ImageData, Thumbnail, FileName, Ext, FileSize, MCheckSum, WsId, SysId, FormId, SubFormId, " +
+                    "ObjectId, ObjectFPId, UserId, UserName, IDate, ITime, Title, IDesc FROM __Image__ WHERE Id = @imageId AND ImageGuid = @imageGuid",
+                    new { imageId, imageGuid });
+            }
+        }
+
+        /// <summary>
+        /// The thumbnail of one stored file by its id and GUID; null when there is none.
+        /// </summary>
+        public byte[] GetImageThumbnail(int imageId, Guid imageGuid)
+        {
+            using (var connection = ImgDataConnection)
+            {
+                return connection.QueryFirstOrDefault<byte[]>(
+                    "SELECT Thumbnail FROM __Image__ WHERE Id = @imageId AND ImageGuid = @imageGuid", new { imageId, imageGuid });
+            }
+        }
+
+        /// <summary>
+        /// Stores a file under the next image id and a new GUID, with its size and MD5 checksum,
+        /// and returns it with those set; on failure null, with the reason in exceptionStr.
+        /// </summary>
+        public LanlafenImage InsertImage(LanlafenImage image, out string exceptionStr)
+        {
+            exceptionStr = "";
+            using (var connection = ImgDataConnection)
+            {
+                try
+                {
+                    connection.Open();
+                    image.Id = GetNextImageId(connection);
+                    image.ImageGuid = Guid.NewGuid();
+                    image.FileSize = image.ImageData.Length.ToString();
+                    image.MCheckSum = GetHashValue(image.ImageData);
+                    connection.Execute(
+                        "INSERT INTO __Image__ (Id, ImageGuid, ImageData, Thumbnail, FileName, Ext, FileSize, MCheckSum, WsId, SysId, FormId, " +
+                        "SubFormId, ObjectId, ObjectFPId, UserId, UserName, IDate, ITime, Title, IDesc) VALUES (@Id, @ImageGuid, @ImageData, " +
+                        "@Thumbnail, @FileName, @Ext, @FileSize, @MCheckSum, @WsId, @SysId, @FormId, @SubFormId, @ObjectId, @ObjectFPId, " +
+                        "@UserId, @UserName, @IDate, @ITime, @Title, @IDesc)",
+                        new
+                        {
+                            image.Id, image.ImageGuid, image.ImageData, image.Thumbnail, image.FileName, image.Ext, image.FileSize,
+                            image.MCheckSum, image.WsId, image.SysId, image.FormId, image.SubFormId, image.ObjectId, image.ObjectFPId,
+                            image.UserId, image.UserName, image.IDate, image.ITime, image.Title, image.IDesc
+                        });
+                    return image;
+                }
+                catch (Exception ex)
+                {
+                    exceptionStr = ex.ToString();
+                    return null;
+                }
+            }
+        }
 
         /// <summary>
         /// Returns the full image bytes for one merchant and image GUID, or null when no row
@@ -86,7 +160,7 @@ namespace BaseServices.Repository
                     // image with no appendix entry for this FPId is invisible. The Ext list limits
                     // results to bmp, jpg, png and jpeg files.
                     var sql = 
-                        "SELECT TOP(1) img.[ImageData] FROM __Image__ img INNER JOIN __BinAppendix__ apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
+                        $"SELECT TOP(1) img.[ImageData] FROM __Image__ img INNER JOIN {BinAppendixTable(header.WSId)} apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
                        $"WHERE img.Id <> 0 AND apx.ObjectFPId = @FPId AND img.SysId = {sysId} " +
                        $"AND img.FormId = {formId} AND img.ObjectId = @MerchId AND WsId = @WSId AND " +
                         "img.ImageGuid = @ImageGuid AND img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
@@ -115,7 +189,7 @@ namespace BaseServices.Repository
                 {
                     await connection.OpenAsync();
                     var sql =
-                        "SELECT TOP(1) img.[Thumbnail] FROM __Image__ img INNER JOIN __BinAppendix__ apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
+                        $"SELECT TOP(1) img.[Thumbnail] FROM __Image__ img INNER JOIN {BinAppendixTable(header.WSId)} apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
                        $"WHERE img.Id <> 0 AND apx.ObjectFPId = @FPId AND img.SysId = {sysId} " +
                        $"AND img.FormId = {formId} AND img.ObjectId = @MerchId AND WsId = @WSId AND " +
                         "img.ImageGuid = @ImageGuid AND img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
@@ -143,7 +217,7 @@ namespace BaseServices.Repository
                 {
                     await connection.OpenAsync();
                     var sql =
-                        "SELECT TOP(1) img.[ImageData] FROM __Image__ img INNER JOIN __BinAppendix__ apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid "+
+                        $"SELECT TOP(1) img.[ImageData] FROM __Image__ img INNER JOIN {BinAppendixTable(header.WSId)} apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid "+
                        $"WHERE img.Id <> 0 AND apx.ObjectFPId = @FPId AND img.SysId = {sysId} " +
                        $"AND img.FormId = {formId} AND img.Id = @Id AND WsId = @WSId AND " +
                         "img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
@@ -170,7 +244,7 @@ namespace BaseServices.Repository
                 {
                     await connection.OpenAsync();
                     var sql = 
-                        "SELECT img.[ImageData] AS [Image] FROM __Image__ img INNER JOIN __BinAppendix__ apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
+                        $"SELECT img.[ImageData] AS [Image] FROM __Image__ img INNER JOIN {BinAppendixTable(header.WSId)} apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
                        $"WHERE img.Id <> 0 AND apx.ObjectFPId = @FPId AND img.id = @Id AND img.SysId = {sysId} AND img.FormId = {formId} " +
                         "AND img.ObjectId = @MerchId AND WsId = @WSId AND img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
 
@@ -197,7 +271,7 @@ namespace BaseServices.Repository
                 {
                     await connection.OpenAsync();
                     var sql =
-                        "SELECT img.[ImageData] AS [Image] FROM __Image__ img INNER JOIN __BinAppendix__ apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
+                        $"SELECT img.[ImageData] AS [Image] FROM __Image__ img INNER JOIN {BinAppendixTable(header.WSId)} apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
                        $"WHERE img.Id <> 0 AND apx.ObjectFPId = @FPId AND img.SysId = {sysId} " +
                        $"AND img.FormId = {formId} AND img.ObjectId = @MerchId AND WsId = @WSId AND " +
                         "img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
@@ -219,7 +293,7 @@ namespace BaseServices.Repository
         /// Returns only the image ids, with the same filter as GetListImageById, so callers can
         /// fetch bodies one at a time.
         /// </summary>
-        public async Task<List<int>> GetListUrlImageById(APIHeader header, int merchId)
+        public async Task<List<int>> GetListImageIdById(APIHeader header, int merchId)
         {
             using (var connection = ImgDataConnection)
             {
@@ -227,7 +301,7 @@ namespace BaseServices.Repository
                 {
                     await connection.OpenAsync();
                     var sql =
-                        "SELECT img.Id AS [Id] FROM __Image__ img INNER JOIN __BinAppendix__ apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
+                        $"SELECT img.Id AS [Id] FROM __Image__ img INNER JOIN {BinAppendixTable(header.WSId)} apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
                        $"WHERE img.Id <> 0 AND apx.ObjectFPId = @FPId AND img.SysId = {sysId} " +
                        $"AND img.FormId = {formId} AND img.ObjectId = @MerchId AND WsId = @WSId AND " +
                         "img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
@@ -257,7 +331,7 @@ namespace BaseServices.Repository
                     await connection.OpenAsync();
 
                     var sql =
-                        "SELECT TOP(1) img.[Thumbnail] AS [Image] FROM __Image__ img INNER JOIN __BinAppendix__ apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
+                        $"SELECT TOP(1) img.[Thumbnail] AS [Image] FROM __Image__ img INNER JOIN {BinAppendixTable(header.WSId)} apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
                        $"WHERE img.Id <> 0 AND apx.ObjectFPId = @FPId AND img.SysId = {sysId} AND img.FormId = {formId} " +
                         "AND img.ObjectId = @MerchId AND WsId = @WSId AND " +
                         "img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
@@ -288,7 +362,7 @@ namespace BaseServices.Repository
                 {
                     await connection.OpenAsync();
                     var sql = 
-                        "SELECT img.Id FROM __Image__ img INNER JOIN __BinAppendix__ apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
+                        $"SELECT img.Id FROM __Image__ img INNER JOIN {BinAppendixTable(header.WSId)} apx ON img.Id = apx.ImageId AND img.ImageGuid = apx.ImageGuid " +
                        $"WHERE img.Id <> 0 AND apx.ObjectFPId = @FPId AND img.SysId = {sysId} AND img.FormId = {formId} " +
                         "AND img.ObjectId = @MerchId AND WsId = @WSId AND img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
 

@@ -31,5 +31,11 @@ namespace BaseServices.Repository.Contract
 
 		//? GetTop1ImageById
 		Task<(object, object)> GetTop1ImageById(APIHeader header, int merchId);
+
+		LanlafenImage GetImage(int imageId, System.Guid imageGuid);
+
+		byte[] GetImageThumbnail(int imageId, System.Guid imageGuid);
+
+		LanlafenImage InsertImage(LanlafenImage image, out string exceptionStr);
 	}
 }

@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using BaseServices.Models;
+using BaseServices.Repository.Contract;
 using Dapper;
 using Microsoft.AspNetCore.Identity.UI.Services;
 using Microsoft.Extensions.Configuration;
@@ -32,7 +33,7 @@ namespace BaseServices.Services.Implementation
         {
         }
 
-        public async Task<(byte[] image, string extFile)> GetThumbnailByMerchId(APIHeader header, int merchId, Guid imageGuid)
+        public async Task<(byte[] ByteArray, string FileName)> GetThumbnailByMerchId(APIHeader header, int merchId, Guid imageGuid)
         {
             // An unknown workspace gives null and the method returns (null, null) without opening
             // a connection.
@@ -52,7 +53,7 @@ namespace BaseServices.Services.Implementation
 
                     // QuerySingle throws when no row matches, so a goods item without a picture
                     // falls into the catch and yields (null, null). The query selects only
-                    // Thumbnail, so extFile is left null even on success.
+                    // Thumbnail, so FileName is left null even on success.
                     var result = connection.QuerySingle<(byte[] image, string extFile)>(sqlQuery, new { fpId = header.FPId, merchId });
                     return result;
                 }
@@ -65,7 +66,7 @@ namespace BaseServices.Services.Implementation
             return (null, null);
         }
 
-        public async Task<(byte[] image, string extFile)> GetThumbnailByImageId(APIHeader header, int imageId, Guid imageGuid)
+        public async Task<(byte[] ByteArray, string FileName)> GetThumbnailByImageId(APIHeader header, int imageId, Guid imageGuid)
         {
             var ws = GetWorkspaceInfo(header.WSId, out _);
             if (ws != null)
@@ -81,8 +82,7 @@ namespace BaseServices.Services.Implementation
                                    $"AND apx.ObjectFPId = @fpId AND apx.ImageId = @imageId " +
                                    $"AND apx.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
 
-                    // Here FileName fills extFile, so the caller receives the file name in that
-                    // slot; no match likewise ends as (null, null).
+                    // No match likewise ends as (null, null).
                     var result = connection.QuerySingle<(byte[] image, string extFile)>(sqlQuery, new { fpId = header.FPId, imageId });
                     return result;
                 }
@@ -95,7 +95,7 @@ namespace BaseServices.Services.Implementation
             return (null, null);
         }
 
-        public async Task<(int code, object response)> GetListImageIds(APIHeader header, int merchId)
+        public async Task<(int status, dynamic imageIdList)> GetListImageIds(APIHeader header, int merchId)
         {
             var errIndex = -1;
             
@@ -117,7 +117,7 @@ namespace BaseServices.Services.Implementation
                                    $"AND img.FormId = {FORM_ID} AND apx.ObjectId = {merchId} AND apx.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
                     // errIndex is passed by ref so a failing call can leave its value in place for
                     // the catch to return; it stays -1 unless ExecuteQuery changes it.
-                    var response = ExecuteQuery<(int fPId, Guid guid)>(ref dbConnection, sqlQuery, ref errIndex, null, null);
+                    var response = ExecuteQuery<(int id, Guid guid)>(ref dbConnection, sqlQuery, ref errIndex, null, null);
 
                     // Code 0 means success even when the list is empty.
                     return (0, response);
