@@ -349,3 +349,18 @@ BEGIN
     RETURN (SELECT COALESCE(SUM(Amount), 0) FROM __PayImprestArticle__ WHERE ImprestId = @ImprestId AND FPId = @FPId AND Id <> @ExcludeId)
 END
 GO
+
+-- images: attachments (__BinAppendix__ itself is made in the pomimprest section above)
+ALTER TABLE __BinAppendix__ ADD OldAppendixNo int NOT NULL DEFAULT 0
+GO
+CREATE PROCEDURE [dbo].[__BinAppendicesQuery__] @pSysId int, @pFormId int, @pSubFormId int, @pObjectId int, @pObjectFPId int, @pUserId int
+AS
+SELECT Title, IDesc, UserName, FileName, Ext,
+       CASE WHEN @pUserId = -1 THEN 0 WHEN @pUserId = -2 THEN 1 WHEN AuthorizedViewUserId = 0 THEN 0 ELSE 1 END AS IsPrivate,
+       IDate, ITime, UserId, ImageId, ImageGuid, Id
+FROM __BinAppendix__
+WHERE SysId = @pSysId AND FormId = @pFormId AND ObjectId = @pObjectId AND ObjectFPId = @pObjectFPId
+  AND (@pSubFormId = -1 OR SubFormId = @pSubFormId)
+  AND (@pUserId < 0 OR AuthorizedViewUserId = 0 OR UserId = @pUserId OR AuthorizedViewUserId = @pUserId)
+ORDER BY Id
+GO

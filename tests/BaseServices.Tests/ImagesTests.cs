@@ -1,0 +1,151 @@
+using System.Data.SqlClient;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Net;
+using Dapper;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BaseServices.Tests
+{
+    /// <summary>
+    /// Issue 13: api/image (web downloads, goods pictures for the mobile app, QR codes) and
+    /// api/appendices. Own data: goods item 1377 with image 13001 in the current fiscal period.
+    /// </summary>
+    [Collection("service")]
+    public class ImagesTests
+    {
+        private const int MerchId = 1377, ImageId = 13001;
+        private static readonly Guid ImageGuid = Guid.Parse("13131313-1313-1313-1313-131313131313");
+        private static readonly object Gate = new object();
+        private static bool _seeded;
+        private static byte[] _picture, _thumbnail;
+        private static int _currentFPId;
+
+        private readonly ServiceFixture _service;
+
+        public ImagesTests(ServiceFixture service)
+        {
+            _service = service;
+            lock (Gate)
+            {
+                if (_seeded) return;
+                _picture = Png(800, 400);
+                _thumbnail = Png(120, 60);
+                using (var company = new SqlConnection(_service.ConnectionString("Company")))
+                    _currentFPId = company.Query<(int Id, DateTime SDate, DateTime EDate)>("SELECT Id, SDate, EDate FROM __FiscalPeriod__ ORDER BY Id")
+                        .OrderBy(f => f.SDate <= DateTime.Today && DateTime.Today <= f.EDate ? 1 : 0).ThenBy(f => f.Id).Last().Id;
+                _service.Execute("__ImgData__", "INSERT INTO __Image__ (Id, ImageGuid, ImageData, Thumbnail, FileName, Ext, WsId, SysId, FormId, SubFormId, ObjectId, ObjectFPId, UserId, IDate, ITime) " +
+                    "VALUES (@ImageId, @ImageGuid, @picture, @thumbnail, 'goods.png', 'png', 1, 4, 2, 0, @MerchId, @fp, 1, @now, @now)",
+                    new { ImageId, ImageGuid, picture = _picture, thumbnail = _thumbnail, MerchId, fp = _currentFPId, now = DateTime.Now });
+                _service.Execute("Company", "INSERT INTO __BinAppendix__ (SysId, FormId, SubFormId, ObjectId, ObjectFPId, Id, ImageId, ImageGuid, FileName, Ext, Title, UserId, IDate, ITime) " +
+                    "VALUES (4, 2, 0, @MerchId, @fp, 1, @ImageId, @ImageGuid, 'goods.png', 'png', 'goods', 1, @now, @now)",
+                    new { ImageId, ImageGuid, MerchId, fp = _currentFPId, now = DateTime.Now });
+                _service.Execute("__Sys__", "INSERT INTO __AndroidUser__ (UserId, WSId, RoleId, Role) SELECT 1, 1, 0, 0 " +
+                    "WHERE NOT EXISTS (SELECT 1 FROM __AndroidUser__ WHERE UserId = 1 AND WSId = 1)");
+                _seeded = true;
+            }
+        }
+
+        private static byte[] Png(int width, int height)
+        {
+            using var bitmap = new Bitmap(width, height);
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(Color.White);
+                g.FillEllipse(Brushes.SteelBlue, width / 4, height / 4, width / 2, height / 2);
+            }
+            using var stream = new MemoryStream();
+            bitmap.Save(stream, ImageFormat.Png);
+            return stream.ToArray();
+        }
+
+        private async Task<(HttpStatusCode Status, byte[] Body, string Type)> GetAsync(string uri, JObject signIn, int? fpId = null)
+        {
+            var request = ServiceFixture.Request(HttpMethod.Get, uri, signIn);
+            request.Headers.Add("WSId", "1");
+            request.Headers.Add("FPId", (fpId ?? _currentFPId).ToString());
+            var response = await _service.Client.SendAsync(request);
+            return (response.StatusCode, await response.Content.ReadAsByteArrayAsync(), response.Content.Headers.ContentType?.MediaType);
+        }
+
+        private static string Text(byte[] body) => System.Text.Encoding.UTF8.GetString(body);
+
+        // Job 3: an attached image and its thumbnail, for the web.
+        [Fact]
+        public async Task WebDownloadGivesTheImageAndItsThumbnail()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var ids = $"imageId={ImageId}&imageGuidId={ImageGuid}";
+
+            var download = await GetAsync("api/image/download?" + ids, admin);
+            Assert.Equal(HttpStatusCode.OK, download.Status);
+            Assert.Equal(_picture, download.Body);
+            var base64 = await GetAsync("api/image/base64thumb?" + ids, admin);
+            Assert.Equal(Convert.ToBase64String(_thumbnail), (string)JToken.Parse(Text(base64.Body)));
+            var thumb = await GetAsync("api/image/thumb?" + ids, admin);
+            Assert.Equal("image/jpeg", thumb.Type);
+            Assert.Equal(_thumbnail, thumb.Body);
+        }
+
+        [Fact]
+        public async Task WebDownloadRefusesAnUnknownImageAndAUserWithoutTheRight()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var unknown = await GetAsync($"api/image/download?imageId={ImageId}&imageGuidId={Guid.Empty}", admin);
+            Assert.Equal((HttpStatusCode.BadRequest, "img not found"), (unknown.Status, Text(unknown.Body).Trim('"')));
+
+            var user2 = await _service.SignInAsync("user2", "user2");
+            var ids = $"imageId={ImageId}&imageGuidId={ImageGuid}";
+            Assert.Equal(HttpStatusCode.Unauthorized, (await GetAsync("api/image/download?" + ids, user2)).Status);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await GetAsync("api/image/thumb?" + ids, user2)).Status);
+            var base64 = await GetAsync("api/image/base64thumb?" + ids, user2);
+            Assert.Equal((HttpStatusCode.BadRequest, "no thumbnail"), (base64.Status, Text(base64.Body).Trim('"')));
+        }
+
+        // Job 4: goods pictures for the mobile app.
+        [Fact]
+        public async Task MobileGetsAGoodsItemsPicturesTheirIdsAndAddresses()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var byMerch = await GetAsync($"api/image/thumbnail/byMerchId?merchId={MerchId}&imageGuid={ImageGuid}", admin);
+            Assert.Equal((HttpStatusCode.OK, "image/jpeg"), (byMerch.Status, byMerch.Type));
+            Assert.Equal(_thumbnail, byMerch.Body);
+            var byImage = await GetAsync($"api/image/thumbnail/byImageId?imageId={ImageId}", admin);
+            Assert.Equal(_thumbnail, byImage.Body);
+
+            var list = JObject.Parse(Text((await GetAsync($"api/image/listImageIds?merchId={MerchId}", admin)).Body));
+            Assert.Equal(0, (int)list["code"]);
+            var item = Assert.Single(list["data"]);
+            Assert.Equal((ImageId, ImageGuid), ((int)item["item1"], (Guid)item["item2"]));
+
+            var address = JArray.Parse(Text((await GetAsync($"api/image/address?merchId={MerchId}", admin)).Body));
+            Assert.EndsWith($"/api/image/thumbnail/byImageId?imageId={ImageId}", (string)Assert.Single(address));
+        }
+
+        [Fact]
+        public async Task MobileRoutesAnswerNoContentForAPeriodOtherThanTheCurrentOne()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            int other = _currentFPId == 1 ? 2 : 1;
+            foreach (var uri in new[] { $"api/image/thumbnail/byMerchId?merchId={MerchId}&imageGuid={ImageGuid}",
+                                        $"api/image/thumbnail/byImageId?imageId={ImageId}", $"api/image/listImageIds?merchId={MerchId}",
+                                        $"api/image/address?merchId={MerchId}" })
+                Assert.Equal(HttpStatusCode.NoContent, (await GetAsync(uri, admin, other)).Status);
+        }
+
+        // Job 5: a QR code; its modules are the ones QRCoder makes of the text.
+        [Fact]
+        public async Task QrCodeDrawsTheTextsModules()
+        {
+            var response = await _service.Client.GetAsync("api/image/qr?data=Issue%2013&pixelsPerModule=6");
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            using var bitmap = new Bitmap(await response.Content.ReadAsStreamAsync());
+            var modules = new QRCoder.QRCodeGenerator().CreateQrCode("Issue 13", QRCoder.QRCodeGenerator.ECCLevel.Q).ModuleMatrix;
+            Assert.Equal((modules.Count * 6, modules.Count * 6), (bitmap.Width, bitmap.Height));
+            for (int y = 0; y < modules.Count; y++)
+                for (int x = 0; x < modules.Count; x++)
+                    Assert.Equal(modules[y][x], bitmap.GetPixel(x * 6 + 3, y * 6 + 3).GetBrightness() < 0.5f);
+        }
+    }
+}
