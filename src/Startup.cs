@@ -35,6 +35,8 @@ namespace BaseServices
             services.AddScoped<IWSDataAccessLayer>(sp => sp.GetRequiredService<WSDataAccessLayer>());
             services.AddScoped<IImgDataAccessLayer, BaseServices.Repository.ImgDataAccessLayer>();
             services.AddScoped<IImageContract>(sp => new ImageRepository(Configuration, sp.GetRequiredService<ICodepageConvertor>(), sp.GetRequiredService<IImgDataAccessLayer>(), null));
+            services.AddScoped<Services.Implementation.IAccountingContract, Services.Implementation.AccountingRepository>();
+            services.AddScoped<Services.Implementation.ICustomerContract, Services.Implementation.CustomerRepository>();
 
             var jwt = Configuration.GetSection("Jwt");
             services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
