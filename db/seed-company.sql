@@ -4,6 +4,15 @@ INSERT INTO __FiscalPeriod__ (Id, Name, SDate, EDate) VALUES (1, '1404', '2025-0
 GO
 INSERT INTO __FiscalPeriod__ (Id, Name, SDate, EDate) VALUES (2, '1405', '2026-03-21', '2027-03-20')
 GO
+-- import
+CREATE TABLE UDImportSample (
+    Code int NULL,
+    Name nvarchar(50) NULL,
+    Amount float NULL,
+    SessionId int NULL,
+    ExcelRow int NULL
+)
+GO
 -- acccust: a small accounts tree (codes of 1, 2 and 3 digits per level) in period 1.
 INSERT INTO __CodeLength__ (LevelId, Length) VALUES (1, 1)
 GO
@@ -41,4 +50,11 @@ GO
 INSERT INTO __PayImprestType__ (Id, AmountLimit, ArticleAmountLimit, UseRemAmount, RechargeDateLimit, RechargeRatioLimit, CloseDateLimit, PayType) VALUES (0, 0, 0, 1, 0, 0, 0, 1)
 GO
 INSERT INTO __Enroll__ (ugId, ugName, ugFlag) VALUES (1, 'admin', 0), (2, 'user2', 0)
+GO
+
+-- cartable: work item types and operation types (1, 2 and 17 are the system's own).
+INSERT INTO __WFActivityType__ (Id, Name, TDesc, IsSys) VALUES (1, 'Letter', '', 0), (2, 'Request', '', 0), (3, 'System', '', 1)
+GO
+INSERT INTO __WFOperationType__ (Id, Name, DescIsReq, ODesc, DefOrder, DefHidden) VALUES
+    (1, 'Sent', 0, '', 0, 1), (2, 'Referred', 0, '', 0, 1), (3, 'Done', 0, '', 1, 0), (4, 'Reply', 1, '', 2, 0), (17, 'Archived', 0, '', 0, 1)
 GO

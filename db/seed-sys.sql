@@ -18,3 +18,8 @@ GO
 -- acccust: the administrator is a mobile-app user of workspace 1 (the api/accounting and api/customerGroup routes need one).
 INSERT INTO __AndroidUser__ (UserId, WSId, RoleId, Role) VALUES (1, 1, 0, 0)
 GO
+
+-- cartable: the group "staff" may use the whole cartable (work, referral, archive, folders).
+INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
+    (100, 155, 5, '11111111111'), (100, 155, 6, '11111111111'), (100, 155, 7, '11111111111'), (100, 155, 8, '11111111111')
+GO

@@ -4,3 +4,4 @@ namespace BaseServices.Validations { }
 namespace BaseServices.Contexts { }
 namespace LanlafenScheduling { }
 namespace BaseServices.Services.Contract.LanlafenExchange { }
+namespace MinoTo.Extension { }

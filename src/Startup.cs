@@ -35,6 +35,9 @@ namespace BaseServices
             services.AddScoped<IWSDataAccessLayer>(sp => sp.GetRequiredService<WSDataAccessLayer>());
             services.AddScoped<IImgDataAccessLayer, BaseServices.Repository.ImgDataAccessLayer>();
             services.AddScoped<IImageContract>(sp => new ImageRepository(Configuration, sp.GetRequiredService<ICodepageConvertor>(), sp.GetRequiredService<IImgDataAccessLayer>(), null));
+            services.AddSingleton<IBackgroundTaskQueue, BackgroundTaskQueue>();
+            services.AddHostedService<QueuedHostedService>();
+            services.AddScoped<IExcelProcessor, ExcelProcessor>();
             services.AddScoped<Services.Implementation.IAccountingContract, Services.Implementation.AccountingRepository>();
             services.AddScoped<Services.Implementation.ICustomerContract, Services.Implementation.CustomerRepository>();
 
