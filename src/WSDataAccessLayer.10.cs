@@ -142,10 +142,7 @@ namespace BaseServices
                                     var myEncoderParameter = new EncoderParameter(myEncoder, 75L);
                                     encoderParameters.Param[0] = myEncoderParameter;
                                     newimage.Save(ms, imageJpeg, encoderParameters);
-                                    // GetBuffer returns the stream's whole internal buffer, which
-                                    // can be longer than the bytes written, so the stored
-                                    // thumbnail may carry trailing zero bytes.
-                                    thumbnailData = ms.GetBuffer();
+                                    thumbnailData = ms.ToArray();
                                  }
                               }
                            }
@@ -251,7 +248,9 @@ namespace BaseServices
             @AuthorizedViewUserId, 
             @OldAppendixNo,
             @IDate, 
-            @ITime )", binAppendix);
+            @ITime )", new { binAppendix.SysId, binAppendix.FormId, binAppendix.SubFormId, binAppendix.ObjectId, binAppendix.ObjectFPId,
+                     binAppendix.Id, binAppendix.ImageId, binAppendix.ImageGuid, newImage.FileName, newImage.Ext, newImage.Title, newImage.IDesc,
+                     binAppendix.UserId, newImage.UserName, binAppendix.AuthorizedViewUserId, binAppendix.OldAppendixNo, newImage.IDate, newImage.ITime });
                   // Advancing only after a successful insert keeps appendix numbers without gaps
                   // within one call.
                   appendixNo++;

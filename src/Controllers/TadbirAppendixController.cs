@@ -5,6 +5,8 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using MinoTo;
+using BaseServices.Enums;
+using BaseServices.Repository.Contract;
 using Swashbuckle.AspNetCore.Annotations;
 
 namespace BaseServices.Controllers
@@ -15,7 +17,7 @@ namespace BaseServices.Controllers
     {
         #region ctor
 
-        public TadbirAppendixController(ISysDataAccessLayer sysDataAccessLayer, IWSDataAccessLayer wSDataAccessLayer)
+        public TadbirAppendixController(ISysDataAccessLayer sysDataAccessLayer, WSDataAccessLayer wSDataAccessLayer)
         {
             _sysDataAccessLayer = sysDataAccessLayer;
             _wSDataAccessLayer = wSDataAccessLayer;
@@ -24,7 +26,7 @@ namespace BaseServices.Controllers
         #endregion ctor
 
         private readonly ISysDataAccessLayer _sysDataAccessLayer;
-        private readonly IWSDataAccessLayer _wSDataAccessLayer;
+        private readonly WSDataAccessLayer _wSDataAccessLayer;
         #region REST Services
 
         /// <summary>
