@@ -60,6 +60,26 @@ namespace BaseServices.Tests
             return stream.ToArray();
         }
 
+        /// <summary>A photo-like PNG (grainy colour gradients), which PNG compresses far less than a drawing.</summary>
+        private static byte[] Photo(int width, int height)
+        {
+            using var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+            var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+            var pixels = new byte[data.Stride * height];
+            var grain = new Random(13);
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                {
+                    int i = y * data.Stride + x * 3;
+                    (pixels[i], pixels[i + 1], pixels[i + 2]) = ((byte)(x * 240 / width + grain.Next(16)), (byte)(y * 240 / height + grain.Next(16)), (byte)grain.Next(256));
+                }
+            System.Runtime.InteropServices.Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
+            bitmap.UnlockBits(data);
+            using var stream = new MemoryStream();
+            bitmap.Save(stream, ImageFormat.Png);
+            return stream.ToArray();
+        }
+
         private async Task<(HttpStatusCode Status, byte[] Body, string Type)> GetAsync(string uri, JObject signIn, int? fpId = null)
         {
             var request = ServiceFixture.Request(HttpMethod.Get, uri, signIn);
@@ -146,6 +166,116 @@ namespace BaseServices.Tests
             for (int y = 0; y < modules.Count; y++)
                 for (int x = 0; x < modules.Count; x++)
                     Assert.Equal(modules[y][x], bitmap.GetPixel(x * 6 + 3, y * 6 + 3).GetBrightness() < 0.5f);
+        }
+
+        // api/appendices: attachments of record (sysId 1, formId 13, entityId, current period).
+        private string Record(int entityId) => $"workspaceId=1&sysId=1&formId=13&subFormId=0&entityId={entityId}&entityFPId={_currentFPId}";
+
+        private static readonly byte[] Pdf = System.Text.Encoding.ASCII.GetBytes(
+            "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[]/Count 0>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
+
+        private async Task<(HttpStatusCode Status, JToken Body)> UploadAsync(JObject signIn, int entityId, string title, params (string Name, byte[] Data)[] files)
+        {
+            var form = new MultipartFormDataContent();
+            foreach (var (key, value) in new[] { ("workspaceId", "1"), ("sysId", "1"), ("formId", "13"), ("subFormId", "0"),
+                                                 ("entityId", entityId.ToString()), ("entityFPId", _currentFPId.ToString()), ("name", title) })
+                form.Add(new StringContent(value), key);
+            foreach (var (name, data) in files)
+                form.Add(new ByteArrayContent(data), "files", name);
+            var request = ServiceFixture.Request(HttpMethod.Post, "api/appendices", signIn);
+            request.Content = form;
+            var response = await _service.Client.SendAsync(request);
+            return (response.StatusCode, JToken.Parse(await response.Content.ReadAsStringAsync()));
+        }
+
+        private async Task<JToken> SendAsync(HttpRequestMessage request)
+        {
+            var response = await _service.Client.SendAsync(request);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return JToken.Parse(await response.Content.ReadAsStringAsync());
+        }
+
+        // Job 1: a record's attachments, as rows of text and as objects.
+        [Fact]
+        public async Task UploadedAttachmentsAreListedFlatAndStructured()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var upload = await UploadAsync(admin, 1301, "Invoice", ("scan.png", Png(300, 200)), ("invoice.pdf", Pdf));
+            Assert.Equal((HttpStatusCode.OK, 2), (upload.Status, (int)upload.Body));
+
+            var rows = await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices?" + Record(1301), admin));
+            Assert.Equal(new[] { "scan.png|png|1", "invoice.pdf|pdf|2" },
+                rows.Select(r => $"{r[3]}|{r[4]}|{r[11]}").ToArray());
+            Assert.All(rows, r => Assert.Equal(("Invoice", "admin"), ((string)r[0], (string)r[2])));
+
+            var items = await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices/structured?" + Record(1301), admin));
+            Assert.Equal(new[] { "scan.png", "invoice.pdf" }, items.Select(i => (string)i["fileName"]).ToArray());
+            Assert.Equal((string)rows[1][10], (string)items[1]["imageGuid"]);
+        }
+
+        // Job 2: an attachment renamed, then deleted.
+        [Fact]
+        public async Task AnAttachmentIsRenamedAndDeleted()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            Assert.Equal(HttpStatusCode.OK, (await UploadAsync(admin, 1302, "", ("contract.pdf", Pdf))).Status);
+
+            Assert.True((bool)await SendAsync(ServiceFixture.Request(HttpMethod.Put, "api/appendices", admin, new
+            {
+                workspaceId = 1, sysId = 1, formId = 13, entityId = 1302, entityFPId = _currentFPId, id = 1, newTitle = "Contract", newDescription = "signed"
+            })));
+            var row = Assert.Single(await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices?" + Record(1302), admin)));
+            Assert.Equal(("Contract", "signed", "contract.pdf"), ((string)row[0], (string)row[1], (string)row[3]));
+
+            Assert.True((bool)await SendAsync(ServiceFixture.Request(HttpMethod.Delete,
+                $"api/appendices?workspaceId=1&sysId=1&formId=13&entityId=1302&entityFPId={_currentFPId}&id=1", admin)));
+            Assert.Empty(await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices?" + Record(1302), admin)));
+        }
+
+        [Fact]
+        public async Task UploadRefusesAnExtensionNotInTheListAndAFileOverTheSizeLimit()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var extensions = await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices/validextension", admin));
+            Assert.Contains(".pdf", extensions.Values<string>());
+            Assert.DoesNotContain(".exe", extensions.Values<string>());
+            int limit = (int)await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices/binmaxfilesize?workspaceId=1", admin));
+            Assert.Equal(3145728, limit);
+
+            var exe = await UploadAsync(admin, 1303, "", ("tool.exe", new byte[] { 0x4D, 0x5A }));
+            Assert.Equal(HttpStatusCode.BadRequest, exe.Status);
+            Assert.Contains("پسوند فایل", (string)exe.Body);
+            var big = await UploadAsync(admin, 1303, "", ("big.txt", new byte[limit + 1]));
+            Assert.Equal(HttpStatusCode.BadRequest, big.Status);
+            Assert.Contains("اندازهٔ فایل", (string)big.Body);
+            Assert.Empty(await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices?" + Record(1303), admin)));
+        }
+
+        [Fact]
+        public async Task AnUploadedImageGetsAThumbnailSmallerThanItselfAndANarrowOneItsOwnBytes()
+        {
+            var admin = await _service.SignInAsync("admin", "admin");
+            var wide = Photo(1000, 400);
+            var narrow = Png(200, 100);
+            Assert.Equal(HttpStatusCode.OK, (await UploadAsync(admin, 1304, "Photos", ("wide.png", wide), ("narrow.png", narrow))).Status);
+            var items = await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices/structured?" + Record(1304), admin));
+
+            var thumb = await GetAsync($"api/image/thumb?imageId={items[0]["imageId"]}&imageGuidId={items[0]["imageGuid"]}", admin);
+            Assert.True(thumb.Body.Length < wide.Length);
+            using (var bitmap = new Bitmap(new MemoryStream(thumb.Body)))
+                Assert.Equal((ImageFormat.Jpeg.Guid, 500, 200), (bitmap.RawFormat.Guid, bitmap.Width, bitmap.Height));
+            Assert.Equal(narrow, (await GetAsync($"api/image/thumb?imageId={items[1]["imageId"]}&imageGuidId={items[1]["imageGuid"]}", admin)).Body);
+            Assert.Equal(wide, (await GetAsync($"api/image/download?imageId={items[0]["imageId"]}&imageGuidId={items[0]["imageGuid"]}", admin)).Body);
+        }
+
+        [Fact]
+        public async Task AttachmentsNeedTheRightsOfTheirForm()
+        {
+            var user2 = await _service.SignInAsync("user2", "user2");
+            var response = await _service.Client.SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices?" + Record(1301), user2));
+            Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+            var upload = await UploadAsync(user2, 1305, "", ("note.txt", new byte[] { 65 }));
+            Assert.Equal(HttpStatusCode.Forbidden, upload.Status);
         }
     }
 }
