@@ -3,4 +3,5 @@ namespace BaseServices.BaseModels { }
 namespace BaseServices.Validations { }
 namespace BaseServices.Contexts { }
 namespace LanlafenScheduling { }
+namespace BaseServices.Services.Contract.LanlafenExchange { }
 namespace MinoTo.Extension { }

@@ -36,6 +36,8 @@ namespace BaseServices
             services.AddScoped<ISysDataAccessLayer, SysDataAccessLayer>();
             services.AddScoped<WSDataAccessLayer>();
             services.AddScoped<IWSDataAccessLayer>(sp => sp.GetRequiredService<WSDataAccessLayer>());
+            services.AddScoped<IImgDataAccessLayer, BaseServices.Repository.ImgDataAccessLayer>();
+            services.AddScoped<IImageContract>(sp => new ImageRepository(Configuration, sp.GetRequiredService<ICodepageConvertor>(), sp.GetRequiredService<IImgDataAccessLayer>(), null));
             services.AddSingleton<IBackgroundTaskQueue, BackgroundTaskQueue>();
             services.AddHostedService<QueuedHostedService>();
             services.AddScoped<IExcelProcessor, ExcelProcessor>();
