@@ -241,3 +241,10 @@ CREATE TABLE __PrintReportUserDefault__ (
     DefaultReportName varchar(100) NULL
 )
 GO
+-- print
+-- The layout variants of a print report besides its own layout (ILanlafenPrint.GetReportVaraints).
+CREATE TABLE __PrintReportVariant__ (
+    KeyReportName varchar(100) NOT NULL,
+    VariantName varchar(100) NOT NULL
+)
+GO

@@ -10,6 +10,7 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Authorization;
+using BaseServices.Repository.Contract;
 
 namespace BaseServices
 {
@@ -19,7 +20,7 @@ namespace BaseServices
     {
         private readonly ILanlafenPrint _lanlafenPrint;
         private readonly ISysDataAccessLayer _sysDataAccessLayer;
-        private readonly IWSDataAccessLayer _wsDataAccessLayer;
+        private readonly WSDataAccessLayer _wsDataAccessLayer;
 
 
         [HttpPost]
@@ -124,7 +125,7 @@ namespace BaseServices
             return new ObjectResult(true);
         }
 
-        public LanlafenPrintController(ILanlafenPrint lanlafenPrint, ISysDataAccessLayer sysDataAccessLayer, IWSDataAccessLayer wsDataAccessLayer)
+        public LanlafenPrintController(ILanlafenPrint lanlafenPrint, ISysDataAccessLayer sysDataAccessLayer, WSDataAccessLayer wsDataAccessLayer)
         {
             _lanlafenPrint = lanlafenPrint;
             _sysDataAccessLayer = sysDataAccessLayer;

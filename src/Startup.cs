@@ -39,6 +39,7 @@ namespace BaseServices
             services.AddSingleton<IBackgroundTaskQueue, BackgroundTaskQueue>();
             services.AddHostedService<QueuedHostedService>();
             services.AddScoped<IExcelProcessor, ExcelProcessor>();
+            services.AddScoped<ILanlafenPrint, LanlafenPrint>();
             services.AddScoped<Services.Implementation.IAccountingContract, Services.Implementation.AccountingRepository>();
             services.AddScoped<Services.Implementation.ICustomerContract, Services.Implementation.CustomerRepository>();
 

@@ -66,5 +66,7 @@ namespace BaseServices.Repository.Contract {
 		Task<int> PayImprestGetMaxBinFileSizeForUserAsync(int userId);
 		int[] GetSavedColumnWidths(int userId, int sysId, int formId, int subFormId, out string exceptionStr);
 		bool SavedColumnWidths(int userId, int sysId, int formId, int subFormId, int[] widths, out string exceptionStr);
+		bool SetPrintReportUserDefault(int userId, string keyReportName, string defaultReportName, out string exceptionStr);
+		bool SetDefaultPrintVariant(int userId, int reportId, int printId, out string exceptionStr);
     }
 }
