@@ -67,5 +67,7 @@ namespace BaseServices.Repository.Contract {
 		int[] GetSavedColumnWidths(int userId, int sysId, int formId, int subFormId, out string exceptionStr);
 		bool SavedColumnWidths(int userId, int sysId, int formId, int subFormId, int[] widths, out string exceptionStr);
 		Task<Tuple<LanlafenUserGroup[], string>> GetUsersAndGroupsAsync(bool users, bool groups);
+		bool SetPrintReportUserDefault(int userId, string keyReportName, string defaultReportName, out string exceptionStr);
+		bool SetDefaultPrintVariant(int userId, int reportId, int printId, out string exceptionStr);
     }
 }
