@@ -13,14 +13,12 @@ using Microsoft.AspNetCore.Hosting;
 using QRCoder;
 using Microsoft.AspNetCore.Mvc;
 using BaseServices.Models.Generic;
-using BaseServices.Models.GeneralSecurity;
 using Microsoft.AspNetCore.Identity;
 using System.IdentityModel.Tokens.Jwt;
-using static BaseServices.Constants;
 using Microsoft.IdentityModel.Tokens;
 using System.Security.Claims;
 using System.Linq.Expressions;
-using BaseServices.Models.ICProject;
+using BaseServices.Repository.Contract;
 using MimeKit.Encodings;
 
 namespace BaseServices

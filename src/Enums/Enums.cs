@@ -52,6 +52,10 @@ namespace BaseServices.Enums
     /// </summary>
     public enum FormId
     {
+        /// <summary>
+        /// No form: AccessControl skips the form's right check.
+        /// </summary>
+        NONE = -1,
         SP_CUSTOMER = 2,
         SP_PURCHASE,
         SP_SALES,

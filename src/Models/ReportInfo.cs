@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
+using ColumnMetaInfo = MinoTo.LanlafenColumnMetaInfo;
 
 namespace BaseServices.Models
 {

@@ -10,7 +10,7 @@ namespace BaseServices.Services
     /// </summary>
     public interface IPostedSOContract
     {
-        Task<(int, PostedDoc<System.Collections.Generic.List<PostedDocInfo>> )> GetPostedSOPagination(APIHeader header, PostedFilter postedFilter);
+        Task<(int ErrIndex, PostedDoc<System.Collections.Generic.List<PostedDocInfo>> postedSO)> GetPostedSOPagination(APIHeader header, PostedFilter postedFilter);
     }
     
 }

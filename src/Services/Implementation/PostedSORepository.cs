@@ -4,7 +4,7 @@ using Microsoft.Extensions.Configuration;
 using MinoTo;
 using System.Data;
 using System.Data.SqlClient;
-using static BaseServices.Models.Constants;
+using BaseServices.Repository.Contract;
 using Microsoft.AspNetCore.Identity.UI.Services;
 using Newtonsoft.Json;
 

@@ -1,4 +1,5 @@
 using BaseServices.Models;
+using BaseServices.Repository.Contract;
 using BaseServices.Util;
 using Dapper;
 using Microsoft.AspNetCore.Identity.UI.Services;

@@ -1,5 +1,4 @@
 using BaseServices.Models;
-using BaseServices.Services.Contract;
 using BaseServices.Util;
 using System.Data;
 using MinoTo;
@@ -8,30 +7,21 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Intrinsics.Arm;
 using Dapper;
 using System.Data.SqlClient;
-using BaseServices.Libraries;
 using System.Text.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Dynamic;
 using Microsoft.CodeAnalysis;
-using BaseServices.Models.BaseInformation;
 using static Dapper.SqlMapper;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
-using BaseServices.Models.Saman;
-using SamanConvertor;
 using System.Security.Policy;
-using BaseServices.Services.SmartTrade;
-using BaseServices.Models.SmartTrade;
 using System.Threading.Tasks;
 
 namespace BaseServices.Services.Implementation
 {
-    public class TourRepository : SysDataAccessLayer, ITourContract
+    public partial class TourRepository : SysDataAccessLayer, ITourContract
     {
-        int _errIndex;
-        string _strQuery;
-
         /// <summary>
         /// Deletes a tour with its start (SGId) and end (EGId) geolocations and its customer links
         /// in one transaction. Returns (0, true) on success and (_errIndex, false) or the exception

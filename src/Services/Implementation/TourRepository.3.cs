@@ -7,14 +7,12 @@ using System.Data.SqlClient;
 using Newtonsoft.Json;
 using System.Data;
 using MinoTo;
+using BaseServices.Enums;
 
 namespace BaseServices.Services.Implementation;
 
-public class TourRepository : SysDataAccessLayer, ITourContract
+public partial class TourRepository : SysDataAccessLayer, ITourContract
 {
-    int _errIndex;
-    string _strQuery;    
-
     /// <summary>
     /// Toggles a tour customer's Active flag, adds or removes pending visits for the open broker
     /// tours on that tour, and sends each broker's devices a push message. Returns (0, Id) on
@@ -48,7 +46,7 @@ public class TourRepository : SysDataAccessLayer, ITourContract
                         // Only tours still Assigned or Seen are touched; later statuses keep their
                         // visits as they are.
                         _strQuery = $"SELECT * FROM __Android__BrokerTour__ WHERE TourId = {tourCustomer.TourId} AND \n" +
-                            $"Status IN({(int)BrokerTourStatus.Assigned},{(int)BrokerTourStatus.Seen}) AND FPId = {header.FPId}";
+                            $"Status IN({(int)BrokerTourStatus.ASSIGNED},{(int)BrokerTourStatus.IN_PROCESS}) AND FPId = {header.FPId}";
 
                         var brokerTourList = ExecuteQuery<BrokerTour>(ref conn, _strQuery, ref _errIndex, param, sTransaction);
                         if (brokerTourList.Count > 0)
@@ -60,7 +58,7 @@ public class TourRepository : SysDataAccessLayer, ITourContract
                             for (int index = 0; index < brokerTourList.Count; index++)
                             {
                                 _strQuery = $"SELECT a.UserId FROM __sys__..__AndroidUser__ a INNER JOIN  __Broker__  b  ON a.RoleId = b.Id  \n" +
-                                        $"AND a.WSId = {header.WSId} AND [Role] = {(int)UserRole.Broker} AND b.Id = {brokerTourList[index].BrokerId} AND b.FPId= {header.FPId}";
+                                        $"AND a.WSId = {header.WSId} AND [Role] = {(int)RoleType.BROKER} AND b.Id = {brokerTourList[index].BrokerId} AND b.FPId= {header.FPId}";
                                 // Returns 0 when the broker has no Android user row; the token
                                 // lookup then runs with user id 0.
                                 int userId = ExecuteQueryFirstOrDefault<int>(ref conn, _strQuery, ref _errIndex, param, transaction);
@@ -72,7 +70,7 @@ public class TourRepository : SysDataAccessLayer, ITourContract
                                     // The new Id is MAX(Id)+1 read inside this transaction, e.g.
                                     // max 41 gives 42. COALESCE yields 1 on an empty table.
                                     _strQuery = "SELECT COALESCE((SELECT MAX(Id) FROM __Android__TourVisit__), 0)";
-                                    int tvId = (int)ExecuteQueryFirst<int>(ref conn, _strQuery, ref _errIndex, dbTransaction: transaction) + 1;
+                                    int tvId = (int)ExecuteQueryFirst<int>(ref conn, _strQuery, ref _errIndex, transaction: transaction) + 1;
 
                                     // One INSERT ... SELECT writes a row for every matching broker
                                     // tour with the same tvId. It runs once per loop pass, so with
@@ -80,7 +78,7 @@ public class TourRepository : SysDataAccessLayer, ITourContract
                                     _strQuery = "INSERT INTO [__Android__TourVisit__]  ( [Id], [BTId], [CustomerId], [Status], [StatusTime], [StatusDesc], [DocType], [DocId], [AppDocId], [FPId] ) " +
                                                 $"SELECT {tvId}, bt.Id, {tourCustomer.CustomerId}, 0, GETDATE(), '', bt.DocType, 0, 0, {tourCustomer.FPId} " +
                                                 $"FROM __Android__BrokerTour__ bt WHERE bt.TourId = {tourCustomer.TourId} AND " +
-                                                $"bt.FPId = {tourCustomer.FPId} AND bt.Status <= {(int)BrokerTourStatus.Seen}";
+                                                $"bt.FPId = {tourCustomer.FPId} AND bt.Status <= {(int)BrokerTourStatus.IN_PROCESS}";
                                     Execute(ref conn, _strQuery, ref _errIndex, param, transaction);
 
                                     // The notification part has its own try, so a push or lookup
@@ -165,8 +163,8 @@ public class TourRepository : SysDataAccessLayer, ITourContract
 
                                             var payload = new FcmPayload()
                                             {
-                                                ApplicationId = (int)RequestModule.Broker,
-                                                Type = (int)FcmNotificationType.AddTourCustomer,
+                                                ApplicationId = (int)AppId.APP_BROKER,
+                                                Type = (int)NotificationMessageType.ADD_OR_ACTIVATE_TOUR_CUSTOMER,
                                                 Data = JsonConvert.SerializeObject(FcmData)
                                             };
 
@@ -200,7 +198,7 @@ public class TourRepository : SysDataAccessLayer, ITourContract
                                     _strQuery = $"DELETE __Android__TourVisit__ OUTPUT DELETED.Id" +
                                         $" FROM __Android__TourVisit__ WHERE CustomerId IN " +
                                         $" (SELECT tc.CustomerId FROM __Android__BrokerTour__ bt INNER JOIN __Android__TourCustomer__ tc ON " +
-                                        $" bt.TourId = tc.TourId AND bt.Status <= {(int)BrokerTourStatus.Seen} " +
+                                        $" bt.TourId = tc.TourId AND bt.Status <= {(int)BrokerTourStatus.IN_PROCESS} " +
                                         $" AND tc.TourId = {tourCustomer.TourId} AND tc.CustomerId = {tourCustomer.CustomerId}) AND FPId = {header.FPId}";
                                     // The delete runs once per broker tour, so from the second
                                     // pass on nothing is left to delete, the result is 0 and no
@@ -234,8 +232,8 @@ public class TourRepository : SysDataAccessLayer, ITourContract
 
                                             var payload = new FcmPayload()
                                             {
-                                                ApplicationId = (int)RequestModule.Broker,
-                                                Type = (int)FcmNotificationType.InactiveTourCustomer,
+                                                ApplicationId = (int)AppId.APP_BROKER,
+                                                Type = (int)NotificationMessageType.INACTIVATE_TOUR_CUSTOMER,
                                                 Data = JsonConvert.SerializeObject(FcmData)
                                             };
 

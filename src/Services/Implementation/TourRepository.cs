@@ -9,15 +9,13 @@ using Microsoft.AspNetCore.Identity.UI.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.UserSecrets;
-using BaseServices.Exceptions;
 using BaseServices.Models;
-using BaseServices.Models.Json;
-using BaseServices.Services.Contract;
+using BaseServices.Repository.Contract;
 using BaseServices.Util;
 
 namespace BaseServices.Services.Implementation
 {
-    public class TourRepository : SysDataAccessLayer, ITourContract
+    public partial class TourRepository : SysDataAccessLayer, ITourContract
     {
         private int _errIndex;
         private string _strQuery;
