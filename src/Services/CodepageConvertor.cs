@@ -5,12 +5,15 @@ namespace LanlafenCodePageServices
 {
     /// <summary>
     /// The databases keep Persian and Arabic text as code page 1256 bytes in columns read as
-    /// Latin (code page 1252) text: toLanlafen turns Unicode text into that form, fromLanlafen
-    /// turns it back.
+    /// Latin (code page 1252) text: toLanlafen turns Unicode text into that form (Persian and
+    /// Arabic-Indic digits, which the code page lacks, as Latin digits), fromLanlafen turns it back
+    /// (the code page's yeh as Persian yeh) and leaves characters outside the Latin code page,
+    /// such as text that is Unicode already, as they are.
     /// </summary>
     public class CodepageConvertor : ICodepageConvertor
     {
         private static readonly Encoding Arabic, Latin;
+        private static readonly Dictionary<char, char> FromLatin = new();
         private const string PersianDigits = "۰۱۲۳۴۵۶۷۸۹", ArabicDigits = "٠١٢٣٤٥٦٧٨٩";
 
         static CodepageConvertor()
@@ -18,13 +21,16 @@ namespace LanlafenCodePageServices
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Arabic = Encoding.GetEncoding(1256);
             Latin = Encoding.GetEncoding(1252);
+            var bytes = Enumerable.Range(0, 256).Select(b => (byte)b).ToArray();
+            string latin = Latin.GetString(bytes), arabic = Arabic.GetString(bytes).Replace('\u064A', '\u06CC');
+            for (int i = 0; i < bytes.Length; i++) FromLatin[latin[i]] = arabic[i];
         }
 
         public string toLanlafen(string input) =>
-            string.IsNullOrEmpty(input) ? input : Latin.GetString(Arabic.GetBytes(input));
+            string.IsNullOrEmpty(input) ? input : Latin.GetString(Arabic.GetBytes(latinizeNumbers(input)));
 
         public string fromLanlafen(string input) =>
-            string.IsNullOrEmpty(input) ? input : Arabic.GetString(Latin.GetBytes(input));
+            string.IsNullOrEmpty(input) ? input : new string(input.Select(c => FromLatin.TryGetValue(c, out char a) ? a : c).ToArray());
 
         public string numsToLanlafen(string input) => toLanlafen(latinizeNumbers(input));
 

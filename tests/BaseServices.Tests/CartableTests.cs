@@ -9,7 +9,8 @@ namespace BaseServices.Tests
     /// 19302 "cartb" and 19303 "cartc" in the group 19310 "cartgroup", which has the cartable's
     /// rights and the right to view imprests (19304 "cartd" has no rights); imprest 19320 (no 1932)
     /// in fiscal period 1 as the document attached, user report 19401 "Rows" (rows sent as a
-    /// list) and 19402, the imprest form's report. Texts are in code page 1256 letters (Arabic yeh).
+    /// list) and 19402, the imprest form's report. Persian digits are stored, and read back, as
+    /// Latin digits.
     /// </summary>
     [Collection("service")]
     public class CartableTests
@@ -69,7 +70,7 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
 
         private static object NewActivity(string subject, object[] receivers, object[] attachedForms = null) => new
         {
-            WorkspaceId = 1, TypeId = 1, Subject = subject, Content = "لطفا بررسي شود", Priority = 1,
+            WorkspaceId = 1, TypeId = 1, Subject = subject, Content = "لطفا بررسی شود", Priority = 1,
             Receivers = receivers, AttachedForms = attachedForms ?? new object[0]
         };
 
@@ -95,14 +96,15 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             Assert.Equal("تنخواه شماره ۱۹۳۲", (string)form["name"]);
             Assert.Equal("19320", (string)form["arguments"][0]["aValue"]);
 
-            const string subject = "پيگيري تنخواه 1932";
+            const string subject = "پیگیری تنخواه ۱۹۳۲";
             int id = (int)await OkAsync(HttpMethod.Post, "api/cartable", a, NewActivity(subject, new object[] { new { UserId = 19310, RcvType = 0 } }, new[] { form }));
 
             // The group's members each get it, unread.
             var (bInbox, bRows) = await InboxAsync(b);
             var row = bRows.Single(r => (int)r["id"] == id);
-            Assert.Equal(subject, (string)row["subject"]);
+            Assert.Equal("پیگیری تنخواه 1932", (string)row["subject"]);
             Assert.Equal("cartgroup", (string)row["receiver"]);
+            Assert.Equal("مستقیم", (string)row["rcvType"]);
             Assert.True((bool)row["isNew"]);
             int unread = Header(bInbox, "unreadinboxworks");
             Assert.Equal(bRows.Count(r => (bool)r["isNew"]), unread);
@@ -110,7 +112,7 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
 
             // Viewing it reads it: the attachment is there, and the unread count drops.
             var activity = await OkAsync(HttpMethod.Get, $"api/cartable/activity?workspaceId=1&activityId={id}", b);
-            Assert.Equal("لطفا بررسي شود", (string)activity["content"]);
+            Assert.Equal("لطفا بررسی شود", (string)activity["content"]);
             Assert.Equal(3, activity["workItems"].Count());
             var attachment = activity["attachments"].Single();
             Assert.Equal((int)WFAttachmentTypeUrl, (int)attachment["attachmentType"]);
@@ -130,11 +132,11 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             Assert.Equal(0, (int)(await OkAsync(HttpMethod.Get, "api/cartable/stats?workspaceId=1", a))["unreadOutboxOperations"]);
 
             // b files it in a new folder of b's.
-            int folderId = (int)await OkAsync(HttpMethod.Post, "api/cartable/folder", b, new { WorkspaceId = 1, Name = "پيگيري" });
-            Assert.Contains((await OkAsync(HttpMethod.Get, "api/cartable/folders?workspaceId=1", b)), f => (int)f["id"] == folderId && (string)f["name"] == "پيگيري");
+            int folderId = (int)await OkAsync(HttpMethod.Post, "api/cartable/folder", b, new { WorkspaceId = 1, Name = "پیگیری" });
+            Assert.Contains((await OkAsync(HttpMethod.Get, "api/cartable/folders?workspaceId=1", b)), f => (int)f["id"] == folderId && (string)f["name"] == "پیگیری");
             await OkAsync(HttpMethod.Put, "api/cartable/activityfolder", b, new { WorkspaceId = 1, ActivityId = id, WorkItemId = (int)activity["workItem"]["id"], FolderId = folderId });
             var filed = (await InboxAsync(b, 8, folderId)).Item2;
-            Assert.Equal("پيگيري", (string)filed.Single()["folderName"]);
+            Assert.Equal("پیگیری", (string)filed.Single()["folderName"]);
 
             // Archived, it leaves the in-trays and shows in the archive.
             var archived = await OkAsync(HttpMethod.Put, "api/cartable/archive", b, new { WorkspaceId = 1, ActivityId = id, Archive = true });
