@@ -1068,18 +1068,18 @@ GO
 CREATE TABLE __WebDashboardPageWidget__ (
     UserId int NOT NULL,
     PageId int NOT NULL,
-    WidgetId int NOT NULL
+    WidgetId int NOT NULL REFERENCES __WebDashboardWidget__ (Id) ON DELETE CASCADE
 )
 GO
 -- A report chart's parameter values, value columns, filter and sort expressions.
 CREATE TABLE __WebDashboardURChartParamValue__ (
-    WidgetId int NOT NULL,
+    WidgetId int NOT NULL REFERENCES __WebDashboardWidget__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     Value nvarchar(255) NULL
 )
 GO
 CREATE TABLE __WebDashboardURChartVFieldNo__ (
-    WidgetId int NOT NULL,
+    WidgetId int NOT NULL REFERENCES __WebDashboardWidget__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     FieldNo int NOT NULL,
     FieldName nvarchar(128) NULL,
@@ -1087,27 +1087,27 @@ CREATE TABLE __WebDashboardURChartVFieldNo__ (
 )
 GO
 CREATE TABLE __WebDashboardURChartFilterExp__ (
-    WidgetId int NOT NULL,
+    WidgetId int NOT NULL REFERENCES __WebDashboardWidget__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     Expression nvarchar(max) NULL
 )
 GO
 CREATE TABLE __WebDashboardURChartSortExp__ (
-    WidgetId int NOT NULL,
+    WidgetId int NOT NULL REFERENCES __WebDashboardWidget__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     Expression nvarchar(max) NULL
 )
 GO
 CREATE TABLE __WebDashboardMerchChartItem__ (
     Id int NOT NULL,
-    WidgetId int NOT NULL,
+    WidgetId int NOT NULL REFERENCES __WebDashboardWidget__ (Id) ON DELETE CASCADE,
     MerchId int NOT NULL,
     Color bigint NOT NULL DEFAULT 0
 )
 GO
 -- A ratio widget's drill-down path: DrillDownId 0 narrows the period to StartDate..EndDate.
 CREATE TABLE __WebDashboardDrillDownNode__ (
-    WidgetId int NOT NULL,
+    WidgetId int NOT NULL REFERENCES __WebDashboardWidget__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     DrillDownId int NOT NULL DEFAULT 0,
     ValueId varchar(50) NULL,

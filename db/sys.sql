@@ -104,7 +104,7 @@ CREATE TABLE __TWIProject__ (
 )
 GO
 CREATE TABLE __TWIField__ (
-    ProjectId int NOT NULL,
+    ProjectId int NOT NULL REFERENCES __TWIProject__ (Id) ON DELETE CASCADE,
     Id smallint NOT NULL,
     Name varchar(30) NOT NULL,
     DataType varchar(50) NULL,
@@ -122,7 +122,7 @@ CREATE TABLE __TWIField__ (
 )
 GO
 CREATE TABLE __TWISQLScript__ (
-    ProjectId int NOT NULL,
+    ProjectId int NOT NULL REFERENCES __TWIProject__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     ScriptType int NOT NULL DEFAULT 0,
     SpecialType tinyint NOT NULL DEFAULT 0,
@@ -134,7 +134,7 @@ CREATE TABLE __TWISQLScript__ (
 )
 GO
 CREATE TABLE __TWIParameter__ (
-    ProjectId int NOT NULL,
+    ProjectId int NOT NULL REFERENCES __TWIProject__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     Name nvarchar(50) NOT NULL,
     FriendlyName nvarchar(150) NULL,
@@ -173,7 +173,7 @@ CREATE TABLE __TWISession__ (
 GO
 CREATE TABLE __TWISessionParameterValue__ (
     ProjectId int NOT NULL,
-    SessionId int NOT NULL,
+    SessionId int NOT NULL REFERENCES __TWISession__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     ParameterName nvarchar(100) NOT NULL,
     ParameterValue nvarchar(max) NULL
@@ -181,7 +181,7 @@ CREATE TABLE __TWISessionParameterValue__ (
 GO
 CREATE TABLE __TWIScriptLog__ (
     ProjectId int NOT NULL,
-    SessionId int NOT NULL,
+    SessionId int NOT NULL REFERENCES __TWISession__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     ScriptId int NOT NULL,
     ScriptDesc nvarchar(255) NULL,
@@ -197,7 +197,7 @@ CREATE TABLE __TWIScriptLog__ (
 GO
 CREATE TABLE __TWIImportLog__ (
     ProjectId int NOT NULL,
-    SessionId int NOT NULL,
+    SessionId int NOT NULL REFERENCES __TWISession__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     RowValues nvarchar(max) NULL,
     OtherValues nvarchar(max) NULL,
@@ -211,7 +211,7 @@ CREATE TABLE __TWIImportLog__ (
 GO
 CREATE TABLE __TWIVerificationResult__ (
     ProjectId int NOT NULL,
-    SessionId int NOT NULL,
+    SessionId int NOT NULL REFERENCES __TWISession__ (Id) ON DELETE CASCADE,
     Id int NOT NULL,
     ScriptId int NOT NULL,
     ScriptDesc nvarchar(255) NULL,

@@ -38,12 +38,12 @@ namespace BaseServices
                           {
                               double fileLen = (double)formFile.Length / (1024 * 1024);
                               double allowedLen = (double)binMaxFileSize / (1024 * 1024);
-                              exceptionStr = $" اندازهٔ فایل {formFile.Name} برابر با {fileLen:0.00} مگابایت و بیشتر از حداکثر اندازهٔ تنظیم شده توسط مدیر سیستم برابر با {allowedLen:0.00} مگابایت است.";
+                              exceptionStr = $" اندازهٔ فایل {formFile.FileName} برابر با {fileLen:0.00} مگابایت و بیشتر از حداکثر اندازهٔ تنظیم شده توسط مدیر سیستم برابر با {allowedLen:0.00} مگابایت است.";
                               return 0;
                           }
                           if (Array.IndexOf(ValidExtensions, Path.GetExtension(formFile.FileName).ToLower()) == -1)
                           {
-                              exceptionStr = $@"پسوند فایل {formFile.Name} جز پسوندهای مجاز نیست. پسوندهای مجاز توسط مدیر سیستم قابل تغییرند. ";
+                              exceptionStr = $@"پسوند فایل {formFile.FileName} جز پسوندهای مجاز نیست. پسوندهای مجاز توسط مدیر سیستم قابل تغییرند. ";
                               return 0;
                           }
                       }
@@ -726,8 +726,8 @@ namespace BaseServices
       }
       /// <summary>
       /// Deletes the widget only when this user has it on a page; otherwise it does nothing and
-      /// still returns an empty string. The link rows in __WebDashboardPageWidget__ are left in
-      /// place.
+      /// still returns an empty string. The database deletes its link rows in
+      /// __WebDashboardPageWidget__ and its own rows with it.
       /// </summary>
       public async Task<string> DeleteDashboardWidget(int workspaceId, int userId, int widgetId)
       {

@@ -430,7 +430,7 @@ namespace BaseServices
                                     {
                                         try
                                         {
-                                            _list[i] += (double)dataRow[colIndices[i]];
+                                            _list[i] += Convert.ToDouble(dataRow[colIndices[i]]);
                                         }
                                         catch (Exception ex)
                                         {
@@ -451,7 +451,7 @@ namespace BaseServices
                                     {
                                         try
                                         {
-                                            _list.Add((double)dataRow[colIdx]);
+                                            _list.Add(Convert.ToDouble(dataRow[colIdx]));
                                         }
                                         catch (Exception ex)
                                         {

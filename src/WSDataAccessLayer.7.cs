@@ -380,7 +380,7 @@ namespace BaseServices
                     $" )";
                     await dapper.ExecuteAsync(sql, new
                     {
-                        pDDate = $"{productInfoModel.DDate}",
+                        pDDate = productInfoModel.DDate,
                         pSRDesc = productInfoModel.SRDesc ?? "",
                         pUserName = productInfoModel.UserName ?? ""
                     });

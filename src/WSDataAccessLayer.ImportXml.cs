@@ -88,9 +88,10 @@ namespace BaseServices
         /// <summary>
         /// Creates a project from the desktop version's XML file: with tryCreateTable the staging
         /// table is first created from the file's columns when the company database lacks it;
-        /// then the project is inserted over that table, its fields take the file's sources and
-        /// the file's scripts are added. A nameless project takes the uploaded file's name, and a
-        /// taken name gets a number after it.
+        /// then the project is inserted over that table, its fields take the file's sources (the
+        /// row-number and session-id fields, which the file writes as default values, keep their
+        /// own) and the file's scripts are added. A nameless project takes the uploaded file's
+        /// name, and a taken name gets a number after it.
         /// </summary>
         public async Task<LanlafenServiceResult<TWIProject>> CreateProjectFromWindowsXmlFile(string xmlFile, string orgFileName, int workspaceId, bool tryCreateTable)
         {
@@ -141,8 +142,9 @@ namespace BaseServices
                     var column = columns.FirstOrDefault(c => string.Equals(c.Name, field.Name, StringComparison.OrdinalIgnoreCase));
                     if (column == null)
                         continue;
-                    field.SourceValue = column.SourceType == WinVersionColumnSourceType.Excel ? TWISourceValueType.ExcelColumn
-                        : column.SourceType == WinVersionColumnSourceType.DefaultValue ? TWISourceValueType.Default : TWISourceValueType.Incremental;
+                    if (field.SourceValue != TWISourceValueType.ExcelRowNumber && field.SourceValue != TWISourceValueType.CurrentSessionId)
+                        field.SourceValue = column.SourceType == WinVersionColumnSourceType.Excel ? TWISourceValueType.ExcelColumn
+                            : column.SourceType == WinVersionColumnSourceType.DefaultValue ? TWISourceValueType.Default : TWISourceValueType.Incremental;
                     field.ExcelColumn = column.SourceType == WinVersionColumnSourceType.Excel ? column.ExcelColumn : "";
                     field.DefValue = column.SourceType == WinVersionColumnSourceType.DefaultValue ? column.DefaultValue : "";
                     field.IncStart = column.SourceType == WinVersionColumnSourceType.IncDefaultValue && int.TryParse(column.DefaultValue, out int start) ? start : 1;

@@ -118,8 +118,8 @@ namespace BaseServices
                     var resFields = await BuildTWFieldsAsync(project, workspaceId); // automatically inserts fields into database !
                     if (!string.IsNullOrEmpty(resFields.ExceptionString))
                     {
-                        // Only the project row is deleted. Any field rows already written by
-                        // BuildTWFieldsAsync stay behind.
+                        // Only the project row is deleted; the database deletes any field rows
+                        // already written by BuildTWFieldsAsync with it.
                         cmd = string.Format("DELETE FROM {0} WHERE Id = {1}", "__TWIProject__", project.Id);
                         await sqlCon.ExecuteAsync(cmd);
                         return new LanlafenServiceResult<TWIProject>(null, resFields.ExceptionString);

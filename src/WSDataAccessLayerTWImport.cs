@@ -334,8 +334,8 @@ namespace BaseServices
                 {
                     await connection.OpenAsync();
 
-                    // Only the project row is deleted here. Whether its fields, scripts and
-                    // parameters are removed depends on the database itself.
+                    // Only the project row is deleted here; the database deletes its fields,
+                    // scripts and parameters with it.
                     await connection.ExecuteAsync($@"DELETE FROM __TWIProject__ WHERE Id = {id}");
                     return new LanlafenServiceResult<bool>(true, "");
                 }

@@ -47,6 +47,7 @@ namespace SqlServerStandIn
             Conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = server.DbPath(Db), Pooling = false, DefaultTimeout = 30 }.ToString());
             Conn.Open();
             Exec("PRAGMA busy_timeout = 15000");
+            Exec("PRAGMA foreign_keys = ON");
             if (isNew) Exec("PRAGMA journal_mode = WAL");
             foreach (var other in server.DbNames)
                 if (!string.Equals(other, Db, StringComparison.OrdinalIgnoreCase) && File.Exists(server.DbPath(other)))

@@ -670,7 +670,6 @@ namespace SqlServerStandIn
                     if (x.IsAny("ROWGUIDCOL", "SPARSE", "CLUSTERED", "NONCLUSTERED", "FILESTREAM")) { q++; continue; }
                     if (x.Is("COLLATE")) { q += 2; continue; }
                     if (x.Is("CONSTRAINT")) { q += 2; continue; }
-                    if (x.Is("REFERENCES")) { q += 2; if (q < e.Count && e[q].K == TK.LP) q = Match(e, q) + 1; continue; }
                     if (x.Is("CHECK")) { q++; if (q < e.Count && e[q].K == TK.LP) q = Match(e, q) + 1; continue; }
                     if (x.Is("DEFAULT"))
                     {

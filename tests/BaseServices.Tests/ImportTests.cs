@@ -90,9 +90,17 @@ namespace BaseServices.Tests
             project["description"] = "changed";
             await Ok(HttpMethod.Put, "api/import/project/1", project);
             Assert.Equal("changed", (string)(await Ok(HttpMethod.Get, $"api/import/project/{id}"))["description"]);
+            await AddScript(id, 2, "SELECT 1");
+            await Ok(HttpMethod.Post, "api/import/para", new { ProjectId = id, Name = "@pRate", Value = "1" });
 
+            // Deleted, its scripts and parameters go with it: the next project, which takes its
+            // id, has only its own.
             await Ok(HttpMethod.Delete, $"api/import/project?id={id}");
             Assert.Equal("Not Found", (await Send(HttpMethod.Get, $"api/import/project/{id}")).Body);
+            var next = await NewProject("UDTestImportProjectsNext");
+            Assert.Equal(id, (int)next["id"]);
+            Assert.Single(next["scripts"]);
+            Assert.Empty((await Ok(HttpMethod.Get, $"api/import/project/{id}"))["parameters"]);
         }
 
         [Fact]
@@ -270,6 +278,10 @@ namespace BaseServices.Tests
             Assert.Equal("UDTestImportFromXml", (string)created["tempTableName"]);
             Assert.Equal(new[] { "A", "B", "C", "", "" }, created["fields"].Select(f => (string)f["excelColumn"]));
             Assert.Contains(created["scripts"], s => (string)s["sql"] == "SELECT 1");
+            var session = await Run((int)created["id"], "a.xlsx", Xlsx(0, new object[] { "code", "name", "amount" }, new object[] { 1, "x", 2 }));
+            Assert.True((int)session["status"] == 4, (string)session["exceptionString"]);
+            using var cn = new System.Data.SqlClient.SqlConnection(_service.ConnectionString("Company"));
+            Assert.Equal(new[] { ((int)session["id"], 2) }, Dapper.SqlMapper.Query<(int, int)>(cn, "SELECT SessionId, ExcelRow FROM UDTestImportFromXml"));
         }
 
         private HttpRequestMessage WithFile(HttpMethod method, string uri, string fileName, byte[] file)

@@ -192,9 +192,10 @@ namespace BaseServices.Tests
         public async Task ChartsSumTheValuesOfEachLabel()
         {
             var chart = await Ok(HttpMethod.Post, "chartdata", new { WorkspaceId = 1, FpId = 1, ReportId = 7001, ParamValues = new[] { "10" },
-                HorizColumnFieldNo = 4, HorizColumnFieldNo2 = -1, VerticalColumnFieldNos = new[] { "3" } });
+                HorizColumnFieldNo = 4, HorizColumnFieldNo2 = -1, VerticalColumnFieldNos = new[] { "3", "1" } });
             Assert.Equal(new[] { "A", "B" }, chart["horizontalLabels"].Select(l => (string)l));
-            Assert.Equal(new[] { 30.0, 30.0 }, chart["values"].Select(v => (double)v[0]));
+            // Amount is a float column, Id an int one.
+            Assert.Equal(new[] { new[] { 30.0, 3.0 }, new[] { 30.0, 3.0 } }, chart["values"].Select(v => v.Select(x => (double)x).ToArray()));
 
             var response = await _service.Client.SendAsync(ServiceFixture.Request(HttpMethod.Post, "api/urreports/chart2excel", await SignIn(),
                 new { HorizontalLabels = new[] { "A", "B" }, Series = new[] { new { Name = "Amount", Values = new[] { 30.0, 30.0 } } } }));
