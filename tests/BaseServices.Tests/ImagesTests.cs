@@ -244,10 +244,10 @@ namespace BaseServices.Tests
 
             var exe = await UploadAsync(admin, 1303, "", ("tool.exe", new byte[] { 0x4D, 0x5A }));
             Assert.Equal(HttpStatusCode.BadRequest, exe.Status);
-            Assert.Contains("پسوند فایل", (string)exe.Body);
+            Assert.Contains("پسوند فایل tool.exe", (string)exe.Body);
             var big = await UploadAsync(admin, 1303, "", ("big.txt", new byte[limit + 1]));
             Assert.Equal(HttpStatusCode.BadRequest, big.Status);
-            Assert.Contains("اندازهٔ فایل", (string)big.Body);
+            Assert.Contains("اندازهٔ فایل big.txt", (string)big.Body);
             Assert.Empty(await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/appendices?" + Record(1303), admin)));
         }
 
