@@ -32,7 +32,7 @@ namespace LanlafenCodePageServices
         public string fromLanlafen(string input) =>
             string.IsNullOrEmpty(input) ? input : new string(input.Select(c => FromLatin.TryGetValue(c, out char a) ? a : c).ToArray());
 
-        public string numsToLanlafen(string input) => toLanlafen(latinizeNumbers(input));
+        public string numsToLanlafen(string input) => toLanlafen(input);
 
         public string numsFromLanlafen(string input) => persianizeNumbers(fromLanlafen(input));
 
