@@ -33,6 +33,7 @@ namespace BaseServices.Controllers
         #region Approved Customer
 
         [HttpPost("approvedCustomer")]
+        [Authorize]
         public async Task<IActionResult> ApprovedCustomer(int serviceCode = 5401, object obj = null)
         {
             try

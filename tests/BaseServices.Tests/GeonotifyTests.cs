@@ -188,13 +188,14 @@ namespace BaseServices.Tests
         public async Task ApprovedCustomerIsPushedToTheTokensGiven()
         {
             var body = new { Tokens = new[] { "gn-other-phone", "gn-unknown" }, CustomerId = 1601, CustomerName = "Geo A" };
-            Assert.True((bool)(await OkAsync(HttpMethod.Post, "notification/approvedCustomer", body, signedIn: false))["data"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(HttpMethod.Post, "notification/approvedCustomer", body, signedIn: false)).Item1);
+            Assert.True((bool)(await OkAsync(HttpMethod.Post, "notification/approvedCustomer", body))["data"]);
             var (_, results, payload) = LastPushTo("gn-other-phone");
             Assert.Equal(new[] { "sent", "NotRegistered" }, results);
             Assert.Equal((0, 0), ((int)payload["applicationId"], (int)payload["type"]));
             Assert.Equal(new JObject { ["customerId"] = 1601, ["customerName"] = "Geo A" }, JObject.Parse((string)payload["data"]));
 
-            var (status, error) = await SendAsync(HttpMethod.Post, "notification/approvedCustomer", new { CustomerId = 1601 }, signedIn: false);
+            var (status, error) = await SendAsync(HttpMethod.Post, "notification/approvedCustomer", new { CustomerId = 1601 });
             Assert.Equal(HttpStatusCode.BadRequest, status);
             Assert.Equal("5400-10", (string)error["message"]);
         }
