@@ -449,6 +449,12 @@ namespace BaseServices.Controllers
         {
             int nLanlafenUserId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
+            var activity = await _wSDataAccessLayer.GetWFActivity(workspaceId, nLanlafenUserId, activityId);
+            if (!string.IsNullOrEmpty(activity.Item2))
+                return BadRequest(activity.Item2);
+            if (activity.Item1 == null)
+                return StatusCode(403, "کاربر جاری دسترسی مشاهدهٔ کار مورد نظر را ندارد.");
+
             var res = await _wSDataAccessLayer.GetKeyValueStoreData(workspaceId, activityId, attachmentId);
             if (!string.IsNullOrEmpty(res.Item2))
                 return BadRequest(res.Item2);

@@ -170,6 +170,8 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             Assert.Equal(new[] { "Id", "Name", "Amount" }, list["fields"].Select(f => (string)f["name"]));
             Assert.Equal(new[] { "Pen", "Ink" }, list["records"].Select(r => (string)r[1]));
             Assert.Equal(12.5, double.Parse((string)list["records"][0][2], System.Globalization.CultureInfo.InvariantCulture));
+            var c = await _service.SignInAsync("cartc", "cartc");
+            Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(HttpMethod.Get, $"api/cartable/listattachment?workspaceId=1&activityId={draftId}&attachmentId=1", c)).Item1);
             var (status, json, _) = await SendAsync(HttpMethod.Post, "api/cartable/listattachment", a,
                 new { WorkspaceId = 1, ReportId = 19401, FpId = 1, ParamValues = new[] { "1000" }, ListTitle = "None", PageSize = 10 });
             Assert.Equal("لیست نهایی اطلاعات خالی است.", (string)json);
