@@ -778,16 +778,16 @@ namespace BaseServices.Controllers
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == ("LanlafenUserId")).Value);
 
             if (_sysDataAccessLayer.SEC_GetRight(SubSystems.WINDOWS_SYSTEM, ACC_FORM.FLD_CODE_MULTI_PROJECT_SCREEN,
-                AccessRightPos.View, userId) == false)
-                return StatusCode(403, "کاربر جاری فاقد دسترسی مشاهدهٔ فرم «اجرای فرمانهای پلاگینها»ست.");
+                AccessRightPos.Delete, userId) == false)
+                return StatusCode(403, "کاربر جاری فاقد دسترسی حذف در فرم «اجرای فرمانهای پلاگینها» است.");
 
 
             #endregion
 
             #region Return right values
 
-            // Deleting a session, along with its logs, needs only the View right; no Delete right
-            // is checked.
+            // Deleting a session, along with its logs, needs the Delete right on the multi-project
+            // screen.
             var gg = await _wSDataAccessLayer.DeleteSessionByIdAsnc(id);
 
             if (!string.IsNullOrEmpty(gg.ExceptionString))
