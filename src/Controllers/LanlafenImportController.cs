@@ -526,10 +526,12 @@ namespace BaseServices.Controllers
 
                 var file = files[0];
 
-                // GetTempFileName creates an empty file and returns its full path. The ".xlsx"
-                // suffix gives a second, distinct name, which CreateNew then creates. If that name
-                // already exists, CreateNew throws and the catch returns a 400.
-                var tempFile = Path.Combine(Path.GetTempPath(), Path.GetTempFileName() + ".xlsx");
+                // GetTempFileName creates an empty file and returns its full path; that file is
+                // deleted and its name with an ".xlsx" suffix is used, which CreateNew then
+                // creates. If that name already exists, CreateNew throws and the catch returns a 400.
+                var tempFileName = Path.GetTempFileName();
+                System.IO.File.Delete(tempFileName);
+                var tempFile = Path.Combine(Path.GetTempPath(), tempFileName + ".xlsx");
 
                 using (var fileStream = (file.OpenReadStream()))
                 using (var tempFileStream = new FileStream(tempFile, FileMode.CreateNew))
@@ -546,6 +548,7 @@ namespace BaseServices.Controllers
                 // Errors from the processor arrive through the out string, not as exceptions; a
                 // non-empty value becomes the 400 body.
                 string[][] results = _excelProcessor.PreviewExcel(tempFile, sheetIndex, skipRows, rowLimit, out string ex);
+                System.IO.File.Delete(tempFile);
 
                 if (!string.IsNullOrEmpty(ex))
                     return BadRequest(ex);
@@ -654,7 +657,9 @@ namespace BaseServices.Controllers
 
                 var file = files[0];
 
-                var tempFile = Path.Combine(Path.GetTempPath(), Path.GetTempFileName() + ".xlsx");
+                var tempFileName = Path.GetTempFileName();
+                System.IO.File.Delete(tempFileName);
+                var tempFile = Path.Combine(Path.GetTempPath(), tempFileName + ".xlsx");
 
                 using (var fileStream = (file.OpenReadStream()))
                 using (var tempFileStream = new FileStream(tempFile, FileMode.CreateNew))
@@ -669,6 +674,7 @@ namespace BaseServices.Controllers
                 // Sheet names come back in the order the processor returns them; errors arrive
                 // through the out string.
                 var r = _excelProcessor.ExcelSheetNames(tempFile, out string ex);
+                System.IO.File.Delete(tempFile);
 
                 if (!string.IsNullOrEmpty(ex))
                     return BadRequest(ex);

@@ -402,25 +402,34 @@ namespace BaseServices.Controllers
                 var originalFileStream = files[0];
 
                 // ایجاد فایلی به نام سرور
-                var fileName = Path.Combine(Path.GetTempPath(), Path.GetTempFileName() + ".xlsx");
-                using (Stream stream = originalFileStream.OpenReadStream())
-                    using (FileStream fileStream = new FileStream(fileName, FileMode.CreateNew))
+                var tempFileName = Path.GetTempFileName();
+                System.IO.File.Delete(tempFileName);
+                var fileName = Path.Combine(Path.GetTempPath(), tempFileName + ".xlsx");
+                try
                 {
-                    byte[] inBuf = new byte[stream.Length];
-                    stream.Read(inBuf, 0, (int)stream.Length);
-                    fileStream.Write(inBuf);
+                    using (Stream stream = originalFileStream.OpenReadStream())
+                        using (FileStream fileStream = new FileStream(fileName, FileMode.CreateNew))
+                    {
+                        byte[] inBuf = new byte[stream.Length];
+                        stream.Read(inBuf, 0, (int)stream.Length);
+                        fileStream.Write(inBuf);
+                    }
+
+                    if (!_wSDataAccessLayer.SetOption(workspaceId, typeId, LanlafenOption.ReportCommandExcelStartRecord, skipRows.ToString(), out exceptionString))
+                        return BadRequest(exceptionString);
+                    if (!_wSDataAccessLayer.SetOption(workspaceId, typeId, LanlafenOption.ReportCommandExcelEndRecord, rowLimit.ToString(), out exceptionString))
+                        return BadRequest(exceptionString);
+                    if (!_wSDataAccessLayer.SetOption(workspaceId, typeId, LanlafenOption.ReportCommandExcelColumnMappings, excelColumns, out exceptionString))
+                        return BadRequest(exceptionString);
+
+                    if (!_excelProcessor.ImportFromExcel(workspaceId, typeId, reportId, commandId, mappings, skipRows, rowLimit, rebuildTempTable, fileName, out exceptionString))
+                        return BadRequest(exceptionString);
+                    return new ObjectResult(true);
                 }
-
-                if (!_wSDataAccessLayer.SetOption(workspaceId, typeId, LanlafenOption.ReportCommandExcelStartRecord, skipRows.ToString(), out exceptionString))
-                    return BadRequest(exceptionString);
-                if (!_wSDataAccessLayer.SetOption(workspaceId, typeId, LanlafenOption.ReportCommandExcelEndRecord, rowLimit.ToString(), out exceptionString))
-                    return BadRequest(exceptionString);
-                if (!_wSDataAccessLayer.SetOption(workspaceId, typeId, LanlafenOption.ReportCommandExcelColumnMappings, excelColumns, out exceptionString))
-                    return BadRequest(exceptionString);
-
-                if (!_excelProcessor.ImportFromExcel(workspaceId, typeId, reportId, commandId, mappings, skipRows, rowLimit, rebuildTempTable, fileName, out exceptionString))
-                    return BadRequest(exceptionString);
-                return new ObjectResult(true);
+                finally
+                {
+                    System.IO.File.Delete(fileName);
+                }
             }
             catch (Exception ex)
             {
