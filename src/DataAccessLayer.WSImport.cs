@@ -92,7 +92,7 @@ namespace BaseServices
                   hasNextPage = (paging.PageNumber - 1) * paging.PageSize + sessions.Length < itemsCount,
                   hasPreviousPage = paging.PageNumber > 1,
                   pageSize = sessions.Length,
-                  totalPages = itemsCount / paging.PageSize + 1
+                  totalPages = paging.PageSize == -1 ? 1 : (itemsCount + paging.PageSize - 1) / paging.PageSize
                }, sessions), "");
             }
          }
@@ -153,12 +153,13 @@ namespace BaseServices
 
                // j is the 1-based position of the first script log that started after the first
                // import log; script logs before it go ahead of the insert scripts and the rest
-               // follow. If no script log started later, j stays 1 and every script log is written
-               // after the insert scripts.
+               // follow. If there are no import logs, j stays 1 and every script log is written
+               // after the insert scripts; if no script log started later, all go ahead of them.
                int j = 1;
                if (importLogs.Length > 0)
                {
                   var il = importLogs.First();
+                  j = scriptLogs.Length + 1;
                   // This relies on both arrays being ordered by Id, so the first import log and
                   // the first later script log are the earliest by insertion order.
                   var scriptLog = scriptLogs.Where(s => s.StartTime > il.StartTime).FirstOrDefault();
@@ -224,7 +225,7 @@ namespace BaseServices
                   hasNextPage = (paging.PageNumber - 1) * paging.PageSize + logs.Length < itemsCount,
                   hasPreviousPage = paging.PageNumber > 1,
                   pageSize = logs.Length,
-                  totalPages = itemsCount / paging.PageSize + 1
+                  totalPages = paging.PageSize == -1 ? 1 : (itemsCount + paging.PageSize - 1) / paging.PageSize
                }, logs), "");
             }
          }
@@ -254,7 +255,7 @@ namespace BaseServices
                   hasNextPage = (paging.PageNumber - 1) * paging.PageSize + logs.Length < itemsCount,
                   hasPreviousPage = paging.PageNumber > 1,
                   pageSize = logs.Length,
-                  totalPages = itemsCount / paging.PageSize + 1
+                  totalPages = paging.PageSize == -1 ? 1 : (itemsCount + paging.PageSize - 1) / paging.PageSize
                }, logs), "");
             }
          }
@@ -282,7 +283,7 @@ namespace BaseServices
                   hasNextPage = (paging.PageNumber - 1) * paging.PageSize + results.Length < itemsCount,
                   hasPreviousPage = paging.PageNumber > 1,
                   pageSize = results.Length,
-                  totalPages = itemsCount / paging.PageSize + 1
+                  totalPages = paging.PageSize == -1 ? 1 : (itemsCount + paging.PageSize - 1) / paging.PageSize
                }, results), "");
             }
          }
