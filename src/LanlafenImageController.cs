@@ -57,6 +57,7 @@ namespace BaseServices
                 string exportPath = Path.GetFullPath(Path.Combine(tempPath, Path.GetFileName(img.FileName ?? string.Empty)));
                 if (!exportPath.StartsWith(tempPath, StringComparison.Ordinal) || exportPath.Length <= tempPath.Length)
                     return BadRequest("invalid file name");
+                exportPath = Path.Combine(tempPath, Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(exportPath));
                 if (System.IO.File.Exists(exportPath))
                 {
                     System.IO.File.Delete(exportPath);
@@ -66,7 +67,7 @@ namespace BaseServices
                 {
                     FileGenerated.Write(img.ImageData);
                 }
-                FileStream fileGenerated = new FileStream(exportPath, FileMode.Open);
+                FileStream fileGenerated = new FileStream(exportPath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
                 return File(fileGenerated, "application/octet-stream"); 
             }
