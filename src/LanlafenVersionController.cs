@@ -101,7 +101,7 @@ namespace BaseServices
 
                 using (var client = new HttpClient())
                 {
-                    string url = $"{Request.Scheme}://{Request.Host.ToString()}/changelog/items.json";
+                    string url = $"{Request.Scheme}://localhost:{HttpContext.Connection.LocalPort}/changelog/items.json";
 
                     var response = await client.GetAsync(url);
 
@@ -114,9 +114,9 @@ namespace BaseServices
                     return File(Encoding.UTF8.GetBytes(responseBody), "application/json");
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return BadRequest(ex.ToString());
+                return BadRequest("Failed to retrieve json response.");
             }
         }
 
