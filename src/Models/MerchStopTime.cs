@@ -35,7 +35,7 @@ namespace BaseServices.Models
         public string PartNo { get; set; }
 
         [JsonProperty("SpecNo")]
-        [CodePage(NeedsToConvert = false)]
+        [CodePage(NeedsToConvert = true)]
         public string SpecNo { get; set; }
 
         [JsonProperty("Model")]
