@@ -76,7 +76,7 @@ namespace BaseServices.Models
         /// 
         [JsonProperty("PostDate")]
         [CodePage(NeedsToConvert = false)]
-        public string PostDate { get { return _PostDate; } set { _PostDate = Convert.ToDateTime(value).ToString(DateUtil.DATE_TIME_FORMATING); } }
+        public string PostDate { get { return _PostDate; } set { _PostDate = value == null ? null : Convert.ToDateTime(value).ToString(DateUtil.DATE_TIME_FORMATING); } }
 
         private string _CheckDate;
         /// <summary>
@@ -85,7 +85,7 @@ namespace BaseServices.Models
         /// 
         [JsonProperty("CheckDate")]
         [CodePage(NeedsToConvert = false)]
-        public string CheckDate { get { return _CheckDate; } set { _CheckDate = Convert.ToDateTime(value).ToString(DateUtil.DATE_TIME_FORMATING); } }
+        public string CheckDate { get { return _CheckDate; } set { _CheckDate = value == null ? null : Convert.ToDateTime(value).ToString(DateUtil.DATE_TIME_FORMATING); } }
 
         /// <summary>
         /// Exact match under the invariant culture. A null value or null format returns false, with
@@ -110,7 +110,7 @@ namespace BaseServices.Models
         /// 
         [JsonProperty("LatestTimeForRequestOfCheck")]
         [CodePage(NeedsToConvert = false)]
-        public string LatestTimeForRequestOfCheck { get { return _LatestTimeForRequestOfCheck; } set { _LatestTimeForRequestOfCheck = Convert.ToDateTime(value).ToString(DateUtil.DATE_TIME_FORMATING); } }
+        public string LatestTimeForRequestOfCheck { get { return _LatestTimeForRequestOfCheck; } set { _LatestTimeForRequestOfCheck = value == null ? null : Convert.ToDateTime(value).ToString(DateUtil.DATE_TIME_FORMATING); } }
 
         /// <summary>
         /// The inverse of the date setters. Input not exactly in DATE_TIME_FORMATING throws
