@@ -16,9 +16,9 @@ namespace BaseServices.Models
             SPId = spId;
             FPId = fpId;
             // The placeholder for ExpDate and DeliveryDate is 1900-01-01, not DateTime.MinValue.
-            // The literal is parsed under the current culture.
-            ExpDate = Convert.ToDateTime("1900-01-01 00:00:00.000");
-            DeliveryDate = Convert.ToDateTime("1900-01-01 00:00:00.000");
+            // The date is built in the Gregorian calendar, whatever the current culture.
+            ExpDate = new DateTime(1900, 1, 1);
+            DeliveryDate = new DateTime(1900, 1, 1);
             // ExtDate takes the time passed in by the caller, not the clock.
             ExtDate = currentDateTime;
             // The reserves start as the text "0" or "0.0" instead of null. Cash, Check1 and the
