@@ -129,6 +129,10 @@ namespace BaseServices.Tests
             Assert.Equal(g2, await DefaultAsync());
             var list = (JArray)(await OkAsync(HttpMethod.Get, "geolocation/customerAddresses?customerId=1602"))["data"];
             Assert.Equal(new[] { 0, 1 }, list.Select(a => (int)a["CustomerGeoLocation"]["Default"]));
+            await AddAddressAsync(1602, 35.6200, 51.3200, "Third", isDefault: 1);
+            Assert.True((bool)(await OkAsync(HttpMethod.Get, $"geolocation/deleteCustomerGeolocation?Id={g1}"))["data"]);
+            list = (JArray)(await OkAsync(HttpMethod.Get, "geolocation/customerAddresses?customerId=1602"))["data"];
+            Assert.Equal(new[] { 0, 1 }, list.Select(a => (int)a["CustomerGeoLocation"]["Default"]));
 
             var (status, error) = await SendAsync(HttpMethod.Get, "geolocation/getdefault?customerId=1699");
             Assert.Equal(HttpStatusCode.BadRequest, status);

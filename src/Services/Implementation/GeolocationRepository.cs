@@ -12,6 +12,7 @@ using Microsoft.Extensions.Configuration;
 using MinoTo;
 using System.Data.Common;
 using System.Threading.Tasks;
+using System.Globalization;
 
 namespace BaseServices.Services.Implementation;
 
@@ -167,6 +168,11 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
                     customerGeo.Default = (CGId == 1 || (ExecuteQueryFirst<int>(ref dbConn, _strQuery, ref _errIndex, param, transaction) > 0
                                            ? customerGeolocationInfo.CustomerGeoLocation.Default == 1
                                            : true)) ? 1 : 0;
+                    if (customerGeo.Default == 1)
+                    {
+                        _strQuery = "UPDATE __Android__CustomerGeolocation__ SET [Default] = 0 WHERE CustomerId = @CustomerId";
+                        ExecuteQueryFirstOrDefault<int>(ref dbConn, _strQuery, ref _errIndex, customerGeo, transaction);
+                    }
                     _strQuery = "INSERT INTO __Android__CustomerGeolocation__ " +
                                 " ( [Id], [CustomerId], [GeoLocationId], [UserId], [Default], [Active], [FPId]) " +
                                 " VALUES (@Id, @CustomerId, @GeoLocationId, @UserId, @Default, @Active, @FPId) ";
@@ -232,7 +238,7 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
                         _strQuery = $"DELETE __Android__CustomerGeolocation__ OUTPUT DELETED.Id FROM __Android__CustomerGeolocation__ WHERE CustomerId = {customerGeoLocation.CustomerId} " +
                                     $"AND GeoLocationId = {customerGeoLocation.GeoLocationId} AND FPId = {header.FPId}";
                         var res = ExecuteQueryFirstOrDefault<int>(ref dbConn, _strQuery, ref _errIndex, param, transaction);
-                        if (result == customerGeoLocation.GeoLocationId)
+                        if (result == customerGeoLocation.GeoLocationId && customerGeoLocation.Default == 1)
                         {
                             _strQuery = $"WITH update_customerGeo AS (SELECT TOP 1  * from __Android__CustomerGeolocation__ WHERE CustomerId = {customerGeoLocation.CustomerId} ORDER BY Id ) " +
                                         $"update update_customerGeo set [Default] = 1";
@@ -435,9 +441,12 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
                                 result = ExecuteQueryFirstOrDefault<int>(ref dbConn, _strQuery, ref _errIndex, param, transaction);
                                 if (result == geolocationId)
                                 {
-                                    _strQuery = $"WITH update_customerGeo AS (SELECT TOP 1  * from __Android__CustomerGeolocation__ WHERE CustomerId = {customerId} ORDER BY Id ) " +
-                                                $"update update_customerGeo set [Default] = 1";
-                                    ExecuteQueryFirstOrDefault<int>(ref dbConn, _strQuery, ref _errIndex, param, transaction);
+                                    if (isDefalut)
+                                    {
+                                        _strQuery = $"WITH update_customerGeo AS (SELECT TOP 1  * from __Android__CustomerGeolocation__ WHERE CustomerId = {customerId} ORDER BY Id ) " +
+                                                    $"update update_customerGeo set [Default] = 1";
+                                        ExecuteQueryFirstOrDefault<int>(ref dbConn, _strQuery, ref _errIndex, param, transaction);
+                                    }
                                     response = true;
                                 }
                             }
@@ -586,8 +595,8 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
                                  $"FROM(__Android__Geolocation__ g INNER JOIN __Android__CustomerGeolocation__ cg ON g.Id = cg.GeoLocationId AND [default] = 1) " +
                                  $"LEFT JOIN __Customer__ c ON cg.CustomerId = c.Id AND c.FPId = cg.FPId " +
                                  $"WHERE SQRT( " +
-                                 $"POWER(69.1 * (g.latitude - {pointLatitude}), 2) + " +
-                                 $"POWER(69.1 * ({pointLongitude} - g.longitude) * COS(latitude / 57.3), 2)) < ({distanceOnKm} * 0.621371) AND " +
+                                 $"POWER(69.1 * (g.latitude - {pointLatitude.ToString(CultureInfo.InvariantCulture)}), 2) + " +
+                                 $"POWER(69.1 * ({pointLongitude.ToString(CultureInfo.InvariantCulture)} - g.longitude) * COS(latitude / 57.3), 2)) < ({distanceOnKm} * 0.621371) AND " +
                                  $"c.Id NOT IN (SELECT CustomerId FROM __Android__TourCustomer__ WHERE TourId = {tourId} AND FPId = {header.FPId} ) " +
                                  $"{FilterNotShowOtherTourCustomers(notShowOtherTourCustomers)}" +
                                  $"ORDER BY c.Id ASC; ";
