@@ -84,7 +84,7 @@ namespace BaseServices.Services.Implementation
                                     (postedFilter.Sort == 2 ? "CustomerName" : "") +
                                     (postedFilter.Sort == 3 ? "CustomerId" : "") +
                                     (postedFilter.Sort == 4 || postedFilter.Sort == 5 ? "EDate" : "") +
-                                    (postedFilter.IsAsc == false ? " ASC" : " DESC") +
+                                    (postedFilter.IsAsc == true ? " ASC" : " DESC") +
                                    $" OFFSET ({postedFilter.PageNumber} - 1) * {postedFilter.PageSize} ROWS FETCH NEXT {postedFilter.PageSize} ROWS ONLY";
 
                         var postedSO = ExecuteQuery<PostedDocInfo>(ref _conn, _strQuery, ref _errIndex, parameters);
