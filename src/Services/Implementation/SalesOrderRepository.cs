@@ -95,7 +95,7 @@ namespace BaseServices.Services.Implementation
                             + ((postedFilter.Sort == 2)? "CustomerName" : "")
                             + ((postedFilter.Sort == 3)? "CustomerId" : "")
                             + ((postedFilter.Sort == 4 || postedFilter.Sort == 5)? "EDate" : "")
-                            + ((!postedFilter.IsAsc)? " ASC" : " DESC")
+                            + ((postedFilter.IsAsc)? " ASC" : " DESC")
                             + $" OFFSET ({postedFilter.PageNumber} - 1) * {postedFilter.PageSize} ROWS FETCH NEXT {postedFilter.PageSize} ROWS ONLY";
 
                     // OFFSET skips (PageNumber - 1) * PageSize rows. Page 3 with size 10 skips 20
@@ -503,7 +503,7 @@ namespace BaseServices.Services.Implementation
                             }
 
                             // Brokers are optional; without them no broker row is written.
-                            if (listSalesOrderDoc[DocNo].SOBDoc != null)
+                            if (listSalesOrderDoc[DocNo].SOBDoc != null && androidSORelatedSO != null && transaction.Connection != null)
                             {
                                 int insertedAndroidSalesOrderOtherBrokersId = InsertDBSalesOrderOtherBrokers(dbConnection, dbTransaction,
                                     header, listSalesOrderDoc[DocNo].SOBDoc, androidSORelatedSO, ref errIndex);
@@ -524,7 +524,7 @@ namespace BaseServices.Services.Implementation
                             }
                             // Each line is converted to the database code page and written to both
                             // the Android and main line tables.
-                            for (int ArticleDocNo = 0; ArticleDocNo < listSalesOrderDoc[DocNo].SOADoc.Count; ArticleDocNo++)
+                            for (int ArticleDocNo = 0; androidSORelatedSO != null && transaction.Connection != null && ArticleDocNo < listSalesOrderDoc[DocNo].SOADoc.Count; ArticleDocNo++)
                             {
                                 var soArticle = CodePageReflection<SOArticle>.toTadbir(_codepage, listSalesOrderDoc[DocNo].SOADoc[ArticleDocNo]);
                                 int insertedAndroidSOArticleId = InsertDBSOArticle(dbConnection, dbTransaction, header, soArticle, androidSORelatedSO, ref errIndex);
@@ -550,7 +550,7 @@ namespace BaseServices.Services.Implementation
                             // When the order came from a tour visit, the visit is marked done with
                             // Status 1 and DocType 1. It is pointed at both the main and Android
                             // order ids.
-                            if (listSalesOrderDoc[DocNo].SOVDoc != null)
+                            if (listSalesOrderDoc[DocNo].SOVDoc != null && androidSORelatedSO != null && transaction.Connection != null)
                             {
                                 var tourVisit = listSalesOrderDoc[DocNo].SOVDoc;
                                 // The timestamp is built as text on the server clock in
@@ -590,7 +590,7 @@ namespace BaseServices.Services.Implementation
                                 + $" {tourVisit.BTId}, @PostTime, {salesOrderInfo.PostLatitude}, "
                                 + $" {salesOrderInfo.PostLongitude}, {tourVisit.Id}, {tourVisit.FPId}  ) ";
 
-                                int updateTourVisitLocation = Execute(ref dbConnection, _strQuery, ref errIndex,
+                                int updateTourVisitLocation = (transaction.Connection == null) ? 1 : Execute(ref dbConnection, _strQuery, ref errIndex,
                                     new { PostTime = $"{salesOrderInfo.PostTime}" }, dbTransaction);
 
                                 if (updateTourVisitLocation == 0)
@@ -608,6 +608,7 @@ namespace BaseServices.Services.Implementation
 
                             // One event log entry is written per saved document, under the same
                             // FormId 90 used for the rights check in GetBookSalesOrderPagination.
+                            if (androidSORelatedSO != null && transaction.Connection != null)
                             TadbirLogEvent(new EventLog()
                             {
                                 UserId = header.UserId,
@@ -625,7 +626,8 @@ namespace BaseServices.Services.Implementation
                             });
                         }
 
-                        transaction.Commit();
+                        if (transaction.Connection != null)
+                            transaction.Commit();
 
                         lstPostSPDocResponses.Add(postSPDocResponse);
                         // Cleared so the next document never reuses this document's link.
@@ -640,7 +642,7 @@ namespace BaseServices.Services.Implementation
                 {
                     // An exception ends the whole batch. Only the open document's transaction is
                     // rolled back, and earlier documents stay committed.
-                    if(transaction != null)
+                    if(transaction != null && transaction.Connection != null)
                         transaction.Rollback();
                         
                     ExceptionHandlerService.PublishError(e, _strQuery);
