@@ -170,12 +170,11 @@ namespace BaseServices.Services.Implementation
                     Id = ExecuteQueryFirstOrDefault<int>(ref dbConnection, _strQuery, ref _errIndex, param, dbTransaction) + 1;
 
                     // Adds one pending visit (Status 0, empty description, no document) for each
-                    // broker tour of this tour with Status 0 or 1. Every inserted row takes the
-                    // same Id computed above, so a tour with several such broker tours produces
-                    // repeated Ids.
+                    // broker tour of this tour with Status 0 or 1. The inserted rows take
+                    // consecutive Ids starting from the Id computed above.
                     _strQuery = "INSERT INTO [__Android__TourVisit__] ([Id], [BTId], [CustomerId], [Status], [StatusTime], [StatusDesc], " +
                         "[DocType], [DocId], [AppDocId], [FPId] ) " +
-                        $" SELECT {Id}, bt.Id, {tourCustomer.CustomerId}, 0, GETDATE(), '', bt.DocType, 0, 0, {tourCustomer.FPId} " +
+                        $" SELECT {Id - 1} + ROW_NUMBER() OVER (ORDER BY bt.Id), bt.Id, {tourCustomer.CustomerId}, 0, GETDATE(), '', bt.DocType, 0, 0, {tourCustomer.FPId} " +
                         $" FROM __Android__BrokerTour__ bt WHERE bt.TourId = {tourCustomer.TourId} AND " +
                         $" bt.FPId = {tourCustomer.FPId} AND bt.Status <= 1";
                     Execute(ref dbConnection, _strQuery, ref _errIndex, null, dbTransaction);
