@@ -72,12 +72,11 @@ public partial class TourRepository : SysDataAccessLayer, ITourContract
                                     _strQuery = "SELECT COALESCE((SELECT MAX(Id) FROM __Android__TourVisit__), 0)";
                                     int tvId = (int)ExecuteQueryFirst<int>(ref conn, _strQuery, ref _errIndex, transaction: transaction) + 1;
 
-                                    // One INSERT ... SELECT writes a row for every matching broker
-                                    // tour with the same tvId. It runs once per loop pass, so with
-                                    // two broker tours each pass adds rows for both.
+                                    // One INSERT ... SELECT writes the row for the current broker
+                                    // tour with tvId. It runs once per loop pass.
                                     _strQuery = "INSERT INTO [__Android__TourVisit__]  ( [Id], [BTId], [CustomerId], [Status], [StatusTime], [StatusDesc], [DocType], [DocId], [AppDocId], [FPId] ) " +
                                                 $"SELECT {tvId}, bt.Id, {tourCustomer.CustomerId}, 0, GETDATE(), '', bt.DocType, 0, 0, {tourCustomer.FPId} " +
-                                                $"FROM __Android__BrokerTour__ bt WHERE bt.TourId = {tourCustomer.TourId} AND " +
+                                                $"FROM __Android__BrokerTour__ bt WHERE bt.Id = {brokerTourList[index].Id} AND bt.TourId = {tourCustomer.TourId} AND " +
                                                 $"bt.FPId = {tourCustomer.FPId} AND bt.Status <= {(int)BrokerTourStatus.IN_PROCESS}";
                                     Execute(ref conn, _strQuery, ref _errIndex, param, transaction);
 
@@ -192,16 +191,16 @@ public partial class TourRepository : SysDataAccessLayer, ITourContract
                                 }
                                 else
                                 {
-                                    // Deletes the customer's visits when any broker tour on this
-                                    // tour is Assigned or Seen. OUTPUT returns every deleted Id,
+                                    // Deletes the customer's visits on the current broker tour when
+                                    // it is Assigned or Seen. OUTPUT returns every deleted Id,
                                     // and only the first is read.
                                     _strQuery = $"DELETE __Android__TourVisit__ OUTPUT DELETED.Id" +
-                                        $" FROM __Android__TourVisit__ WHERE CustomerId IN " +
+                                        $" FROM __Android__TourVisit__ WHERE BTId = {brokerTourList[index].Id} AND CustomerId IN " +
                                         $" (SELECT tc.CustomerId FROM __Android__BrokerTour__ bt INNER JOIN __Android__TourCustomer__ tc ON " +
                                         $" bt.TourId = tc.TourId AND bt.Status <= {(int)BrokerTourStatus.IN_PROCESS} " +
                                         $" AND tc.TourId = {tourCustomer.TourId} AND tc.CustomerId = {tourCustomer.CustomerId}) AND FPId = {header.FPId}";
-                                    // The delete runs once per broker tour, so from the second
-                                    // pass on nothing is left to delete, the result is 0 and no
+                                    // The delete runs once per broker tour and removes only that
+                                    // tour's visits; when none is found the result is 0 and no
                                     // message is sent for that broker.
                                     int tourVisitId = ExecuteQueryFirstOrDefault<int>(ref conn, _strQuery, ref _errIndex, param, transaction);
 
