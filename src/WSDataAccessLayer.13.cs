@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
+using System.Globalization;
 using System.Threading.Tasks;
 using Dapper;
 using System.Data.SqlClient;
@@ -59,7 +60,7 @@ namespace BaseServices
                         // rows are stored in that form by LogSentAlert. Passing the raw text would
                         // never match.
                         var sent = connection.QueryFirstOrDefault(
-                            $"SELECT * FROM __CalendarEventsSentAlert__ WHERE EDate = '{eDate.Date}'" + timeSql +
+                            $"SELECT * FROM __CalendarEventsSentAlert__ WHERE EDate = '{eDate.Date.ToString("yyyyMMdd", CultureInfo.InvariantCulture)}'" + timeSql +
                             " AND EventText = @pEventText " + emailSql + " " + mobileSql,
                             new { pEventText = _codepageService.toLanlafen(eventText), pEmail = email, pMobile = mobile }
                         );
@@ -100,7 +101,7 @@ namespace BaseServices
                         // can compute the same Id.
                         var idSeed = 1 + connection.QueryFirst<int>("SELECT COALESCE((SELECT MAX(Id) FROM __CalendarEventsSentAlert__), 0)");
                         var insert = "INSERT INTO __CalendarEventsSentAlert__ ( [Id], [EDate], [ETime], [EventText], [Email], [Mobile]) VALUES " +
-                            $"({idSeed}, '{eDate.Date}', '{eTime.TimeOfDay}', @pEventText, @pEmail, @pMobile )";
+                            $"({idSeed}, '{eDate.Date.ToString("yyyyMMdd", CultureInfo.InvariantCulture)}', '{eTime.TimeOfDay}', @pEventText, @pEmail, @pMobile )";
                         // Null email or mobile is stored as an empty string. IsAlertSent skips the
                         // filter for empty values, so such rows still match those lookups.
                         connection.Execute(insert, new { pEventText = _codepageService.toLanlafen(eventText), pEmail = email ?? "", pMobile = mobile ?? "" });
