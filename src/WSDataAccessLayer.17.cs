@@ -97,7 +97,8 @@ namespace BaseServices
 
                     // Items are replaced wholesale. The old rows are deleted and the new list is
                     // renumbered from 1 in array order.
-                    await dapper.ExecuteAsync($@"DELETE FROM __WebDashboardMerchChartItem__ WHERE WidgetId = {widget.Id}");
+                    var transaction = dapper.BeginTransaction();
+                    await dapper.ExecuteAsync($@"DELETE FROM __WebDashboardMerchChartItem__ WHERE WidgetId = {widget.Id}", null, transaction);
 
                     var itemId = 0;
 
@@ -106,12 +107,13 @@ namespace BaseServices
                         itemId++;
 
                         // QuerySingleAsync throws unless exactly one merchandise in the fiscal
-                        // period has this code. That aborts the save partway, with the old items
-                        // already deleted.
-                        var merchId = await dapper.QuerySingleAsync<int>($"SELECT Id FROM __Merchandise__ WHERE Code = @MerchCode AND FPId = {fpId}", new { MerchCode = "" + item.MerchCode });
+                        // period has this code. That aborts the save, and the uncommitted
+                        // transaction is rolled back, keeping the old items.
+                        var merchId = await dapper.QuerySingleAsync<int>($"SELECT Id FROM __Merchandise__ WHERE Code = @MerchCode AND FPId = {fpId}", new { MerchCode = "" + item.MerchCode }, transaction);
 
-                        await dapper.ExecuteAsync($@"INSERT INTO __WebDashboardMerchChartItem__ ( Id, WidgetId, MerchId, Color) VALUES ({itemId}, {widget.Id}, {merchId}, {item.Color} )");
+                        await dapper.ExecuteAsync($@"INSERT INTO __WebDashboardMerchChartItem__ ( Id, WidgetId, MerchId, Color) VALUES ({itemId}, {widget.Id}, {merchId}, {item.Color} )", null, transaction);
                     }
+                    transaction.Commit();
                 }
                 // The chart data is read after the connection above is disposed. GetMerchChartData
                 // opens its own connection.

@@ -223,6 +223,11 @@ namespace BaseServices.Tests
             Assert.Equal(new[] { 30.0, 20.0, 0.0 }, Column(data["values"], 0).Take(3));
             Assert.Equal(new[] { 18.0, 12.0, 0.0 }, Column(data["values"], 1).Take(3));
             Assert.Equal("Widget A", (string)read["items"][0]["merchname"]);
+
+            var unknown = new { Id = (int)widget["id"], Title = "Widget A", FPId = 2, Items = new[] { new { MerchCode = "DBT-none", Color = 1 } } };
+            Assert.Equal(HttpStatusCode.BadRequest, (await Send(HttpMethod.Post, $"merchchart/1/2/{page}", unknown)).Status);
+            read = await Ok(HttpMethod.Get, $"merchchart?workspaceId=1&fpId=2&id={(int)widget["id"]}");
+            Assert.Equal("Widget A", (string)read["items"][0]["merchname"]);
         }
 
         [Fact]
