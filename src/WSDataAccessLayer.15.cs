@@ -518,6 +518,10 @@ namespace BaseServices
                     }
                     else
                     {
+                        if (await dapper.QueryFirstAsync<int>("SELECT COUNT(*) FROM __WebDashboardPageWidget__ WHERE UserId = @userId AND WidgetId = @Id", new { userId, widget.Id }) == 0)
+                        {
+                            return new LanlafenServiceResult<WebDashboardWidget>(null, "عدم دسترسی به ویجت");
+                        }
                         // Only the listed columns change on update. ReportId, the axis fields, the
                         // order and the type keep their stored values.
                         await dapper.ExecuteAsync($"UPDATE __WebDashboardWidget__ SET DiagramId = {widget.DiagramId}, ChartType = @ChartType, Title = @Title, Shamsi = {(widget.Shamsi ? 1 : 0)}, YearInLegends = {(widget.YearInLegends ? 1 : 0)}, OnlyCommitted = {widget.OnlyCommitted}, FractionDigits = {widget.FractionDigits}, ColorField = {widget.ColorField}, FPId = {widget.FPId}  WHERE Id = {widget.Id} ",

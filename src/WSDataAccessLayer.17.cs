@@ -89,6 +89,10 @@ namespace BaseServices
                     }
                     else // Update existing Chart
                     {
+                        if (await dapper.QueryFirstAsync<int>("SELECT COUNT(*) FROM __WebDashboardPageWidget__ WHERE UserId = @userId AND WidgetId = @Id", new { userId, widget.Id }) == 0)
+                        {
+                            return new LanlafenServiceResult<WebDashboardWidget>(null, "عدم دسترسی به ویجت");
+                        }
                         // An update changes only display settings and FPId. Report, formula,
                         // drill-down and axis fields keep their first saved values.
                         await dapper.ExecuteAsync($@"UPDATE __WebDashboardWidget__ SET ChartType = @ChartType, Title = @Title, Shamsi = {(widget.Shamsi ? 1 : 0)}, YearInLegends = {(widget.YearInLegends ? 1 : 0)}, ShowCode = {(widget.ShowCode ? 1 : 0)}, Comparison = {(widget.Comparison ? 1 : 0)}, NoPrice  = {(widget.NoPrice ? 1 : 0)}, FractionDigits = {widget.FractionDigits}, ColorField = {widget.ColorField}, FPId = {widget.FPId}  WHERE Id = {widget.Id} ",

@@ -77,6 +77,10 @@ namespace BaseServices
                     }
                     else
                     {
+                        if (await dapper.QueryFirstAsync<int>("SELECT COUNT(*) FROM __WebDashboardPageWidget__ WHERE UserId = @userId AND WidgetId = @Id", new { userId, widget.Id }) == 0)
+                        {
+                            return new LanlafenServiceResult<WebDashboardWidget>(null, "عدم دسترسی به ویجت");
+                        }
                         await dapper.ExecuteAsync(string.Format("UPDATE __WebDashboardWidget__ SET ChartType = @ChartType, Title = @Title, YearInLegends = {0}, FormulaId = {1}, DrillDownId = {2}, BoundToPeriod = {3}, ChartDateGroupingMethod = {4}, FractionDigits = {5}, ColorField = {6}, FPId = {7} WHERE Id = {8} ",
                             widget.YearInLegends ? 1 : 0,
                             widget.FormulaId,
@@ -279,6 +283,10 @@ namespace BaseServices
                     }
                     else
                     {
+                        if (await dapper.QueryFirstAsync<int>("SELECT COUNT(*) FROM __WebDashboardPageWidget__ WHERE UserId = @userId AND WidgetId = @Id", new { userId, widget.Id }) == 0)
+                        {
+                            return new LanlafenServiceResult<WebDashboardWidget>(null, "عدم دسترسی به ویجت");
+                        }
                         await dapper.ExecuteAsync(string.Format("UPDATE __WebDashboardWidget__ SET Title = @Title, FormulaId = {0}, FractionDigits = {1}, ColorField = {2}, FPId = {3} WHERE Id = {4}",
                             widget.FormulaId,
                             widget.FractionDigits,

@@ -250,6 +250,10 @@ namespace BaseServices.Tests
             var gauge = await Ok(HttpMethod.Post, $"fratiogauge/1/2/{page}", new { Title = "Gauge", FormulaId = 9401, FPId = 2 });
             Assert.Equal(2.2, Column(gauge["genericchartdata"]["values"], 0).Single());
             Assert.Equal(3.0, (double)(await Ok(HttpMethod.Get, $"fratiogauge?workspaceId=1&fpId=2&id={(int)gauge["id"]}"))["formula"]["maxvalue"]);
+
+            _service.Execute("Company", "UPDATE __WebDashboardPageWidget__ SET UserId = 2 WHERE WidgetId = @id", new { id = (int)chart["id"] });
+            Assert.Equal((HttpStatusCode.BadRequest, "عدم دسترسی به ویجت"),
+                await Error(HttpMethod.Post, $"fratiochart/1/2/{page}", new { Id = (int)chart["id"], Title = "Taken", FormulaId = 9401, FPId = 2 }));
         }
 
         [Fact]
