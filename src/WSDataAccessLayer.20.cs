@@ -61,9 +61,7 @@ namespace BaseServices
                     switch (model.WFDefSysName)
                     {
                         case SysWorkflows.BpmReport:
-                            if (model.WFCategoryID == -1)
-                                return new Tuple<int, string>(1, (WFInstID ?? -1).ToString());
-                            break;
+                            return new Tuple<int, string>(1, (WFInstID ?? -1).ToString());
                         case SysWorkflows.Manual:
                         case SysWorkflows.Record:
                         case SysWorkflows.Form:
