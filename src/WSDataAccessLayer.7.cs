@@ -39,7 +39,7 @@ namespace BaseServices
                     // 1..4, row 3 is removed and A,B,C remain.
                     var sql = $"DELETE FROM __TmpOperationsOrder__ WHERE UserId={userid}{Environment.NewLine} " +
                               $" INSERT INTO __TmpOperationsOrder__ SELECT " + Environment.NewLine +
-                        "   ROW_NUMBER() OVER(ORDER BY OPC.Id) + coalesce((SELECT MAX(Id) FROM __TmpOperationsOrder__),0), " + Environment.NewLine +
+                        "   ROW_NUMBER() OVER(ORDER BY OPC.BOMId, OPC.OrdinalNo, OPC.Id) + coalesce((SELECT MAX(Id) FROM __TmpOperationsOrder__),0), " + Environment.NewLine +
                        "   OP.Id  ,  " + Environment.NewLine +
                        "    OP.Name,    " + Environment.NewLine +
                        "   OPC.BOMId,  " + Environment.NewLine +
