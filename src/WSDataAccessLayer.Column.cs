@@ -588,7 +588,7 @@ namespace BaseServices
                                                     {
                                                         calcValue = "";
                                                     }
-                                                    else if (DateTime.TryParse(result, out tmp))
+                                                    else if (!double.TryParse(result, out _) && DateTime.TryParse(result, out tmp))
                                                     {
                                                         if (columnStatControl.ColumnFormat == 129)
                                                         {
