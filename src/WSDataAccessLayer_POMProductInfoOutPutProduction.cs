@@ -36,8 +36,8 @@ namespace BaseServices
                     await des.OpenAsync();
 
                     // The left join on operations gives one row per material and operation. A
-                    // saved output row is matched only when its OPId equals the operation's OPId,
-                    // so a material without an operation never shows saved values.
+                    // saved output row is matched when its OPId equals the operation's OPId, or 0
+                    // for a material without an operation.
                     string query =
                        "SELECT M.Code AS [Code], " + Environment.NewLine +
                        "M.Name AS [Name], " + Environment.NewLine +
@@ -65,7 +65,7 @@ namespace BaseServices
             "COALESCE(DestStockId,0) AS [DestStockId], " + Environment.NewLine +
                        "B.Id AS BOMId, " + Environment.NewLine +
                        " COALESCE((SELECT Name FROM __POMOperation__ WHERE Id = BOMOPC.OPId),'--')  AS OPName, " + Environment.NewLine +
-                       "COALESCE(PP.OPId,0) AS OPId " + Environment.NewLine +
+                       "COALESCE(BOMOPC.OPId,0) AS OPId " + Environment.NewLine +
 
                        " FROM __POMProductInfoEndProduct__ E " + Environment.NewLine +
                        " INNER JOIN __POMProductionOrderBOM__ B  " + Environment.NewLine +
@@ -75,7 +75,7 @@ namespace BaseServices
                                    "LEFT JOIN __POMProductionOrderBOMOPC__  BOMOPC ON BOMOPC.BOMId = B.Id AND BOMOPC.FPId = B.FPId " + Environment.NewLine +
                                    "LEFT JOIN __POMProductInfoOutPutProduction__ PP ON PP.MerchId = B.MerchId " + Environment.NewLine +
 
-                                   "AND PP.ProductInfoId = @pProductInfoId AND PP.FPId = @pFPId   AND PP.OPId= BOMOPC.OPId " + Environment.NewLine +
+                                   "AND PP.ProductInfoId = @pProductInfoId AND PP.FPId = @pFPId   AND PP.OPId= COALESCE(BOMOPC.OPId,0) " + Environment.NewLine +
 
                        "  WHERE E.Id = @pEndProductId AND E.FPId = @pFPId  " + Environment.NewLine +
                                    "  Order By M.Code";
@@ -269,6 +269,7 @@ namespace BaseServices
                         @pAmount2 = productInfoProductionModel.Amount2
                     });
 
+                    productInfoProductionModel.Id = rowId;
                     return new LanlafenServiceResult<POMProductInfoOutPutProductionModel>(productInfoProductionModel, "");
                 }
 

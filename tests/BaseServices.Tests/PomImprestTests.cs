@@ -105,9 +105,12 @@ INSERT INTO __POMProductionOrderBOMOPC__ (Id, BOMId, OPId, OrdinalNo, FPId) VALU
             var report = await NewReportAsync(admin, "output");
             var list = $"api/pom/pinfooutputproductionlist?pinfoid={report["id"]}&fpid=2&stationid=9111&endproductid={report["endProductMainId"]}&workspaceId=1";
             var row = new { Id = 0, Name = "", MerchId = 9143, Amount = 3.0, SRMDesc = "", OPId = 9181, ProductOrderId = 9161 };
-            await SendAsync(HttpMethod.Post, $"api/pom/pomoutputproduction/new/1/2/{report["id"]}", admin, row);
             var (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
+            Assert.Equal(9181, (int)rows.Single(r => (string)r["name"] == "Salt")["opId"]);
+            var (_, posted) = await SendAsync(HttpMethod.Post, $"api/pom/pomoutputproduction/new/1/2/{report["id"]}", admin, row);
+            (_, rows) = await SendAsync(HttpMethod.Get, list, admin);
             var saved = rows.Single(r => (int)r["id"] != 0);
+            Assert.Equal((int)saved["id"], (int)posted["id"]);
             Assert.Equal("Salt", (string)saved["name"]);
             Assert.Equal(0, (int)saved["destStationId"]);
 
