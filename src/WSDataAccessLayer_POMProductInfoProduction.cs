@@ -39,8 +39,8 @@ namespace BaseServices
 
                     // Because the production row is matched on OPId through the left join on
                     // operations, a material with several operations yields one row per operation.
-                    // A material with no operation row gets OPName "--", and it can never match a
-                    // saved row because PP.OPId = NULL is never true.
+                    // A material with no operation row gets OPName "--" and matches a saved row
+                    // with OPId 0.
                     string query =
                       "SELECT M.Code AS [Code], " + Environment.NewLine +
                       "M.Name AS [Name], " + Environment.NewLine +
@@ -62,7 +62,7 @@ namespace BaseServices
         " (SELECT TOP 1 ImageId FROM __BinAppendix__ WHERE SysId=4 And FormId=2 AND ObjectFPId=@pFPId AND ObjectId=M.Id  ORDER BY Id) AS[ImageId], " + Environment.NewLine +
 "B.Id AS BOMId ," + Environment.NewLine +
 " COALESCE((SELECT Name FROM __POMOperation__ WHERE Id = BOMOPC.OPId),'--')  AS OPName, "+ Environment.NewLine+
-      "COALESCE(PP.OPId,0) AS OPId " + Environment.NewLine +
+      "COALESCE(PP.OPId,BOMOPC.OPId,0) AS OPId " + Environment.NewLine +
       " FROM __POMProductInfoEndProduct__ E " + Environment.NewLine +
       " INNER JOIN __POMProductionOrderBOM__ B  " + Environment.NewLine +
       " ON B.ProductionOrderId = E.OrderId AND B.StationId = @pStationId  " + Environment.NewLine +
@@ -70,7 +70,7 @@ namespace BaseServices
       " ON M.Id = B.MerchId AND M.FPId = E.FPId " + Environment.NewLine +
                     "LEFT JOIN __POMProductionOrderBOMOPC__  BOMOPC ON BOMOPC.BOMId = B.Id AND BOMOPC.FPId = B.FPId " + Environment.NewLine +
                     "LEFT JOIN __POMProductInfoProduction__ PP ON PP.MerchId = B.MerchId " + Environment.NewLine +
-                    "AND PP.ProductInfoId = @pProductInfoId AND PP.FPId = @pFPId  AND PP.OPId= BOMOPC.OPId " + Environment.NewLine +
+                    "AND PP.ProductInfoId = @pProductInfoId AND PP.FPId = @pFPId  AND PP.OPId= COALESCE(BOMOPC.OPId,0) " + Environment.NewLine +
       " WHERE E.Id = @pEndProductId AND E.FPId = @pFPId  " + Environment.NewLine +
                     " Order By M.Code";
 
@@ -247,6 +247,7 @@ namespace BaseServices
                         @pAmount2 = productInfoProductionModel.Amount2
                     });
 
+                    productInfoProductionModel.Id = rowId;
                     return new LanlafenServiceResult<POMProductInfoProductionModel>(productInfoProductionModel, "");
                 }
             }
