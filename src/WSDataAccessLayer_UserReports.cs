@@ -205,7 +205,7 @@ namespace BaseServices
             else
             {
                 exceptionStr = "SetOption: ws == null " + exceptionStr;
-                return true;
+                return false;
             }
         }
 
@@ -248,7 +248,7 @@ namespace BaseServices
             else
             {
                 exceptionStr = "ImportData: ws == null " + exceptionStr;
-                return true;
+                return false;
             }
         }
 
