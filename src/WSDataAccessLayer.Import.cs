@@ -11,7 +11,7 @@ using MinoTo;
 namespace BaseServices
 {
     /// <summary>
-    /// The import sessions' rows in __TWISession__ (moved here from WSDataAccessLayer.7.cs, whose
+    /// The import sessions' rows in __TWISession__ (moved here from WSDataAccessLayer.POM.cs, whose
     /// other members are the production screens').
     /// </summary>
     public partial class WSDataAccessLayer

@@ -58,7 +58,7 @@ namespace MinoTo
 		// The names the user-report code uses.
 		ftBool = dbFarBoolean, ftInteger = dbFarLong, INTEGER = dbFarLong, ftFloat = dbFarDouble,
 		ftString = dbFarText, STRING = dbFarText, ftId = dbFarLongToText, ftDate = dbFarDate, ftTime = dbFarTime, Time = dbFarTime,
-		// The names WSDataAccessLayer.15.cs writes a listed report's column types under; a Shamsi date kept as a number has its own.
+		// The names WSDataAccessLayer.CartableListAndAccChart.cs writes a listed report's column types under; a Shamsi date kept as a number has its own.
 		ftDouble = dbFarDouble, ftInt = dbFarLong, ftShamsiTime = 13
 	}
 

@@ -2,7 +2,7 @@ using MinoTo;
 
 namespace BaseServices
 {
-    // The dashboard records that a report chart on the dashboard (WSDataAccessLayer.11.cs) reads;
+    // The dashboard records that a report chart on the dashboard (WSDataAccessLayer.ReportCharts.cs) reads;
     // the dashboard's other members belong with its own files.
 
     public partial class WebDashboardWidget

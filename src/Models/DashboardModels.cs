@@ -3,7 +3,7 @@ using MinoTo;
 namespace BaseServices
 {
     // The dashboard's pages, widgets and the data of their charts (api/dashboard). The report-chart
-    // records that WSDataAccessLayer.11.cs reads stand in DashboardChartModels.cs.
+    // records that WSDataAccessLayer.ReportCharts.cs reads stand in DashboardChartModels.cs.
 
     /// <summary>A widget's kind, as __WebDashboardWidget__.WidgetType stores it.</summary>
     public enum WDWidgetType : int
@@ -227,5 +227,5 @@ namespace BaseServices
     }
 }
 
-// Named by a using line of WSDataAccessLayer.17.cs; it holds no type.
+// Named by a using line of WSDataAccessLayer.MerchAndRatioCharts.cs; it holds no type.
 namespace SysServices { }

@@ -269,7 +269,7 @@ namespace BaseServices
 #if OLD_WIDGET_LAYOUT
       // Kept out of the build: this older version writes the widget columns of a layout that no
       // reader uses any more; api/dashboard/chart/{pageId} runs AddUrReportWidgetToDatabase
-      // (WSDataAccessLayer.19.cs), which writes the layout GetDashboardChartData reads.
+      // (WSDataAccessLayer.ReportWidget.cs), which writes the layout GetDashboardChartData reads.
       /// <summary>
       /// Creates a widget from a report chart and places it on one page of the user's dashboard.
       /// The arrays are joined with the class's separator constants into single text columns, and
