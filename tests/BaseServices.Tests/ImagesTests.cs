@@ -9,7 +9,7 @@ using Xunit;
 namespace BaseServices.Tests
 {
     /// <summary>
-    /// Issue 13: api/image (web downloads, goods pictures for the mobile app, QR codes) and
+    /// api/image (web downloads, goods pictures for the mobile app, QR codes) and
     /// api/appendices. Own data: goods item 1377 with image 13001 in the current fiscal period.
     /// </summary>
     [Collection("service")]
@@ -91,7 +91,7 @@ namespace BaseServices.Tests
 
         private static string Text(byte[] body) => System.Text.Encoding.UTF8.GetString(body);
 
-        // Job 3: an attached image and its thumbnail, for the web.
+        // An attached image and its thumbnail, for the web.
         [Fact]
         public async Task WebDownloadGivesTheImageAndItsThumbnail()
         {
@@ -123,7 +123,7 @@ namespace BaseServices.Tests
             Assert.Equal((HttpStatusCode.BadRequest, "no thumbnail"), (base64.Status, Text(base64.Body).Trim('"')));
         }
 
-        // Job 4: goods pictures for the mobile app.
+        // Goods pictures for the mobile app.
         [Fact]
         public async Task MobileGetsAGoodsItemsPicturesTheirIdsAndAddresses()
         {
@@ -154,14 +154,14 @@ namespace BaseServices.Tests
                 Assert.Equal(HttpStatusCode.NoContent, (await GetAsync(uri, admin, other)).Status);
         }
 
-        // Job 5: a QR code; its modules are the ones QRCoder makes of the text.
+        // A QR code; its modules are the ones QRCoder makes of the text.
         [Fact]
         public async Task QrCodeDrawsTheTextsModules()
         {
-            var response = await _service.Client.GetAsync("api/image/qr?data=Issue%2013&pixelsPerModule=6");
+            var response = await _service.Client.GetAsync("api/image/qr?data=Hello%20QR&pixelsPerModule=6");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             using var bitmap = new Bitmap(await response.Content.ReadAsStreamAsync());
-            var modules = new QRCoder.QRCodeGenerator().CreateQrCode("Issue 13", QRCoder.QRCodeGenerator.ECCLevel.Q).ModuleMatrix;
+            var modules = new QRCoder.QRCodeGenerator().CreateQrCode("Hello QR", QRCoder.QRCodeGenerator.ECCLevel.Q).ModuleMatrix;
             Assert.Equal((modules.Count * 6, modules.Count * 6), (bitmap.Width, bitmap.Height));
             for (int y = 0; y < modules.Count; y++)
                 for (int x = 0; x < modules.Count; x++)
@@ -195,7 +195,7 @@ namespace BaseServices.Tests
             return JToken.Parse(await response.Content.ReadAsStringAsync());
         }
 
-        // Job 1: a record's attachments, as rows of text and as objects.
+        // A record's attachments, as rows of text and as objects.
         [Fact]
         public async Task UploadedAttachmentsAreListedFlatAndStructured()
         {
@@ -213,7 +213,7 @@ namespace BaseServices.Tests
             Assert.Equal((string)rows[1][10], (string)items[1]["imageGuid"]);
         }
 
-        // Job 2: an attachment renamed, then deleted.
+        // An attachment renamed, then deleted.
         [Fact]
         public async Task AnAttachmentIsRenamedAndDeleted()
         {

@@ -97,5 +97,5 @@ namespace BaseServices.Tests
     }
 
     [CollectionDefinition("service")]
-    public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
+    public class ServiceTestCollection : ICollectionFixture<ServiceFixture> { }
 }

@@ -12,13 +12,13 @@ namespace BaseServices.Tests
     /// device tokens gn-*.
     /// </summary>
     [Collection("service")]
-    public class GeonotifyTests
+    public class GeolocationAndNotificationTests
     {
         private static readonly SemaphoreSlim SeedLock = new(1, 1);
         private static JObject _signIn;
         private readonly ServiceFixture _service;
 
-        public GeonotifyTests(ServiceFixture service) => _service = service;
+        public GeolocationAndNotificationTests(ServiceFixture service) => _service = service;
 
         private async Task<JObject> SignInAsync()
         {

@@ -12,13 +12,13 @@ namespace BaseServices.Tests
     /// in period 2 of workspace 1 (codes from 7).
     /// </summary>
     [Collection("service")]
-    public class AcccustTests
+    public class AccountingAndCustomerTests
     {
         private readonly ServiceFixture _service;
         private static readonly SemaphoreSlim Lock = new(1, 1);
         private static bool _seeded;
 
-        public AcccustTests(ServiceFixture service)
+        public AccountingAndCustomerTests(ServiceFixture service)
         {
             _service = service;
             Seed();
@@ -104,7 +104,7 @@ namespace BaseServices.Tests
 
         private static string[] Values(JToken rows, string name) => rows.Select(r => (string)r[name]).ToArray();
 
-        #region Issue 14: accounting look-ups
+        #region Accounting look-ups
 
         [Fact]
         public async Task LookupsFilterUsableAccountsAndItemsByTextAndRelations()
@@ -166,7 +166,7 @@ namespace BaseServices.Tests
             var parts = await Ok(HttpMethod.Get, "api/accounting/accrels?workspaceId=1&fpId=2&fullId=701001&usableAccs=true&activePart=0");
             Assert.Equal(new[] { "701001", "Test customers", "1000", "300", "700" }, parts[0]["data"][0].ToObject<string[]>());
             Assert.Equal(new[] { "7001", "Tcust one", "1000", "300", "700" }, parts[1]["data"][0].ToObject<string[]>());
-            Assert.Equal(2, (int)parts[1]["totalDataSize"]);
+            Assert.Equal(parts[1]["data"].Count(), (int)parts[1]["totalDataSize"]);   // an approved customer adds a detail account
             Assert.Equal("1000", (string)parts[2]["data"][0][2]);
             var byDetail = await Ok(HttpMethod.Get, "api/accounting/accrels?workspaceId=1&fpId=2&fullId=7002&activePart=1");
             Assert.Equal("701001", (string)byDetail[0]["data"][0][0]);
@@ -192,7 +192,7 @@ namespace BaseServices.Tests
 
         #endregion
 
-        #region Issue 15: customers
+        #region Customers
 
         [Fact]
         public async Task CustomerListsPageForTheDevice()
