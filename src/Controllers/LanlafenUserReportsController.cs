@@ -120,19 +120,19 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Security API" })]
         public IActionResult CanFilter(int workspaceId, int reportId)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
-            int userId = _wSDataAccessLayer.GetSpecialAccessRightPosition(workspaceId, reportId, typeId, AccessRightPos.CanFilter, out string exceptionString);
-            if (userId == -1)
+            int rightPosition = _wSDataAccessLayer.GetSpecialAccessRightPosition(workspaceId, reportId, userId, AccessRightPos.CanFilter, out string exceptionString);
+            if (rightPosition == -1)
                 return BadRequest(exceptionString);
 
             URReport result = _wSDataAccessLayer.GetReportInfo(workspaceId, reportId, out exceptionString);
             if (result == null)
                 return BadRequest(exceptionString);
             if (result.FormId == -1)
-                return new ObjectResult(_wSDataAccessLayer.UserReport_SEC_GetRight(workspaceId, reportId, userId, typeId));
+                return new ObjectResult(_wSDataAccessLayer.UserReport_SEC_GetRight(workspaceId, reportId, rightPosition, userId));
             else
-                return new ObjectResult(_sysDataAccessLayer.SEC_GetRight(result.SysId, result.FormId, userId, typeId));
+                return new ObjectResult(_sysDataAccessLayer.SEC_GetRight(result.SysId, result.FormId, rightPosition, userId));
         }
         // --------------------------------------------------------------
         [HttpGet]
@@ -145,16 +145,16 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Security API" })]
         public IActionResult CheckAccessRight(int workspaceId, int reportId, int pos)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
             URReport result = _wSDataAccessLayer.GetReportInfo(workspaceId, reportId, out string exceptionString);
             if (result == null)
                 return BadRequest(exceptionString);
 
             if (result.FormId == -1)
-                return new ObjectResult(_wSDataAccessLayer.UserReport_SEC_GetRight(workspaceId, reportId, pos, typeId));
+                return new ObjectResult(_wSDataAccessLayer.UserReport_SEC_GetRight(workspaceId, reportId, pos, userId));
             else
-                return new ObjectResult(_sysDataAccessLayer.SEC_GetRight(result.SysId, result.FormId, pos, typeId));
+                return new ObjectResult(_sysDataAccessLayer.SEC_GetRight(result.SysId, result.FormId, pos, userId));
         }
         // --------------------------------------------------------------
         [HttpGet]
@@ -234,8 +234,8 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Metadata API" })]
         public IActionResult GetUserReports(int workspaceId)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
-            URReport[] result = _wSDataAccessLayer.GetUserReports(workspaceId, typeId, out string exceptionString);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            URReport[] result = _wSDataAccessLayer.GetUserReports(workspaceId, userId, out string exceptionString);
             if (result == null)
                 return BadRequest(exceptionString);
             return new ObjectResult(result);
@@ -254,8 +254,8 @@ namespace BaseServices.Controllers
             if (dataRetrievalParams == null)
                 return BadRequest("dataRetrievalParams == null");
 
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
-            PaginatedStringArrayData result = _wSDataAccessLayer.GetReportData(dataRetrievalParams, typeId, out string[] validationErrors, out string exceptionString);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            PaginatedStringArrayData result = _wSDataAccessLayer.GetReportData(dataRetrievalParams, userId, out string[] validationErrors, out string exceptionString);
             if (validationErrors != null)
                 return StatusCode(422, validationErrors);
             if (result == null)
@@ -276,11 +276,11 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Data API" })]
         public IActionResult ExportToExcel([FromBody] DataRetrievalParams dataRetrievalParams)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
-            if (!_wSDataAccessLayer.VerifySpecialAccessRight(dataRetrievalParams.WorkspaceId, dataRetrievalParams.ReportId, AccessRightPos.Export, typeId, out string exceptionString))
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            if (!_wSDataAccessLayer.VerifySpecialAccessRight(dataRetrievalParams.WorkspaceId, dataRetrievalParams.ReportId, AccessRightPos.Export, userId, out string exceptionString))
                 return StatusCode(403, exceptionString);
 
-            string fileName = _excelProcessor.ExportToExcel(Path.GetTempPath(), dataRetrievalParams, typeId, out string[] validationErrors, out exceptionString);
+            string fileName = _excelProcessor.ExportToExcel(Path.GetTempPath(), dataRetrievalParams, userId, out string[] validationErrors, out exceptionString);
             if (fileName == null)
                 return BadRequest(exceptionString);
             if (validationErrors != null)
@@ -307,9 +307,9 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Data API" })]
         public IActionResult GetReportChartData([FromBody]ReportChartDataParams dataRetrievalParams)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
-            LanlafenChartData result = _wSDataAccessLayer.GetReportChartData(dataRetrievalParams.WorkspaceId, dataRetrievalParams.FpId, typeId, dataRetrievalParams.ReportId, dataRetrievalParams.ParamValues, dataRetrievalParams.FilterExpressions,
+            LanlafenChartData result = _wSDataAccessLayer.GetReportChartData(dataRetrievalParams.WorkspaceId, dataRetrievalParams.FpId, userId, dataRetrievalParams.ReportId, dataRetrievalParams.ParamValues, dataRetrievalParams.FilterExpressions,
                 dataRetrievalParams.SortExpressions, dataRetrievalParams.HorizColumnFieldNo, dataRetrievalParams.HorizColumnFieldNo2, dataRetrievalParams.DateGroupingMethod, dataRetrievalParams.VerticalColumnFieldNos, out string[] validationErrors, out string exceptionString);
             if (validationErrors != null)
                 return StatusCode(422, validationErrors);
@@ -355,7 +355,7 @@ namespace BaseServices.Controllers
         {
             try
             {
-                int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+                int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
                 int workspaceId = 0;
                 if (Request.Form.TryGetValue(nameof(workspaceId), out var formData))
@@ -375,7 +375,7 @@ namespace BaseServices.Controllers
                 if (commandId == 0)
                     return BadRequest("commandId == 0");
 
-                if (!_wSDataAccessLayer.VerifyCommandAccessRight(workspaceId, reportId, commandId, typeId, out string exceptionString))
+                if (!_wSDataAccessLayer.VerifyCommandAccessRight(workspaceId, reportId, commandId, userId, out string exceptionString))
                     return StatusCode(403, exceptionString);
 
                 string excelColumns = null;
@@ -415,14 +415,14 @@ namespace BaseServices.Controllers
                         fileStream.Write(inBuf);
                     }
 
-                    if (!_wSDataAccessLayer.SetOption(workspaceId, typeId, LanlafenOption.ReportCommandExcelStartRecord, skipRows.ToString(), out exceptionString))
+                    if (!_wSDataAccessLayer.SetOption(workspaceId, userId, LanlafenOption.ReportCommandExcelStartRecord, skipRows.ToString(), out exceptionString))
                         return BadRequest(exceptionString);
-                    if (!_wSDataAccessLayer.SetOption(workspaceId, typeId, LanlafenOption.ReportCommandExcelEndRecord, rowLimit.ToString(), out exceptionString))
+                    if (!_wSDataAccessLayer.SetOption(workspaceId, userId, LanlafenOption.ReportCommandExcelEndRecord, rowLimit.ToString(), out exceptionString))
                         return BadRequest(exceptionString);
-                    if (!_wSDataAccessLayer.SetOption(workspaceId, typeId, LanlafenOption.ReportCommandExcelColumnMappings, excelColumns, out exceptionString))
+                    if (!_wSDataAccessLayer.SetOption(workspaceId, userId, LanlafenOption.ReportCommandExcelColumnMappings, excelColumns, out exceptionString))
                         return BadRequest(exceptionString);
 
-                    if (!_excelProcessor.ImportFromExcel(workspaceId, typeId, reportId, commandId, mappings, skipRows, rowLimit, rebuildTempTable, fileName, out exceptionString))
+                    if (!_excelProcessor.ImportFromExcel(workspaceId, userId, reportId, commandId, mappings, skipRows, rowLimit, rebuildTempTable, fileName, out exceptionString))
                         return BadRequest(exceptionString);
                     return new ObjectResult(true);
                 }
@@ -447,12 +447,12 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Commands API" })]
         public IActionResult GetEditorInputData([FromBody] GetEditorInputDataParams getEditorInputDataParams)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
-            if (!_wSDataAccessLayer.VerifyCommandAccessRight(getEditorInputDataParams.WorkspaceId, getEditorInputDataParams.ReportId, getEditorInputDataParams.CommandId, typeId, out string exceptionString))
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            if (!_wSDataAccessLayer.VerifyCommandAccessRight(getEditorInputDataParams.WorkspaceId, getEditorInputDataParams.ReportId, getEditorInputDataParams.CommandId, userId, out string exceptionString))
                 return StatusCode(403, exceptionString);
 
             string[][] result = _wSDataAccessLayer.GetEditorInputData(getEditorInputDataParams.WorkspaceId, getEditorInputDataParams.ReportId, getEditorInputDataParams.CommandId,
-                getEditorInputDataParams.ParamValues, getEditorInputDataParams.FPId, typeId, out exceptionString);
+                getEditorInputDataParams.ParamValues, getEditorInputDataParams.FPId, userId, out exceptionString);
             if (result == null)
                 return BadRequest(exceptionString);
 
@@ -489,9 +489,9 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Commands API" })]
         public IActionResult EvaluateIfElseCommand([FromBody] EvaluateCommandParams commandParams)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
-            bool result = _wSDataAccessLayer.EvaluateIfElseCommand(commandParams.WorkspaceId, commandParams.ReportId, commandParams.CommandId, typeId, commandParams.ParamValues, out bool isSecurity, out string exceptionString);
+            bool result = _wSDataAccessLayer.EvaluateIfElseCommand(commandParams.WorkspaceId, commandParams.ReportId, commandParams.CommandId, userId, commandParams.ParamValues, out bool isSecurity, out string exceptionString);
             if (!string.IsNullOrEmpty(exceptionString))
             {
                 if (isSecurity)
@@ -513,9 +513,9 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Commands API" })]
         public IActionResult EvaluateSetParamValueCommand([FromBody] EvaluateCommandParams commandParams)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
-            string result = _wSDataAccessLayer.EvaluateSetParamValueCommand(commandParams.WorkspaceId, commandParams.ReportId, commandParams.CommandId, typeId, commandParams.ParamValues, out bool isSecurity, out string exceptionString);
+            string result = _wSDataAccessLayer.EvaluateSetParamValueCommand(commandParams.WorkspaceId, commandParams.ReportId, commandParams.CommandId, userId, commandParams.ParamValues, out bool isSecurity, out string exceptionString);
             if (!string.IsNullOrEmpty(exceptionString))
             {
                 if (isSecurity)
@@ -538,9 +538,9 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Commands API" })]
         public IActionResult ExecuteActionQueryCommand([FromBody] ActionQueryCommandData commandData)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
-            string[] validationErrors = _wSDataAccessLayer.ExecuteActionQueryCommand(commandData.WorkspaceId, commandData.ReportId, commandData.CommandId, typeId, commandData.ParamValues, commandData.ReportParamValues, commandData.CurrentRowValues, out bool isSecurity, out string exceptionString);
+            string[] validationErrors = _wSDataAccessLayer.ExecuteActionQueryCommand(commandData.WorkspaceId, commandData.ReportId, commandData.CommandId, userId, commandData.ParamValues, commandData.ReportParamValues, commandData.CurrentRowValues, out bool isSecurity, out string exceptionString);
             if (validationErrors == null)
             {
                 if (isSecurity)
@@ -566,9 +566,9 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "UserReports Commands API" })]
         public IActionResult ExecuteDeleteCommand(DeleteCommandParams commandParams)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
-            string[] validationErrors = _wSDataAccessLayer.ExecuteDeleteCommand(commandParams.WorkspaceId, commandParams.ReportId, commandParams.CommandId, typeId, commandParams.ParamValues,
+            string[] validationErrors = _wSDataAccessLayer.ExecuteDeleteCommand(commandParams.WorkspaceId, commandParams.ReportId, commandParams.CommandId, userId, commandParams.ParamValues,
                 commandParams.ReportParamValues, commandParams.CurrentRowValues, commandParams.OnlyValidate, out bool isSecurity, out string exceptionString);
             if (validationErrors == null)
             {
@@ -630,9 +630,9 @@ namespace BaseServices.Controllers
             if (columnWidthsParams == null)
                 return BadRequest("columnWidthsParams == null");
 
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
 
-            if (!_sysDataAccessLayer.SavedColumnWidths(typeId, columnWidthsParams.SysId, columnWidthsParams.FormId, columnWidthsParams.SubFormId, columnWidthsParams.Widths, out string exceptionString))
+            if (!_sysDataAccessLayer.SavedColumnWidths(userId, columnWidthsParams.SysId, columnWidthsParams.FormId, columnWidthsParams.SubFormId, columnWidthsParams.Widths, out string exceptionString))
                 return BadRequest(exceptionString);
 
             return new ObjectResult(true);
@@ -647,8 +647,8 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "Calendar API" })]
         public IActionResult GetTodayAlerts(int workspaceId, int fpId)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
-            CalendarEventFunctionOutput[] events = _wSDataAccessLayer.GetTodayAlerts(workspaceId, typeId, fpId, out string exceptionString);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            CalendarEventFunctionOutput[] events = _wSDataAccessLayer.GetTodayAlerts(workspaceId, userId, fpId, out string exceptionString);
             if (!string.IsNullOrEmpty(exceptionString))
                 return BadRequest(exceptionString);
 
@@ -665,8 +665,8 @@ namespace BaseServices.Controllers
         [SwaggerOperation(Tags = new[] { "Calendar API" })]
         public async Task<IActionResult> GetCalendarEventsAsync(int workspaceId, int fpId, DateTime start, DateTime end, int calendarId = 0)
         {
-            int typeId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
-            var result = await _wSDataAccessLayer.GetCalendarEventsAsync(workspaceId, typeId, calendarId, start, end, fpId);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            var result = await _wSDataAccessLayer.GetCalendarEventsAsync(workspaceId, userId, calendarId, start, end, fpId);
             if (!string.IsNullOrEmpty(result.ExceptionString))
                 return BadRequest(result.ExceptionString);
 
