@@ -20,7 +20,7 @@ namespace BaseServices
 
         /// <summary>A source may be used by whoever may view the form it names (every user when it names none).</summary>
         private bool CanUseSource(IDbConnection connection, int userId, CalendarEventsSource source) =>
-            source.SysId == 0 || SEC_GetRight(source.SysId, source.FormId, 0, userId);
+            source.SysId == 0 || SEC_GetRight(source.SysId, source.FormId, (int)Enums.AccessRightPos.View, userId);
 
         /// <summary>
         /// The command that opens a system form (the report registered for sysId, formId and

@@ -44,13 +44,13 @@ namespace BaseServices
                         // TotalDataSize -1, while a denied custom-report right returns null.
                         if(rInfo.FormId != -1)
                         {
-                            if (!SEC_GetRight(rInfo.SysId, rInfo.FormId, 0, userId))
+                            if (!SEC_GetRight(rInfo.SysId, rInfo.FormId, (int)AccessRightPos.View, userId))
                             {
                                 exceptionStr = string.Format("کاربر جاری دسترسی مشاهده این فرم را ندارد. دسترسی مورد نیاز، سیستم = {0}, فرم = {1}", rInfo.SysId, rInfo.FormId);
                                 return new PaginatedStringArrayData { TotalDataSize = -1 };
                             }
                         }
-                        else if (!UserReport_SEC_GetRight(dataRetrievalParams.WorkspaceId, dataRetrievalParams.ReportId, 0, userId))
+                        else if (!UserReport_SEC_GetRight(dataRetrievalParams.WorkspaceId, dataRetrievalParams.ReportId, (int)AccessRightPos.View, userId))
                         {
                             exceptionStr = "کاربر جاری دسترسی مشاهدهٔ این گزارش سفارشی را ندارد. دسترسی مورد نیاز، گزارش سفارشی = " + rInfo.Name;
                             return null;

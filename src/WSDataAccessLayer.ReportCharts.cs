@@ -250,7 +250,7 @@ namespace BaseServices
                         // Check for access as a form (not as a user-defined report)
                         if (reportInfo.FormId != -1)
                         {
-                            if (!SEC_GetRight(reportInfo.SysId, reportInfo.FormId, 0, userId))
+                            if (!SEC_GetRight(reportInfo.SysId, reportInfo.FormId, (int)AccessRightPos.View, userId))
                             {
                                 exceptionStr = $"کاربر جاری دسترسی مشاهده این فرم را ندارد. دسترسی مورد نیاز، سیستم = {reportInfo.SysId}, فرم = {reportInfo.FormId}";
                                 return null;
@@ -259,7 +259,7 @@ namespace BaseServices
                         // If user-defined report
                         else
                         {
-                            if (!UserReport_SEC_GetRight(workspaceId, reportId, 0, userId))
+                            if (!UserReport_SEC_GetRight(workspaceId, reportId, (int)AccessRightPos.View, userId))
                             {
                                 exceptionStr = $"کاربر جاری دسترسی مشاهدهٔ این گزارش سفارشی را ندارد. دسترسی مورد نیاز، گزارش سفارشی = {reportInfo.Name}";
                                 return null;

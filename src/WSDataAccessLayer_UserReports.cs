@@ -30,14 +30,14 @@ namespace BaseServices
             // Check UserReport AccessRight
             if (reportInfo.FormId != -1)
             {
-                if (!SEC_GetRight(reportInfo.SysId, reportInfo.FormId, 0, userId))
+                if (!SEC_GetRight(reportInfo.SysId, reportInfo.FormId, (int)AccessRightPos.View, userId))
                 {
                     exceptionStr = String.Format("کاربر جاری دسترسی مشاهده این فرم را ندارد. دسترسی مورد نیاز، سیستم = {0}, فرم = {1}", reportInfo.SysId, reportInfo.FormId);
                     return new UserReport() { ReportInfo = null };
                 }
             }
             else
-                if (!UserReport_SEC_GetRight(workspaceId, reportId, 0, userId))
+                if (!UserReport_SEC_GetRight(workspaceId, reportId, (int)AccessRightPos.View, userId))
                 {
                     exceptionStr = "کاربر جاری دسترسی مشاهدهٔ این گزارش سفارشی را ندارد. دسترسی مورد نیاز، گزارش سفارشی = " + reportInfo.Name;
                     return new UserReport() { ReportInfo = null };

@@ -168,7 +168,7 @@ namespace BaseServices.Controllers
         public IActionResult GetSysBookInfo(int workspaceId, int sysId, int formId, int tagId)
         {
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
-            if (!_sysDataAccessLayer.SEC_GetRight(sysId, formId, 0, userId))
+            if (!_sysDataAccessLayer.SEC_GetRight(sysId, formId, (int)AccessRightPos.View, userId))
                 return StatusCode(404, string.Format("کاربر جاری فاقد دسترسی مشاهده این فرم است. کد سیستم = {0}، کد فرم = {1}", sysId, formId));
 
             URBook result = _wSDataAccessLayer.GetSysURBook(workspaceId, sysId, formId, tagId, out string exceptionString);
