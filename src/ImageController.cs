@@ -37,8 +37,8 @@ namespace BaseServices
         {
             // Returns an error code rather than a bool. Any value other than NoError denies
             // access.
-            var isAndorid = _sysDataAccessLayer.IsAndroidWorkSpace(apiHeader.WSId);
-            if (isAndorid != WrapperErrorCode.NoError)
+            var workspaceError = _sysDataAccessLayer.IsAndroidWorkSpace(apiHeader.WSId);
+            if (workspaceError != WrapperErrorCode.NoError)
             {
                 return false;
             }

@@ -38,13 +38,10 @@ namespace BaseServices
 			{
 				// If no customer in this period is assigned to any user, restriction is switched
 				// off for everyone, so a non-admin then sees all customers too.
-				int? isChargeUser = connection.QueryFirstOrDefault<int?>($"SELECT TOP 1 CustomerId FROM __CustomerAndUser__ WHERE FPId = {fpId}");
-				if (isChargeUser == null)
+				int? assignedCustomerId = connection.QueryFirstOrDefault<int?>($"SELECT TOP 1 CustomerId FROM __CustomerAndUser__ WHERE FPId = {fpId}");
+				if (assignedCustomerId == null)
 					userId = -1;
 			}
-
-			int wsNotType = notType;
-			int wsActive = active;
 
 			// Null, blank and "*" all become an empty term, which drops the whole LIKE block and
 			// lists every customer matching the other filters.
@@ -83,8 +80,8 @@ namespace BaseServices
                     Zone AS [منطقه]
 					FROM __Customer__ WHERE Id <> 0 " +
 				$"AND FPId = {fpId} " +
-				$"AND ( Type <> {wsNotType} OR  {wsNotType} = -1 ) " +
-				$"AND ( Active = {wsActive}  OR  {wsActive} = -1 ) " +
+				$"AND ( Type <> {notType} OR  {notType} = -1 ) " +
+				$"AND ( Active = {active}  OR  {active} = -1 ) " +
 				$"AND ( {userId} = -1 OR ({userId} <> -1 AND (Id IN (SELECT CustomerId FROM __CustomerAndUser__ WHERE UserId = {userId} AND FPId = {fpId}) ) ) ) ";
 			// Each column is matched as a substring against both forms of the term; the clauses
 			// are joined by OR, so the last one must not end with OR.

@@ -162,14 +162,14 @@ namespace BaseServices.Controllers
                 return BadRequest(res.Item2);
             else
             {
-                var lanlafenResnotify = await _wSDataAccessLayer.GetWFNotificationStats(workspaceId, nLanlafenUserId);
-                if (!string.IsNullOrEmpty(lanlafenResnotify.Item2))
-                    return BadRequest(lanlafenResnotify.Item2);
+                var notificationStats = await _wSDataAccessLayer.GetWFNotificationStats(workspaceId, nLanlafenUserId);
+                if (!string.IsNullOrEmpty(notificationStats.Item2))
+                    return BadRequest(notificationStats.Item2);
                 else
                 {
-                    HttpContext.Response.Headers.Add("unreadinboxworks", JsonConvert.SerializeObject(lanlafenResnotify.Item1.UnreadInboxWorks));
-                    HttpContext.Response.Headers.Add("unreadinboxoperations", JsonConvert.SerializeObject(lanlafenResnotify.Item1.UnreadInboxOperations));
-                    HttpContext.Response.Headers.Add("unreadoutboxoperations", JsonConvert.SerializeObject(lanlafenResnotify.Item1.UnreadOutboxOperations));
+                    HttpContext.Response.Headers.Add("unreadinboxworks", JsonConvert.SerializeObject(notificationStats.Item1.UnreadInboxWorks));
+                    HttpContext.Response.Headers.Add("unreadinboxoperations", JsonConvert.SerializeObject(notificationStats.Item1.UnreadInboxOperations));
+                    HttpContext.Response.Headers.Add("unreadoutboxoperations", JsonConvert.SerializeObject(notificationStats.Item1.UnreadOutboxOperations));
                 }
                 return new ObjectResult(res.Item1);
             }
@@ -222,14 +222,14 @@ namespace BaseServices.Controllers
                 return BadRequest(res.Item2);
             else
             {
-                var lanlafenResnotify = await _wSDataAccessLayer.GetWFNotificationStats(workspaceId, nLanlafenUserId);
-                if (!string.IsNullOrEmpty(lanlafenResnotify.Item2))
-                    return BadRequest(lanlafenResnotify.Item2);
+                var notificationStats = await _wSDataAccessLayer.GetWFNotificationStats(workspaceId, nLanlafenUserId);
+                if (!string.IsNullOrEmpty(notificationStats.Item2))
+                    return BadRequest(notificationStats.Item2);
                 else
                 {
-                    HttpContext.Response.Headers.Add("unreadinboxworks", JsonConvert.SerializeObject(lanlafenResnotify.Item1.UnreadInboxWorks));
-                    HttpContext.Response.Headers.Add("unreadinboxoperations", JsonConvert.SerializeObject(lanlafenResnotify.Item1.UnreadInboxOperations));
-                    HttpContext.Response.Headers.Add("unreadoutboxoperations", JsonConvert.SerializeObject(lanlafenResnotify.Item1.UnreadOutboxOperations));
+                    HttpContext.Response.Headers.Add("unreadinboxworks", JsonConvert.SerializeObject(notificationStats.Item1.UnreadInboxWorks));
+                    HttpContext.Response.Headers.Add("unreadinboxoperations", JsonConvert.SerializeObject(notificationStats.Item1.UnreadInboxOperations));
+                    HttpContext.Response.Headers.Add("unreadoutboxoperations", JsonConvert.SerializeObject(notificationStats.Item1.UnreadOutboxOperations));
                 }
                 return new ObjectResult(res.Item1);
             }

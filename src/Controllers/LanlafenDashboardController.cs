@@ -23,7 +23,7 @@ namespace BaseServices.Controllers
             _sysDataAccessLayer = sysDataAccessLayer;
         }
 
-        private bool IsUserLoggonToDashboard(int serviceAccessType)
+        private bool HasDashboardAccess(int serviceAccessType)
         {
             // Dashboard rights are bit 8 of the ServiceAccessType claim. Other bits are ignored,
             // so a value of 12 (8 + 4) passes and a value of 7 fails. Changing the mask here
@@ -45,7 +45,7 @@ namespace BaseServices.Controllers
             // missing, FirstOrDefault returns null and reading .Value throws. A value that is not
             // an integer makes int.Parse throw. Either way the request fails before Forbid can be
             // returned.
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             // The user id always comes from the token claim, never from the route or body. Every
@@ -72,7 +72,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetUserDashboardPagesExceptCurPage(int workspaceId, int curpageId)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -94,7 +94,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> NewUserDashboardPage(int workspaceId, [FromBody] string title)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -116,7 +116,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> DeleteUserDashboardPage(int workspaceId, int id)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -136,7 +136,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> ChangeUserDashboardPageTitle(int workspaceId, int id, [FromBody] string title)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -158,7 +158,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> MoveUserDashboardPage(int workspaceId, int id, bool up)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -178,7 +178,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> MoveDashboardWidgetToOtherPage(int workspaceId, int pageId, int widgetId)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -198,7 +198,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> SetUserDashboardPageLayout(int workspaceId, int id, string layout)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -223,7 +223,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetUserDashboardWidgets(int workspaceId, int pageId)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -243,7 +243,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> MoveWidget(int workspaceId, int id, bool up)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -278,7 +278,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> SendChartToDashboard(int pageId, [FromBody] DashboardReportChartDataParams chartParams)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -305,7 +305,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> SetDashboardChartProperties(int workspaceId, int fpId, int pageId, [FromBody] WebDashboardWidget widget)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -329,7 +329,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetDashboardChartData(int workspaceId, int fpId, int widgetId)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -364,7 +364,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetAccChartData(int workspaceId, int fpId, int id)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -389,7 +389,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetAccCharts(int workspaceId, int fpId)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -418,7 +418,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> SetDashboardAccChart(int workspaceId, int fpId, int pageId, [FromBody] WebDashboardWidget widget)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -451,7 +451,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> SetDashboardMerchChart(int workspaceId, int fpId, int pageId, [FromBody] WebDashboardWidget widget)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -478,7 +478,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetMerchChartData(int workspaceId, int fpId, int id)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -508,7 +508,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> SetDashboardFratioChart(int workspaceId, int fpId, int pageId, [FromBody] WebDashboardWidget widget)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -535,7 +535,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetFRatioChartData(int workspaceId, int fpId, int id)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -565,7 +565,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetFRatioChartDataByWidget(int workspaceId, int fpId, [FromBody] WebDashboardWidget fratioChart)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -596,7 +596,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetReportDashboardChartData(int workspaceId, int fpId, int reportId, [FromBody] string[] values)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -630,7 +630,7 @@ namespace BaseServices.Controllers
         [ProducesResponseType(403, Type = typeof(string))]
         public async Task<IActionResult> DeleteDashboardChart(int workspaceId, int id)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -655,7 +655,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetDashoardChartSources(int workspaceId)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -678,7 +678,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetDashboardSourceData(int workspaceId, int fpId, int reportId, [FromBody] string[] values)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -704,7 +704,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetFormulaList(int workspaceId, bool ranged = false)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -730,7 +730,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> SetDashboardFratioGauge(int workspaceId, int fpId, int pageId, [FromBody] WebDashboardWidget widget)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
@@ -757,7 +757,7 @@ namespace BaseServices.Controllers
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
         public async Task<IActionResult> GetFRatioValue(int workspaceId, int fpId, int id)
         {
-            if (!IsUserLoggonToDashboard(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
+            if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
 
             int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);

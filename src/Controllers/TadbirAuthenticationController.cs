@@ -53,9 +53,9 @@ namespace BaseServices.Controllers
 						tadbirAuthenticationResult = this._sysDataAccessLayer.GetAuthenticationResultMessage(authnResult.Item1.Code, loginModel.Language),
 						additionalInformation = authnResult.Item1.AdditionalErrorMessage
 					});
-				var ugid = authnResult.Item2;
+				var userLogin = authnResult.Item2;
 
-				var isAnyWorkspaceAccessible = this._sysDataAccessLayer.IsAnyWorkspaceAccessibleForUser(ugid.ugId);
+				var isAnyWorkspaceAccessible = this._sysDataAccessLayer.IsAnyWorkspaceAccessibleForUser(userLogin.ugId);
 				if (!isAnyWorkspaceAccessible)
 					return this.BadRequest(new FailedLoginResponseModel
 					{
@@ -67,24 +67,24 @@ namespace BaseServices.Controllers
 
 				var newSession = new LanlafenUserSession
 				{
-					UserId = ugid.ugId,
+					UserId = userLogin.ugId,
 					AppName = loginModel.ClientAppName,
 					IpAddress = ipAdd,
 					LoginTime = DateTime.Now,
 					LastRenewal = DateTime.Now,
 					ValidUntil = DateTime.Now + TimeSpan.FromSeconds(2678400),
-					UserLoginMCheckSum = ugid.MCheckSum,
+					UserLoginMCheckSum = userLogin.MCheckSum,
 					Token = "",
 					ServiceAccessType = loginModel.ServiceAccessType,
 					Language = loginModel.Language,
-					CurrentWorkspaceId = ugid.LastWorkspaceId,
-					CurrentFPId = ugid.LastFPId
+					CurrentWorkspaceId = userLogin.LastWorkspaceId,
+					CurrentFPId = userLogin.LastFPId
 				};
 				var addSessionResult = this._sysDataAccessLayer.AddUserSession(newSession, out var exceptionStr);
 				if (!string.IsNullOrEmpty(exceptionStr))
 					return this.BadRequest(exceptionStr);
 
-				var tokenString = this._tokenService.GenerateToken(ugid, addSessionResult.SessionId, (int)addSessionResult.ServiceAccessType);
+				var tokenString = this._tokenService.GenerateToken(userLogin, addSessionResult.SessionId, (int)addSessionResult.ServiceAccessType);
 				if (!string.IsNullOrEmpty(exceptionStr))
 					return this.BadRequest(exceptionStr);
 				this._sysDataAccessLayer.UpdateSessionToken(addSessionResult.SessionId, tokenString, out exceptionStr);
@@ -101,7 +101,7 @@ namespace BaseServices.Controllers
 					Token = addSessionResult.Token,
 					WorkspaceId = addSessionResult.CurrentWorkspaceId,
 					FPId = addSessionResult.CurrentFPId,
-					UserRealName = ugid.RealName
+					UserRealName = userLogin.RealName
 				};
 				return new ObjectResult(response);
 			}
@@ -243,8 +243,8 @@ namespace BaseServices.Controllers
 				if (!string.IsNullOrEmpty(exceptionStr))
 					return this.BadRequest(exceptionStr);
 
-				var ugid = this._sysDataAccessLayer.GetUserServiceLogin(tadbirUserSessionModel.UserId);
-				if (ugid.MCheckSum != userSession.UserLoginMCheckSum)
+				var userLogin = this._sysDataAccessLayer.GetUserServiceLogin(tadbirUserSessionModel.UserId);
+				if (userLogin.MCheckSum != userSession.UserLoginMCheckSum)
 					return this.BadRequest("اطلاعات اساسی کاربر تغییر کرده است");
 
 				var tokenString = this._tokenService.RegenerateToken(userSession.Token, out exceptionStr);
@@ -263,7 +263,7 @@ namespace BaseServices.Controllers
 				if (userSession == null)
 					return this.BadRequest("userSession = _sysDataAccessLayer.AddUserSession(userSession, out exceptionStr) failed");
 
-				this._sysDataAccessLayer.LogUserSessionRenewal(ugid, userSession.IpAddress, out exceptionStr);
+				this._sysDataAccessLayer.LogUserSessionRenewal(userLogin, userSession.IpAddress, out exceptionStr);
 
 				var newResult = new SuccessfulLoginResponseModel
 				{
@@ -273,7 +273,7 @@ namespace BaseServices.Controllers
 					Token = userSession.Token,
 					WorkspaceId = userSession.CurrentWorkspaceId,
 					FPId = userSession.CurrentFPId,
-					UserRealName = ugid.RealName
+					UserRealName = userLogin.RealName
 				};
 				return new ObjectResult(newResult);
 			}
