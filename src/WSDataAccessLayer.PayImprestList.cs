@@ -27,14 +27,14 @@ namespace BaseServices
                 if (requestWorkSpace == null)
                     return new TadbirServiceResult<PayImprestsQueryResponseModel[]>(null, "شرکت کاربر مشخص نیست.");
 
-                using (var scompany = GetConnection(requestWorkSpace, false))
+                using (var connection = GetConnection(requestWorkSpace, false))
                 {
-                    await scompany.OpenAsync();
+                    await connection.OpenAsync();
 
                     // Every advance is matched on all four parts of this vector, so a user with no
                     // row here gets an error message rather than an empty list.
                     var acc =
-                        await scompany.QueryFirstOrDefaultAsync<AccVectorModel>("SELECT [AccId], [FAccId], [CCId], [PrjId] FROM __PayImprestUserAcc__ WHERE UserId = @pUserId", new { pUserId = nUserId });
+                        await connection.QueryFirstOrDefaultAsync<AccVectorModel>("SELECT [AccId], [FAccId], [CCId], [PrjId] FROM __PayImprestUserAcc__ WHERE UserId = @pUserId", new { pUserId = nUserId });
 
                     if (acc == null)
                         return new TadbirServiceResult<PayImprestsQueryResponseModel[]>(null, "حساب تنخواه کاربر مشخص نیست.");
@@ -97,7 +97,7 @@ namespace BaseServices
                             "(@pStatus = 2 AND (p.ApproverId <> 0 OR EXISTS(SELECT * FROM __Transaction__ t WHERE t.[Type] = 2 AND t.[Committed] > 0 AND t.FPId = p.FPId))))  " + Environment.NewLine +
                         "ORDER BY p.PDate DESC, p.Id DESC " + Environment.NewLine;
 
-                    var pittyCashes = await scompany.QueryAsync<PayImprestsQueryResponseModel>(sqlPittyCash, new
+                    var pittyCashes = await connection.QueryAsync<PayImprestsQueryResponseModel>(sqlPittyCash, new
                     {
                         pAccId = acc.AccId,
                         pFAccId = acc.FAccId,
@@ -137,7 +137,7 @@ namespace BaseServices
                             var sqlPayImprestArticles =
                                 "SELECT * FROM __PayImprestArticle__ WHERE ImprestId = @pImprestId AND FPId = @pFPId ORDER BY Id DESC";
 
-                            var articles = await scompany.QueryAsync<PayImprestArticleModel>(sqlPayImprestArticles, new { pImprestId = pittyCash.Id, pFPId = pittyCash.FPId });
+                            var articles = await connection.QueryAsync<PayImprestArticleModel>(sqlPayImprestArticles, new { pImprestId = pittyCash.Id, pFPId = pittyCash.FPId });
 
                             var articleList = new List<PayImprestArticleModel>(articles);
 
@@ -158,7 +158,7 @@ namespace BaseServices
                                 // Attachments are loaded per line with the advance Id and FPId,
                                 // which adds another query for each line.
                                 article.Appendices =
-                                    _GetBinAppendicesStructured(scompany, (int)AppendixCode.ImprestColl, 18, article.Id, pittyCash.Id, pittyCash.FPId, -1);
+                                    _GetBinAppendicesStructured(connection, (int)AppendixCode.ImprestColl, 18, article.Id, pittyCash.Id, pittyCash.FPId, -1);
 
                                 nRow--;
                             }

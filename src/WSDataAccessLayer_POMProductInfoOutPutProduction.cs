@@ -31,9 +31,9 @@ namespace BaseServices
                     return new LanlafenServiceResult<POMProductInfoOutPutProductionModel[]>(null, "شرکت کاربر مشخص نیست.");
                 }
 
-                using (var des = GetConnection(workspace))
+                using (var connection = GetConnection(workspace))
                 {
-                    await des.OpenAsync();
+                    await connection.OpenAsync();
 
                     // The left join on operations gives one row per material and operation. A
                     // saved output row is matched when its OPId equals the operation's OPId, or 0
@@ -82,7 +82,7 @@ namespace BaseServices
 
                     // Column aliases must match the property names on the output model. Dapper
                     // leaves any unmatched property at its default.
-                    var result = await des.QueryAsync<POMProductInfoOutPutProductionModel>(query, new
+                    var result = await connection.QueryAsync<POMProductInfoOutPutProductionModel>(query, new
                     {
                         @pProductInfoId = pinfoid,
                         @pFPId = fpid,
@@ -120,11 +120,11 @@ namespace BaseServices
             {
                 var workspace = await GetWorkspaceAsync(workspaceId);
 
-                using (var des = GetConnection(workspace))
+                using (var connection = GetConnection(workspace))
                 {
-                    await des.OpenAsync();
+                    await connection.OpenAsync();
 
-                    await des.ExecuteAsync($"DELETE FROM __POMProductInfoOutPutProduction__ WHERE [FPId] = {FPId} AND Id = {id}");
+                    await connection.ExecuteAsync($"DELETE FROM __POMProductInfoOutPutProduction__ WHERE [FPId] = {FPId} AND Id = {id}");
 
                     return new LanlafenServiceResult<bool>(true, "");
                 }
@@ -148,9 +148,9 @@ namespace BaseServices
             {
                 var workspace = await GetWorkspaceAsync(workspaceId);
 
-                using (var des = GetConnection(workspace))
+                using (var connection = GetConnection(workspace))
                 {
-                    await des.OpenAsync();
+                    await connection.OpenAsync();
                     int Id = productInfoProductionModel.Id;
 
                     string query;
@@ -205,7 +205,7 @@ namespace BaseServices
                     {
                         // The next Id is taken as MAX+1 outside any transaction, so concurrent
                         // inserts into this table can collide on the same value.
-                        var l = await des.QuerySingleAsync<int>("SELECT 1 + COALESCE((SELECT MAX([Id]) FROM __POMProductInfoOutPutProduction__ ), 0)");
+                        var l = await connection.QuerySingleAsync<int>("SELECT 1 + COALESCE((SELECT MAX([Id]) FROM __POMProductInfoOutPutProduction__ ), 0)");
                         rowId = l;
 
 
@@ -250,7 +250,7 @@ namespace BaseServices
 
                     // This one anonymous object binds the parameters for both the insert and the
                     // update. Dapper skips any member the SQL does not mention.
-                    await des.ExecuteAsync(query, new
+                    await connection.ExecuteAsync(query, new
                     {
                         @pSRMDesc = productInfoProductionModel.SRMDesc,
                         @pId = rowId,

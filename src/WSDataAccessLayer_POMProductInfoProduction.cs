@@ -33,9 +33,9 @@ namespace BaseServices
                     return new LanlafenServiceResult<POMProductInfoProductionModel[]>(null, "شرکت کاربر مشخص نیست.");
                 }
 
-                using (var des = GetConnection(workspace))
+                using (var connection = GetConnection(workspace))
                 {
-                    await des.OpenAsync();
+                    await connection.OpenAsync();
 
                     // Because the production row is matched on OPId through the left join on
                     // operations, a material with several operations yields one row per operation.
@@ -76,7 +76,7 @@ namespace BaseServices
 
                     // Dapper maps columns to model properties by alias, so renaming an alias in
                     // the query silently leaves that property at its default.
-                    var result = await des.QueryAsync<POMProductInfoProductionModel>(query, new
+                    var result = await connection.QueryAsync<POMProductInfoProductionModel>(query, new
                     {
                         @pProductInfoId = pinfoid,
                         @pFPId = fpid,
@@ -119,9 +119,9 @@ namespace BaseServices
             {
                 var workspace = await GetWorkspaceAsync(workspaceId);
 
-                using (var des = GetConnection(workspace))
+                using (var connection = GetConnection(workspace))
                 {
-                    await des.OpenAsync();
+                    await connection.OpenAsync();
                     int Id = productInfoProductionModel.Id;
 
                     string query;
@@ -181,7 +181,7 @@ namespace BaseServices
                         // and then inserted in two separate statements with no transaction. If two
                         // saves run at once they can get the same Id, and the second insert then
                         // fails or duplicates the key.
-                        var l = await des.QuerySingleAsync<int>("SELECT 1 + COALESCE((SELECT MAX([Id]) FROM __POMProductInfoProduction__ ), 0)");
+                        var l = await connection.QuerySingleAsync<int>("SELECT 1 + COALESCE((SELECT MAX([Id]) FROM __POMProductInfoProduction__ ), 0)");
                         rowId = l;
 
 
@@ -228,7 +228,7 @@ namespace BaseServices
 
                     // One parameter object serves both statements. Parameters that the chosen
                     // statement does not reference are ignored.
-                    await des.ExecuteAsync(query, new
+                    await connection.ExecuteAsync(query, new
                     {
                         @pSRMDesc = productInfoProductionModel.SRMDesc,
                         @pId = rowId,
@@ -267,11 +267,11 @@ namespace BaseServices
             {
                 var workspace = await GetWorkspaceAsync(workspaceId);
 
-                using (var des = GetConnection(workspace))
+                using (var connection = GetConnection(workspace))
                 {
-                    await des.OpenAsync();
+                    await connection.OpenAsync();
 
-                    await des.ExecuteAsync($"DELETE FROM __POMProductInfoProduction__ WHERE [FPId] = {FPId} AND Id = {id}");
+                    await connection.ExecuteAsync($"DELETE FROM __POMProductInfoProduction__ WHERE [FPId] = {FPId} AND Id = {id}");
 
                     return new LanlafenServiceResult<bool>(true, "");
                 }
