@@ -242,7 +242,7 @@ CREATE TABLE __PrintReportUserDefault__ (
 )
 GO
 -- print
--- The layout variants of a print report besides its own layout (ILanlafenPrint.GetReportVaraints).
+-- The layout variants of a print report besides its own layout (ILanlafenPrint.GetReportVariants).
 CREATE TABLE __PrintReportVariant__ (
     KeyReportName varchar(100) NOT NULL,
     VariantName varchar(100) NOT NULL

@@ -65,7 +65,7 @@ namespace BaseServices
       /// Sessions are listed newest first, and a PageSize of -1 turns off OFFSET/FETCH and returns
       /// every row.
       /// </summary>
-      public async Task<LanlafenServiceResult<(PaginationMetadata, TWISession[])>> GetSessionsAsnc(PagingParameterModel paging)
+      public async Task<LanlafenServiceResult<(PaginationMetadata, TWISession[])>> GetSessionsAsync(PagingParameterModel paging)
       {
          try
          {
@@ -79,7 +79,7 @@ namespace BaseServices
                foreach (var session in sessions)
                {
                   // Long exception texts are cut to their first 99 characters followed by " ..."
-                  // so the list stays compact; the full text comes from GetSessionByIdAsnc.
+                  // so the list stays compact; the full text comes from GetSessionByIdAsync.
                   if (!string.IsNullOrEmpty(session.ExceptionString) && session.ExceptionString.Length > 100)
                   {
                      session.ExceptionString = session.ExceptionString.Substring(0, 99) + " ...";
@@ -101,7 +101,7 @@ namespace BaseServices
             return new LanlafenServiceResult<(PaginationMetadata, TWISession[])>((null, null), ex.ToString());
          }
       }
-      public async Task<LanlafenServiceResult<TWISession>> GetSessionByIdAsnc(int id)
+      public async Task<LanlafenServiceResult<TWISession>> GetSessionByIdAsync(int id)
       {
          try
          {
@@ -119,7 +119,7 @@ namespace BaseServices
             return new LanlafenServiceResult<TWISession>(null, ex.ToString());
          }
       }
-      public async Task<LanlafenServiceResult<bool>> DeleteSessionByIdAsnc(int id)
+      public async Task<LanlafenServiceResult<bool>> DeleteSessionByIdAsync(int id)
       {
          try
          {
@@ -201,7 +201,7 @@ namespace BaseServices
             return new LanlafenServiceResult<string>(null, ex.ToString());
          }
       }
-      public async Task<LanlafenServiceResult<(PaginationMetadata, TWIScriptLog[])>> GetSessionScriptLogsAsnc(int id, PagingParameterModel paging, bool onlyErrors, bool sortOnDuration)
+      public async Task<LanlafenServiceResult<(PaginationMetadata, TWIScriptLog[])>> GetSessionScriptLogsAsync(int id, PagingParameterModel paging, bool onlyErrors, bool sortOnDuration)
       {
          try
          {
@@ -235,7 +235,7 @@ namespace BaseServices
          }
       }
 
-      public async Task<LanlafenServiceResult<(PaginationMetadata, TWIImportLog[])>> GetSessionImportLogsAsnc(int id, PagingParameterModel paging, bool onlyErrors, bool sortOnDuration)
+      public async Task<LanlafenServiceResult<(PaginationMetadata, TWIImportLog[])>> GetSessionImportLogsAsync(int id, PagingParameterModel paging, bool onlyErrors, bool sortOnDuration)
       {
          try
          {
@@ -265,7 +265,7 @@ namespace BaseServices
          }
       }
 
-      public async Task<LanlafenServiceResult<(PaginationMetadata, TWIVerificationResult[])>> GetSessionVerificationResultsAsnc(int id, PagingParameterModel paging)
+      public async Task<LanlafenServiceResult<(PaginationMetadata, TWIVerificationResult[])>> GetSessionVerificationResultsAsync(int id, PagingParameterModel paging)
       {
          try
          {
@@ -292,7 +292,7 @@ namespace BaseServices
             return new LanlafenServiceResult<(PaginationMetadata, TWIVerificationResult[])>((null, null), ex.ToString());
          }
       }
-      public async Task<LanlafenServiceResult<string>> ExportSessionVerificationResultsToExcelAsnc(int id, PagingParameterModel paging)
+      public async Task<LanlafenServiceResult<string>> ExportSessionVerificationResultsToExcelAsync(int id, PagingParameterModel paging)
       {
          try
          {

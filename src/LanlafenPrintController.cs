@@ -35,9 +35,9 @@ namespace BaseServices
             string procName = "";
             if (printReportParams.UserReportId != 0)
             {
-                URReport urRepport = _wsDataAccessLayer.GetReportInfo(printReportParams.WorkspaceId, printReportParams.UserReportId, out _);
-                if (urRepport != null)
-                    procName = urRepport.ProcName;
+                URReport urReport = _wsDataAccessLayer.GetReportInfo(printReportParams.WorkspaceId, printReportParams.UserReportId, out _);
+                if (urReport != null)
+                    procName = urReport.ProcName;
             }
 
             string exportPath = _lanlafenPrint.PrintReport(userId, printReportParams.WorkspaceId, printReportParams.FPId, printReportParams.SubsystemId, printReportParams.ReportName,
@@ -100,8 +100,8 @@ namespace BaseServices
         {
             int userId = int.Parse((User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId")).Value);
 
-            bool successed = _sysDataAccessLayer.SetPrintReportUserDefault(userId, printReportUserDefaultParams.KeyReportName, printReportUserDefaultParams.DefaultReportName, out string errMsg);
-            if (!successed)
+            bool succeeded = _sysDataAccessLayer.SetPrintReportUserDefault(userId, printReportUserDefaultParams.KeyReportName, printReportUserDefaultParams.DefaultReportName, out string errMsg);
+            if (!succeeded)
                 return BadRequest(errMsg);
 
             return new ObjectResult(true);
@@ -117,9 +117,9 @@ namespace BaseServices
         {
             int userId = int.Parse((User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId")).Value);
 
-            bool successed = _sysDataAccessLayer.SetDefaultPrintVariant(userId, printReportDefaultVariantParams.ReportId,
+            bool succeeded = _sysDataAccessLayer.SetDefaultPrintVariant(userId, printReportDefaultVariantParams.ReportId,
                                                                     printReportDefaultVariantParams.PrintId, out string errMsg);
-            if (!successed)
+            if (!succeeded)
                 return BadRequest(errMsg);
 
             return new ObjectResult(true);

@@ -29,7 +29,7 @@ namespace BaseServices
         [ProducesResponseType(200, Type = typeof(string))]
         [ProducesResponseType(400, Type = typeof(string))]
         [SwaggerOperation(Tags = new[] { "Version API" })]
-        public IActionResult ServerVerion()
+        public IActionResult ServerVersion()
         {
             var assembly = Assembly.GetExecutingAssembly();
             var fileInfo = FileVersionInfo.GetVersionInfo(assembly.Location);

@@ -458,8 +458,8 @@ namespace BaseServices
         {
             try
             {
-                var workspce = await GetWorkspaceAsync(workspaceId);
-                using (SqlConnection connection = GetConnection(workspce))
+                var workspace = await GetWorkspaceAsync(workspaceId);
+                using (SqlConnection connection = GetConnection(workspace))
                 {
                     await connection.OpenAsync();
 
@@ -547,8 +547,8 @@ namespace BaseServices
         {
             try
             {
-                var workspce = await GetWorkspaceAsync(workspaceId);
-                using (SqlConnection connection = GetConnection(workspce))
+                var workspace = await GetWorkspaceAsync(workspaceId);
+                using (SqlConnection connection = GetConnection(workspace))
                 {
                     await connection.OpenAsync();
 

@@ -17,7 +17,7 @@ namespace BaseServices
     public partial class WSDataAccessLayer
     {
         /// <summary>The user's reports that a chart can be made of: those with a numeric (float) column.</summary>
-        public async Task<LanlafenServiceResult<URReport[]>> GetDashoardChartSources(int workspaceId, int userId)
+        public async Task<LanlafenServiceResult<URReport[]>> GetDashboardChartSources(int workspaceId, int userId)
         {
             await Task.CompletedTask;
             URReport[] reports = GetUserReports(workspaceId, userId, out string exceptionStr);

@@ -22,7 +22,7 @@ namespace BaseServices
         {
             try
             {
-                var rSession = await GetSessionByIdAsnc(sessionId);
+                var rSession = await GetSessionByIdAsync(sessionId);
                 if (!string.IsNullOrEmpty(rSession.ExceptionString))
                     return new LanlafenServiceResult<bool>(false, rSession.ExceptionString);
                 var session = rSession.Result;

@@ -17,7 +17,7 @@ namespace BaseServices
     {
         public string Name { get; set; }
         public string Description { get; set; }
-        public TWIWokspaceType WorkspaceType { get; set; }
+        public TWIWorkspaceType WorkspaceType { get; set; }
         public string TempTableName { get; set; }
         public int SheetOrder { get; set; }
         public int IgnoreTopRows { get; set; }
@@ -64,7 +64,7 @@ namespace BaseServices
             var win = new WinVersionProject
             {
                 Name = project.Name, Description = project.Description,
-                WorkspaceType = project.Payroll ? TWIWokspaceType.Payroll : TWIWokspaceType.Account,
+                WorkspaceType = project.Payroll ? TWIWorkspaceType.Payroll : TWIWorkspaceType.Account,
                 TempTableName = project.TempTableName, SheetOrder = project.SheetOrder, IgnoreTopRows = project.IgnoreTopRows,
                 DataRowsCount = project.DataRowsCount, EnableLogs = project.EnableLogs,
                 Columns = (project.Fields ?? new TWIField[0]).Select(f => new WinVersionColumn
@@ -109,7 +109,7 @@ namespace BaseServices
                 var project = new TWIProject
                 {
                     Name = name, Description = win.Description, SourceType = TWISourceType.ExcelFile, CodePage = "", Separator = "", FixedPattern = "",
-                    Payroll = win.WorkspaceType == TWIWokspaceType.Payroll, EnableLogs = win.EnableLogs, SheetOrder = win.SheetOrder,
+                    Payroll = win.WorkspaceType == TWIWorkspaceType.Payroll, EnableLogs = win.EnableLogs, SheetOrder = win.SheetOrder,
                     IgnoreTopRows = win.IgnoreTopRows, DataRowsCount = win.DataRowsCount, TempTableName = win.TempTableName
                 };
 

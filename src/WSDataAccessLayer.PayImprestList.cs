@@ -50,7 +50,7 @@ namespace BaseServices
                     // advance's own remainder, and only when that remainder is negative, turned
                     // positive. Example: a closed advance whose stored remainder is -300 gets
                     // PreRemaining 300.
-                    var sqlPittyCash =
+                    var sqlPettyCash =
                         "SELECT p.Id AS [Id], " + Environment.NewLine +
                         "p.ImprestNo AS [ImprestNo], " + Environment.NewLine +
                         "p.PDate AS [PDate], " + Environment.NewLine +
@@ -97,7 +97,7 @@ namespace BaseServices
                             "(@pStatus = 2 AND (p.ApproverId <> 0 OR EXISTS(SELECT * FROM __Transaction__ t WHERE t.[Type] = 2 AND t.[Committed] > 0 AND t.FPId = p.FPId))))  " + Environment.NewLine +
                         "ORDER BY p.PDate DESC, p.Id DESC " + Environment.NewLine;
 
-                    var pittyCashes = await connection.QueryAsync<PayImprestsQueryResponseModel>(sqlPittyCash, new
+                    var pettyCashes = await connection.QueryAsync<PayImprestsQueryResponseModel>(sqlPettyCash, new
                     {
                         pAccId = acc.AccId,
                         pFAccId = acc.FAccId,
@@ -109,26 +109,26 @@ namespace BaseServices
 
                     // The rows are copied into a list so each one can be changed in place before
                     // returning.
-                    var pittyCashList = new List<PayImprestsQueryResponseModel>(pittyCashes);
+                    var pettyCashList = new List<PayImprestsQueryResponseModel>(pettyCashes);
 
-                    foreach (var pittyCash in pittyCashList)
+                    foreach (var pettyCash in pettyCashList)
                     {
-                        pittyCash.Description =
-                            _codepageService.fromTadbir(pittyCash.Description);
+                        pettyCash.Description =
+                            _codepageService.fromTadbir(pettyCash.Description);
 
                         // Consumable is worked out here rather than in SQL because it also depends
                         // on the requested status; for the Closed status it is always false.
-                        pittyCash.Consumable =
+                        pettyCash.Consumable =
                             status != PayImprestStatus.Closed
-                            && !pittyCash.InVerificationOrPaymentProgress
-                            && !pittyCash.Canceled
-                            && !pittyCash.Finalized
-                            && !pittyCash.FPClosed;
+                            && !pettyCash.InVerificationOrPaymentProgress
+                            && !pettyCash.Canceled
+                            && !pettyCash.Finalized
+                            && !pettyCash.FPClosed;
 
                         // Example: Amount 1000 with 700 of lines gives Remaining 300, and a
                         // PreRemaining of 200 makes TotalRemaining 500.
-                        pittyCash.TotalRemaining =
-                            pittyCash.Remaining + pittyCash.PreRemaining;
+                        pettyCash.TotalRemaining =
+                            pettyCash.Remaining + pettyCash.PreRemaining;
 
                         // The lines are fetched per advance on the same open connection, one query
                         // each, so including them costs one extra round trip for every advance.
@@ -137,7 +137,7 @@ namespace BaseServices
                             var sqlPayImprestArticles =
                                 "SELECT * FROM __PayImprestArticle__ WHERE ImprestId = @pImprestId AND FPId = @pFPId ORDER BY Id DESC";
 
-                            var articles = await connection.QueryAsync<PayImprestArticleModel>(sqlPayImprestArticles, new { pImprestId = pittyCash.Id, pFPId = pittyCash.FPId });
+                            var articles = await connection.QueryAsync<PayImprestArticleModel>(sqlPayImprestArticles, new { pImprestId = pettyCash.Id, pFPId = pettyCash.FPId });
 
                             var articleList = new List<PayImprestArticleModel>(articles);
 
@@ -158,17 +158,17 @@ namespace BaseServices
                                 // Attachments are loaded per line with the advance Id and FPId,
                                 // which adds another query for each line.
                                 article.Appendices =
-                                    _GetBinAppendicesStructured(connection, (int)AppendixCode.ImprestColl, 18, article.Id, pittyCash.Id, pittyCash.FPId, -1);
+                                    _GetBinAppendicesStructured(connection, (int)AppendixCode.ImprestColl, 18, article.Id, pettyCash.Id, pettyCash.FPId, -1);
 
                                 nRow--;
                             }
 
-                            pittyCash.Articles =
+                            pettyCash.Articles =
                                 articleList.ToArray();
                         }
                     }
 
-                    return new TadbirServiceResult<PayImprestsQueryResponseModel[]>(pittyCashList.ToArray(), "");
+                    return new TadbirServiceResult<PayImprestsQueryResponseModel[]>(pettyCashList.ToArray(), "");
                 }
             }
             catch (Exception ex)

@@ -229,7 +229,7 @@ namespace BaseServices
             return false;
         }
 
-        private bool VerifyCommandAccessRight(int workspaceId, SqlConnection opennedConnection, URCommand command, int userId, out string exceptionStr)
+        private bool VerifyCommandAccessRight(int workspaceId, SqlConnection openedConnection, URCommand command, int userId, out string exceptionStr)
         {
             exceptionStr = "";
 
@@ -237,7 +237,7 @@ namespace BaseServices
             // report.
             if (command.RightPos != 0)
             {
-                URReport report = GetReportInfo(opennedConnection, command.ReportId, out exceptionStr);
+                URReport report = GetReportInfo(openedConnection, command.ReportId, out exceptionStr);
 
                 if (report == null)
                     return false;
@@ -248,7 +248,7 @@ namespace BaseServices
                 {
                     if (!SEC_GetRight(report.SysId, report.FormId, command.RightPos, userId))
                     {//deny
-                        IDbConnection con = opennedConnection;
+                        IDbConnection con = openedConnection;
                         string rightName = con.QueryFirstOrDefault<string>(string.Format(
                                     "SELECT Name FROM __URRightName__ WHERE ReportId = {0} AND RightPos = {1}", command.ReportId, command.RightPos));
 
@@ -269,7 +269,7 @@ namespace BaseServices
                 {
                     if (!UserReport_SEC_GetRight(workspaceId, command.ReportId, command.RightPos, userId))
                     {//deny
-                        IDbConnection con = opennedConnection;
+                        IDbConnection con = openedConnection;
                         string rightName = con.QueryFirstOrDefault<string>(string.Format(
                                     "SELECT Name FROM __URRightName__ WHERE ReportId = {0} AND RightPos = {1}", command.ReportId, command.RightPos));
 
@@ -287,13 +287,13 @@ namespace BaseServices
             return true;
         }
 
-        private bool VerifyCommandAccessRight(int workspaceId, SqlConnection opennedConnection, int reportId, int rightPos, int userId, out string exceptionStr)
+        private bool VerifyCommandAccessRight(int workspaceId, SqlConnection openedConnection, int reportId, int rightPos, int userId, out string exceptionStr)
         {
             exceptionStr = "";
 
             if (rightPos != 0)
             {
-                URReport report = GetReportInfo(opennedConnection, reportId, out exceptionStr);
+                URReport report = GetReportInfo(openedConnection, reportId, out exceptionStr);
 
                 if (report == null)
                     return false;
@@ -302,7 +302,7 @@ namespace BaseServices
                 {
                     if (!SEC_GetRight(report.SysId, report.FormId, rightPos, userId))
                     {//deny
-                        IDbConnection con = opennedConnection;
+                        IDbConnection con = openedConnection;
                         string rightName = con.QueryFirstOrDefault<string>(string.Format(
                                     "SELECT Name FROM __URRightName__ WHERE ReportId = {0} AND RightPos = {1}", reportId, rightPos));
 
@@ -319,7 +319,7 @@ namespace BaseServices
                 {
                     if (!UserReport_SEC_GetRight(workspaceId, reportId, rightPos, userId))
                     {//deny
-                        IDbConnection con = opennedConnection;
+                        IDbConnection con = openedConnection;
                         string rightName = con.QueryFirstOrDefault<string>(string.Format(
                                     "SELECT Name FROM __URRightName__ WHERE ReportId = {0} AND RightPos = {1}", reportId, rightPos));
 
@@ -394,7 +394,7 @@ namespace BaseServices
             return (int)rightPos;
         }
 
-        private int GetSpecialAccessRightPosition(SqlConnection opennedConnection, int reportId, int userId, AccessRightPos rightPos)
+        private int GetSpecialAccessRightPosition(SqlConnection openedConnection, int reportId, int userId, AccessRightPos rightPos)
         {
             if (rightPos == AccessRightPos.PBAR_SEARCH || rightPos == AccessRightPos.PBAR_PRINT || rightPos == AccessRightPos.PBAR_FILTER)
             {
@@ -406,7 +406,7 @@ namespace BaseServices
                 // stores names in the Tadbir encoding, and the comparison is on the stored text.
                 name = _codepageService.toTadbir(name);
 
-                IDbConnection cn = opennedConnection;
+                IDbConnection cn = openedConnection;
 
                 var res = cn.QueryFirstOrDefault<int>(
                     string.Format("SELECT RightPos FROM __URRightName__ WHERE  ReportId = {0} AND Name = '{1}'", reportId, name));
@@ -465,12 +465,12 @@ namespace BaseServices
         }
 
         #region Action Queries
-        private bool EvaluateIfElseCommand(int workspaceId, SqlConnection opennedConnection, int reportId, int commandId, int userId, string[] paramValues, out bool permissionError, out string exceptionStr)
+        private bool EvaluateIfElseCommand(int workspaceId, SqlConnection openedConnection, int reportId, int commandId, int userId, string[] paramValues, out bool permissionError, out string exceptionStr)
         {
             permissionError = false;
             exceptionStr = "";
 
-            IDbConnection con = opennedConnection;
+            IDbConnection con = openedConnection;
             URCommand command = con.QueryFirstOrDefault<URCommand>(string.Format(
                 "SELECT * FROM __URCommand__ WHERE ReportId = {0} AND Id = {1}", reportId, commandId));
 
@@ -480,7 +480,7 @@ namespace BaseServices
                 return false;
             }
 
-            if (!VerifyCommandAccessRight(workspaceId, opennedConnection, command, userId, out exceptionStr))
+            if (!VerifyCommandAccessRight(workspaceId, openedConnection, command, userId, out exceptionStr))
             {
                 permissionError = true;
                 return false;
@@ -533,12 +533,12 @@ namespace BaseServices
             return null;
         }
 
-        private string EvaluateSetParamValueCommand(int workspaceId, SqlConnection opennedConnection, int reportId, int commandId, int userId, string[] paramValues, out bool permissionError, out string exceptionStr)
+        private string EvaluateSetParamValueCommand(int workspaceId, SqlConnection openedConnection, int reportId, int commandId, int userId, string[] paramValues, out bool permissionError, out string exceptionStr)
         {
             permissionError = false;
             exceptionStr = "";
 
-            IDbConnection con = opennedConnection;
+            IDbConnection con = openedConnection;
 
             URCommand command = con.QueryFirstOrDefault<URCommand>(string.Format(
                 "SELECT * FROM __URCommand__ WHERE ReportId = {0} AND Id = {1}", reportId, commandId));
@@ -549,7 +549,7 @@ namespace BaseServices
                 return null;
             }
 
-            if (!VerifyCommandAccessRight(workspaceId, opennedConnection, command, userId, out exceptionStr))
+            if (!VerifyCommandAccessRight(workspaceId, openedConnection, command, userId, out exceptionStr))
             {
                 permissionError = true;
                 return null;
@@ -608,12 +608,12 @@ namespace BaseServices
             return null;
         }
 
-        private string[] ExecuteDeleteCommand(int workspaceId, SqlConnection opennedConnection, int reportId, int commandId, int userId, string[] cmdParamValues, string[] reportParamValues, string[] currentRowValues, bool onlyValidate, out bool permissionError, out string exceptionStr)
+        private string[] ExecuteDeleteCommand(int workspaceId, SqlConnection openedConnection, int reportId, int commandId, int userId, string[] cmdParamValues, string[] reportParamValues, string[] currentRowValues, bool onlyValidate, out bool permissionError, out string exceptionStr)
         {
             permissionError = false;
             exceptionStr = "";
 
-            IDbConnection con = opennedConnection;
+            IDbConnection con = openedConnection;
 
             URCommand command = con.QueryFirstOrDefault<URCommand>(string.Format(
                 "SELECT * FROM __URCommand__ WHERE ReportId = {0} AND Id = {1}", reportId, commandId));
@@ -624,7 +624,7 @@ namespace BaseServices
                 return null;
             }
 
-            if (!VerifyCommandAccessRight(workspaceId, opennedConnection, command, userId, out exceptionStr))
+            if (!VerifyCommandAccessRight(workspaceId, openedConnection, command, userId, out exceptionStr))
             {
                 permissionError = true;
                 return null;
@@ -748,7 +748,7 @@ namespace BaseServices
             var currDelProcSql = "EXEC [dbo].[" + command.DelProcName + "] " + sql;
             if (string.IsNullOrEmpty(command.DelProcName))
             {
-                UserObj table = GetUserTableInformation(opennedConnection, command.TableId, out exceptionStr);
+                UserObj table = GetUserTableInformation(openedConnection, command.TableId, out exceptionStr);
                 if (table == null)
                     return null;
 
@@ -770,7 +770,7 @@ namespace BaseServices
 
             try
             {
-                using (SqlCommand cmd = new SqlCommand(currDelProcSql, opennedConnection))
+                using (SqlCommand cmd = new SqlCommand(currDelProcSql, openedConnection))
                 {
                     // The delete is given 30 seconds before SqlClient cancels it and throws.
                     cmd.CommandTimeout = 30;

@@ -23,18 +23,18 @@ namespace BaseServices
 {
     public partial class WSDataAccessLayer : SysDataAccessLayer, IWSDataAccessLayer
     {
-        private string[] ExecuteActionQueryCommand(int workspaceId, SqlConnection opennedConnection, int reportId, int commandId, int userId, string[] cmdParamValues, string[] reportParamValues, string[] currentRowValues, out bool permissionError, out string exceptionStr)
+        private string[] ExecuteActionQueryCommand(int workspaceId, SqlConnection openedConnection, int reportId, int commandId, int userId, string[] cmdParamValues, string[] reportParamValues, string[] currentRowValues, out bool permissionError, out string exceptionStr)
         {
             exceptionStr = "";
             permissionError = false;
-            IDbConnection conn = opennedConnection;
+            IDbConnection conn = openedConnection;
             var command = conn.QueryFirstOrDefault<URCommand>($"SELECT * FROM __URCommand__ WHERE ReportId = {reportId} AND Id = {commandId}");
             if (command == null)
             {
                 exceptionStr = $"ExecuteActionQueryCommand : command == null";
                 return null;
             }
-            if (!VerifyCommandAccessRight(workspaceId, opennedConnection, command, userId, out exceptionStr))
+            if (!VerifyCommandAccessRight(workspaceId, openedConnection, command, userId, out exceptionStr))
             {
                 permissionError = true;
                 return null;
@@ -122,7 +122,7 @@ namespace BaseServices
             cmdQry = "EXEC [dbo].[" + actionQuery.ProcName + "] " + cmdQry;
             try
             {
-                using (SqlCommand storedProcCmd = new SqlCommand(cmdQry, opennedConnection))
+                using (SqlCommand storedProcCmd = new SqlCommand(cmdQry, openedConnection))
                 {
                     storedProcCmd.CommandTimeout = 30;
                     storedProcCmd.ExecuteNonQuery();

@@ -83,10 +83,10 @@ namespace BaseServices
         /// Print reports are ordered by Id, and GetPrintReportVariants takes the first as the
         /// fallback default. Parameters are read with one query per print report.
         /// </summary>
-        public URPrintReport[] GetURPrintReports(SqlConnection opennedConnection, int reportId, out string exceptionStr)
+        public URPrintReport[] GetURPrintReports(SqlConnection openedConnection, int reportId, out string exceptionStr)
         {
             exceptionStr = String.Empty;
-            IDbConnection cn = opennedConnection;
+            IDbConnection cn = openedConnection;
             try
             {
                 List<URPrintReport> prtRpts = new List<URPrintReport>(cn.Query<URPrintReport>(
@@ -641,7 +641,7 @@ namespace BaseServices
             }
         }
 
-        public PrintReportVariants[] GetPrintReportVariants(int workpspaceId, SqlConnection openConnection, int userId, int reportId,
+        public PrintReportVariants[] GetPrintReportVariants(int workspaceId, SqlConnection openConnection, int userId, int reportId,
                                                             out bool permissionError, out string exceptionStr)
         {
             exceptionStr = String.Empty;
@@ -650,7 +650,7 @@ namespace BaseServices
             // required.
             int accRightPos = (userId == 1 ? 0 : GetSpecialAccessRightPosition(openConnection, reportId, userId, AccessRightPos.Print));
             // The error is raised only when a right is required and its verification fails.
-            permissionError = (accRightPos != 0 && !VerifyCommandAccessRight(workpspaceId, openConnection, reportId, accRightPos, userId, out exceptionStr));
+            permissionError = (accRightPos != 0 && !VerifyCommandAccessRight(workspaceId, openConnection, reportId, accRightPos, userId, out exceptionStr));
             if (permissionError)
                 return null;
 
@@ -674,7 +674,7 @@ namespace BaseServices
             {
                 // A null from either lookup aborts the whole list. An empty user default means
                 // none is set.
-                string[] variants = _printService.GetReportVaraints(rpt.Name, out exceptionStr);
+                string[] variants = _printService.GetReportVariants(rpt.Name, out exceptionStr);
                 if (variants == null)
                     return null;
                 string userDefVariant = GetPrintReportUserDefault(userId, rpt.Name, out exceptionStr);

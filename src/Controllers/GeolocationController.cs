@@ -81,10 +81,10 @@ namespace BaseServices.Controllers
         [TypeFilter(typeof(UserServiceControlFilter))]
         [TypeFilter(typeof(VersionControlFilter), Arguments = new object[] { VersionControlType.Application })]
         [Microsoft.AspNetCore.Authorization.Authorize]
-        public async Task<IActionResult> GetCustomerAdsresses(int serviceCode = (int)ServiceCode.GEOLOCATION_CUSTOMER_ADDR, int customerId = 0)
+        public async Task<IActionResult> GetCustomerAddresses(int serviceCode = (int)ServiceCode.GEOLOCATION_CUSTOMER_ADDR, int customerId = 0)
         {
             var apiHeader = APIService.ExtractAPIHeader(Request);
-            (int responseCode, object data) = await _geolocationContract.GetCustomerAdsresses(apiHeader, customerId);
+            (int responseCode, object data) = await _geolocationContract.GetCustomerAddresses(apiHeader, customerId);
             // The contract signals success with response code 0. Any other value is appended to
             // the error code.
             if (responseCode == 0)

@@ -653,7 +653,7 @@ namespace BaseServices.Controllers
         [ProducesResponseType(200, Type = typeof(URReport[]))]
         [ProducesResponseType(401)]
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Dashboard API" })]
-        public async Task<IActionResult> GetDashoardChartSources(int workspaceId)
+        public async Task<IActionResult> GetDashboardChartSources(int workspaceId)
         {
             if (!HasDashboardAccess(int.Parse(User.Claims.FirstOrDefault(c => c.Type == "ServiceAccessType").Value)))
                 return Forbid();
@@ -662,7 +662,7 @@ namespace BaseServices.Controllers
 
             // Only the workspace and user are passed, so the source list does not depend on a
             // fiscal period.
-            var result = await _wSDataAccessLayer.GetDashoardChartSources(workspaceId, userId);
+            var result = await _wSDataAccessLayer.GetDashboardChartSources(workspaceId, userId);
 
             if (!string.IsNullOrEmpty(result.ExceptionString))
                 return BadRequest(result.ExceptionString);

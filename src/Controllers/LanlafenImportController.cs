@@ -703,7 +703,7 @@ namespace BaseServices.Controllers
         [ProducesResponseType(403)]
         [ProducesResponseType(400, Type = typeof(string))]
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Import API" })]
-        public async Task<IActionResult> GetSessionsAsnc([FromQuery] PagingParameterModel paging)
+        public async Task<IActionResult> GetSessionsAsync([FromQuery] PagingParameterModel paging)
         {
             #region CheckPermission
 
@@ -718,7 +718,7 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionsAsnc(paging);
+            var gg = await _wSDataAccessLayer.GetSessionsAsync(paging);
 
             if (!string.IsNullOrEmpty(gg.ExceptionString))
                 return BadRequest(gg.ExceptionString);
@@ -742,7 +742,7 @@ namespace BaseServices.Controllers
         [ProducesResponseType(403)]
         [ProducesResponseType(400, Type = typeof(string))]
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Import API" })]
-        public async Task<IActionResult> GetSessionByIdAsnc(int id)
+        public async Task<IActionResult> GetSessionByIdAsync(int id)
         {
             #region CheckPermission
 
@@ -757,7 +757,7 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionByIdAsnc(id);
+            var gg = await _wSDataAccessLayer.GetSessionByIdAsync(id);
 
             if (!string.IsNullOrEmpty(gg.ExceptionString))
                 return BadRequest(gg.ExceptionString);
@@ -777,7 +777,7 @@ namespace BaseServices.Controllers
         [ProducesResponseType(403)]
         [ProducesResponseType(400, Type = typeof(string))]
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Import API" })]
-        public async Task<IActionResult> DeleteSessionByIdAsnc(int id)
+        public async Task<IActionResult> DeleteSessionByIdAsync(int id)
         {
             #region CheckPermission
 
@@ -794,7 +794,7 @@ namespace BaseServices.Controllers
 
             // Deleting a session, along with its logs, needs the Delete right on the multi-project
             // screen.
-            var gg = await _wSDataAccessLayer.DeleteSessionByIdAsnc(id);
+            var gg = await _wSDataAccessLayer.DeleteSessionByIdAsync(id);
 
             if (!string.IsNullOrEmpty(gg.ExceptionString))
                 return BadRequest(gg.ExceptionString);
@@ -814,7 +814,7 @@ namespace BaseServices.Controllers
         [ProducesResponseType(403)]
         [ProducesResponseType(400, Type = typeof(string))]
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Import API" })]
-        public async Task<IActionResult> GetSessionScriptLogsAsnc(int id, [FromQuery] PagingParameterModel paging, bool onlyErrors = false, bool sortOnDuration = false)
+        public async Task<IActionResult> GetSessionScriptLogsAsync(int id, [FromQuery] PagingParameterModel paging, bool onlyErrors = false, bool sortOnDuration = false)
         {
             #region CheckPermission
 
@@ -829,7 +829,7 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionScriptLogsAsnc(id, paging, onlyErrors, sortOnDuration);
+            var gg = await _wSDataAccessLayer.GetSessionScriptLogsAsync(id, paging, onlyErrors, sortOnDuration);
 
             if (!string.IsNullOrEmpty(gg.ExceptionString))
                 return BadRequest(gg.ExceptionString);
@@ -853,7 +853,7 @@ namespace BaseServices.Controllers
         [ProducesResponseType(403)]
         [ProducesResponseType(400, Type = typeof(string))]
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Import API" })]
-        public async Task<IActionResult> GetSessionImportLogsAsnc(int id, [FromQuery] PagingParameterModel paging, bool onlyErrors = false, bool sortOnDuration = false)
+        public async Task<IActionResult> GetSessionImportLogsAsync(int id, [FromQuery] PagingParameterModel paging, bool onlyErrors = false, bool sortOnDuration = false)
         {
             #region CheckPermission
 
@@ -868,7 +868,7 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionImportLogsAsnc(id, paging, onlyErrors,sortOnDuration);
+            var gg = await _wSDataAccessLayer.GetSessionImportLogsAsync(id, paging, onlyErrors,sortOnDuration);
 
             if (!string.IsNullOrEmpty(gg.ExceptionString))
                 return BadRequest(gg.ExceptionString);
@@ -896,7 +896,7 @@ namespace BaseServices.Controllers
         [ProducesResponseType(403)]
         [ProducesResponseType(400, Type = typeof(string))]
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Import API" })]
-        public async Task<IActionResult> GetSessionVerificationResultsAsnc(int id, [FromQuery] PagingParameterModel paging)
+        public async Task<IActionResult> GetSessionVerificationResultsAsync(int id, [FromQuery] PagingParameterModel paging)
         {
             #region CheckPermission
 
@@ -911,7 +911,7 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionVerificationResultsAsnc(id, paging);
+            var gg = await _wSDataAccessLayer.GetSessionVerificationResultsAsync(id, paging);
 
             if (!string.IsNullOrEmpty(gg.ExceptionString))
                 return BadRequest(gg.ExceptionString);
@@ -935,7 +935,7 @@ namespace BaseServices.Controllers
         [ProducesResponseType(403)]
         [ProducesResponseType(400, Type = typeof(string))]
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "Import API" })]
-        public async Task<IActionResult> ExportSessionVerificationResultsToExcelAsnc(int id, [FromQuery] PagingParameterModel paging)
+        public async Task<IActionResult> ExportSessionVerificationResultsToExcelAsync(int id, [FromQuery] PagingParameterModel paging)
         {
             #region CheckPermission
 
@@ -952,7 +952,7 @@ namespace BaseServices.Controllers
 
             // All results are exported. paging is passed through, and whether the data layer
             // applies it to the export is decided there.
-            var gg = await _wSDataAccessLayer.ExportSessionVerificationResultsToExcelAsnc(id, paging);
+            var gg = await _wSDataAccessLayer.ExportSessionVerificationResultsToExcelAsync(id, paging);
 
             if (!string.IsNullOrEmpty(gg.ExceptionString))
                 return BadRequest(gg.ExceptionString);

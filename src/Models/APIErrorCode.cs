@@ -24,7 +24,7 @@ namespace BaseServices.Models
             var name = "ERR";
             var statusCode = 400;
             var message = "";
-            object addtionalData = null;
+            object additionalData = null;
 
             switch (resultCode)
             {
@@ -85,7 +85,7 @@ namespace BaseServices.Models
                     message = null;
                     break;
             }
-            return new Tuple<string, int, string, object>(name, statusCode, message, addtionalData);
+            return new Tuple<string, int, string, object>(name, statusCode, message, additionalData);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace BaseServices.Models
         public PostedDoc(int pageNumber, int totalPage, T data)
 		{
 			PageNumber = pageNumber;
-			TotlaPage = totalPage;
+			TotalPage = totalPage;
 			Data = data;
 		}
 
@@ -30,7 +30,7 @@ namespace BaseServices.Models
         public int PageNumber { get; set; }
 
 		[JsonProperty("total_page")]
-		public int TotlaPage { get; set; }
+		public int TotalPage { get; set; }
 
         [JsonProperty("posted_list")]
         public T Data { get; set; }

@@ -16,6 +16,6 @@ namespace BaseServices
                           out string exceptionStr);
 
         /// <summary>The names of the layout variants of a print report, or null with the reason in exceptionStr.</summary>
-        string[] GetReportVaraints(string reportName, out string exceptionStr);
+        string[] GetReportVariants(string reportName, out string exceptionStr);
     }
 }

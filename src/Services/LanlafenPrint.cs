@@ -25,7 +25,7 @@ namespace BaseServices
             PrintFontResolver.Install(configService);
         }
 
-        public string[] GetReportVaraints(string reportName, out string exceptionStr)
+        public string[] GetReportVariants(string reportName, out string exceptionStr)
         {
             exceptionStr = "";
             try
@@ -50,7 +50,7 @@ namespace BaseServices
                 exceptionStr = $"PrintReport: the print report '{reportName}' has no report query (UserReportId names no report).";
                 return null;
             }
-            string[] variants = GetReportVaraints(reportName, out exceptionStr);
+            string[] variants = GetReportVariants(reportName, out exceptionStr);
             string userDefault = variants == null ? null : GetPrintReportUserDefault(userId, reportName, out exceptionStr);
             if (userDefault == null)
                 return null;

@@ -11,7 +11,7 @@ namespace BaseServices.Controllers.Contract
     interface IGeolocationController
     {
         IActionResult GetCapitalCities(int serviceCode, string filter, bool isCapital);
-        Task<IActionResult> GetCustomerAdsresses(int serviceCode, int customerId);
+        Task<IActionResult> GetCustomerAddresses(int serviceCode, int customerId);
         Task<IActionResult> InsertGeolocation(int serviceCode, GeoLocation geoLocation);
         Task<IActionResult> InsertCustomerGeolocation(int serviceCode, CustomerGeolocationInfo customerGeolocationInfo);
         Task<IActionResult> DeleteCustomerGeolocation(int serviceCode, int Id);

@@ -1,6 +1,6 @@
 namespace BaseServices.LanlafenImport.Models
 {
-    public enum TWIWokspaceType { Account, Payroll }
+    public enum TWIWorkspaceType { Account, Payroll }
     public enum WinVersionColumnSourceType { DefaultValue, Incremental, Excel, IncDefaultValue }
     /// <summary>
     /// Shamsi is member zero, so an unassigned field of this type selects the Shamsi calendar for

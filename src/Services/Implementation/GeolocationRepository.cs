@@ -28,7 +28,7 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
         _strQuery = null;
     }
     
-    public async Task<(int, object)> GetCustomerAdsresses(APIHeader header, int customerId = 0)
+    public async Task<(int, object)> GetCustomerAddresses(APIHeader header, int customerId = 0)
     {
         _errIndex = -1;
         var ws = GetWorkspaceInfo(header.WSId ,out string exceptionStr);
@@ -402,7 +402,7 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
         _errIndex = -1;
         int geolocationId = 0;
         int customerId = 0;
-        bool isDefalut = false;
+        bool isDefault = false;
         bool response = false;
         var ws = GetWorkspaceInfo(header.WSId ,out var exceptionStr);
         if (ws != null)
@@ -421,7 +421,7 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
                     var result = ExecuteQueryFirstOrDefault(ref dbConn, _strQuery, ref _errIndex, param, transaction);
                     customerId = result.CustomerId;
                     geolocationId = result.GeolocationId;
-                    isDefalut = result.Default;
+                    isDefault = result.Default;
 
                     _strQuery = $"SELECT COUNT(*) FROM __Android__CustomerGeolocation__ WHERE GeolocationId = {geolocationId}";
                     var count = ExecuteQueryFirstOrDefault<int>(ref dbConn, _strQuery, ref _errIndex, param, transaction);
@@ -441,7 +441,7 @@ public class GeolocationRepository : SysDataAccessLayer, IGeolocationContract
                                 result = ExecuteQueryFirstOrDefault<int>(ref dbConn, _strQuery, ref _errIndex, param, transaction);
                                 if (result == geolocationId)
                                 {
-                                    if (isDefalut)
+                                    if (isDefault)
                                     {
                                         _strQuery = $"WITH update_customerGeo AS (SELECT TOP 1  * from __Android__CustomerGeolocation__ WHERE CustomerId = {customerId} ORDER BY Id ) " +
                                                     $"update update_customerGeo set [Default] = 1";

@@ -9,7 +9,7 @@ namespace BaseServices.Services.Implementation
     /// </summary>
     public interface IGeolocationContract
     {
-        Task<(int, object)> GetCustomerAdsresses(APIHeader header, int customerId = 0);
+        Task<(int, object)> GetCustomerAddresses(APIHeader header, int customerId = 0);
         Task<(int, object)> InsertGeolocation(APIHeader header, GeoLocation geoLocation);
         Task<(int, object)> InsertCustomerGeolocation(APIHeader header, CustomerGeolocationInfo customerGeolocationInfo);
         Task<(int, object)> DeleteCustomerGeolocation(APIHeader header, int geolocationId = 0);

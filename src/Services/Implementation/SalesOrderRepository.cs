@@ -240,7 +240,7 @@ namespace BaseServices.Services.Implementation
                     var objSalesOrder = salesOrder.ToList()[0];
 
                     // An app-originated order keeps the Android SONo in its SOReference, which
-                    // InsertSalaesOrder sets. That is the key used here to find the Android info
+                    // InsertSalesOrder sets. That is the key used here to find the Android info
                     // row for the same user and FPId.
                     if(isAppSO)
                     {
@@ -346,7 +346,7 @@ namespace BaseServices.Services.Implementation
         /// Validates and saves each posted document in its own transaction, one after another. The
         /// result list has one response per input document, in input order.
         /// </summary>
-        public async Task<(int, object)> InsertSalaesOrder(APIHeader header, List<PostSODoc<SalesOrder, SalesOrderInfo, SOArticle, SalesOrderOtherBrokers, TourVisit>> listSalesOrderDoc = null)
+        public async Task<(int, object)> InsertSalesOrder(APIHeader header, List<PostSODoc<SalesOrder, SalesOrderInfo, SOArticle, SalesOrderOtherBrokers, TourVisit>> listSalesOrderDoc = null)
         {
             int errIndex = (int)EventLogErrors.InternalError;
             string exceptionStr;

@@ -6,13 +6,13 @@ namespace BaseServices.Models
     /// Pairs an item with its target line. The empty constructor lets the JSON deserializer create
     /// instances.
     /// </summary>
-    public class MerchandiseTargetAerticle : BaseModel
+    public class MerchandiseTargetArticle : BaseModel
     {
-        public MerchandiseTargetAerticle()
+        public MerchandiseTargetArticle()
         {
 
         }
-        public MerchandiseTargetAerticle(ItemIdName itemIdName, TargetArticle targetArticle)
+        public MerchandiseTargetArticle(ItemIdName itemIdName, TargetArticle targetArticle)
         {
             ItemIdName = itemIdName;
             TargetArticle = targetArticle;

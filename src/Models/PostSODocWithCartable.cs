@@ -7,13 +7,13 @@ namespace BaseServices.Models
     /// The same bundle as PostSODoc with an extra socDoc part. The JSON names of the shared parts
     /// match, so the same JSON fits both.
     /// </summary>
-    public class PostSODocWithCaatable<S,I,A,B,V,C>
+    public class PostSODocWithCartable<S,I,A,B,V,C>
     {
-        public PostSODocWithCaatable()
+        public PostSODocWithCartable()
         {
         }
 
-        public PostSODocWithCaatable(S soDoc, I soiDoc, List<A> soaDoc, B sobDoc, V sovDoc, C socDoc)
+        public PostSODocWithCartable(S soDoc, I soiDoc, List<A> soaDoc, B sobDoc, V sovDoc, C socDoc)
         {
             SODoc = soDoc;
             SOIDoc = soiDoc;

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace BaseServices.Utils
 {
-    public static class NumberExtentions
+    public static class NumberExtensions
     {
         /// <summary>
         /// Swaps each Persian digit for its Latin digit and leaves every other character as it is,
