@@ -310,7 +310,7 @@ namespace BaseServices
                 op.ODesc = _codepageService.fromLanlafen(op.ODesc);
                 op.OperationType = opTypes.TryGetValue(op.TypeId, out var opType) ? opType : null;
                 op.IsNew = op.UserId != userId && op.Id > lastVisited;
-                op.Appendixes = _GetBinAppendicesStructured(connection, 155, 2, op.Id, activityId, 0, userId);
+                op.Appendixes = _GetBinAppendicesStructured(connection, (int)Enums.SubSystems.Cartable, 2, op.Id, activityId, 0, userId);
                 op.Replies = operations.Where(r => r.RefOpId == op.Id && r.RefOpId != 0).ToArray();
             }
             int lastOpId = operations.Count == 0 ? 0 : operations.Max(o => o.Id);
@@ -329,7 +329,7 @@ namespace BaseServices
                 att.ADesc = _codepageService.fromLanlafen(att.ADesc);
                 att.Arguments = arguments.Where(a => a.AttachmentId == att.Id).ToArray();
             }
-            activity.Appendixes = _GetBinAppendicesStructured(connection, 155, 2, -1, activityId, 0, userId);
+            activity.Appendixes = _GetBinAppendicesStructured(connection, (int)Enums.SubSystems.Cartable, 2, -1, activityId, 0, userId);
 
             activity.Subject = _codepageService.fromLanlafen(activity.Subject);
             activity.Content = _codepageService.fromLanlafen(activity.Content);

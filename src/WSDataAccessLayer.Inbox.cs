@@ -73,7 +73,7 @@ namespace BaseServices
                 {
                     var receiverName = _codepageService.toLanlafen(userGroup.Name);
                     var rcvType = (ActivityRcvType)receiver.RcvType;
-                    if ((ActivityRcvType)rcvType == ActivityRcvType.Direct)
+                    if (rcvType == ActivityRcvType.Direct)
                         hasDirectReceiver = true;
                     // Work item ids run 1, 2, 3 within this activity; for example two direct users
                     // and a three-member group give ids 1 to 5.
@@ -116,7 +116,7 @@ namespace BaseServices
                 {
                     var groupName = _codepageService.toLanlafen(group.Name);
                     var rcvType = (ActivityRcvType)receiver.RcvType;
-                    if ((ActivityRcvType)rcvType == ActivityRcvType.Direct)
+                    if (rcvType == ActivityRcvType.Direct)
                         hasDirectReceiver = true;
 
                     if (rcvType == ActivityRcvType.Direct)

@@ -137,7 +137,7 @@ namespace BaseServices
                     await connection.OpenAsync();
                     var dapper = (System.Data.IDbConnection)connection;
                     string query = string.Format("SELECT * FROM __FRFormula__ WHERE Active = 1 AND Id = {0} ", id);
-                    if (userId != 1)
+                    if (!IsAdmin(userId))
                     {
                         var groupId = GetGroupIdHavingUser(userId);
                         query += string.Format(" AND Id IN (SELECT FormulaId FROM __FRFormulaAccess__ WHERE GroupId = {0})", groupId);
@@ -177,7 +177,7 @@ namespace BaseServices
                     await connection.OpenAsync();
                     var dapper = (System.Data.IDbConnection)connection;
                     string query = $"SELECT * FROM __FRFormula__ WHERE Active = 1 ";
-                    if (userId != 1)
+                    if (!IsAdmin(userId))
                     {
                         var groupId = GetGroupIdHavingUser(userId);
                         query += string.Format(" AND Id IN (SELECT FormulaId FROM __FRFormulaAccess__ WHERE GroupId = {0})", groupId);

@@ -333,7 +333,7 @@ namespace BaseServices
                             {
                                 var param = actionQuery.ActionQueryParams[i];
 
-                                var paramValue = GetSearchTypeDefaultValue(conn, (URParamType)(param.SearchType), param.ConstValue, workspaceId, fpId, userId);
+                                var paramValue = GetSearchTypeDefaultValue(conn, param.SearchType, param.ConstValue, workspaceId, fpId, userId);
 
                                 if (param.ValueSource == URValueSourceType.ReportParam)
                                 {

@@ -121,13 +121,13 @@ namespace BaseServices
                 // FirstColStatus 2 asks for a row-number column. If the report already returns a
                 // column with the spelling checked here, the status is dropped to 0 so that a
                 // second numbering column isn't added.
-                if (reportInfo.FirstColStatus == 2)
+                if (reportInfo.FirstColStatus == (int)URFirstColStatus.RowIndex)
                 {//ردیف
                     //اگرريف موجود باشد
                     if (allCols.Where(i => i.Name == "رديف").FirstOrDefault() != null)
                     {
                         //ريف را ردیف
-                        reportInfo.FirstColStatus = 0;
+                        reportInfo.FirstColStatus = (int)URFirstColStatus.None;
                     }
                 }
 
@@ -142,11 +142,11 @@ namespace BaseServices
                 // a varchar column named "*".
                 allCols.Insert(0, new TadbirColumnMetaInfo()
                 {
-                    Name = reportInfo.FirstColStatus == 2 ? "ردیف" : "*",
-                    SqlDataType = reportInfo.FirstColStatus == 2 ? "int" : "varchar",
+                    Name = reportInfo.FirstColStatus == (int)URFirstColStatus.RowIndex ? "ردیف" : "*",
+                    SqlDataType = reportInfo.FirstColStatus == (int)URFirstColStatus.RowIndex ? "int" : "varchar",
                     SqlDataSize = 4,
                     Format = TadbirColumnFormatType.NormalText,
-                    TadbirDataType = reportInfo.FirstColStatus == 2 ? DbFarType.INTEGER : DbFarType.STRING,
+                    TadbirDataType = reportInfo.FirstColStatus == (int)URFirstColStatus.RowIndex ? DbFarType.INTEGER : DbFarType.STRING,
                     DecimalCount = 0,
                     FieldNo = -1,
                 });
@@ -342,7 +342,7 @@ namespace BaseServices
             exceptionStr = "";
 
             // User 1 is treated as admin and always passes, before the workspace is looked up.
-            if (userId == 1)//ادمین
+            if (IsAdmin(userId))//ادمین
                 return true;
 
             WorkSpace ws = GetWorkspaceInfo(workspaceId, out exceptionStr);
@@ -354,7 +354,7 @@ namespace BaseServices
                     try
                     {
                         openConnection.Open();
-                        var specialRightPos = (int)GetSpecialAccessRightPosition(openConnection, reportId, userId, rightPos);
+                        var specialRightPos = GetSpecialAccessRightPosition(openConnection, reportId, userId, rightPos);
                         return VerifyCommandAccessRight(workspaceId, openConnection, reportId, specialRightPos, userId, out exceptionStr);
                     }
                     catch (Exception x)
@@ -378,8 +378,7 @@ namespace BaseServices
                     try
                     {
                         openConnection.Open();
-                        var specialRightPos = (int)GetSpecialAccessRightPosition(openConnection, reportId, userId, rightPos);
-                        return (int)GetSpecialAccessRightPosition(openConnection, reportId, userId, rightPos);
+                        return GetSpecialAccessRightPosition(openConnection, reportId, userId, rightPos);
                     }
                     catch (Exception x)
                     {

@@ -469,19 +469,19 @@ namespace BaseServices
                     foreach (DataRow item in dt.Rows)
                     {
                         PersianCalendar pc = new PersianCalendar();
-                        var date = $"{pc.GetYear((DateTime)item[6]):D4}/{pc.GetMonth((DateTime)item[6]):D2}/{pc.GetDayOfMonth((DateTime)item[6]):D2}";
+                        var date = $"{pc.GetYear((DateTime)item[BINAPPENDICESQUERY_COLIDX_IDATE]):D4}/{pc.GetMonth((DateTime)item[BINAPPENDICESQUERY_COLIDX_IDATE]):D2}/{pc.GetDayOfMonth((DateTime)item[BINAPPENDICESQUERY_COLIDX_IDATE]):D2}";
                         result.Add(
                             new string[] {
-                                _codepageService.fromTadbir( item[0].ToString()),
-                                _codepageService.fromTadbir( item[1].ToString()),
-                                _codepageService.fromTadbir( item[2].ToString()),
-                                item[3].ToString(),
-                                item[4].ToString(),
-                                _codepageService.fromTadbir( item[5].ToString()),
+                                _codepageService.fromTadbir( item[BINAPPENDICESQUERY_COLIDX_TITLE].ToString()),
+                                _codepageService.fromTadbir( item[BINAPPENDICESQUERY_COLIDX_IDESC].ToString()),
+                                _codepageService.fromTadbir( item[BINAPPENDICESQUERY_COLIDX_USERNAME].ToString()),
+                                item[BINAPPENDICESQUERY_COLIDX_FILENAME].ToString(),
+                                item[BINAPPENDICESQUERY_COLIDX_EXT].ToString(),
+                                _codepageService.fromTadbir( item[BINAPPENDICESQUERY_COLIDX_ISPRIVATE].ToString()),
                                 date,
-                                ((DateTime)item[7]).ToString("HH:mm:ss"),
-                                item[8].ToString().ToString(),
-                                item[9].ToString().ToString(),
+                                ((DateTime)item[BINAPPENDICESQUERY_COLIDX_ITIME]).ToString("HH:mm:ss"),
+                                item[BINAPPENDICESQUERY_COLIDX_USERID].ToString(),
+                                item[BINAPPENDICESQUERY_COLIDX_IMAGEID].ToString(),
                                 item[BINAPPENDICESQUERY_COLIDX_GUID].ToString(),
                                 item[BINAPPENDICESQUERY_COLIDX_ID].ToString(),
                             });

@@ -302,7 +302,7 @@ namespace BaseServices
 													userId + ",  -- UserId" + Environment.NewLine +
 													counter + ",  -- Id" + Environment.NewLine +
 													source.Id + ",  -- EventsSourceId" + Environment.NewLine +
-													(int)(source.DefAggFuncCallType) + ",  -- AggFuncCallType" + Environment.NewLine +
+													source.DefAggFuncCallType + ",  -- AggFuncCallType" + Environment.NewLine +
 													"@ColumnName,  -- ColumnName" + Environment.NewLine +
 													source.DefAlertType + " -- AlertType" + Environment.NewLine +
 												")", new { ColumnName = source.Name });

@@ -58,7 +58,7 @@ $@"SELECT * FROM __PayImprest__ WHERE  Id = {nPayImprestId} AND FPId = {nFPId}")
                         return new LanlafenServiceResult<bool>(false, "امکان حذف ردیف تنخواه با وضعیت درخواست بررسی و پس از آن وجود ندارد.");
                     // PayType 0 advances need their main payment link (RelType 0) before any row
                     // may be removed.
-                    if ((int)pi.PayType == 0)
+                    if (pi.PayType == 0)
                     {
                         var rel = await dbConnection.QueryFirstOrDefaultAsync<PayImprestRelPay>(
                             $@"SELECT * FROM __PayImprestRelPay__ WHERE ImprestId = {nPayImprestId} AND FPId = {nFPId} AND RelType = 0");

@@ -648,7 +648,7 @@ namespace BaseServices
 
             // User 1 skips the special print-right lookup. Position 0 means no special right is
             // required.
-            int accRightPos = (userId == 1 ? 0 : GetSpecialAccessRightPosition(openConnection, reportId, userId, AccessRightPos.Print));
+            int accRightPos = (IsAdmin(userId) ? 0 : GetSpecialAccessRightPosition(openConnection, reportId, userId, AccessRightPos.Print));
             // The error is raised only when a right is required and its verification fails.
             permissionError = (accRightPos != 0 && !VerifyCommandAccessRight(workspaceId, openConnection, reportId, accRightPos, userId, out exceptionStr));
             if (permissionError)

@@ -420,7 +420,7 @@ namespace BaseServices.Controllers
 			try
 			{
 				var userId = int.Parse(this.User.Claims.FirstOrDefault(c => c.Type == "TadbirUserId").Value);
-				if (userId != 1)   // if the user is tadbir user$administrator
+				if (!this._sysDataAccessLayer.IsAdmin(userId))   // if the user is tadbir user$administrator
 					return StatusCode(403, "دسترسی مشاهدهٔ جلسات همهٔ کاربران منحصرا در اختیار مدیر سیستم است.");
 
 				var sessions = this._sysDataAccessLayer.GetAllUsersSessions(out var exceptStr);
