@@ -209,10 +209,7 @@ namespace BaseServices
                     }
 
                     // fpId may be the chart's own period here, not the one passed in.
-                    LanlafenServiceResult<WebDashboardWidget> fratioChartDataResult = await GetFRatioChartDataByWidget(workspaceId, fpId, userId, fratioChart);
-
-
-                    return fratioChartDataResult;
+                    return await GetFRatioChartDataByWidget(workspaceId, fpId, userId, fratioChart);
                 }
             }
             catch (Exception ex)

@@ -365,8 +365,7 @@ namespace BaseServices
                         }
 
                     }
-                    LanlafenServiceResult<WebDashboardWidget> ddResult = await GetFRatioValue(workspaceId, fpId, userId, widget);
-                    return ddResult;
+                    return await GetFRatioValue(workspaceId, fpId, userId, widget);
 
                 }
 

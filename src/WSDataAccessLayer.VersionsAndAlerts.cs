@@ -89,8 +89,7 @@ namespace BaseServices
 					{
 						connection.Open();
 						// Returns null when the version table has no rows.
-						string dbVersion = connection.QueryFirstOrDefault<string>("SELECT Version FROM __Version__");
-						return dbVersion;
+						return connection.QueryFirstOrDefault<string>("SELECT Version FROM __Version__");
 					}
 					catch(Exception e)
 					{
@@ -120,8 +119,7 @@ namespace BaseServices
 						connection.Open();
 						// The latest import is the one with the highest Id; null when no import
 						// exists.
-						string webVersion = connection.QueryFirstOrDefault<string>("SELECT TOP 1 WebVersion FROM __URWebImportHistory__ ORDER BY Id DESC");
-						return webVersion;
+						return connection.QueryFirstOrDefault<string>("SELECT TOP 1 WebVersion FROM __URWebImportHistory__ ORDER BY Id DESC");
 					}
 					catch (Exception)
 					{

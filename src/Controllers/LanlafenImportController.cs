@@ -77,9 +77,7 @@ namespace BaseServices.Controllers
 
             #endregion
 
-            LanlafenServiceResult<TWIProject[]> getList = await _wSDataAccessLayer.GetImportProjectsAsync();
-
-            LanlafenServiceResult<TWIProject[]> result = getList;
+            LanlafenServiceResult<TWIProject[]> result = await _wSDataAccessLayer.GetImportProjectsAsync();
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok(result.Result);
@@ -111,10 +109,8 @@ namespace BaseServices.Controllers
                 return StatusCode(403, "کاربر جاری فاقد دسترسی مشاهده در فرم «پلاگینهای ثبت شده» است.");
 
             // The trailing empty string is passed to the data layer as given.
-            LanlafenServiceResult<string[]> getList =
+            LanlafenServiceResult<string[]> result =
                 await _wSDataAccessLayer.GetWorkspaceTablesAsync(workspaceId, payroll, onlyUDTables, "");
-
-            LanlafenServiceResult<string[]> result = getList;
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok(result.Result);
@@ -144,9 +140,7 @@ namespace BaseServices.Controllers
 
             #endregion
 
-            LanlafenServiceResult<TWIProject> getList = await _wSDataAccessLayer.GetImportProjectAsync(id);
-
-            LanlafenServiceResult<TWIProject> result = getList;
+            LanlafenServiceResult<TWIProject> result = await _wSDataAccessLayer.GetImportProjectAsync(id);
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok(result.Result);
@@ -173,10 +167,8 @@ namespace BaseServices.Controllers
 
             // workspaceId comes from the route and the project body from JSON; a body that fails
             // to bind arrives here as null.
-            LanlafenServiceResult<TWIProject> addOrUpdate =
+            LanlafenServiceResult<TWIProject> result =
                 await _wSDataAccessLayer.InsertImportProjectAsync(project, workspaceId);
-
-            LanlafenServiceResult<TWIProject> result = addOrUpdate;
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok(result.Result);
@@ -203,10 +195,8 @@ namespace BaseServices.Controllers
 
             // Only the exception string decides the outcome; the bool result is not inspected, so
             // false with no exception still returns 200.
-            LanlafenServiceResult<bool> addOrUpdate =
+            LanlafenServiceResult<bool> result =
                 await _wSDataAccessLayer.UpdateImportProjectAsync(project, workspaceId);
-
-            LanlafenServiceResult<bool> result = addOrUpdate;
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok();
@@ -233,19 +223,15 @@ namespace BaseServices.Controllers
 
             // The project is loaded first because the field builder takes the whole project
             // object, not its id. A failed load stops here with a 400 before anything is built.
-            LanlafenServiceResult<TWIProject> w = await _wSDataAccessLayer.GetImportProjectAsync(id);
-
-            LanlafenServiceResult<TWIProject> wResult = w;
+            LanlafenServiceResult<TWIProject> wResult = await _wSDataAccessLayer.GetImportProjectAsync(id);
 
             if (!string.IsNullOrEmpty(wResult.ExceptionString))
                 return BadRequest(wResult.ExceptionString);
 
             // The workspace comes from the route and the project from the id, so the fields are
             // built from that project against the given workspace.
-            LanlafenServiceResult<TWIField[]> getList =
+            LanlafenServiceResult<TWIField[]> result =
                 await _wSDataAccessLayer.BuildTWFieldsAsync(wResult.Result, workspaceId);
-
-            LanlafenServiceResult<TWIField[]> result = getList;
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok(result.Result);
@@ -270,9 +256,7 @@ namespace BaseServices.Controllers
                     ACC_FORM.FLD_CODE_PLUGIN_LOADED_PROJECTS_SCREEN, AccessRightPos.Delete, userId))
                 return StatusCode(403, "کاربر جاری فاقد دسترسی حذف در فرم «پلاگینهای ثبت شده» است.");
 
-            LanlafenServiceResult<bool> delete = await _wSDataAccessLayer.DeleteImportProjectAsync(id);
-
-            LanlafenServiceResult<bool> result = delete;
+            LanlafenServiceResult<bool> result = await _wSDataAccessLayer.DeleteImportProjectAsync(id);
 
             // Two failure shapes are distinguished. An exception string returns it as the 400
             // body, while a clean false returns a fixed "delete failed" message.
@@ -308,9 +292,7 @@ namespace BaseServices.Controllers
 
             #endregion
 
-            LanlafenServiceResult<TWIField[]> getList = await _wSDataAccessLayer.GetProjectTWIFieldsAsync(id);
-
-            LanlafenServiceResult<TWIField[]> result = getList;
+            LanlafenServiceResult<TWIField[]> result = await _wSDataAccessLayer.GetProjectTWIFieldsAsync(id);
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok(result.Result);
@@ -336,9 +318,7 @@ namespace BaseServices.Controllers
                 return StatusCode(403, "کاربر جاری فاقد دسترسی اصلاح در فرم «پلاگینهای ثبت شده» است.");
 
             // Only the exception string is checked; the bool result does not affect the status.
-            LanlafenServiceResult<bool> addOrUpdate = await _wSDataAccessLayer.UpdateTWIFieldAsync(field);
-
-            LanlafenServiceResult<bool> result = addOrUpdate;
+            LanlafenServiceResult<bool> result = await _wSDataAccessLayer.UpdateTWIFieldAsync(field);
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok();
@@ -369,9 +349,7 @@ namespace BaseServices.Controllers
 
             #endregion
 
-            LanlafenServiceResult<TWISQLScript[]> getList = await _wSDataAccessLayer.GetProjectTWIScriptsAsync(id);
-
-            LanlafenServiceResult<TWISQLScript[]> result = getList;
+            LanlafenServiceResult<TWISQLScript[]> result = await _wSDataAccessLayer.GetProjectTWIScriptsAsync(id);
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok(result.Result);
@@ -398,9 +376,7 @@ namespace BaseServices.Controllers
                     ACC_FORM.FLD_CODE_PLUGIN_LOADED_PROJECTS_SCREEN, AccessRightPos.Edit, userId))
                 return StatusCode(403, "کاربر جاری فاقد دسترسی اصلاح در فرم «پلاگینهای ثبت شده» است.");
 
-            LanlafenServiceResult<TWISQLScript> addOrUpdate = await _wSDataAccessLayer.InsertTWISQLScriptAsync(script);
-
-            LanlafenServiceResult<TWISQLScript> result = addOrUpdate;
+            LanlafenServiceResult<TWISQLScript> result = await _wSDataAccessLayer.InsertTWISQLScriptAsync(script);
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok(result.Result);
@@ -426,9 +402,7 @@ namespace BaseServices.Controllers
                 return StatusCode(403, "کاربر جاری فاقد دسترسی اصلاح در فرم «پلاگینهای ثبت شده» است.");
 
             // Only the exception string is checked; the bool result does not affect the status.
-            LanlafenServiceResult<bool> addOrUpdate = await _wSDataAccessLayer.UpdateTWISQLScriptAsync(script);
-
-            LanlafenServiceResult<bool> result = addOrUpdate;
+            LanlafenServiceResult<bool> result = await _wSDataAccessLayer.UpdateTWISQLScriptAsync(script);
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok();
@@ -454,9 +428,7 @@ namespace BaseServices.Controllers
                 return StatusCode(403, "کاربر جاری فاقد دسترسی حذف در فرم «پلاگینهای ثبت شده» است.");
 
             // The script is addressed by both the project id and its own id.
-            LanlafenServiceResult<bool> delete = await _wSDataAccessLayer.DeleteTWISQLScriptAsync(projectId, id);
-
-            LanlafenServiceResult<bool> result = delete;
+            LanlafenServiceResult<bool> result = await _wSDataAccessLayer.DeleteTWISQLScriptAsync(projectId, id);
 
             // An exception string is returned as the 400 body. A clean false returns a fixed
             // message instead.
@@ -487,9 +459,7 @@ namespace BaseServices.Controllers
                     ACC_FORM.FLD_CODE_PLUGIN_LOADED_PROJECTS_SCREEN, AccessRightPos.Edit, userId))
                 return StatusCode(403, "کاربر جاری فاقد دسترسی اصلاح در فرم «پلاگینهای ثبت شده» است.");
 
-            LanlafenServiceResult<TWIParameter> addOrUpdate = await _wSDataAccessLayer.InsertTWIParameterAsync(model);
-
-            LanlafenServiceResult<TWIParameter> result = addOrUpdate;
+            LanlafenServiceResult<TWIParameter> result = await _wSDataAccessLayer.InsertTWIParameterAsync(model);
 
             if (string.IsNullOrEmpty(result.ExceptionString))
                 return Ok(result.Result);
@@ -718,16 +688,16 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionsAsync(paging);
+            var result = await _wSDataAccessLayer.GetSessionsAsync(paging);
 
-            if (!string.IsNullOrEmpty(gg.ExceptionString))
-                return BadRequest(gg.ExceptionString);
+            if (!string.IsNullOrEmpty(result.ExceptionString))
+                return BadRequest(result.ExceptionString);
 
             // Paging metadata (Item1) goes to the "paging-headers" response header as JSON, and
             // the body carries only the page of items (Item2).
-            HttpContext.Response.Headers.Add("paging-headers", JsonConvert.SerializeObject(gg.Result.Item1));
+            HttpContext.Response.Headers.Add("paging-headers", JsonConvert.SerializeObject(result.Result.Item1));
 
-            return Ok(gg.Result.Item2);
+            return Ok(result.Result.Item2);
 
             #endregion
         }
@@ -757,12 +727,12 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionByIdAsync(id);
+            var result = await _wSDataAccessLayer.GetSessionByIdAsync(id);
 
-            if (!string.IsNullOrEmpty(gg.ExceptionString))
-                return BadRequest(gg.ExceptionString);
+            if (!string.IsNullOrEmpty(result.ExceptionString))
+                return BadRequest(result.ExceptionString);
 
-            return Ok(gg.Result);
+            return Ok(result.Result);
 
             #endregion
         }
@@ -794,12 +764,12 @@ namespace BaseServices.Controllers
 
             // Deleting a session, along with its logs, needs the Delete right on the multi-project
             // screen.
-            var gg = await _wSDataAccessLayer.DeleteSessionByIdAsync(id);
+            var result = await _wSDataAccessLayer.DeleteSessionByIdAsync(id);
 
-            if (!string.IsNullOrEmpty(gg.ExceptionString))
-                return BadRequest(gg.ExceptionString);
+            if (!string.IsNullOrEmpty(result.ExceptionString))
+                return BadRequest(result.ExceptionString);
 
-            return Ok(gg.Result);
+            return Ok(result.Result);
 
             #endregion
         }
@@ -829,16 +799,16 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionScriptLogsAsync(id, paging, onlyErrors, sortOnDuration);
+            var result = await _wSDataAccessLayer.GetSessionScriptLogsAsync(id, paging, onlyErrors, sortOnDuration);
 
-            if (!string.IsNullOrEmpty(gg.ExceptionString))
-                return BadRequest(gg.ExceptionString);
+            if (!string.IsNullOrEmpty(result.ExceptionString))
+                return BadRequest(result.ExceptionString);
 
             // Paging metadata goes to the header as JSON and the page of logs to the body, as in
             // the session list.
-            HttpContext.Response.Headers.Add("paging-headers", JsonConvert.SerializeObject(gg.Result.Item1));
+            HttpContext.Response.Headers.Add("paging-headers", JsonConvert.SerializeObject(result.Result.Item1));
 
-            return Ok(gg.Result.Item2);
+            return Ok(result.Result.Item2);
 
             #endregion
         }
@@ -868,15 +838,15 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionImportLogsAsync(id, paging, onlyErrors,sortOnDuration);
+            var result = await _wSDataAccessLayer.GetSessionImportLogsAsync(id, paging, onlyErrors,sortOnDuration);
 
-            if (!string.IsNullOrEmpty(gg.ExceptionString))
-                return BadRequest(gg.ExceptionString);
+            if (!string.IsNullOrEmpty(result.ExceptionString))
+                return BadRequest(result.ExceptionString);
 
             // Paging metadata goes to the header as JSON and the page of row logs to the body.
-            HttpContext.Response.Headers.Add("paging-headers", JsonConvert.SerializeObject(gg.Result.Item1));
+            HttpContext.Response.Headers.Add("paging-headers", JsonConvert.SerializeObject(result.Result.Item1));
 
-            return Ok(gg.Result.Item2);
+            return Ok(result.Result.Item2);
 
             #endregion
         }
@@ -911,16 +881,16 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.GetSessionVerificationResultsAsync(id, paging);
+            var result = await _wSDataAccessLayer.GetSessionVerificationResultsAsync(id, paging);
 
-            if (!string.IsNullOrEmpty(gg.ExceptionString))
-                return BadRequest(gg.ExceptionString);
+            if (!string.IsNullOrEmpty(result.ExceptionString))
+                return BadRequest(result.ExceptionString);
 
             // Paging metadata goes to the header as JSON and the page of verification results to
             // the body.
-            HttpContext.Response.Headers.Add("paging-headers", JsonConvert.SerializeObject(gg.Result.Item1));
+            HttpContext.Response.Headers.Add("paging-headers", JsonConvert.SerializeObject(result.Result.Item1));
 
-            return Ok(gg.Result.Item2);
+            return Ok(result.Result.Item2);
 
             #endregion
         }
@@ -952,17 +922,17 @@ namespace BaseServices.Controllers
 
             // All results are exported. paging is passed through, and whether the data layer
             // applies it to the export is decided there.
-            var gg = await _wSDataAccessLayer.ExportSessionVerificationResultsToExcelAsync(id, paging);
+            var result = await _wSDataAccessLayer.ExportSessionVerificationResultsToExcelAsync(id, paging);
 
-            if (!string.IsNullOrEmpty(gg.ExceptionString))
-                return BadRequest(gg.ExceptionString);
+            if (!string.IsNullOrEmpty(result.ExceptionString))
+                return BadRequest(result.ExceptionString);
 
             try
             {
-                // gg.Result is a file path produced by the data layer. The response disposes this
+                // result.Result is a file path produced by the data layer. The response disposes this
                 // stream once it is sent.
-                FileStream fa = new FileStream(gg.Result, FileMode.Open);
-                return File(fa, "application/vnd.ms-excel");
+                FileStream exportFile = new FileStream(result.Result, FileMode.Open);
+                return File(exportFile, "application/vnd.ms-excel");
             }
             catch (Exception mex)
             {
@@ -999,10 +969,10 @@ namespace BaseServices.Controllers
 
             #region Return right values
 
-            var gg = await _wSDataAccessLayer.BuildSqlDumpOfRunAsync(id, onlyErrors);
+            var result = await _wSDataAccessLayer.BuildSqlDumpOfRunAsync(id, onlyErrors);
 
-            if (!string.IsNullOrEmpty(gg.ExceptionString))
-                return BadRequest(gg.ExceptionString);
+            if (!string.IsNullOrEmpty(result.ExceptionString))
+                return BadRequest(result.ExceptionString);
 
             try
             {
@@ -1010,7 +980,7 @@ namespace BaseServices.Controllers
                 // File(...) reads it.
                 var mstr = new MemoryStream();
                 var x = new StreamWriter(mstr);
-                x.Write(gg.Result);
+                x.Write(result.Result);
                 // Flush moves buffered text into mstr. Without it the stream could be empty or
                 // truncated when read.
                 x.Flush();
@@ -1107,9 +1077,9 @@ namespace BaseServices.Controllers
 
                 // File(...) takes ownership of this stream and disposes it when the response has
                 // been sent.
-                FileStream fa = new FileStream(r.Result, FileMode.Open);
+                FileStream exportFile = new FileStream(r.Result, FileMode.Open);
 
-                return File(fa, "application/octet-stream");
+                return File(exportFile, "application/octet-stream");
             }
             catch (Exception mex)
             {
@@ -1289,9 +1259,9 @@ namespace BaseServices.Controllers
 
                 // File(...) with a stream returns a FileStreamResult, which disposes the stream
                 // after the response is written.
-                FileStream fa = new FileStream(r.Result, FileMode.Open);
+                FileStream exportFile = new FileStream(r.Result, FileMode.Open);
 
-                return File(fa, "application/octet-stream");
+                return File(exportFile, "application/octet-stream");
             }
             catch (Exception mex)
             {
@@ -1425,9 +1395,9 @@ namespace BaseServices.Controllers
                 if (r.Result == null)
                     return NotFound();
 
-                FileStream fa = new FileStream(r.Result, FileMode.Open);
+                FileStream exportFile = new FileStream(r.Result, FileMode.Open);
 
-                return File(fa, "application/octet-stream");
+                return File(exportFile, "application/octet-stream");
             }
             catch (Exception mex)
             {

@@ -60,9 +60,7 @@ namespace BaseServices.Repository
             {
                 var csBuilder = new SqlConnectionStringBuilder(_configService.GetConnectionString("SysConnection"));
                 csBuilder.InitialCatalog = "__ImgData__";
-                var connection = new SqlConnection(csBuilder.ToString());
-
-                return connection;
+                return new SqlConnection(csBuilder.ToString());
             }
         }
 
@@ -167,9 +165,7 @@ namespace BaseServices.Repository
 
                     // The query runs synchronously after an async open. QueryFirstOrDefault yields
                     // null for zero rows.
-                    var uploaded = connection.QueryFirstOrDefault<byte[]>(sql, new { header.FPId, MerchId = merchId, header.WSId, ImageGuid = imageGuid });
-
-                    return uploaded;
+                    return connection.QueryFirstOrDefault<byte[]>(sql, new { header.FPId, MerchId = merchId, header.WSId, ImageGuid = imageGuid });
                 }
                 catch (Exception)
                 {
@@ -194,9 +190,7 @@ namespace BaseServices.Repository
                        $"AND img.FormId = {formId} AND img.ObjectId = @MerchId AND WsId = @WSId AND " +
                         "img.ImageGuid = @ImageGuid AND img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
 
-                    var uploaded = connection.QueryFirstOrDefault<byte[]>(sql, new { header.FPId, MerchId = merchId, header.WSId, ImageGuid = imageGuid });
-
-                    return uploaded;
+                    return connection.QueryFirstOrDefault<byte[]>(sql, new { header.FPId, MerchId = merchId, header.WSId, ImageGuid = imageGuid });
                 }
                 catch (Exception)
                 {
@@ -222,9 +216,7 @@ namespace BaseServices.Repository
                        $"AND img.FormId = {formId} AND img.Id = @Id AND WsId = @WSId AND " +
                         "img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
 
-                    var uploaded = connection.QueryFirstOrDefault<byte[]>(sql, new { header.FPId, Id, header.WSId });
-
-                    return uploaded;
+                    return connection.QueryFirstOrDefault<byte[]>(sql, new { header.FPId, Id, header.WSId });
                 }
                 catch (Exception)
                 {
@@ -248,9 +240,7 @@ namespace BaseServices.Repository
                        $"WHERE img.Id <> 0 AND apx.ObjectFPId = @FPId AND img.id = @Id AND img.SysId = {sysId} AND img.FormId = {formId} " +
                         "AND img.ObjectId = @MerchId AND WsId = @WSId AND img.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
 
-                    var uploaded = connection.QueryFirstOrDefault<byte[]>(sql, new { header.FPId, Id = id, MerchId = merchId, header.WSId });
-
-                    return uploaded;
+                    return connection.QueryFirstOrDefault<byte[]>(sql, new { header.FPId, Id = id, MerchId = merchId, header.WSId });
                 }
                 catch (Exception)
                 {

@@ -54,8 +54,7 @@ namespace BaseServices.Services.Implementation
                     // QuerySingle throws when no row matches, so a goods item without a picture
                     // falls into the catch and yields (null, null). The query selects only
                     // Thumbnail, so FileName is left null even on success.
-                    var result = connection.QuerySingle<(byte[] image, string extFile)>(sqlQuery, new { fpId = header.FPId, merchId });
-                    return result;
+                    return connection.QuerySingle<(byte[] image, string extFile)>(sqlQuery, new { fpId = header.FPId, merchId });
                 }
                 catch (Exception)
                 {
@@ -83,8 +82,7 @@ namespace BaseServices.Services.Implementation
                                    $"AND apx.Ext IN('bmp', 'jpg', 'png', 'jpeg') ";
 
                     // No match likewise ends as (null, null).
-                    var result = connection.QuerySingle<(byte[] image, string extFile)>(sqlQuery, new { fpId = header.FPId, imageId });
-                    return result;
+                    return connection.QuerySingle<(byte[] image, string extFile)>(sqlQuery, new { fpId = header.FPId, imageId });
                 }
                 catch
                 {
