@@ -261,11 +261,11 @@ namespace BaseServices
             }
         }
 
-        public bool UpdateUserServiceLoginLastWorkspaceInfo(int userid, WorkspaceType lastWokspaceType, string lastWokspace, int lastFPId)
+        public bool UpdateUserServiceLoginLastWorkspaceInfo(int userid, WorkspaceType lastWorkspaceType, string lastWorkspaceId, int lastFPId)
         {
             using var cn = SysConnection;
             return cn.Execute("UPDATE __Enroll__ SET LastWSType = @type, LastWSId = @wsId, LastFPId = @lastFPId WHERE ugId = @userid",
-                new { userid, type = (int)lastWokspaceType, wsId = int.TryParse(lastWokspace, out var id) ? id : 0, lastFPId }) > 0;
+                new { userid, type = (int)lastWorkspaceType, wsId = int.TryParse(lastWorkspaceId, out var id) ? id : 0, lastFPId }) > 0;
         }
 
         public Enroll GetUserOrGroupInfo(int id)

@@ -139,9 +139,9 @@ namespace BaseServices
         /// Saves one output row. Id 0 inserts it, any other Id updates it. The destination fields
         /// on the model are written by neither statement.
         /// </summary>
-        public async Task<LanlafenServiceResult<POMProductInfoOutPutProductionModel>> NewOrUpdatePOMInfoOutPutProduction(int workspaceId, int fpId, int productInfoId, POMProductInfoOutPutProductionModel productInfoProductionModel)
+        public async Task<LanlafenServiceResult<POMProductInfoOutPutProductionModel>> NewOrUpdatePOMInfoOutPutProduction(int workspaceId, int fpId, int productInfoId, POMProductInfoOutPutProductionModel productInfoOutPutProductionModel)
         {
-            if (productInfoProductionModel == null)
+            if (productInfoOutPutProductionModel == null)
                 return new LanlafenServiceResult<POMProductInfoOutPutProductionModel>(null, "Err");
 
             try
@@ -151,35 +151,35 @@ namespace BaseServices
                 using (var connection = GetConnection(workspace))
                 {
                     await connection.OpenAsync();
-                    int Id = productInfoProductionModel.Id;
+                    int Id = productInfoOutPutProductionModel.Id;
 
                     string query;
 
                     // The length limit applies only when Name is empty. A non-empty Name makes l1
                     // zero, so the marker is always appended. A null SRMDesc ends in the catch.
                     var l1 = 0;
-                    if (string.IsNullOrEmpty(productInfoProductionModel.Name))
-                        l1 = productInfoProductionModel.SRMDesc.Length;
+                    if (string.IsNullOrEmpty(productInfoOutPutProductionModel.Name))
+                        l1 = productInfoOutPutProductionModel.SRMDesc.Length;
                     var addText = "(ایجاد شده توسط اپلیکیشن)";
 
                     // Removing the existing marker on update stops it from accumulating across
                     // saves. New rows keep the text exactly as sent.
-                    if ((Id > 0) && (productInfoProductionModel.SRMDesc.Contains(addText)))
+                    if ((Id > 0) && (productInfoOutPutProductionModel.SRMDesc.Contains(addText)))
                     {
-                        productInfoProductionModel.SRMDesc = productInfoProductionModel.SRMDesc.Replace(addText, "");
+                        productInfoOutPutProductionModel.SRMDesc = productInfoOutPutProductionModel.SRMDesc.Replace(addText, "");
                     }
 
                     // Example with Name empty: a 250-character description plus the marker is over
                     // 255, so nothing is appended.
                     if ((l1 + addText.Length < 255))
                     {
-                        productInfoProductionModel.SRMDesc = productInfoProductionModel.SRMDesc + addText;
+                        productInfoOutPutProductionModel.SRMDesc = productInfoOutPutProductionModel.SRMDesc + addText;
                     }
 
                     // The text is encoded into the legacy code page only after the marker logic,
                     // because that logic compares readable text. The returned model carries this
                     // encoded value.
-                    productInfoProductionModel.SRMDesc = _codepageService.toLanlafen(productInfoProductionModel.SRMDesc);
+                    productInfoOutPutProductionModel.SRMDesc = _codepageService.toLanlafen(productInfoOutPutProductionModel.SRMDesc);
 
                     int rowId = Id;
 
@@ -252,25 +252,25 @@ namespace BaseServices
                     // update. Dapper skips any member the SQL does not mention.
                     await connection.ExecuteAsync(query, new
                     {
-                        @pSRMDesc = productInfoProductionModel.SRMDesc,
+                        @pSRMDesc = productInfoOutPutProductionModel.SRMDesc,
                         @pId = rowId,
                         @pProductInfoId = productInfoId,
                         @pFPId = fpId,
-                        @pMerchId = productInfoProductionModel.MerchId,
-                        @pBOMProductionId = productInfoProductionModel.BOMProductionId,
-                        @pUnitId = productInfoProductionModel.UnitId,
-                        @pAmount = productInfoProductionModel.Amount,
-                        @pWasteAmount = productInfoProductionModel.WasteAmount,
-                        @pProductOrderId = productInfoProductionModel.ProductOrderId,
-                        @pEndProductBOMId = productInfoProductionModel.EndProductBOMId,
-                        @pOPId = productInfoProductionModel.OPId,
-                        @pProductionMethodId = productInfoProductionModel.ProductionMethodId,
-                        @pAmount1 = productInfoProductionModel.Amount1,
-                        @pAmount2 = productInfoProductionModel.Amount2
+                        @pMerchId = productInfoOutPutProductionModel.MerchId,
+                        @pBOMProductionId = productInfoOutPutProductionModel.BOMProductionId,
+                        @pUnitId = productInfoOutPutProductionModel.UnitId,
+                        @pAmount = productInfoOutPutProductionModel.Amount,
+                        @pWasteAmount = productInfoOutPutProductionModel.WasteAmount,
+                        @pProductOrderId = productInfoOutPutProductionModel.ProductOrderId,
+                        @pEndProductBOMId = productInfoOutPutProductionModel.EndProductBOMId,
+                        @pOPId = productInfoOutPutProductionModel.OPId,
+                        @pProductionMethodId = productInfoOutPutProductionModel.ProductionMethodId,
+                        @pAmount1 = productInfoOutPutProductionModel.Amount1,
+                        @pAmount2 = productInfoOutPutProductionModel.Amount2
                     });
 
-                    productInfoProductionModel.Id = rowId;
-                    return new LanlafenServiceResult<POMProductInfoOutPutProductionModel>(productInfoProductionModel, "");
+                    productInfoOutPutProductionModel.Id = rowId;
+                    return new LanlafenServiceResult<POMProductInfoOutPutProductionModel>(productInfoOutPutProductionModel, "");
                 }
 
             }

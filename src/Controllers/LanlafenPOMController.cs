@@ -108,13 +108,13 @@ namespace BaseServices.Controllers
         /// </summary>
         /// <param name="fpId">شناسه فرآیند تولید</param>
         /// <param name="productInfoId">شناسه محصول نهایی در ردیف اطلاعات تولید</param>
-        /// <param name="pomoutput">اطلاعات تولید</param>
+        /// <param name="pomproduction">اطلاعات تولید</param>
         [HttpPost]
         [Authorize]
         [Route("pomproduction/new/{workspaceId}/{fpId}/{productInfoId}")]
         [ProducesResponseType(200, Type = typeof(POMProductInfoProductionModel))]
         [Swashbuckle.AspNetCore.Annotations.SwaggerOperation(Tags = new[] { "pom API" })]
-        public async Task<IActionResult> NewOrUpdatePOMProductInfoProduction(int workspaceId, int fpId, int productInfoId, [FromBody] POMProductInfoProductionModel pomoutput)
+        public async Task<IActionResult> NewOrUpdatePOMProductInfoProduction(int workspaceId, int fpId, int productInfoId, [FromBody] POMProductInfoProductionModel pomproduction)
         {
             int userId = int.Parse((User.Claims.FirstOrDefault(c => c.Type.Equals("LanlafenUserId"))).Value);
 
@@ -123,7 +123,7 @@ namespace BaseServices.Controllers
                 return StatusCode(403, "کاربر جاری فاقد دسترسی ایجاد فرم ثبت آمار است.");
             }
 
-            var result = await _wSDataAccessLayer.NewOrUpdatePOMProductInfoProduction(workspaceId, fpId, productInfoId, pomoutput);
+            var result = await _wSDataAccessLayer.NewOrUpdatePOMProductInfoProduction(workspaceId, fpId, productInfoId, pomproduction);
 
             if (!string.IsNullOrEmpty(result.ExceptionString))
             {

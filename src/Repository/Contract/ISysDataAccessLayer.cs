@@ -22,7 +22,7 @@ namespace BaseServices.Repository.Contract {
 		/// <summary>
 		/// Stores the last workspace, its type and fiscal period for the user.
 		/// </summary>
-		bool UpdateUserServiceLoginLastWorkspaceInfo(int userid, WorkspaceType lastWokspaceType, string lastWokspace, int lastFPId);
+		bool UpdateUserServiceLoginLastWorkspaceInfo(int userid, WorkspaceType lastWorkspaceType, string lastWorkspaceId, int lastFPId);
 		LanlafenUserSession AddUserSession(LanlafenUserSession lanlafenUserSession, out string exceptionStr);
 		bool DeleteUserSession(LanlafenUserSession lanlafenUserSession);
 		bool LanlafenLogEvent(EventLog eventLog);
