@@ -115,7 +115,7 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             Assert.Equal("لطفا بررسی شود", (string)activity["content"]);
             Assert.Equal(3, activity["workItems"].Count());
             var attachment = activity["attachments"].Single();
-            Assert.Equal((int)WFAttachmentTypeUrl, (int)attachment["attachmentType"]);
+            Assert.Equal((int)MinoTo.WFAttachmentType.Url, (int)attachment["attachmentType"]);
             Assert.Equal("19320", (string)attachment["arguments"].Single()["aValue"]);
             Assert.Equal(unread - 1, (int)(await OkAsync(HttpMethod.Get, "api/cartable/stats?workspaceId=1", b))["unreadInboxWorks"]);
 
@@ -145,8 +145,6 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES
             Assert.DoesNotContain((await InboxAsync(c, 8)).Item2, r => (int)r["id"] == id);
             Assert.Contains((await InboxAsync(b, archived: true)).Item2, r => (int)r["id"] == id);
         }
-
-        private const int WFAttachmentTypeUrl = 4;
 
         [Fact]
         public async Task ReportRowsGoToTheCartableAsADraftListThatIsSentOnAndAnAttachedFormOpensItsReport()
