@@ -518,7 +518,7 @@ namespace BaseServices
                     }
                     else
                     {
-                        if (await dapper.QueryFirstAsync<int>("SELECT COUNT(*) FROM __WebDashboardPageWidget__ WHERE UserId = @userId AND WidgetId = @Id", new { userId, widget.Id }) == 0)
+                        if (!await IsUsersWidget(dapper, userId, widget.Id))
                         {
                             return new LanlafenServiceResult<WebDashboardWidget>(null, "عدم دسترسی به ویجت");
                         }

@@ -16,6 +16,10 @@ namespace BaseServices
     public partial class WSDataAccessLayer
     {
 
+        /// <summary>Whether the widget stands on one of the user's dashboard pages.</summary>
+        private static async Task<bool> IsUsersWidget(System.Data.IDbConnection connection, int userId, int widgetId) =>
+            await connection.QueryFirstAsync<int>("SELECT COUNT(*) FROM __WebDashboardPageWidget__ WHERE UserId = @userId AND WidgetId = @widgetId", new { userId, widgetId }) > 0;
+
         public async Task<LanlafenServiceResult<WebDashboardWidget>> SetDashboardFratioChart(int workspaceId, int fpId, int userId, int pageId, WebDashboardWidget widget)
         {
             try
@@ -77,7 +81,7 @@ namespace BaseServices
                     }
                     else
                     {
-                        if (await dapper.QueryFirstAsync<int>("SELECT COUNT(*) FROM __WebDashboardPageWidget__ WHERE UserId = @userId AND WidgetId = @Id", new { userId, widget.Id }) == 0)
+                        if (!await IsUsersWidget(dapper, userId, widget.Id))
                         {
                             return new LanlafenServiceResult<WebDashboardWidget>(null, "عدم دسترسی به ویجت");
                         }
@@ -283,7 +287,7 @@ namespace BaseServices
                     }
                     else
                     {
-                        if (await dapper.QueryFirstAsync<int>("SELECT COUNT(*) FROM __WebDashboardPageWidget__ WHERE UserId = @userId AND WidgetId = @Id", new { userId, widget.Id }) == 0)
+                        if (!await IsUsersWidget(dapper, userId, widget.Id))
                         {
                             return new LanlafenServiceResult<WebDashboardWidget>(null, "عدم دسترسی به ویجت");
                         }
