@@ -156,6 +156,8 @@ namespace BaseServices
             {
                 QRCoder.QRCodeGenerator qrGenerator = new QRCoder.QRCodeGenerator();
                 QRCoder.QRCodeData qrCodeData = qrGenerator.CreateQrCode(data, QRCoder.QRCodeGenerator.ECCLevel.Q);
+                if ((long)qrCodeData.ModuleMatrix.Count * pixelsPerModule > 4096)
+                    return BadRequest("pixelsPerModule is too large");
                 QRCoder.QRCode qrCode = new QRCoder.QRCode(qrCodeData);
 
                 using (Bitmap bitMap = qrCode.GetGraphic(pixelsPerModule))

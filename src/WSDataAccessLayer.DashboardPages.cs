@@ -386,9 +386,8 @@ namespace BaseServices
          }
       }
       /// <summary>
-      /// Same as GetUserDashboardPages without the current page. When that page is the user's only
-      /// one the filtered result is empty, and the default page with Id 0 is inserted again even
-      /// though the user already has a page.
+      /// Same as GetUserDashboardPages without the current page. The default page with Id 0 is
+      /// inserted only for a user who has no page at all.
       /// </summary>
       public async Task<LanlafenServiceResult<WebDashboardPage[]>> GetUserDashboardPagesExceptCurPage(int workspaceId, int userId, int curpageId)
       {
@@ -402,7 +401,7 @@ namespace BaseServices
                IDbConnection dapper = connection;
                var pages = (await dapper.QueryAsync<WebDashboardPage>($@"SELECT * FROM __WebDashboardPage__ WHERE UserId = {userId} AND Id<> {curpageId} ORDER BY PageOrder"));
                List<WebDashboardPage> result = new List<WebDashboardPage>(pages);
-               if (result.Count == 0)
+               if (result.Count == 0 && !(await dapper.QueryAsync<int>("SELECT Id FROM __WebDashboardPage__ WHERE UserId = @userId", new { userId })).Any())
                {
                   WebDashboardPage firstPage = new WebDashboardPage
                   {
@@ -644,13 +643,13 @@ namespace BaseServices
                var widget = await dapper.QuerySingleOrDefaultAsync<WebDashboardWidget>(
                   $@"SELECT * FROM __WebDashboardWidget__ WHERE Id = {pageWidget.WidgetId}");
 
-               // The neighbour search is limited to the page but not to the user; the page is
-               // identified only by PageId.
+               // The neighbour is searched among this user's widgets on the same page; page Ids
+               // are numbered per user.
                var replacePageOrderWith = await dapper.QueryFirstOrDefaultAsync<WebDashboardWidget>(
                   $@"SELECT * FROM __WebDashboardWidget__  
-                     WHERE Id IN (SELECT WidgetId FROM  __WebDashboardPageWidget__ WHERE PageId = {pageWidget.PageId}) 
+                     WHERE Id IN (SELECT WidgetId FROM  __WebDashboardPageWidget__ WHERE PageId = {pageWidget.PageId} AND UserId = @userId) 
                      AND WidgetOrder {(up ? "<" : ">")} {widget.WidgetOrder}
-                     ORDER BY WidgetOrder {(up ? "DESC" : "ASC")}");
+                     ORDER BY WidgetOrder {(up ? "DESC" : "ASC")}", new { userId });
 
                if (replacePageOrderWith == null)
                   return new LanlafenServiceResult<bool>(false, "انتقال انجام‌پذیر نیست.");

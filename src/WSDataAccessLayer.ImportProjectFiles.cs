@@ -46,10 +46,12 @@ namespace BaseServices
                 ZipFile.ExtractToDirectory(inputFile, dir, true);
                 if (!File.Exists(Path.Combine(dir, "project.json")))
                 {
+                    Directory.Delete(dir, true);
                     return new TadbirServiceResult<TWIProject>(null, "فایل ورودی فاقد اطلاعات پروژهٔ انتقال اطلاعات تدبیر است.");
                 }
 
                 TWIProject project = JsonConvert.DeserializeObject<TWIProject>(File.ReadAllText(Path.Combine(dir, "project.json")));
+                Directory.Delete(dir, true);
 
                 #region Remove duplicate
                 string baseName = project.Name;
@@ -235,6 +237,7 @@ namespace BaseServices
                 ZipFile.ExtractToDirectory(projectFile, dir, true);
                 if (!File.Exists(Path.Combine(dir, "project.json")))
                 {
+                    Directory.Delete(dir, true);
                     return new TadbirServiceResult<string>(null, "فایل ورودی فاقد اطلاعات پروژهٔ انتقال اطلاعات تدبیر است.");
                 }
 
@@ -245,6 +248,7 @@ namespace BaseServices
                 }
                 else
                 {
+                    Directory.Delete(dir, true);
                     return new TadbirServiceResult<string>(null, "");
                 }
             }

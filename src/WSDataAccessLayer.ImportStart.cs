@@ -871,6 +871,10 @@ namespace BaseServices
                     {
                         await UpdateTWSession(session.Id, 100, "", TWISessionStage.None, TWISessionStatus.Failed, exp.ToString());
                     }
+                    finally
+                    {
+                        File.Delete(fileName);
+                    }
 
                 });
                 return new LanlafenServiceResult<int>(sessionId, "");

@@ -103,7 +103,7 @@ namespace BaseServices
                         // period, dated today or earlier. A result of 0 means there is none, and
                         // the recharge checks are skipped.
                         int nPreId = await dapper.QuerySingleAsync<int>(
-                            $"SELECT COALESCE(MAX(Id), 0) FROM __PayImprest__ WHERE VerifierId <> 0 AND AccId = {acc.AccId} AND FAccId = {acc.FAccId} AND CCId = {acc.CCId} AND PrjId = {acc.PrjId} AND FPId = {fp.Id} AND PDate <= '{todayString}'");
+                            $"SELECT COALESCE(MAX(Id), 0) FROM __PayImprest__ WHERE VerifierId <> 0 AND AccId = '{acc.AccId}' AND FAccId = {acc.FAccId} AND CCId = {acc.CCId} AND PrjId = {acc.PrjId} AND FPId = {fp.Id} AND PDate <= '{todayString}'");
                         if (nPreId != 0)
                         {
                             PayImprest preInfo = await dapper.QuerySingleAsync<PayImprest>($"SELECT * FROM __PayImprest__ WHERE  Id = {nPreId} AND FPId = {fp.Id}");
@@ -113,9 +113,10 @@ namespace BaseServices
                             // dated 10 days ago gives 10, which is compared with
                             // RechargeDateLimit.
                             int nDifDates = (today - preInfo.PDate).Days;
-                            // Re-compute dApprovedArticlesSum
+                            // Re-compute dApprovedArticlesSum, as a share of the earlier amount
                             double fRatio = await dapper.QueryFirstAsync<double>(
                                 $"SELECT COALESCE((SELECT dbo.__PayImprestArticlesSum__({nPreId}, {fp.Id}, 0)), 0)");
+                            fRatio /= preInfo.Amount;
 
                             param = await dapper.QueryFirstOrDefaultAsync<string>("SELECT dbo.__GetUserOption__( 649 + 188, 1) AS [OPT_PAYIMPREST_ORLIMITS]");
                             if (param == "1")
@@ -154,14 +155,14 @@ namespace BaseServices
                         $"{nImprestNo},  --ImprestNo {System.Environment.NewLine}" +
                         $"'{todayString}',  --PDate {System.Environment.NewLine}" +
                         $"{defImprestType.Id},  --IType {System.Environment.NewLine}" +
-                        $"{model.Amount},  --Amount {System.Environment.NewLine}" +
+                        $"{model.Amount.ToString(CultureInfo.InvariantCulture)},  --Amount {System.Environment.NewLine}" +
                         $"{(defImprestType.UseRemAmount == true ? "1" : "0")},  --UseRemAmount {System.Environment.NewLine}" +
                         $"'{acc.AccId}',  --AccId {System.Environment.NewLine}" +
                         $"{acc.FAccId},  --FAccId {System.Environment.NewLine}" +
                         $"{acc.CCId},  --CCId {System.Environment.NewLine}" +
                         $"{acc.PrjId},  --PrjId {System.Environment.NewLine}" +
                         $"{defImprestType.RechargeDateLimit},  --RechargeDateLimit {System.Environment.NewLine}" +
-                        $"{defImprestType.RechargeRatioLimit},  --RechargeRatioLimit {System.Environment.NewLine}" +
+                        $"{defImprestType.RechargeRatioLimit.ToString(CultureInfo.InvariantCulture)},  --RechargeRatioLimit {System.Environment.NewLine}" +
                         $"@PDesc,  --PDesc {System.Environment.NewLine}" +
                         $"{nUserId},  --UserId {System.Environment.NewLine}" +
                         $"(SELECT u.ugName FROM __Enroll__ u WHERE {nUserId} = u.ugId),  --UseName {System.Environment.NewLine}" +

@@ -176,7 +176,7 @@ namespace BaseServices
 						$"ImprestId, Id, Amount, ADate, ADesc, AType, SPNo, RODesc, FTax, UTax, AccId, FAccId, CCId, PrjId, Status, SDesc, FPId, SPId, SPTasvieId) VALUES ( " + Environment.NewLine +
 						$"{nPayImprestId},  -- ImprestId {Environment.NewLine}" +
 						$"{nId},  -- Id {Environment.NewLine}" +
-						$"{model.Amount},  -- Amount {Environment.NewLine}" +
+						$"{model.Amount.ToString(CultureInfo.InvariantCulture)},  -- Amount {Environment.NewLine}" +
 						$"'{todayString}',  -- ADate { Environment.NewLine}" +
 						$"@ADesc,  -- ADesc { Environment.NewLine}" +
 						$"0,  -- AType { Environment.NewLine}" +
@@ -305,7 +305,7 @@ namespace BaseServices
 
 					model.Description = _codepageService.toLanlafen(model.Description);
 
-					string sql = $"UPDATE __PayImprestArticle__ SET Amount = {model.Amount}, ADesc = @ADesc WHERE ImprestId = {nPayImprestId} AND Id = {nId} AND FPId = {nFPId}";	
+					string sql = $"UPDATE __PayImprestArticle__ SET Amount = {model.Amount.ToString(CultureInfo.InvariantCulture)}, ADesc = @ADesc WHERE ImprestId = {nPayImprestId} AND Id = {nId} AND FPId = {nFPId}";	
 					await loConnection.ExecuteAsync(sql, new { ADesc = new DbString { Value = model.Description, IsAnsi = true } });
 
 					return new(true, "");

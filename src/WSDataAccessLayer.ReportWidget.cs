@@ -46,16 +46,15 @@ namespace BaseServices
                 //VALID FOR A READONLY SCENARIO  BUT, IF WRITING IS ALLOWD, THEN, THE VERITICAL COLUMNS AND MAYBE HORIZOTNAL COLUMNS AS WELL,
                 //COULD BE CHANGED, WHICH MEANS, NEED TO UPDATE THE DASHBORAD SERVICE DATABASE WITH ACTUAL META DATA! 
                 TadbirChartData data = this.GetReportChartData(workspaceId, fpId, userId, reportId, paramValues, filterExpressions, sortExpressions,
-                horizColumnFieldNo, horizColumnFieldNo2, dateGroupingMethod, verticalColumnFieldNos, out string[] columnNames, out string message);
+                horizColumnFieldNo, horizColumnFieldNo2, dateGroupingMethod, verticalColumnFieldNos, out string[] validationErrors, out string message);
                 // An error message from building the chart data stops the call before any database
                 // work.
                 if (!string.IsNullOrEmpty(message))
                     return new TadbirServiceResult<WebDashboardWidget>(null, message);
-                // A non-empty columnNames array is treated as an error here, and its first entry
-                // is returned as the message. Only an empty or null array lets the widget be
-                // created.
-                if (columnNames != null && columnNames.Length > 0)
-                    return new TadbirServiceResult<WebDashboardWidget>(null, columnNames[0]);
+                // The report's parameter validators object: the first of their messages is
+                // returned. The chart data gives null when none objects.
+                if (validationErrors != null && validationErrors.Length > 0)
+                    return new TadbirServiceResult<WebDashboardWidget>(null, validationErrors[0]);
 
                 var workspace = await GetWorkspaceAsync(workspaceId, false);
                 using SqlConnection conn = GetConnection(workspace, false);

@@ -229,6 +229,37 @@ namespace BaseServices
             return false;
         }
 
+        /// <summary>
+        /// An editor's records may be written by a user who may run a command that opens it.
+        /// </summary>
+        public bool VerifyEditorAccessRight(int workspaceId, int editorId, int userId, out string exceptionStr)
+        {
+            WorkSpace ws = GetWorkspaceInfo(workspaceId, out exceptionStr);
+
+            if (ws != null)
+            {
+                using (SqlConnection openConnection = GetConnection(ws))
+                {
+                    try
+                    {
+                        openConnection.Open();
+
+                        IDbConnection cn = openConnection;
+                        exceptionStr = "هیچ فرمانی این ویرایشگر را باز نمی‌کند.";
+                        foreach (URCommand command in cn.Query<URCommand>("SELECT * FROM __URCommand__ WHERE EditorId = @editorId", new { editorId }))
+                            if (VerifyCommandAccessRight(workspaceId, openConnection, command, userId, out exceptionStr))
+                                return true;
+                    }
+                    catch (Exception x)
+                    {
+                        exceptionStr = x.ToString();
+                    }
+                }
+            }
+
+            return false;
+        }
+
         private bool VerifyCommandAccessRight(int workspaceId, SqlConnection openedConnection, URCommand command, int userId, out string exceptionStr)
         {
             exceptionStr = "";

@@ -290,9 +290,8 @@ namespace BaseServices
                     List<string> items = new List<string>();
                     if (textType == TWITextSourceType.Separated)
                     {
-                        // Empty entries are dropped, so two delimiters in a row give no column and
-                        // a row with an empty cell counts fewer columns than its neighbours.
-                        string[] tmp2 = line.Split(new string[] { delimiterOrPattern }, StringSplitOptions.RemoveEmptyEntries);
+                        // Empty entries are kept, so two delimiters in a row give an empty column.
+                        string[] tmp2 = line.Split(new string[] { delimiterOrPattern }, StringSplitOptions.None);
                         // The first row read after skipRows sets the expected column count, and
                         // every later row must match it or the whole call fails.
                         if (rowLen == -1)
@@ -538,11 +537,11 @@ namespace BaseServices
                     }
                     else
                     {
-                        // With earlier fields present, the result is one more than the id of the
-                        // existing create-table script, or 1 if there is none, so it is never 0
-                        // here. The subquery errors if more than one such script exists.
-                        scriptId = await sqlCon.QuerySingleAsync<int>(string.Format(@"SELECT 1 + COALESCE((SELECT Id FROM {0} WHERE ProjectId = {1} AND SpecialType = {2}), 0)",
-                            "__TWISQLScript__", project.Id, (int)TWISpecialType.CreateTable), transaction: null);
+                        // With earlier fields present, the result is one more than the project's
+                        // highest script id, so it is never 0 here; it is the new create-table
+                        // script's id when there is none yet.
+                        scriptId = await sqlCon.QuerySingleAsync<int>(string.Format(@"SELECT 1 + COALESCE(MAX(Id), 0) FROM {0} WHERE ProjectId = {1}",
+                            "__TWISQLScript__", project.Id), transaction: null);
                     }
 
                     if (scriptId != 0)

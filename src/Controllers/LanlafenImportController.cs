@@ -576,7 +576,7 @@ namespace BaseServices.Controllers
                 var file = files[0];
 
                 // The temp file carries an ".xlsx" suffix here even though the content is text.
-                var tempFile = Path.Combine(Path.GetTempPath(), Path.GetTempFileName() + ".xlsx");
+                var tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx");
 
                 using (var fileStream = (file.OpenReadStream()))
                 using (var tempFileStream = new FileStream(tempFile, FileMode.CreateNew))
@@ -591,6 +591,7 @@ namespace BaseServices.Controllers
                 // This call is synchronous, and its result wraps errors in ExceptionString rather
                 // than throwing.
                 var r = _wSDataAccessLayer.ProcessTextFile(tempFile, textType, delimiterOrPattern, encodingname, skipRows, rowLimit);
+                System.IO.File.Delete(tempFile);
 
                 if (!string.IsNullOrEmpty(r.ExceptionString))
                     return BadRequest(r.ExceptionString);
@@ -1076,8 +1077,8 @@ namespace BaseServices.Controllers
                     return BadRequest(r.ExceptionString);
 
                 // File(...) takes ownership of this stream and disposes it when the response has
-                // been sent.
-                FileStream exportFile = new FileStream(r.Result, FileMode.Open);
+                // been sent, which deletes the file.
+                FileStream exportFile = new FileStream(r.Result, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
                 return File(exportFile, "application/octet-stream");
             }
@@ -1111,6 +1112,7 @@ namespace BaseServices.Controllers
             var file = files[0];
 
             string tempFile = "";
+            string tempFilesDir = null;
 
             try
             {
@@ -1127,11 +1129,11 @@ namespace BaseServices.Controllers
                 // below, and the data layer, see the same extension.
                 string fileExtension = Path.GetExtension(file.FileName);
 
-                tempFile = Path.Combine(Path.GetTempPath(), Path.GetTempFileName() + fileExtension);
+                tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + fileExtension);
 
                 while (System.IO.File.Exists(tempFile))
                     tempFile = Path.Combine(Path.GetTempPath(),
-                        Path.GetTempFileName() + (new Random(DateTime.Now.Millisecond).Next()) + fileExtension);
+                        Path.GetRandomFileName() + (new Random(DateTime.Now.Millisecond).Next()) + fileExtension);
 
                 using (var fileStream = (file.OpenReadStream()))
                 using (var tempFileStream = new FileStream(tempFile, FileMode.CreateNew))
@@ -1150,12 +1152,13 @@ namespace BaseServices.Controllers
                     // Each extraction gets its own directory under the temp path, named by a
                     // random non-negative int. The loop retries while the name is taken, because
                     // ExtractToDirectory writes into that directory.
-                    string tempFilesDir = Path.Combine(Path.GetTempPath(), (new Random()).Next().ToString());
+                    tempFilesDir = Path.Combine(Path.GetTempPath(), (new Random()).Next().ToString());
 
                     while (System.IO.Directory.Exists(tempFilesDir))
                         tempFilesDir = Path.Combine(Path.GetTempPath(), (new Random()).Next().ToString());
 
                     System.IO.Compression.ZipFile.ExtractToDirectory(tempFile, tempFilesDir);
+                    System.IO.File.Delete(tempFile);
 
                     // The XML is searched for first at the archive root, then in the first
                     // subdirectory returned. Deeper levels and other subdirectories are never
@@ -1183,6 +1186,7 @@ namespace BaseServices.Controllers
             var projectResult =
                 await _wSDataAccessLayer.CreateProjectFromWindowsXmlFile(tempFile, file.FileName, workspaceId,
                     tryCreateTable);
+            if (tempFilesDir != null) Directory.Delete(tempFilesDir, true); else System.IO.File.Delete(tempFile);
 
             if (!string.IsNullOrEmpty(projectResult.ExceptionString))
                 return BadRequest("Error passed from CreateProjectFromWindowsXmlFile:" +
@@ -1233,11 +1237,11 @@ namespace BaseServices.Controllers
                     var file = files[0];
                     string fileExtension = Path.GetExtension(file.FileName);
 
-                    tempFile = Path.Combine(Path.GetTempPath(), Path.GetTempFileName() + fileExtension);
+                    tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + fileExtension);
 
                     while (System.IO.File.Exists(tempFile))
                         tempFile = Path.Combine(Path.GetTempPath(),
-                            Path.GetTempFileName() + (new Random(DateTime.Now.Millisecond).Next()) + fileExtension);
+                            Path.GetRandomFileName() + (new Random(DateTime.Now.Millisecond).Next()) + fileExtension);
 
                     using (var fileStream = (file.OpenReadStream()))
                     using (var tempFileStream = new FileStream(tempFile, FileMode.CreateNew))
@@ -1253,13 +1257,14 @@ namespace BaseServices.Controllers
                 // r.Result is a path to a file produced by the data layer. It is opened below and
                 // streamed back.
                 var r = await _wSDataAccessLayer.SaveImportProjectAsync(projectId, tempFile);
+                if (tempFile != null) System.IO.File.Delete(tempFile);
 
                 if (!string.IsNullOrEmpty(r.ExceptionString))
                     return BadRequest(r.ExceptionString);
 
                 // File(...) with a stream returns a FileStreamResult, which disposes the stream
-                // after the response is written.
-                FileStream exportFile = new FileStream(r.Result, FileMode.Open);
+                // after the response is written, and that deletes the file.
+                FileStream exportFile = new FileStream(r.Result, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
 
                 return File(exportFile, "application/octet-stream");
             }
@@ -1301,11 +1306,11 @@ namespace BaseServices.Controllers
                 #endregion
 
                 // The ".zip" suffix is forced regardless of the uploaded name.
-                string tempFile = Path.Combine(Path.GetTempPath(), Path.GetTempFileName() + ".zip");
+                string tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".zip");
 
                 while (System.IO.File.Exists(tempFile))
                     tempFile = Path.Combine(Path.GetTempPath(),
-                        Path.GetTempFileName() + (new Random(DateTime.Now.Millisecond).Next()) + ".zip");
+                        Path.GetRandomFileName() + (new Random(DateTime.Now.Millisecond).Next()) + ".zip");
 
                 var files = Request.Form.Files;
 
@@ -1322,6 +1327,7 @@ namespace BaseServices.Controllers
                 }
 
                 var r = await _wSDataAccessLayer.LoadImportProjectAsync(tempFile, workspaceId, tryCreateTable);
+                System.IO.File.Delete(tempFile);
 
                 if (!string.IsNullOrEmpty(r.ExceptionString))
                     return BadRequest(r.ExceptionString);
@@ -1364,11 +1370,11 @@ namespace BaseServices.Controllers
                 #endregion
 
                 // The ".zip" suffix is forced regardless of the uploaded name.
-                string tempFile = Path.Combine(Path.GetTempPath(), Path.GetTempFileName() + ".zip");
+                string tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".zip");
 
                 while (System.IO.File.Exists(tempFile))
                     tempFile = Path.Combine(Path.GetTempPath(),
-                        Path.GetTempFileName() + (new Random(DateTime.Now.Millisecond).Next()) + ".zip");
+                        Path.GetRandomFileName() + (new Random(DateTime.Now.Millisecond).Next()) + ".zip");
 
                 var files = Request.Form.Files;
 
@@ -1386,6 +1392,7 @@ namespace BaseServices.Controllers
 
                 // This call is synchronous, unlike the other data-layer calls in this region.
                 var r = _wSDataAccessLayer.ExtractSampleFileFromProject(tempFile);
+                System.IO.File.Delete(tempFile);
 
                 if (!string.IsNullOrEmpty(r.ExceptionString))
                     return BadRequest(r.ExceptionString);
@@ -1395,9 +1402,11 @@ namespace BaseServices.Controllers
                 if (r.Result == null)
                     return NotFound();
 
-                FileStream exportFile = new FileStream(r.Result, FileMode.Open);
+                // The sample is read whole so that the folder it was extracted to can go at once.
+                byte[] sample = System.IO.File.ReadAllBytes(r.Result);
+                Directory.Delete(Path.GetDirectoryName(r.Result), true);
 
-                return File(exportFile, "application/octet-stream");
+                return File(sample, "application/octet-stream");
             }
             catch (Exception mex)
             {
@@ -1565,11 +1574,9 @@ namespace BaseServices.Controllers
                 // collection throws here, which the catch returns as a 400.
                 var file = files[0];
 
-                // Path.GetTempFileName already returns a full path and creates an empty file
-                // there. Combining it with the temp directory therefore yields that same path.
-                // Appending ".xlsx" produces a second name that is distinct from the empty file
-                // just created.
-                var tempFile = Path.Combine(Path.GetTempPath(), Path.GetTempFileName() + ".xlsx");
+                // A random file name in the temp directory, with ".xlsx" appended; the import
+                // deletes the file when it ends.
+                var tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx");
 
                 // FileStream with FileMode.CreateNew throws if the target exists, so this loop
                 // keeps picking names until one is free. The Random seed is the current
@@ -1577,7 +1584,7 @@ namespace BaseServices.Controllers
                 // suffix.
                 while (System.IO.File.Exists(tempFile))
                     tempFile = Path.Combine(Path.GetTempPath(),
-                        Path.GetTempFileName() + (new Random(DateTime.Now.Millisecond).Next()) + ".xlsx");
+                        Path.GetRandomFileName() + (new Random(DateTime.Now.Millisecond).Next()) + ".xlsx");
 
                 using (var fileStream = (file.OpenReadStream()))
                 using (var tempFileStream = new FileStream(tempFile, FileMode.CreateNew))

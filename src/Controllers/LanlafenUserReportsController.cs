@@ -465,11 +465,16 @@ namespace BaseServices.Controllers
         [ProducesResponseType(200, Type = typeof(bool))]
         [ProducesResponseType(422, Type = typeof(string[]))]
         [ProducesResponseType(401)]
+        [ProducesResponseType(403, Type = typeof(string))]
         [ProducesResponseType(400, Type = typeof(string))]
         [SwaggerOperation(Tags = new[] { "UserReports Commands API" })]
         public IActionResult InsertOrModifyEditorRecord([FromBody] EditorPostData postData)
         {
-            string[] validationErrors = _wSDataAccessLayer.InsertOrModifyEditorRecord(postData.WorkspaceId, postData.EditorId, postData.Insert, postData.ParamKeyValues, out string exceptionString);
+            int userId = int.Parse(User.Claims.FirstOrDefault(c => c.Type == "LanlafenUserId").Value);
+            if (!_wSDataAccessLayer.VerifyEditorAccessRight(postData.WorkspaceId, postData.EditorId, userId, out string exceptionString))
+                return StatusCode(403, exceptionString);
+
+            string[] validationErrors = _wSDataAccessLayer.InsertOrModifyEditorRecord(postData.WorkspaceId, postData.EditorId, postData.Insert, postData.ParamKeyValues, out exceptionString);
             if (validationErrors == null)
                 return BadRequest(exceptionString);
 

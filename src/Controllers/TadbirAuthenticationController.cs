@@ -225,6 +225,7 @@ namespace BaseServices.Controllers
 		[HttpPut]
 		[Microsoft.AspNetCore.Mvc.ProducesResponseType(200, Type = typeof(SuccessfulLoginResponseModel))]
 		[Microsoft.AspNetCore.Mvc.ProducesResponseType(400, Type = typeof(string))]
+		[Microsoft.AspNetCore.Mvc.ProducesResponseType(401)]
 		public IActionResult RenewExpiredUserSession([FromBody] TadbirUserSessionModel tadbirUserSessionModel)
 		{
 			try
@@ -238,6 +239,10 @@ namespace BaseServices.Controllers
 
 				if (userSession == null)
 					return this.BadRequest("userSession == null");
+
+				// Only the holder of the session's last token, expired or not, may renew it.
+				if (this.Request.Headers.Authorization.ToString() != "Bearer " + userSession.Token)
+					return this.Unauthorized();
 
 				this._sysDataAccessLayer.RemoveUserSession(userSession, out exceptionStr);
 				if (!string.IsNullOrEmpty(exceptionStr))

@@ -30,8 +30,8 @@ namespace BaseServices.Models
         /// Taken from the local server clock when the instance is constructed, not when it is
         /// serialized. A deserialized or assigned value replaces it.
         /// </summary>
-        [JsonProperty("ServerTime")]
         private string serverTime = DateTime.Now.ToString(DateUtil.DATE_TIME_FORMATING);
+        [JsonProperty("ServerTime")]
         public string ServerTime { get { return serverTime; } set { serverTime = value; } }
     }
 }

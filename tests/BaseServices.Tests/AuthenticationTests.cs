@@ -87,10 +87,12 @@ namespace BaseServices.Tests
             var (_, expired) = await SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/tauth/expirationinseconds?sessionId=" + sessionId, signIn));
             Assert.True((double)expired < 0);
 
-            var (status, renewed) = await SendAsync(new HttpRequestMessage(HttpMethod.Put, "api/tauth/renew")
+            var (anonymous, _) = await SendAsync(new HttpRequestMessage(HttpMethod.Put, "api/tauth/renew")
             {
                 Content = ServiceFixture.Json(new { UserId = 1, SessionId = sessionId })
             });
+            Assert.Equal(HttpStatusCode.Unauthorized, anonymous);
+            var (status, renewed) = await SendAsync(ServiceFixture.Request(HttpMethod.Put, "api/tauth/renew", signIn, new { UserId = 1, SessionId = sessionId }));
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(sessionId, (string)renewed["sessionId"]);
             var (expiryStatus, seconds) = await SendAsync(ServiceFixture.Request(HttpMethod.Get,

@@ -1,4 +1,6 @@
+using System.Data.SqlClient;
 using System.Net;
+using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -112,6 +114,14 @@ namespace BaseServices.Tests
             await Ok(HttpMethod.Delete, $"pages/1?id={a}");
             await Ok(HttpMethod.Delete, $"pages/1?id={b}");
             Assert.DoesNotContain(await Ok(HttpMethod.Get, "pages/1"), p => (int)p["id"] == a || (int)p["id"] == b);
+
+            // A new user's only page is the default one, and no other page is made beside it.
+            _service.Execute("__Sys__", "INSERT INTO __Enroll__ (ugId, ugName, ugFlag, RealName, Password, ServiceAccess) VALUES (9702, 'dbtuser', 0, 'Dashboard User', @hash, 15); "
+                + "INSERT INTO __WSAccess__ (WSId, ugId) VALUES (1, 9702)", new { hash = SysDataAccessLayer.HashPassword("dbtuser") });
+            var user = await _service.SignInAsync("dbtuser", "dbtuser", 15);
+            Assert.Equal(HttpStatusCode.OK, (await _service.Client.SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/dashboard/pages/1", user))).StatusCode);
+            var others = await _service.Client.SendAsync(ServiceFixture.Request(HttpMethod.Get, "api/dashboard/pages/allpagesExceptCurPage/1/0", user));
+            Assert.Equal((HttpStatusCode.OK, "[]"), (others.StatusCode, await others.Content.ReadAsStringAsync()));
         }
 
         [Fact]
@@ -146,8 +156,16 @@ namespace BaseServices.Tests
             Assert.Equal(new[] { w1 }, await WidgetIds(page));
             Assert.Equal(new[] { w2 }, await WidgetIds(other));
 
+            // Another user's widget on a page with the same Id is no neighbour of w1.
+            _service.Execute("Company", "INSERT INTO __WebDashboardWidget__ (Id, WidgetOrder, Title) SELECT 9901, WidgetOrder + 1, 'x' FROM __WebDashboardWidget__ WHERE Id = @w1; "
+                + "INSERT INTO __WebDashboardPageWidget__ (UserId, PageId, WidgetId) VALUES (9701, @page, 9901)", new { w1, page });
+            Assert.Equal((HttpStatusCode.BadRequest, "انتقال انجام‌پذیر نیست."), await Error(HttpMethod.Put, $"widgets/1/{w1}/false"));
+            _service.Execute("Company", "DELETE FROM __WebDashboardWidget__ WHERE Id = 9901");
+
             await Ok(HttpMethod.Delete, $"widget?workspaceId=1&id={w2}");
             Assert.Empty(await WidgetIds(other));
+            using var cn = new SqlConnection(_service.ConnectionString("Company"));
+            Assert.Equal(0, cn.ExecuteScalar<int>("SELECT COUNT(*) FROM __WebDashboardPageWidget__ WHERE WidgetId = @w2", new { w2 }));
         }
 
         // ---- 3. Report charts

@@ -166,6 +166,7 @@ namespace BaseServices.Tests
             for (int y = 0; y < modules.Count; y++)
                 for (int x = 0; x < modules.Count; x++)
                     Assert.Equal(modules[y][x], bitmap.GetPixel(x * 6 + 3, y * 6 + 3).GetBrightness() < 0.5f);
+            Assert.Equal(HttpStatusCode.BadRequest, (await _service.Client.GetAsync("api/image/qr?data=Hello%20QR&pixelsPerModule=400")).StatusCode);
         }
 
         // api/appendices: attachments of record (sysId 1, formId 13, entityId, current period).

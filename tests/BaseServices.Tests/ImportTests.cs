@@ -150,11 +150,20 @@ namespace BaseServices.Tests
             var para = await Ok(HttpMethod.Post, "api/import/para", new { ProjectId = id, Name = "@pRate", FriendlyName = "rate", Value = "2" });
             Assert.Equal(1, (int)para["id"]);
             Assert.Equal("@pRate", (string)(await Ok(HttpMethod.Get, $"api/import/project/{id}"))["parameters"][0]["name"]);
+
+            // Without its create-table script, a refresh writes a new one beside the others.
+            await Ok(HttpMethod.Delete, $"api/import/project/{id}/script/1");
+            await Ok(HttpMethod.Delete, $"api/import/project/{id}/script/3");
+            await AddScript(id, 2, "SELECT 3");
+            await Ok(HttpMethod.Put, $"api/import/project/1/refresh/{id}");
+            scripts = await Ok(HttpMethod.Get, $"api/import/project/{id}/scripts");
+            Assert.Equal(new[] { (1, "SELECT 3"), (2, "CREATE TABLE") }, scripts.Select(s => ((int)s["id"], ((string)s["sql"]).Contains("CREATE TABLE") ? "CREATE TABLE" : (string)s["sql"])).OrderBy(s => s.Item1));
         }
 
         [Fact]
         public async Task TextAndExcelFilesArePreviewed()
         {
+            var temp = TempEntries();
             var ansi = Encoding.GetEncoding(1256).GetBytes("code;name\n1;حسن\n2;رضا\n3;سارا\n");
             var rows = await Ok(HttpMethod.Post, "api/import/previewtext/1/3",
                 content: Form("a.txt", ansi, ("delimiterOrPattern", ";"), ("encodingName", "ANSI")));
@@ -165,13 +174,19 @@ namespace BaseServices.Tests
             var fixedWidth = await Ok(HttpMethod.Post, "api/import/previewtext/0/0",
                 content: Form("c.txt", Encoding.UTF8.GetBytes("01ab \n02cd \n"), ("textType", "1"), ("delimiterOrPattern", "2,3"), ("encodingName", "UTF-8")));
             Assert.Equal("[[\"01\",\"ab\"],[\"02\",\"cd\"]]", fixedWidth.ToString(Newtonsoft.Json.Formatting.None));
+            var emptyCell = await Ok(HttpMethod.Post, "api/import/previewtext/0/0", content: Form("d.txt", Encoding.UTF8.GetBytes("1,,3\n"), ("encodingName", "UTF-8")));
+            Assert.Equal("[[\"1\",\"\",\"3\"]]", emptyCell.ToString(Newtonsoft.Json.Formatting.None));
 
             var xlsx = Xlsx(2, new object[] { "code", "name" }, new object[] { 1, "x" }, new object[] { 2, "y" }, new object[] { 3, "z" });
             var sheet = await Ok(HttpMethod.Post, "api/import/previewexcel/0/3/2", content: Form("a.xlsx", xlsx));
             Assert.Equal("[[\"1\",\"x\"],[\"2\",\"y\"]]", sheet.ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal(new[] { "Data", "Other" }, (await Ok(HttpMethod.Post, "api/import/excelsheets", content: Form("a.xlsx", xlsx))).Select(n => (string)n));
             Assert.Equal(HttpStatusCode.BadRequest, (await Send(HttpMethod.Post, "api/import/previewexcel/5/0/10", content: Form("a.xlsx", xlsx))).Status);
+            Assert.Empty(TempEntries().Except(temp));
         }
+
+        /// <summary>The files and folders in the temp folder, where uploads are written while they are read.</summary>
+        private static string[] TempEntries() => Directory.GetFileSystemEntries(Path.GetTempPath());
 
         [Fact]
         public async Task ACsvFileIsImportedIntoTheStagingTableAndLogged()
@@ -256,6 +271,7 @@ namespace BaseServices.Tests
         [Fact]
         public async Task ProjectsTravelAsZipAndAsDesktopXml()
         {
+            var temp = TempEntries();
             var project = await NewProject("UDTestImportFiles");
             int id = (int)project["id"];
             await AddScript(id, 2, "SELECT 1");
@@ -282,6 +298,7 @@ namespace BaseServices.Tests
             Assert.True((int)session["status"] == 4, (string)session["exceptionString"]);
             using var cn = new System.Data.SqlClient.SqlConnection(_service.ConnectionString("Company"));
             Assert.Equal(new[] { ((int)session["id"], 2) }, Dapper.SqlMapper.Query<(int, int)>(cn, "SELECT SessionId, ExcelRow FROM UDTestImportFromXml"));
+            Assert.Empty(TempEntries().Except(temp));
         }
 
         private HttpRequestMessage WithFile(HttpMethod method, string uri, string fileName, byte[] file)

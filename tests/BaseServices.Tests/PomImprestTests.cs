@@ -1,4 +1,5 @@
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Net;
 using Dapper;
 using Newtonsoft.Json.Linq;
@@ -184,7 +185,7 @@ INSERT INTO __POMProductionOrderBOMOPC__ (Id, BOMId, OPId, OrdinalNo, FPId) VALU
 
     /// <summary>
     /// Imprests (api/imprest) of a user of their own, "impuser" (id 9301), with imprest account
-    /// 9301 in workspace 1; today lies in fiscal period 2.
+    /// IMP1 in workspace 1; today lies in fiscal period 2.
     /// </summary>
     [Collection("service")]
     public class ImprestTests
@@ -207,7 +208,7 @@ INSERT INTO __Rights__ (ugId, SubSystem, FormId, accessRight) VALUES (9301, 0, 2
                     new { hash = SysDataAccessLayer.HashPassword("impuser") });
                 _service.Execute("Company", @"
 INSERT INTO __Enroll__ (ugId, ugName, ugFlag) VALUES (9301, 'impuser', 0);
-INSERT INTO __PayImprestUserAcc__ (UserId, AccId, FAccId, CCId, PrjId) VALUES (9301, '9301', 0, 0, 0);");
+INSERT INTO __PayImprestUserAcc__ (UserId, AccId, FAccId, CCId, PrjId) VALUES (9301, 'IMP1', 0, 0, 0);");
                 _made = true;
             }
         }
@@ -324,17 +325,25 @@ INSERT INTO __PayImprestUserAcc__ (UserId, AccId, FAccId, CCId, PrjId) VALUES (9
         [Fact]
         public async Task ANewRequestAfterAVerifiedOneIsInsertedOnceTheRechargeLimitsAreMet()
         {
-            await NewImprestAsync(1000);
-            _service.Execute("Company", "INSERT INTO __Options__ (UserId, Id, OptionVal) VALUES (1, 839, '1')");
+            var earlier = await NewImprestAsync(1000);
+            _service.Execute("Company", "UPDATE __PayImprest__ SET RechargeRatioLimit = 0.5 WHERE Id = @earlier AND FPId = 2", new { earlier });
+            await SendAsync(HttpMethod.Post, $"api/imprest/article/{earlier}/2", new { Amount = 400, Description = "fuel" });
+            _service.Execute("Company", "INSERT INTO __Options__ (UserId, Id, OptionVal) VALUES (1, 839, '1'), (1, 837, '1')");
             try
             {
                 var (status, body) = await SendAsync(HttpMethod.Post, "api/imprest", new { Amount = 2000, Comments = "recharge" });
+                Assert.Equal((HttpStatusCode.BadRequest, "میزان مصرف ثبت شده برای تنخواه قبلی تایید شده برای این حساب به حد مبلغ آن نرسیده است."), (status, (string)body));
+                await SendAsync(HttpMethod.Post, $"api/imprest/article/{earlier}/2", new { Amount = 200, Description = "fuel" });
+                // A culture whose decimal separator is a comma writes no comma into the SQL.
+                CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+                (status, body) = await SendAsync(HttpMethod.Post, "api/imprest", new { Amount = 2000.5, Comments = "recharge" });
                 Assert.Equal(HttpStatusCode.OK, status);
-                Assert.Equal(2000, (double)body["amount"]);
+                Assert.Equal(2000.5, (double)body["amount"]);
             }
             finally
             {
-                _service.Execute("Company", "DELETE FROM __Options__ WHERE UserId = 1 AND Id = 839");
+                CultureInfo.DefaultThreadCurrentCulture = null;
+                _service.Execute("Company", "DELETE FROM __Options__ WHERE UserId = 1 AND Id IN (837, 839)");
             }
         }
     }

@@ -51,7 +51,7 @@ namespace BaseServices.Tests
             "INSERT INTO __URCmdValidatorParam__ VALUES (7001, 3, 1, 1, NULL, 3, 1, 'float')",
             "INSERT INTO __URCommand__ (ReportId, Id, Name, CommandType, TableId) VALUES (7001, 4, 'Delete', 7, 7001)",
             "INSERT INTO __URArgument__ VALUES (7001, 4, 1, 'Id', 'int')",
-            "INSERT INTO __URCommand__ (ReportId, Id, Name, CommandType, EditorId) VALUES (7001, 5, 'Edit', 4, 7001)",
+            "INSERT INTO __URCommand__ (ReportId, Id, Name, CommandType, EditorId, RightPos) VALUES (7001, 5, 'Edit', 4, 7001, 1)",
             "INSERT INTO __URCommand__ (ReportId, Id, Name, CommandType, ImportLayoutId, ImportTblName) VALUES (7001, 6, 'Import', 8, 7002, 'URT_Import')",
             "INSERT INTO __UserObj__ VALUES (7001, 'URT_Item'), (7002, 'URT_ImportLayout')",
             "INSERT INTO __UserTblFld__ (ObjId, Id, Name, FldType, Length, PKey) VALUES (7001, 1, 'Id', 1, 4, 1), (7001, 2, 'Name', 3, 50, 0), (7001, 3, 'Amount', 2, 8, 0), (7001, 4, 'Grp', 3, 20, 0), (7001, 5, 'IDate', 4, 8, 0)",
@@ -254,6 +254,7 @@ namespace BaseServices.Tests
         {
             object Save(bool insert, string amount) => new { WorkspaceId = 1, EditorId = 7001, Insert = insert,
                 ParamKeyValues = new Dictionary<string, string> { ["Id"] = "20", ["Name"] = "Fig", ["Amount"] = amount, ["Grp"] = "C" } };
+            Assert.Equal(HttpStatusCode.Forbidden, (await Send(HttpMethod.Post, "editorsave", Save(true, "7"), user: "user2")).Status);
             Assert.True((bool)await Ok(HttpMethod.Post, "editorsave", Save(true, "7")));
             Assert.Equal((HttpStatusCode.UnprocessableEntity, "[\"رکوردی با این کلید از پیش هست.\"]"), await Send(HttpMethod.Post, "editorsave", Save(true, "7")));
             Assert.True((bool)await Ok(HttpMethod.Post, "editorsave", Save(false, "8")));
