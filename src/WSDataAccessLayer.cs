@@ -523,25 +523,18 @@ namespace BaseServices
                     }
 
                     // create temp script
-                    int scriptId = 0;
-                    // For a project with no earlier fields, the script id is 1 only when the
-                    // project has no scripts yet. Otherwise scriptId becomes 0 and no create
-                    // script is written.
+                    // One more than the project's highest script id: the new create-table
+                    // script's id when there is none yet.
+                    int scriptId = await sqlCon.QuerySingleAsync<int>(string.Format(@"SELECT 1 + COALESCE(MAX(Id), 0) FROM {0} WHERE ProjectId = {1}", "__TWISQLScript__", project.Id), transaction: null);
+                    // For a project with no earlier fields, a create script is written only when
+                    // the project has no scripts yet. Otherwise scriptId becomes 0 and none is
+                    // written.
                     if (oldTWFields.Length == 0)
                     {
-                        scriptId = await sqlCon.QuerySingleAsync<int>(string.Format(@"SELECT 1 + COALESCE(MAX(Id), 0) FROM {0} WHERE ProjectId = {1}", "__TWISQLScript__", project.Id), transaction: null);
                         if (scriptId > 1)
                         {
                             scriptId = 0;
                         }
-                    }
-                    else
-                    {
-                        // With earlier fields present, the result is one more than the project's
-                        // highest script id, so it is never 0 here; it is the new create-table
-                        // script's id when there is none yet.
-                        scriptId = await sqlCon.QuerySingleAsync<int>(string.Format(@"SELECT 1 + COALESCE(MAX(Id), 0) FROM {0} WHERE ProjectId = {1}",
-                            "__TWISQLScript__", project.Id), transaction: null);
                     }
 
                     if (scriptId != 0)
